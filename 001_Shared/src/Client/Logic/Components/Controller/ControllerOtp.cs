@@ -1,0 +1,25 @@
+using Shared.Client.Resources;
+
+namespace Shared.Client.Logic.Components.Controller;
+
+public static class ControllerOtp
+{
+    /// <summary>
+    /// Non-global failures always give InternalError. Push and FIDO2 failures take precedence over
+    /// the generic invalid-OTP message.
+    /// </summary>
+    public static string GetOtpErrorMessage(bool isPush, bool isFIDO2, bool isGlobal)
+    {
+        var errorMessage = DisplayMessages.InvalidOtp;
+        if (!isGlobal)
+        {
+            errorMessage = DisplayMessages.InternalError;
+        }
+        else if (isPush || isFIDO2)
+        {
+            errorMessage = DisplayMessages.AdditionalAuthenticationFailed;
+        }
+
+        return errorMessage;
+    }
+}

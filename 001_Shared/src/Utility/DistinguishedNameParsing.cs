@@ -1,0 +1,66 @@
+namespace Shared.Utility;
+
+public static class DistinguishedNameParsing
+{
+    /// <summary>
+    /// Gets the Common Names (CN) from a Distinguished Name (DN).
+    /// </summary>
+    public static List<string> GetCns(string dn)
+    {
+        // A DN without any CN attribute gives an empty list.
+        var parsed = ParseDistinguishedName(dn);
+
+        return parsed
+            .Where(pair => pair.Key == "CN")
+            .Select(pair => pair.Value)
+            .ToList();
+    }
+    /// <summary>
+    /// Parses given DN.
+    /// </summary>
+    public static List<KeyValuePair<string, string>> ParseDistinguishedName(string? input)
+    {
+        // Null or empty input gives an empty list rather than one empty pair.
+        if (string.IsNullOrEmpty(input))
+        {
+            return [];
+        }
+
+        int index = 0;
+        string key = "";
+        int startIndex = 0;
+        var attributes = new List<KeyValuePair<string, string>>();
+
+        while (index < input.Length)
+        {
+            char current = input[index++];
+            // A backslash also skips the next character, so an escaped '=' or ',' does not split
+            // the text. The backslash itself stays in the key or value.
+            if (current == '\\')
+            {
+                index++;
+            }
+            else if (current == '=')
+            {
+                int length = index - startIndex - 1;
+                key = input[startIndex..(startIndex + length)];
+                startIndex = index;
+            }
+            else if (current == ',')
+            {
+                // Text between separators is kept as is. For example, "CN=a, O=b" yields
+                // ("CN","a") and (" O","b"), with the leading space kept in the key.
+                int length = index - startIndex - 1;
+                string name = input[startIndex..(startIndex + length)];
+                attributes.Add(new KeyValuePair<string, string>(key, name));
+                startIndex = index;
+            }
+        }
+
+        // The text after the last separator becomes the final pair. If a segment has no '=', it
+        // reuses the previous key.
+        string name2 = input[startIndex..];
+        attributes.Add(new KeyValuePair<string, string>(key, name2));
+        return attributes;
+    }
+}
