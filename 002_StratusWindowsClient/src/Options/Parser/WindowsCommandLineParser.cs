@@ -61,10 +61,10 @@ public static class WindowsCommandLineParser
     private static WindowsParser<object> ParseArguments(IEnumerable<string> args, TextWriter output, params Type[] types)
     {
         ParserResult<object> parseArguments = Parser.ParseArguments(args, types);
-        return ParseGeneric(parseArguments, output);
+        return ParseGeneric(parseArguments, output, types);
     }
     
-    private static WindowsParser<T> ParseGeneric<T>(ParserResult<T> parsed, TextWriter output = null)
+    private static WindowsParser<T> ParseGeneric<T>(ParserResult<T> parsed, TextWriter output = null, Type[] verbTypes = null)
     {
         var result = WindowsParsedResult.Success;
         parsed.WithNotParsed(errors =>
@@ -85,7 +85,7 @@ public static class WindowsCommandLineParser
                     break;
             }
         });
-        return new WindowsParser<T>(result, parsed, CreateHelp(parsed, result), output);
+        return new WindowsParser<T>(result, parsed, CreateHelp(parsed, result), output, verbTypes);
     }
 
 
@@ -125,8 +125,8 @@ public static class WindowsCommandLineParser
     
     private static string NewLineFix(string helpString, SentenceBuilder newBuilder)
     {
-        // "EXAMPLES:" is replaced by the usage heading before ExamplesIndentFix searches for
-        // "EXAMPLES:", so that fix finds nothing.
+        // The usage heading of WindowsSentenceBuilder is "EXAMPLES:", so ExamplesIndentFix still
+        // finds the examples block after these replacements.
         helpString = helpString.Replace("ERRORS(S):", Environment.NewLine + newBuilder.ErrorsHeadingText());
         helpString = helpString.Replace("USAGE:", Environment.NewLine + newBuilder.UsageHeadingText());
         // For new we also don't want to introduce localization for "EXAMPLES:"
