@@ -12,6 +12,12 @@ public static class Program
 {
     public static int Main(string[] args)
     {
+        // The configurator has verbs of its own (get, set, reset), parsed by Configurator.Run.
+        if (args.Length > 0 && args[0] == "configurator")
+        {
+            return Configurator.Configurator.Run(args[1..]);
+        }
+
         var parser = WindowsCommandLineParser.Parse<ProxyOptions, ConfiguratorOptions, HeadlessOptions, PlapOptions,
             PlapBackwardCompatibilityOptions, UtilityOptions, UpdaterOptions>(args, Console.Out);
 

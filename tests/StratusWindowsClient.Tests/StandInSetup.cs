@@ -12,5 +12,7 @@ internal static class StandInSetup
     {
         var folder = Path.Combine(Path.GetTempPath(), "stratus-tests-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("WINDOWS_STANDIN_DIR", folder);
+        // Logs and profiles (LocalApplicationData) go there too.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
     }
 }

@@ -1,6 +1,5 @@
 using CommandLine;
 using Shared.Debug;
-using Shared.Exceptions;
 using Shared.Extensions;
 using Shared.Service.Configurator.Contracts;
 using Shared.Utility;
@@ -218,9 +217,8 @@ internal static class Configurator
             ContractPrinter.Print(console);
         }
 
-        // Operator precedence makes this read as Name == "Error" || (Name == "Errors" && Count >
-        // 0). A section named "Failure" does not produce CommandError.
-        return console.Sections.Exists(output => output.Name == "Error" || output.Name == "Errors" && output.Items.Count > 0)
+        // An "Error" or "Failure" section, or an "Errors" section with items, gives CommandError.
+        return console.Sections.Exists(output => output.Name is "Error" or "Failure" || output.Name == "Errors" && output.Items.Count > 0)
                    ? CommandError
                    : CommandSuccess;
     }

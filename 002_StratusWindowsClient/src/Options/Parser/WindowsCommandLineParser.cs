@@ -170,13 +170,13 @@ public static class WindowsCommandLineParser
     private static string HelpDashesFix(string helpString)
     {
         // When an option appears as "  l, loglevel", dashes are added to make "-l, --loglevel";
-        // help and version then get "--" and a trailing space to keep columns aligned.
+        // options with only a long name then get "--" and a trailing space to keep columns aligned.
         var match = Regex.Match(helpString, "\n  ([a-z]), ([a-z]*)");
         if (match.Success)
         {
             helpString = Regex.Replace(helpString, "\n  ([a-z]), ([a-z]*)", "\n  -$1, --$2");
-            helpString = Regex.Replace(helpString, "\n  (help)", "\n  --$1 ");
-            helpString = Regex.Replace(helpString, "\n  (version)", "\n  --$1 ");
+            // Options with only a long name, help and version among them.
+            helpString = Regex.Replace(helpString, "\n  ([a-z]{2,})(?= )", "\n  --$1 ");
         }
         else
         {

@@ -1,4 +1,5 @@
 using System.IO.Pipes;
+using Microsoft;
 using System.Security.Principal;
 using Shared.Debug;
 using System.Security;

@@ -1,0 +1,3 @@
+namespace Shared.Base.Stream.Interfaces;
+
+public delegate void ConnectionOpenDelegate(ICommunication communication);

@@ -1,0 +1,6 @@
+namespace Shared.Service.Configurator.Contracts;
+
+public class InformationContract
+{
+    public string Response { get; set; }
+}

@@ -1,0 +1,3 @@
+namespace Stratus.WindowsClient.WindowsUtils.Pipe.Interfaces;
+
+public delegate void ImpersonateScope();
