@@ -34,7 +34,7 @@ namespace Shared.Client.DeviceClaims.Implementations
                 // ParseFamily returns "" for a null OS name, so the family is empty before
                 // SetWebInformation.
                 var family = ParseFamily(_osName);
-                return new Os(_osName, family, "unknown", _browser?.DeviceType, "unknown", DeviceInfo.MachineName);
+                return new Os(_osName, "unknown", family, _browser?.DeviceType, "unknown", DeviceInfo.MachineName);
             }
         }
 

@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Debug;
-using Shared.Client.Win32Extensions;
 
 namespace Shared.Client.Logic.Components.Controller
 {

@@ -1,4 +1,3 @@
-using Shared.Base.Helpers.ArtificialDelay;
 using Shared.Base.Types;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Provider;

@@ -1,0 +1,3 @@
+namespace Shared.Client.Logic.Components.DeviceNetwork;
+
+public delegate void Resume();

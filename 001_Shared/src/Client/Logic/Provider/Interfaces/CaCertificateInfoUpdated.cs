@@ -1,0 +1,3 @@
+namespace Shared.Client.Logic.Provider.Interfaces;
+
+public delegate void CaCertificateInfoUpdated();

@@ -1,0 +1,14 @@
+namespace Shared.Client.Tokens;
+
+/// <summary>
+/// A username and password.
+/// </summary>
+public class Credentials(string username, string password)
+{
+    public string Username { get; } = username;
+    public string Password { get; } = password;
+
+    public bool IsNullOrEmpty() => string.IsNullOrEmpty(Username) || string.IsNullOrEmpty(Password);
+
+    public override string ToString() => $"'{Username}'";
+}

@@ -1,0 +1,11 @@
+namespace Shared.Client.Tokens;
+
+/// <summary>
+/// One entitlement: the destinations it opens and the policies that grant it.
+/// </summary>
+public class Entitlement
+{
+    public string Name { get; set; }
+    public List<string> Hosts { get; set; } = new();
+    public List<string> PolicyNames { get; set; } = new();
+}

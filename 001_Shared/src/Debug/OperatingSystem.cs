@@ -1,0 +1,9 @@
+namespace Shared.Debug;
+
+public enum OperatingSystem
+{
+    Windows,
+    Linux,
+    MacOS,
+    Unknown
+}

@@ -1,0 +1,18 @@
+namespace Shared.Extensions;
+
+public static class ExceptionExtensions
+{
+    /// <summary>
+    /// The message of the exception followed by those of its inner exceptions.
+    /// </summary>
+    public static string GetMessage(this Exception exception)
+    {
+        var messages = new List<string>();
+        for (var current = exception; current != null; current = current.InnerException)
+        {
+            messages.Add(current.Message);
+        }
+
+        return string.Join(" -> ", messages);
+    }
+}

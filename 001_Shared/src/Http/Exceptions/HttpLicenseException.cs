@@ -1,0 +1,6 @@
+namespace Shared.Http.Exceptions;
+
+/// <summary>
+/// HTTP 402.
+/// </summary>
+public class HttpLicenseException(string body) : HttpException(402, body, "No license is available.");
