@@ -1,6 +1,17 @@
 namespace Shared.Client.App.Interfaces
 {
     /// <summary>
+    /// What the platform decides about the client's running: whether it should run at all, pausing
+    /// it, and clearing the browser cookies of a sign-in.
+    /// </summary>
+    public interface IPlatformTools
+    {
+        bool ShouldIBeRunning { get; }
+        bool Pause { set; }
+        void ClearCookies();
+    }
+
+    /// <summary>
     /// Always reports that it should run. Setting Pause does nothing.
     /// </summary>
     public class NullPlatformTools : IPlatformTools

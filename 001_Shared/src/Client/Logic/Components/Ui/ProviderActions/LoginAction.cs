@@ -1,4 +1,3 @@
-using Shared.Service.Plap;
 using Shared.Utility;
 using System;
 using System.Text.Json.Serialization;
