@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.Controller.Contracts;
+
+public class PublicKeyContract
+{
+    public string PublicKey { get; set; }
+}

@@ -1,0 +1,23 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+namespace Shared.Cryptography;
+
+public static class CertificateExtensions
+{
+    /// <summary>
+    /// The SHA-256 fingerprint, lower-case hex, of a base64 DER certificate.
+    /// </summary>
+    public static string GetSha256ThumbprintLower(this string base64Certificate)
+    {
+        return Convert.ToHexString(SHA256.HashData(Convert.FromBase64String(base64Certificate))).ToLowerInvariant();
+    }
+
+    /// <summary>
+    /// The SHA-256 fingerprint, upper-case hex, of a certificate.
+    /// </summary>
+    public static string GetSha256Thumbprint(this X509Certificate2 certificate)
+    {
+        return certificate.GetCertHashString(HashAlgorithmName.SHA256);
+    }
+}
