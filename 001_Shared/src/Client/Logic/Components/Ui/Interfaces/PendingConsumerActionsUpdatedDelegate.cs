@@ -1,0 +1,3 @@
+namespace Shared.Client.Logic.Components.Ui.Interfaces;
+
+public delegate void PendingConsumerActionsUpdatedDelegate();

@@ -1,0 +1,5 @@
+using Shared.Client.Logic.Components.Ui.Types;
+
+namespace Shared.Client.Logic.Components.Ui;
+
+public delegate void LogoutDelegate(bool removeCredentials, ErrorMessage errorMessage);
