@@ -1,5 +1,6 @@
 using System.Text.Json.Serialization;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.IdentityProviders.Interfaces;
 using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.IdentityProviders;
@@ -7,7 +8,7 @@ namespace Shared.Client.Logic.IdentityProviders;
 /// <summary>
 /// Sign-in with a certificate of the user or the computer, by data signed with its key.
 /// </summary>
-public class CertificateIdentityProvider : IdentityProvider
+public class CertificateIdentityProvider : IdentityProvider, IRememberMe
 {
     public const string ProviderType = "certificate";
 
@@ -19,6 +20,8 @@ public class CertificateIdentityProvider : IdentityProvider
     /// </summary>
     [JsonIgnore]
     public SignedData SignedData { get; set; }
+
+    public bool RememberMe { get; set; }
 
     public override bool RequireUiAction => false;
 

@@ -1,5 +1,6 @@
 using System.Text.Json.Serialization;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.IdentityProviders.Interfaces;
 using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.IdentityProviders;
@@ -7,12 +8,14 @@ namespace Shared.Client.Logic.IdentityProviders;
 /// <summary>
 /// Sign-in with a username and password; the client can renew the sign-in alone.
 /// </summary>
-public class CredentialProvider : IdentityProvider
+public class CredentialProvider : IdentityProvider, IRememberMe
 {
     public const string ProviderType = "credentials";
 
     [JsonIgnore]
     public Credentials Credentials { get; set; }
+
+    public bool RememberMe { get; set; }
 
     public override bool RequireUiAction => false;
 

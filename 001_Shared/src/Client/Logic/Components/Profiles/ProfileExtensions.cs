@@ -1,3 +1,7 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Url;
+
 namespace Shared.Client.Logic.Components.Profiles;
 
 /// <summary>
@@ -5,6 +9,32 @@ namespace Shared.Client.Logic.Components.Profiles;
 /// </summary>
 public static class ProfileExtensions
 {
+    /// <summary>
+    /// The configured profiles with their links taken apart; throws ArgumentException for a link
+    /// that is not a profile link.
+    /// </summary>
+    public static List<ProfileConfiguration> ToProfileConfigurations(this List<ProfileContract> profiles)
+    {
+        return (profiles ?? []).Select(profile =>
+        {
+            try
+            {
+                var uri = UrlFormatter.ValidateControllerUrl(profile.Url, null, out var contract);
+                return new ProfileConfiguration
+                {
+                    Name = profile.Name ?? contract.ProfileName ?? uri.Host,
+                    ControllerUrl = new ControllerUrl(uri, contract.Spa),
+                    CaFingerprint = contract.CaFingerprint,
+                    IdentityProviderName = contract.IdentityProviderName
+                };
+            }
+            catch (UrlException e)
+            {
+                throw new ArgumentException(e.Message, e);
+            }
+        }).ToList();
+    }
+
     /// <summary>
     /// The configured profiles the client does not have yet.
     /// </summary>
