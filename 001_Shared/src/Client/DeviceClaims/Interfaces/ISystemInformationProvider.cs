@@ -37,4 +37,11 @@ public interface ISystemInformationProvider
     bool IsMultiUser() => false;
 
     string GetCurrentUser() => null;
+
+    /// <summary>
+    /// What a web client's browser tells about the device; other clients know it themselves.
+    /// </summary>
+    void SetWebInformation(string locale, string os, string deviceId, object browser)
+    {
+    }
 }

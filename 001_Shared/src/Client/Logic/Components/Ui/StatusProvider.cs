@@ -16,9 +16,8 @@ using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Debug;
 using Shared.Service;
-using Shared.Service.Enums;
-using Shared.Service.Ui;
 using Shared.Utility;
+using Shared.Utility.Json;
 
 
 namespace Shared.Client.Logic.Components.Ui
@@ -306,7 +305,7 @@ namespace Shared.Client.Logic.Components.Ui
         {
             if (Log.IsDebugEnabled)
             {
-                Log.Debug("NotifyOnReady with " + $"'{Json.Serializer.ToJson(readyParams)}'");
+                Log.Debug("NotifyOnReady with " + $"'{readyParams.ToJson()}'");
             }
 
             Log.Trace("Received ready");
