@@ -1,0 +1,118 @@
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Tokens;
+using Shared.Debug;
+
+namespace Shared.Client.Logic.Provider;
+
+/// <summary>
+/// Holds the tokens of a session. New tokens are valid; a token whose id is reported as expiring
+/// (by a gateway, or by its time running out) is marked for renewal.
+/// </summary>
+public class TokenProvider : ITokenProvider
+{
+    private ClaimsToken _claimsToken;
+    private AuthenticationData _authenticationData;
+    private AuthorizationData _authorizationData;
+    private TokenValidity _claimsTokenValidity = TokenValidity.Valid;
+
+    public event Action<AuthenticationData> OnClaimsTokenUpdated;
+    public event Action OnClaimsTokenExpired;
+    public event Action<AuthorizationData> OnEntitlementTokensUpdated;
+
+    public ClaimsToken ClaimsToken
+    {
+        get => _claimsToken;
+        set
+        {
+            _claimsToken = value;
+            if (value != null)
+            {
+                ClaimsTokenValidity = TokenValidity.Valid;
+            }
+        }
+    }
+
+    public AuthenticationData AuthenticationData
+    {
+        get => _authenticationData;
+        set
+        {
+            _authenticationData = value;
+            ClaimsToken = value?.ClaimsToken;
+            OnClaimsTokenUpdated?.Invoke(value);
+        }
+    }
+
+    public AuthorizationData AuthorizationData
+    {
+        get => _authorizationData;
+        set
+        {
+            _authorizationData = value;
+            EntitlementTokensValidity = TokenValidity.Valid;
+            OnEntitlementTokensUpdated?.Invoke(value);
+        }
+    }
+
+    public TokenValidity ClaimsTokenValidity
+    {
+        get => _claimsTokenValidity;
+        set
+        {
+            var expired = value == TokenValidity.Expired && _claimsTokenValidity != TokenValidity.Expired;
+            _claimsTokenValidity = value;
+            if (expired)
+            {
+                OnClaimsTokenExpired?.Invoke();
+            }
+        }
+    }
+
+    public TokenValidity EntitlementTokensValidity { get; set; } = TokenValidity.Valid;
+
+    public EntitlementToken GetEntitlementToken(string siteName)
+    {
+        return _authorizationData?.Tokens.Find(token => token.SiteInfo.Name == siteName);
+    }
+
+    public bool RefreshClaimsToken(string tokenId)
+    {
+        if (_claimsToken?.Info.TokenId != tokenId)
+        {
+            return false;
+        }
+
+        Log.Info($"Claims token [{tokenId}] is to be renewed.");
+        ClaimsTokenValidity = TokenValidity.Expiring;
+        return true;
+    }
+
+    public bool UpdateTokenId(string tokenId, int timeLeft)
+    {
+        var validity = timeLeft > 0 ? TokenValidity.Valid : TokenValidity.Expiring;
+        if (_claimsToken?.Info.TokenId == tokenId)
+        {
+            Log.Info($"Claims token [{tokenId}] has {timeLeft}s left.");
+            ClaimsTokenValidity = validity;
+            return true;
+        }
+
+        if (_authorizationData?.Tokens.Exists(token => token.TokenInfo.TokenId == tokenId) == true)
+        {
+            Log.Info($"Entitlement token [{tokenId}] has {timeLeft}s left.");
+            EntitlementTokensValidity = validity;
+            return true;
+        }
+
+        return false;
+    }
+
+    public void CleanUp()
+    {
+        _claimsToken = null;
+        _authenticationData = null;
+        _authorizationData = null;
+        _claimsTokenValidity = TokenValidity.Valid;
+        EntitlementTokensValidity = TokenValidity.Valid;
+    }
+}
