@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Shared.Base.Exceptions;
+using Shared.Base.Types;
 using Shared.Client.Logic.Components.ControlChannel.Interfaces;
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Tokens;
@@ -69,7 +70,7 @@ public class ControlChannelClient : IControlChannelClient, IDisposable
         Log.Info(_debugName.CreateCallerLog($"Begin login request with '{claimsToken.Info.TokenId}'."));
 
         _claimsTokenId = claimsToken.Info.TokenId;
-        _entitlementTokenId = entitlementToken.TokenInfo.TokenId;
+        _entitlementTokenId = entitlementToken?.TokenInfo.TokenId;
 
         var handler = new ControlChannelRequestHandler(_debugName);
 
@@ -79,7 +80,7 @@ public class ControlChannelClient : IControlChannelClient, IDisposable
             {
                 ClaimsToken = claimsToken.Token,
                 UntrustedClaimsToken = TokenParser.CreateDeviceClaimsToken(deviceClaimsToken),
-                EntitlementToken = entitlementToken.Raw
+                EntitlementToken = entitlementToken?.Raw
             });
 
         // The continuation runs whether the task faults, is cancelled or succeeds, and

@@ -53,7 +53,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             var mumResult = SslWrapper.shim_mum_enable();
             switch(mumResult)
             {
-                case SslWrapper.ShimMumResult.SUCCESS:
+                case SslWrapper.ShimMumResult.OK:
                     _isMultiClient = true;
                     Log.Info("Multi-user mode enabled");
                     break;
@@ -417,14 +417,14 @@ namespace Shared.Client.Logic.Components.VpnDriver
         }
 
         /// <summary>
-        /// Text accumulates until a newline arrives, and then the whole buffer is sent as one JSON
-        /// document. For example, "{\"a\":" followed by "1}\n" is sent once as {"a":1}.
+        /// Each message is a whole JSON text (ITextMessageCommunication carries whole messages), so
+        /// it ends at the newline added here and is sent as one JSON document.
         /// </summary>
         public void SendMessage(string message)
         {
             lock (_writeLock)
             {
-                _sendBuffer += message;
+                _sendBuffer += message + "\n";
                 int index = _sendBuffer.IndexOf('\n');
                 if (index == -1)
                 {
