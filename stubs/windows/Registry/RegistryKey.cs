@@ -72,6 +72,8 @@ public sealed class RegistryKey : IDisposable
         }, false);
     }
 
+    public object GetValue(string name, object defaultValue) => GetValue(name) ?? defaultValue;
+
     public void SetValue(string name, object value) => SetValue(name, value, value switch
     {
         int => RegistryValueKind.DWord,

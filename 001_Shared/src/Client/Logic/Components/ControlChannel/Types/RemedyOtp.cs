@@ -1,0 +1,8 @@
+using Shared.Client.Logic.Components.UserAction.Types;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Types;
+
+/// <summary>
+/// A gateway asks for a one-time password; GroupId is set when it is one choice of a one-of group.
+/// </summary>
+public record RemedyOtp(string Message, RemedyProperties RemedyProperties, string ActionIdentifier, string GroupId);

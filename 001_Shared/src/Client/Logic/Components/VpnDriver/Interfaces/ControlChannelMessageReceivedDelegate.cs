@@ -1,0 +1,3 @@
+namespace Shared.Client.Logic.Components.VpnDriver.Interfaces;
+
+public delegate void ControlChannelMessageReceivedDelegate(string siteId, object message);

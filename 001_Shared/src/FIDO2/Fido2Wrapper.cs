@@ -1,0 +1,28 @@
+using System.Runtime.InteropServices;
+
+namespace Shared.FIDO2;
+
+/// <summary>
+/// P/Invoke bindings to the FIDO2 part of the native "shim" library.
+/// </summary>
+public static class Fido2Wrapper
+{
+    private const string DLLNAME = "shim";
+
+    public enum Fido2ShimLogLevel
+    {
+        NoLog = -1,
+        Level1 = 1,
+        Level2 = 2
+    }
+
+    /// <summary>
+    /// The delegate passed to shim_fido2_set_log_callback must be kept referenced by the caller, or
+    /// the collector may free it while native code still calls it.
+    /// </summary>
+    [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+    public delegate void LogCallback(string output);
+
+    [DllImport(DLLNAME)]
+    public static extern void shim_fido2_set_log_callback([MarshalAs(UnmanagedType.FunctionPtr)] LogCallback callbackPointer, Fido2ShimLogLevel logLevel);
+}

@@ -1,0 +1,3 @@
+namespace Shared.Proxy;
+
+public delegate void OnProxyControlChannelErrorReceivedDelegate(string siteId);
