@@ -4,8 +4,8 @@ using Shared.Base.Stream.Interfaces;
 namespace Shared.Base.Stream;
 
 /// <summary>
-/// Text messages over a byte transport: each message is sent as one UTF-8 line ending with '\n',
-/// and the bytes read are split at '\n' into messages.
+/// Text messages over a byte transport: text is sent as UTF-8 as it comes (a message ends with
+/// '\n'), and the bytes read are split at '\n' into messages, without the '\n'.
 /// </summary>
 public class TextLineStreamToMessageCommunication : ITextMessageCommunication
 {
@@ -42,12 +42,12 @@ public class TextLineStreamToMessageCommunication : ITextMessageCommunication
 
     public void SendMessage(string message)
     {
-        _octets.Send(Encoding.UTF8.GetBytes(message + "\n"));
+        _octets.Send(Encoding.UTF8.GetBytes(message));
     }
 
     public Task SendMessageAsync(string message)
     {
-        return _octets.SendAsync(Encoding.UTF8.GetBytes(message + "\n"));
+        return _octets.SendAsync(Encoding.UTF8.GetBytes(message));
     }
 
     public void Dispose()

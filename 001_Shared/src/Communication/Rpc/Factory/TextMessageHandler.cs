@@ -8,7 +8,8 @@ using StreamJsonRpc.Protocol;
 namespace Shared.Communication.Rpc.Factory;
 
 /// <summary>
-/// Carries JSON-RPC messages, formatted with System.Text.Json, as text messages of a channel.
+/// Carries JSON-RPC messages, formatted with System.Text.Json, as text messages of a channel: each
+/// message is written followed by a newline, and each message read is one JSON document.
 /// </summary>
 internal class TextMessageHandler : MessageHandlerBase
 {
@@ -33,7 +34,7 @@ internal class TextMessageHandler : MessageHandlerBase
     {
         var buffer = new ArrayBufferWriter<byte>();
         Formatter.Serialize(buffer, content);
-        return new ValueTask(_channel.SendMessageAsync(Encoding.UTF8.GetString(buffer.WrittenSpan)));
+        return new ValueTask(_channel.SendMessageAsync(Encoding.UTF8.GetString(buffer.WrittenSpan) + "\n"));
     }
 
     protected override ValueTask FlushAsync(CancellationToken cancellationToken) => default;
