@@ -5,4 +5,8 @@ namespace Shared.Base.Stream.Interfaces;
 /// </summary>
 public interface ITextMessageCommunicationFactory
 {
+    /// <summary>
+    /// A channel to the gateway the VPN connection of the site is up with.
+    /// </summary>
+    ITextMessageCommunication Create(string siteId);
 }
