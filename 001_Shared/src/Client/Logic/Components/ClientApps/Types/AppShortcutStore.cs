@@ -5,4 +5,33 @@ namespace Shared.Client.Logic.Components.ClientApps.Types;
 /// </summary>
 public class AppShortcutStore
 {
+    private readonly object _lock = new();
+    private List<AppShortcut> _shortcuts = new();
+
+    public List<AppShortcut> Shortcuts
+    {
+        get
+        {
+            lock (_lock)
+            {
+                return new List<AppShortcut>(_shortcuts);
+            }
+        }
+    }
+
+    public void Replace(IEnumerable<AppShortcut> shortcuts)
+    {
+        lock (_lock)
+        {
+            _shortcuts = shortcuts.ToList();
+        }
+    }
+
+    public AppShortcut Find(string id)
+    {
+        lock (_lock)
+        {
+            return _shortcuts.Find(shortcut => shortcut.Id == id);
+        }
+    }
 }

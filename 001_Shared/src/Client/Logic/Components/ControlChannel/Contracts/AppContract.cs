@@ -1,9 +1,15 @@
+using System.Text.Json.Serialization;
+
 namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
 
 /// <summary>
-/// One application of an app update, by its key in the update's map. Its fields are read by the
-/// app logic that consumes the update.
+/// An app a gateway offers the user, as it reports it.
 /// </summary>
 public class AppContract
 {
+    [JsonPropertyName("name")]
+    public string Name { get; set; }
+
+    [JsonPropertyName("url")]
+    public string Url { get; set; }
 }
