@@ -99,7 +99,9 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
             DnsServers = authentication?.DnsServers,
             SearchDomains = authentication?.DnsSearchDomains,
             ProxyAutoConfigUrl = authorization?.ProxyAutoConfigUrl,
-            ProxyAutoConfigUrlPersist = authorization?.ProxyAutoConfigPersist ?? false
+            ProxyAutoConfigUrlPersist = authorization?.ProxyAutoConfigPersist ?? false,
+            ClientCertificate = _certificateProvider.VpnCertificate,
+            CaCertificate = _certificateProvider.CaCertificate
         };
         _siteConfigUpdated = true;
         Log.Debug($"Site configuration with {SiteConfig.Sites.Count} site(s).");

@@ -3,8 +3,9 @@ using System.Text.Json.Serialization;
 namespace Shared.Client.Logic.Components.Sites.Types;
 
 /// <summary>
-/// What is deployed to the VPN driver: the sites with their gateways, the DNS settings and the
-/// proxy auto-config.
+/// What is deployed to the VPN driver: the sites with their gateways, the DNS settings, the
+/// proxy auto-config, and the client certificate (base64 PKCS#12) and CA (base64 DER) the tunnels
+/// are made with.
 /// </summary>
 public class SiteConfig
 {
@@ -22,4 +23,10 @@ public class SiteConfig
 
     [JsonPropertyName("proxyAutoConfigUrlPersist")]
     public bool ProxyAutoConfigUrlPersist { get; set; }
+
+    [JsonPropertyName("clientCertificate")]
+    public string ClientCertificate { get; set; }
+
+    [JsonPropertyName("caCertificate")]
+    public string CaCertificate { get; set; }
 }

@@ -1,0 +1,3 @@
+namespace Shared.Communication.Rpc;
+
+public delegate void RpcDisconnectedDelegate();
