@@ -9,6 +9,12 @@ namespace Shared.Client.App.Interfaces
         bool ShouldIBeRunning { get; }
         bool Pause { set; }
         void ClearCookies();
+
+        /// <summary>
+        /// How long the user of the session has not used the computer, in seconds; 0 where the
+        /// client has no user.
+        /// </summary>
+        int UserSecondsIdle => 0;
     }
 
     /// <summary>

@@ -1,3 +1,5 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+
 namespace Shared.Client.App.Interfaces;
 
 /// <summary>
@@ -50,6 +52,11 @@ public interface ISettingsManager
     bool HasPendingVersionUpdate { get; set; }
 
     TimeoutSettings TimeoutSettings { get; }
+
+    /// <summary>
+    /// The Controller's client policy of the current session, kept for the UI.
+    /// </summary>
+    UiControllerSettingsContract UiControllerSettings { get; set; }
 
     void Wipe();
 }
