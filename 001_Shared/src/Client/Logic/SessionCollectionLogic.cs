@@ -242,7 +242,7 @@ namespace Shared.Client.Logic
 
         public void Resume() => CurrentSessionLogic?.Resume();
 
-        public void Logout(bool removeCredentials, ErrorMessage errorMessage) => CurrentSessionLogic?.Logout(removeCredentials, errorMessage);
+        public void Logout(bool removeCredentials, ErrorMessage errorMessage = null) => CurrentSessionLogic?.Logout(removeCredentials, errorMessage);
 
         public void PortalBannerShown() => CurrentSessionLogic?.PortalBannerShown();
 
