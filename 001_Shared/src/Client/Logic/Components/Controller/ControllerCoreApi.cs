@@ -4,7 +4,6 @@ using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Factory;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.UserAction.Types;
-using Shared.Client.Logic.Components.UserAction.Types.Enums;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider;
@@ -63,14 +62,16 @@ namespace Shared.Client.Logic.Components.Controller
 
         /// <summary>
         /// Disposes the old fetcher before building the new one, so only one connection is held; if
-        /// creation or Connect throws, _implementation may already be disposed or unconnected.
+        /// creation or Connect throws, IsInitialized is false.
         /// </summary>
         public void ReinitializeFetcher(ControllerUrl controllerUrl, int apiVersion, string caCert)
         {
             ControllerUrl = controllerUrl;
             _implementation?.Dispose();
-            _implementation = CreateFetcherImpl(controllerUrl, apiVersion, caCert);
-            _implementation.Connect();
+            _implementation = null;
+            var implementation = CreateFetcherImpl(controllerUrl, apiVersion, caCert);
+            implementation.Connect();
+            _implementation = implementation;
         }
 
         // Cleans data that can be refresh by local device.
