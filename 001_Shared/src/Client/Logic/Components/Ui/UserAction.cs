@@ -1,10 +1,11 @@
 using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.Types;
 
 namespace Shared.Client.Logic.Components.Ui;
 
 /// <summary>
 /// A prompt shown to the user during a session; Type tells the UI how to show it, GroupId puts
-/// prompts of one remedy together.
+/// prompts of one remedy together. The user's answer is filled in and handed back with Respond.
 /// </summary>
 public abstract class UserAction(string id, string message = null, string displayName = null, string groupId = null) : IUserAction
 {
@@ -17,4 +18,13 @@ public abstract class UserAction(string id, string message = null, string displa
     public string GroupId { get; } = groupId;
 
     public abstract string Type { get; }
+
+    /// <summary>
+    /// Why the last answer was not accepted.
+    /// </summary>
+    public ErrorMessage ErrorMessage { get; set; }
+
+    public event Action<UserAction> OnResponded;
+
+    public void Respond() => OnResponded?.Invoke(this);
 }
