@@ -1,8 +1,6 @@
-using Shared.Client.Logic.Exceptions;
 using Shared.Debug;
 using System.Diagnostics;
 using System.Text;
-using Shared.Client.Resources;
 
 namespace Shared.Utility;
 
@@ -10,7 +8,7 @@ public static class ProcessExecution
 {
     /// <summary>
     /// With UseShellExecute the URL is opened by the system's default handler. The method returns
-    /// false if Start returns no process.
+    /// false if Start returns no process or the program cannot be started, so callers can fall back.
     /// </summary>
     public static bool OpenUrl(string url)
     {
@@ -28,7 +26,7 @@ public static class ProcessExecution
         catch (System.ComponentModel.Win32Exception e)
         {
             Log.Error($"Something went wrong when launching URL '{url}' with message '{e.Message}'");
-            throw new ErrorMessageException(DisplayMessages.ProcessFailedToStart);
+            return false;
         }
     }
     public static bool OpenUrl(string browserPath, string url, params string[] arguments)
@@ -53,7 +51,7 @@ public static class ProcessExecution
         catch (System.ComponentModel.Win32Exception e)
         {
             Log.Error($"Something went wrong when launching URL '{string.Join(" ", arguments)}' with message '{e.Message}'");
-            throw new ErrorMessageException(DisplayMessages.ProcessFailedToStart);
+            return false;
         }
     }
 

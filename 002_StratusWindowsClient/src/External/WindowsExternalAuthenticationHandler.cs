@@ -11,7 +11,6 @@ using System.IO;
 using Stratus.WindowsClient.WindowsUtils.Registry;
 using Shared.Client.Service;
 using Shared.Communication.Rest.Server.Factory;
-using Shared.Communication.Rest.Server.Factory.Interfaces;
 
 namespace Stratus.WindowsClient.External;
 public class WindowsExternalAuthenticationHandler : ExternalAuthenticationHandler
@@ -103,7 +102,7 @@ public class WindowsExternalAuthenticationHandler : ExternalAuthenticationHandle
             // becomes c:\b\x.exe.
             string? path = settingKey?.GetValue(null)?.ToString()?.ToLower().Replace("\"", "");
             if (path?.EndsWith("exe") == false)
-                path = path[..(path.LastIndexOf(".exe", StringComparison.Ordinal) + 4)];
+                path = path.Contains(".exe") ? path[..(path.LastIndexOf(".exe", StringComparison.Ordinal) + 4)] : null;
 
             return path;
         }

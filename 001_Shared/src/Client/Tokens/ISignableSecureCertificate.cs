@@ -7,6 +7,8 @@ namespace Shared.Client.Tokens;
 /// </summary>
 public interface ISignableSecureCertificate
 {
+    List<SecureCertificate> FetchAuthenticationCertificates();
+
     SmartCardProperties GetSmartCardProperties(SecureCertificate certificate);
 
     byte[] SignSecureCertificateData(SecureCertificate certificate, byte[] dataToSign, out bool requiresPin);

@@ -1,6 +1,8 @@
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
+using System.Net.Sockets;
 using Shared.Client.Service;
+using Shared.Debug;
 using Shared.Http.Server;
 using Shared.Utility;
 
@@ -16,6 +18,24 @@ public abstract class ExternalAuthenticationHandler
     /// The HTTP server that receives the identity provider's answers for the service.
     /// </summary>
     protected abstract HttpServer CreateHttpServer(ExternalProviderService service);
+
+    /// <summary>
+    /// Starts the platform's HTTP server for the service; the caller stops it.
+    /// </summary>
+    public HttpServer StartHttpServer(ExternalProviderService service)
+    {
+        var server = CreateHttpServer(service);
+        try
+        {
+            server.Start();
+            return server;
+        }
+        catch (SocketException ex)
+        {
+            Log.Warn($"Cannot listen for the identity provider's answer: {ex.Message}");
+            throw new ErrorMessageException(DisplayMessages.InternalError);
+        }
+    }
 
     public virtual void OpenBrowserAndNavigate(string url, bool saml = false, bool remedy = false, Guid? id = null)
     {

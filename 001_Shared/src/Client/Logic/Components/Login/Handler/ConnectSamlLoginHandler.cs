@@ -8,7 +8,6 @@ using Shared.Debug;
 using Shared.Http.Exceptions;
 using System;
 using Shared.Client.App;
-using Shared.Client.Logic.RemoteSupport;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using ErrorMessage = Shared.Client.Logic.Components.Ui.Types.ErrorMessage;

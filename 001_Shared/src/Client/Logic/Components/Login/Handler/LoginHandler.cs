@@ -64,9 +64,16 @@ public abstract class LoginHandler<T> : ILoginHandler where T : class, ILoginAct
         _consumerLoginAction.SetAutoLoginOngoingIfApplicable(true);
         RequestNewInput(_consumerLoginAction, true);
 
-        HandleInput(_consumerLoginAction);
+        try
+        {
+            HandleInput(_consumerLoginAction);
+        }
+        finally
+        {
+            // Also when HandleInput rethrows, so later prompts of this handler reach the UI.
+            AutoLoginOngoing = false;
+        }
 
-        AutoLoginOngoing = false;
         _consumerLoginAction.SetAutoLoginOngoingIfApplicable(false);
 
         // An incomplete task means the handler is waiting on a browser or on user input, which

@@ -1,0 +1,117 @@
+using Shared.Client.App;
+using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Controller.Interfaces;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Resources;
+using Shared.Client.Tokens;
+using Shared.Debug;
+
+namespace Shared.Client.Logic.Components.Login.Handler;
+
+/// <summary>
+/// Login handler for a username and password. Credentials the user asked to keep (remember me, or
+/// keep credentials in the app settings, unless the Controller's keep-me-signed-in policy decides)
+/// are stored per profile in the secure storage once the Controller accepted them; they are then
+/// offered as stored credentials and used for auto login.
+/// </summary>
+public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLoginAction>
+{
+    private readonly ISecureStorage _secureStorage;
+    private readonly CredentialProvider _provider;
+    private readonly string _profileId;
+
+    public ConnectCredentialsLoginHandler(
+        IActionCenter actionCenter,
+        AppSettings appSettings,
+        IControllerLoginApi controllerLoginApi,
+        ISecureStorage secureStorage,
+        LoginData loginData,
+        CredentialProvider provider,
+        string profileId) : base(actionCenter, appSettings, controllerLoginApi, loginData, new AuthenticationDisplayMessages())
+    {
+        _secureStorage = secureStorage;
+        _provider = provider;
+        _profileId = profileId;
+    }
+
+    /// <summary>
+    /// The credentials of the last sign-in of this session, else the stored ones.
+    /// </summary>
+    private Credentials StoredCredentials => _provider.Credentials ?? _secureStorage.FetchCredentials(_profileId);
+
+    protected override bool CanAutoLogin(bool allowAutoLogin)
+    {
+        return allowAutoLogin && StoredCredentials?.IsNullOrEmpty() == false;
+    }
+
+    /// <summary>
+    /// The password never goes to the UI; stored credentials are only offered.
+    /// </summary>
+    protected override void DefaultActionData(CredentialsLoginAction action)
+    {
+        var stored = StoredCredentials;
+        action.Username = stored?.Username;
+        action.Password = null;
+        action.UseStoredCredentials = stored?.IsNullOrEmpty() == false;
+        action.RememberMe = _provider.RememberMe;
+    }
+
+    protected override void HandleInput(CredentialsLoginAction action)
+    {
+        var credentials = action.UseStoredCredentials ? StoredCredentials : new Credentials(action.Username, action.Password);
+        action.Password = null;
+
+        if (credentials == null || credentials.IsNullOrEmpty())
+        {
+            action.ErrorMessage = new ErrorMessage(DisplayMessages.InvalidPassword);
+            RequestNewInput(action);
+            return;
+        }
+
+        _provider.Credentials = credentials;
+        _provider.RememberMe = action.RememberMe;
+
+        var state = TryLogin(action);
+        if (state == null)
+        {
+            RequestNewInput(action);
+            return;
+        }
+
+        // The Controller accepted the credentials, also when it asks for on-boarding next.
+        if (KeepSignedIn(action.RememberMe))
+        {
+            Log.Debug($"Storing credentials {credentials} of profile '{_profileId}'.");
+            _secureStorage.StoreCredentials(credentials, _profileId);
+        }
+        else
+        {
+            _secureStorage.RemoveCredentials(_profileId);
+        }
+
+        Finish(state.Value);
+    }
+
+    private bool KeepSignedIn(bool rememberMe)
+    {
+        return LoginData.ForceKeepMeSignedIn switch
+        {
+            Toggle.Enabled => true,
+            Toggle.Disabled => false,
+            _ => rememberMe || AppSettings.KeepCredentials
+        };
+    }
+
+    protected override void HandleCancel(CredentialsLoginAction action)
+    {
+        // nothing is pending between two inputs
+    }
+
+    protected override void RemoveErrorMessages(CredentialsLoginAction action)
+    {
+        //nothing to do
+    }
+}
