@@ -38,7 +38,6 @@ using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
-using Shared.Client.Vpn;
 using Shared.Cryptography;
 using Shared.Debug;
 using Shared.Extensions;
@@ -274,7 +273,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
         // An empty site list with the update flag set disconnects every site; the driver and
         // client apps are then processed once so they reflect that immediately.
-        _sitesLogic.SynchronizeSites(new Sites(), true, currentTime);
+        _sitesLogic.SynchronizeSites(new Sites.Types.Sites(), true, currentTime);
         ProcessVpnDriver(currentTime);
         _clientAppLogic.Process();
     }
@@ -647,7 +646,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         ProcessVpnDriver(currentTime);
         // Sites are synchronized on every tick; the flag says whether the configuration changed
         // since the last read, so a full reconfigure happens only then.
-        bool siteConfigUpdated = _siteStatusProvider.GetSitesOnChange(out Sites sites);
+        bool siteConfigUpdated = _siteStatusProvider.GetSitesOnChange(out Sites.Types.Sites sites);
         _sitesLogic.SynchronizeSites(sites, siteConfigUpdated, currentTime);
         _clientAppLogic.Process();
         UpdateAvailableSites();
@@ -706,7 +705,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
             ClearLoginSettings();
             _platformTools.ClearCookies();
             _statusProvider.AppSettings.Setup.ClearRememberMe();
-            (Profile.IdentityProvider as CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
+            (Profile.IdentityProvider as CertificateIdentityProvider)?.SecureCertificate?.RemoveCertificatePin();
         }
 
         Logout();

@@ -414,7 +414,7 @@ namespace Shared.Client.Logic.Components.Ui
             // certificate. This applies only to certificate identity providers.
             if (!settings.PinCaching)
             {
-                (_sessionCollection.SelectedProfile?.IdentityProvider as CertificateProvider)?.SecureCertificate
+                (_sessionCollection.SelectedProfile?.IdentityProvider as CertificateIdentityProvider)?.SecureCertificate?
                     .RemoveCertificatePin();
             }
 
