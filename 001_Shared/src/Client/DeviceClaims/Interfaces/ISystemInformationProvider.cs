@@ -44,4 +44,9 @@ public interface ISystemInformationProvider
     void SetWebInformation(string locale, string os, string deviceId, object browser)
     {
     }
+
+    /// <summary>
+    /// The log files and folders a log package takes, each with its label.
+    /// </summary>
+    IEnumerable<(string path, string type)> GetLogPaths() => [];
 }
