@@ -1,0 +1,6 @@
+namespace Shared.Client.Service;
+
+public interface IServiceListenerFactory
+{
+    IServiceListener CreateServiceListener();
+}
