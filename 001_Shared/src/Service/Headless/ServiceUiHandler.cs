@@ -1,0 +1,66 @@
+using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Debug;
+using Shared.Service.Exceptions;
+
+namespace Shared.Service.Headless;
+
+/// <summary>
+/// Answers the sign-in forms of a headless service from its configuration, in place of a user;
+/// a sign-in the configuration cannot answer is reported as the service's error.
+/// </summary>
+public class ServiceUiHandler : ServiceConfigHandler, IDisposable
+{
+    private readonly StatusProvider _statusProvider;
+    private readonly IConfiguratorManager _configuratorManager;
+    private readonly IPlatformTools _platformTools;
+    private string _error;
+
+    public ServiceUiHandler(StatusProvider statusProvider, IConfiguratorManager configuratorManager, IPlatformTools platformTools) : base(statusProvider)
+    {
+        _statusProvider = statusProvider;
+        _configuratorManager = configuratorManager;
+        _platformTools = platformTools;
+        _statusProvider.OnPendingConsumerActionsUpdated += AnswerPendingLogin;
+    }
+
+    public override bool Suspended => base.Suspended || !_platformTools.ShouldIBeRunning;
+
+    protected override string GetError() => _error;
+
+    public override void Reload()
+    {
+        _error = null;
+        base.Reload();
+    }
+
+    public void Dispose()
+    {
+        _statusProvider.OnPendingConsumerActionsUpdated -= AnswerPendingLogin;
+    }
+
+    private void AnswerPendingLogin()
+    {
+        var loginAction = _statusProvider.GetPendingConsumerActions().OfType<ILoginAction>().FirstOrDefault(action => !action.Authenticating);
+        if (loginAction == null)
+        {
+            return;
+        }
+
+        if (loginAction.ErrorMessage.HasError())
+        {
+            _error = loginAction.ErrorMessage.Message;
+        }
+
+        try
+        {
+            loginAction.PlapResponse(_configuratorManager);
+        }
+        catch (ProviderNotSupportedException e)
+        {
+            _error = e.Message;
+            Log.Warn($"The service cannot sign in: {e.Message}");
+        }
+    }
+}
