@@ -1,3 +1,7 @@
+using Shared.Debug;
+using Shared.Extensions;
+using Stratus.WindowsClient.Application;
+using Stratus.WindowsClient.Application.Interfaces;
 using Stratus.WindowsClient.Options;
 using Stratus.WindowsClient.Options.Parser;
 using WindowsShared.CommandLine;
@@ -21,8 +25,43 @@ public static class Program
         var parser = WindowsCommandLineParser.Parse<ProxyOptions, ConfiguratorOptions, HeadlessOptions, PlapOptions,
             PlapBackwardCompatibilityOptions, UtilityOptions, UpdaterOptions>(args, Console.Out);
 
-        return parser.MapResult(NotAvailable, NotAvailable, NotAvailable, NotAvailable, NotAvailable, NotAvailable, NotAvailable,
+        return parser.MapResult<int>(NotAvailable, NotAvailable, NotAvailable, NotAvailable, NotAvailable,
+                                options => Run(new UtilityApplication(options), options),
+                                NotAvailable,
                                 _ => parser.Result == WindowsParsedResult.VersionRequested ? 0 : -1);
+    }
+
+    /// <summary>
+    /// The log comes first, as the migration logs and the configuration may read the settings it loads.
+    /// </summary>
+    private static int Run(IWindowsApplication application, BaseClientOptions options)
+    {
+        application.SetupLog(options.LogLevel?.ToLogLevel() ?? LogLevel.Info);
+        if (application.UpgradeRequired())
+        {
+            application.Migrate();
+        }
+
+        var configuration = application.CreateConfiguration();
+        var requirements = application.CheckRequirements(configuration);
+        if (requirements != 0)
+        {
+            return requirements;
+        }
+
+        if (application.CheckUpdateAvailable(configuration.VersionUpdateLogic))
+        {
+            return 0;
+        }
+
+        try
+        {
+            return application.Start(configuration);
+        }
+        catch (ApplicationException)
+        {
+            return -1;
+        }
     }
 
     private static int NotAvailable(object options)
