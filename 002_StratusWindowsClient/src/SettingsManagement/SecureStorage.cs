@@ -385,7 +385,7 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
     /// <summary>
     /// Get the built profile configurations and remove it so it's only usable once
     /// </summary>
-    public virtual IEnumerable<(string configuringCollectiveIdentifier, string data)> GetAndDeleteProfileConfigurations()
+    public virtual IEnumerable<(string configuringCollectiveIdentifier, string configurationJson)> GetAndDeleteProfileConfigurations()
     {
         // Each id is removed after being read, even when its data is empty, so entries are handed
         // out at most once. Removal happens only as the enumeration advances, so a caller that

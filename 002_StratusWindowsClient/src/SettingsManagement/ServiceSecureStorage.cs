@@ -27,7 +27,7 @@ public class ServiceSecureStorage : SecureStorage
     public override void RemoveCredentials(string id) => base.RemoveCredentials(string.Empty);
 
     // Configurate callers will be on the correct profile
-    public override IEnumerable<(string configuringCollectiveIdentifier, string data)>
+    public override IEnumerable<(string configuringCollectiveIdentifier, string configurationJson)>
         GetAndDeleteProfileConfigurations() => null;
 
     /// <summary>

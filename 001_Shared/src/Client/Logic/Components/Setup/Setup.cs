@@ -223,7 +223,7 @@ public class Setup
     /// </summary>
     public IEnumerable<(ConfiguringCollectiveIdentifier, List<ProfileContract>)> GetAndDeleteProfileConfigurations()
     {
-        return _secureStorage.GetAndDeleteProfileConfigurations()
+        return (_secureStorage.GetAndDeleteProfileConfigurations() ?? [])
                              .Select(stored => (stored.configuringCollectiveIdentifier.ToObject<ConfiguringCollectiveIdentifier>(),
                                                 stored.configurationJson.ToObject<List<ProfileContract>>()))
                              .ToList();
