@@ -1,0 +1,24 @@
+/* Stand-in for the native "shim" library (Shared.Ssl.SslWrapper, Shared.FIDO2.Fido2Wrapper,
+ * Shared.Proxy.SdpProxyWrapper): declarations shared by shim.c and sdp_proxy.c. */
+#ifndef SHIM_H
+#define SHIM_H
+
+#include <stdint.h>
+
+/* Shared.Vpn.VpnErrorCode */
+enum { VPN_NONE = 0, VPN_BAD_CLIENT_CERT = 1, VPN_BAD_SERVER_CERT = 2, VPN_BAD_CA_CERT = 3,
+       VPN_SERVER_NAME = 4, VPN_CRL_MISSING = 5, VPN_CRL_REVOKED = 6, VPN_DNS_NOT_RESOLVED = 7,
+       VPN_CONNECTION_FAILED = 8 };
+
+/* Shared.Vpn.VpnDriverError: an int code, then a ByValTStr of 256 chars (UTF-8 bytes here). */
+typedef struct { int32_t vpn_error_code; char message[256]; } vpn_driver_error;
+
+/* SslWrapper.ConnectArgs / SpaArgs: C# bool fields are 4-byte BOOLs. */
+typedef struct { const char *id, *hostname, *ip; int32_t port, timeout, tunnel, dtls, no_crl;
+                 const char *p12, *ca, *realip, *clientVersion; } shim_connect_args;
+typedef struct { const char *mode, *name, *key; } shim_spa_args;
+
+int shim_read_packet(uint32_t h, uint8_t *buf, int len, int timeout);
+void shim_logf(int level, const char *fmt, ...) __attribute__((format(printf, 2, 3)));
+
+#endif
