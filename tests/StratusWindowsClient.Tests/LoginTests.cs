@@ -199,11 +199,13 @@ internal class FakeActionCenter : IActionCenter
 }
 
 /// <summary>
-/// Keeps credentials and refresh tokens in memory; nothing else is needed by the sign-in.
+/// Keeps credentials, refresh tokens, profiles and CA certificates in memory; nothing else is needed by the sign-in and the setup.
 /// </summary>
 internal class FakeSecureStorage : ISecureStorage
 {
     private readonly Dictionary<string, Credentials> _credentials = new();
+    private readonly Dictionary<string, string> _profiles = new();
+    private readonly Dictionary<string, string> _caCertificates = new();
     public Dictionary<string, string> RefreshTokens { get; } = new();
 
     public void StoreCredentials(Credentials credentials, string profileId) => _credentials[profileId] = credentials;
@@ -218,19 +220,19 @@ internal class FakeSecureStorage : ISecureStorage
 #pragma warning restore CS0067
     public void StoreOnBoardingCookie(string key, string value) => throw new NotSupportedException();
     public string FetchOnBoardingCookie(string key) => throw new NotSupportedException();
-    public void StoreCaCertificate(string hostname, string base64EncodedCaCertificate) => throw new NotSupportedException();
-    public string FetchCaCertificate(string hostname, bool useSystemStore) => throw new NotSupportedException();
+    public void StoreCaCertificate(string hostname, string base64EncodedCaCertificate) => _caCertificates[hostname] = base64EncodedCaCertificate;
+    public string FetchCaCertificate(string hostname, bool useSystemStore) => _caCertificates.GetValueOrDefault(hostname);
     public void StoreNextCaCertificate(string hostname, string base64EncodedCaCertificate) => throw new NotSupportedException();
     public string FetchNextCaCertificate(string hostname) => throw new NotSupportedException();
     public void MigrateNextCaCertificate(string hostname, string previousOnBoardingPrefix, string nextOnBoardingPrefix) => throw new NotSupportedException();
     public void StoreClientCertificate(string distinguishedName, string base64EncodedPkcs12) => throw new NotSupportedException();
     public string FetchClientCertificate(string distinguishedName) => throw new NotSupportedException();
     public void RemoveClientCertificate(string distinguishedName) => throw new NotSupportedException();
-    public List<string> FetchProfileIds() => throw new NotSupportedException();
-    public void StoreProfile(string id, string data) => throw new NotSupportedException();
-    public string LoadProfile(string id) => throw new NotSupportedException();
-    public void RemoveProfile(string id) => throw new NotSupportedException();
+    public List<string> FetchProfileIds() => _profiles.Keys.ToList();
+    public void StoreProfile(string id, string data) => _profiles[id] = data;
+    public string LoadProfile(string id) => _profiles.GetValueOrDefault(id);
+    public void RemoveProfile(string id) => _profiles.Remove(id);
     public void StoreProfileConfiguration(string configuringCollectiveIdentifier, string data) => throw new NotSupportedException();
-    public IEnumerable<(string configuringCollectiveIdentifier, string configurationJson)> GetAndDeleteProfileConfigurations() => throw new NotSupportedException();
+    public IEnumerable<(string configuringCollectiveIdentifier, string configurationJson)> GetAndDeleteProfileConfigurations() => [];
     public void Wipe() => throw new NotSupportedException();
 }
