@@ -657,16 +657,6 @@ int shim_read_packet(uint32_t h, uint8_t *buf, int len, int timeout)
     return result;
 }
 
-int shim_fd_read(int fd, uint8_t *buf, int len, int timeout)
-{
-    struct pollfd p = { .fd = fd, .events = POLLIN };
-    int r = poll(&p, 1, timeout > 0 ? timeout * 1000 : -1);
-    if (r <= 0) {
-        return r;
-    }
-    return (int)read(fd, buf, len);
-}
-
 /* ---- zlib ------------------------------------------------------------------------------- */
 
 int shim_pack(uint8_t alg, const uint8_t *in, int inlen, uint8_t *out, int outpos, int outlen)
@@ -768,28 +758,4 @@ int shim_mum_add_mapping(const char *ip)
 int shim_mum_remove_mapping(void)
 {
     return 0;
-}
-
-/* No managed caller reads DNS packets, so the context only keeps its settings and the packets stay
- * as they are. */
-void *shim_dns_rewrite_create(const char *dns_servers, const char *search_domains)
-{
-    shim_logf(2, "dns rewrite: servers '%s', rules '%s'", dns_servers ? dns_servers : "",
-              search_domains ? search_domains : "");
-    return calloc(1, 16);
-}
-
-void shim_dns_rewrite_request(void *ctx, uint8_t *pkt, int len)
-{
-    (void)ctx, (void)pkt, (void)len;
-}
-
-void shim_dns_rewrite_reply(void *ctx, uint8_t *pkt, int len)
-{
-    (void)ctx, (void)pkt, (void)len;
-}
-
-void shim_dns_rewrite_destroy(void *ctx)
-{
-    free(ctx);
 }

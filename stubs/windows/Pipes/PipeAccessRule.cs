@@ -1,5 +1,5 @@
 // Stand-in for System.IO.Pipes.PipeAccessRule (a Windows ACL entry) on a host without ACLs; it
-// takes the stand-in SecurityIdentifier. Rules are kept, not enforced.
+// takes the stand-in SecurityIdentifier. Rules are not enforced.
 using System.Security.AccessControl;
 using System.Security.Principal;
 
@@ -9,12 +9,5 @@ public sealed class PipeAccessRule
 {
     public PipeAccessRule(SecurityIdentifier identity, PipeAccessRights rights, AccessControlType type)
     {
-        Identity = identity;
-        Rights = rights;
-        Type = type;
     }
-
-    public SecurityIdentifier Identity { get; }
-    public PipeAccessRights Rights { get; }
-    public AccessControlType Type { get; }
 }

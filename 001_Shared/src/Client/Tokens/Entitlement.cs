@@ -3,12 +3,11 @@ using Shared.Client.Logic.Components.ClientApps.Types;
 namespace Shared.Client.Tokens;
 
 /// <summary>
-/// One entitlement: the destinations it opens, the apps it offers and the policies that grant it.
+/// One entitlement: the apps it offers and the policies that grant it.
 /// </summary>
 public class Entitlement
 {
     public string Name { get; set; }
-    public List<string> Hosts { get; set; } = new();
     public List<string> PolicyNames { get; set; } = new();
     public List<AppShortcut> AppShortcuts { get; set; } = new();
 }
