@@ -50,6 +50,18 @@ public class SessionJoiningTests
     }
 
     [Fact]
+    public void TheStoredSettingsAreTheAppSettings()
+    {
+        var settings = new FakeSettingsManager { AutoSaml = true, KeepCredentials = true, PinCaching = true, NoIntroMessage = true };
+
+        var appSettings = LogicFactory.Proxy(new AppConfiguration(settings, new FakeSecureStorage()), () => null, new NullVersionUpdateLogic())
+                                      .StatusProvider.AppSettings;
+
+        Assert.Equal((false, true, true, true, true),
+                     (appSettings.AutoStart, appSettings.AutoSaml, appSettings.KeepCredentials, appSettings.PinCaching, appSettings.NoIntroMessage));
+    }
+
+    [Fact]
     public void TheRememberedProfileIsSelectedElseTheFirstIsSelectedAndRemembered()
     {
         var storage = new FakeSecureStorage();

@@ -45,7 +45,7 @@ public abstract class ServiceConfigHandler(StatusProvider statusProvider)
 
     private List<SiteDetails> GetSiteDetails()
     {
-        var entitlements = statusProvider.SessionDetailsHandler.GetEntitlementsContracts() as List<SiteEntitlements> ?? [];
+        var entitlements = statusProvider.SessionDetailsHandler.GetEntitlementsContracts();
         return statusProvider.SessionDetailsHandler.SessionDetails.Sites.Select(site => new SiteDetails
         {
             Name = site.Name,

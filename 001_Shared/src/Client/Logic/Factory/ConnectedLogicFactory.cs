@@ -62,7 +62,7 @@ public class ConnectedLogicFactory(
     }
 
     public ClientAppLogic CreateClientAppLogic(ITokenProvider sessionTokenProvider, SitesLogic sitesLogic, UserActionLifeCycleLogic userActionLifeCycleLogic) =>
-        new(sitesLogic, actionCenter.AppShortcutStore);
+        new(sessionTokenProvider, sitesLogic, actionCenter.AppShortcutStore);
 
     public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider) =>
         new(isService, loginData.ControllerUrl, loginData.IdentityProvider, controllerApi, userActionLifeCycleLogic, tokenProvider,

@@ -31,10 +31,6 @@ public class LogicFactory
                         ClientType clientType, bool alwaysOn)
         : this(appConfiguration, () => new PipeVpnDriver(vpnDriverPipe), versionUpdateLogic, clientType)
     {
-        if (alwaysOn)
-        {
-            Log.Info("Always-On: sessions sign in on their own.");
-        }
     }
 
     private LogicFactory(AppConfiguration appConfiguration, Func<IVpnDriver> createVpnDriver, IVersionUpdateLogic versionUpdateLogic, ClientType clientType)
@@ -43,7 +39,10 @@ public class LogicFactory
         var secureStorage = appConfiguration.SecureStorage;
         var sessionCollection = new SessionCollection();
         var setup = new Setup(secureStorage, settingsManager, sessionCollection);
-        var appSettings = new AppSettings(setup) { ClientType = clientType, AutoStart = settingsManager.AutoStart, AutoSaml = settingsManager.AutoSaml };
+        var appSettings = new AppSettings(setup) {
+            ClientType = clientType, AutoStart = settingsManager.AutoStart, AutoSaml = settingsManager.AutoSaml,
+            KeepCredentials = settingsManager.KeepCredentials, PinCaching = settingsManager.PinCaching, NoIntroMessage = settingsManager.NoIntroMessage
+        };
         var logPackageHandler = new LogPackageHandler(appConfiguration.SystemInformationProvider.GetLogPaths());
         _setupLogic = new SetupLogic(setup, settingsManager, () => CreateControllerLoginApi(appConfiguration, setup, clientType));
         StatusProvider = new StatusProvider(_setupLogic, logPackageHandler, settingsManager, secureStorage, appConfiguration.SystemInformationProvider,

@@ -10,7 +10,8 @@ namespace Shared.Client.Logic.Provider;
 
 /// <summary>
 /// Knows the sites of a session: the configuration to deploy, built from the entitlement tokens
-/// and the sign-in's DNS settings, and the status the VPN driver reports back.
+/// and the sign-in's DNS settings and built anew when they or the certificates are renewed, and
+/// the status the VPN driver reports back.
 /// </summary>
 public class SiteStatusProvider : ISiteStatusProvider, IDisposable
 {
@@ -26,6 +27,9 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
     {
         _tokenProvider = tokenProvider;
         _certificateProvider = certificateProvider;
+        _tokenProvider.OnEntitlementTokensUpdated += HandleEntitlementTokensUpdated;
+        _certificateProvider.OnVpnCertificateUpdated += UpdateSiteConfig;
+        _certificateProvider.OnCaCertificateUpdated += UpdateSiteConfig;
     }
 
     public event SiteConfigUpdatedDelegate OnSiteConfigUpdated;
@@ -95,7 +99,7 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
         var authorization = _tokenProvider.AuthorizationData;
         SiteConfig = new SiteConfig
         {
-            Sites = (authorization?.Tokens ?? []).Select(token => SiteParser.CreateSite(token, GetSpa(token))).ToList(),
+            Sites = (authorization?.Tokens ?? []).Select(CreateSite).ToList(),
             DnsServers = authentication?.DnsServers,
             SearchDomains = authentication?.DnsSearchDomains,
             ProxyAutoConfigUrl = authorization?.ProxyAutoConfigUrl,
@@ -121,8 +125,13 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
 
     public void Dispose()
     {
+        _tokenProvider.OnEntitlementTokensUpdated -= HandleEntitlementTokensUpdated;
+        _certificateProvider.OnVpnCertificateUpdated -= UpdateSiteConfig;
+        _certificateProvider.OnCaCertificateUpdated -= UpdateSiteConfig;
         OnSiteConfigUpdated = null;
     }
+
+    private void HandleEntitlementTokensUpdated(AuthorizationData authorizationData) => UpdateSiteConfig();
 
     public static bool IsUp(SiteStatus status) => status.Status is "connected" or "up";
 
@@ -133,6 +142,18 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
     {
         return SiteConfig?.Sites.Find(site => site.Name == siteName)?.Gateways
                          .FirstOrDefault(gateway => gateway.Address == gatewayAddress).Id ?? gatewayAddress;
+    }
+
+    /// <summary>
+    /// The site with the description and entitlement count that the session shows, so that showing
+    /// them does not change what was deployed.
+    /// </summary>
+    private Site CreateSite(EntitlementToken token)
+    {
+        var site = SiteParser.CreateSite(token, GetSpa(token));
+        site.Description = token.SiteInfo.Description;
+        site.EntitlementCount = token.SiteEntitlements.Entitlements.Count;
+        return site;
     }
 
     private SpaConfigWithMode GetSpa(EntitlementToken token)

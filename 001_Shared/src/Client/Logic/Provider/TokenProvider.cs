@@ -87,20 +87,30 @@ public class TokenProvider : ITokenProvider
         return true;
     }
 
+    /// <summary>
+    /// A notice that the token is to be renewed: it becomes Expiring, unless it has expired already.
+    /// </summary>
     public bool UpdateTokenId(string tokenId, int timeLeft)
     {
-        var validity = timeLeft > 0 ? TokenValidity.Valid : TokenValidity.Expiring;
         if (_claimsToken?.Info.TokenId == tokenId)
         {
             Log.Info($"Claims token [{tokenId}] has {timeLeft}s left.");
-            ClaimsTokenValidity = validity;
+            if (ClaimsTokenValidity != TokenValidity.Expired)
+            {
+                ClaimsTokenValidity = TokenValidity.Expiring;
+            }
+
             return true;
         }
 
         if (_authorizationData?.Tokens.Exists(token => token.TokenInfo.TokenId == tokenId) == true)
         {
             Log.Info($"Entitlement token [{tokenId}] has {timeLeft}s left.");
-            EntitlementTokensValidity = validity;
+            if (EntitlementTokensValidity != TokenValidity.Expired)
+            {
+                EntitlementTokensValidity = TokenValidity.Expiring;
+            }
+
             return true;
         }
 

@@ -1,17 +1,29 @@
 using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Sites;
+using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.Components.ClientApps;
 
 /// <summary>
-/// Keeps the app shortcuts of a session: those its entitlements offer and those the gateways
-/// report.
+/// Keeps the app shortcuts of a session: those its entitlements offer, also once they are
+/// renewed, and those the gateways report.
 /// </summary>
-public class ClientAppLogic(SitesLogic sitesLogic, AppShortcutStore appShortcutStore) : IDisposable
+public class ClientAppLogic : IDisposable
 {
+    private readonly ITokenProvider _tokenProvider;
+    private readonly SitesLogic _sitesLogic;
+    private readonly AppShortcutStore _appShortcutStore;
     private List<AppShortcut> _entitledShortcuts = new();
     private readonly Dictionary<string, List<AppShortcut>> _gatewayShortcuts = new();
+
+    public ClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic, AppShortcutStore appShortcutStore)
+    {
+        _tokenProvider = tokenProvider;
+        _sitesLogic = sitesLogic;
+        _appShortcutStore = appShortcutStore;
+        _tokenProvider.OnEntitlementTokensUpdated += HandleEntitlementTokensUpdated;
+    }
 
     public void ParseEntitlementToken(List<SiteEntitlements> siteEntitlements)
     {
@@ -33,7 +45,7 @@ public class ClientAppLogic(SitesLogic sitesLogic, AppShortcutStore appShortcutS
     public void Process()
     {
         var changed = false;
-        foreach (var (siteName, source) in sitesLogic.ClientAppSources)
+        foreach (var (siteName, source) in _sitesLogic.ClientAppSources)
         {
             if (!source.Updated)
             {
@@ -54,12 +66,15 @@ public class ClientAppLogic(SitesLogic sitesLogic, AppShortcutStore appShortcutS
 
     public void Dispose()
     {
-        appShortcutStore.Replace([]);
+        _tokenProvider.OnEntitlementTokensUpdated -= HandleEntitlementTokensUpdated;
+        _appShortcutStore.Replace([]);
     }
+
+    private void HandleEntitlementTokensUpdated(AuthorizationData authorizationData) => ParseEntitlementToken(authorizationData?.SiteEntitlements);
 
     private void Publish()
     {
-        appShortcutStore.Replace(_entitledShortcuts.Concat(_gatewayShortcuts.Values.SelectMany(shortcuts => shortcuts))
+        _appShortcutStore.Replace(_entitledShortcuts.Concat(_gatewayShortcuts.Values.SelectMany(shortcuts => shortcuts))
                                                    .GroupBy(shortcut => shortcut.Id)
                                                    .Select(group => group.First()));
     }

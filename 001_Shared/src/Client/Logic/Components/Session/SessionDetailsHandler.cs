@@ -1,5 +1,6 @@
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Tokens;
+using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.Session;
 
@@ -10,6 +11,7 @@ namespace Shared.Client.Logic.Components.Session;
 public class SessionDetailsHandler
 {
     private List<SiteEntitlements> _siteEntitlements = new();
+    private string _sitesJson;
 
     public event Action OnSessionDetailsUpdated;
     public event Action OnWebStatusUpdated;
@@ -57,8 +59,18 @@ public class SessionDetailsHandler
         OnWebStatusUpdated?.Invoke();
     }
 
+    /// <summary>
+    /// Called on every pass of the session; the details change only when the sites do.
+    /// </summary>
     public void UpdateSites(List<Site> sites)
     {
+        var sitesJson = (sites ?? []).ToJson();
+        if (sitesJson == _sitesJson)
+        {
+            return;
+        }
+
+        _sitesJson = sitesJson;
         SessionDetails.Sites = sites ?? new List<Site>();
         OnSessionDetailsUpdated?.Invoke();
     }
@@ -66,12 +78,13 @@ public class SessionDetailsHandler
     /// <summary>
     /// The entitlements of every site, as the Controller granted them.
     /// </summary>
-    public object GetEntitlementsContracts() => _siteEntitlements;
+    public List<SiteEntitlements> GetEntitlementsContracts() => _siteEntitlements;
 
     public void CleanUp()
     {
         SessionDetails = new SessionDetails();
         _siteEntitlements = new List<SiteEntitlements>();
+        _sitesJson = null;
         OnSessionDetailsUpdated?.Invoke();
     }
 }

@@ -26,12 +26,4 @@ public class AppShortcutStore
             _shortcuts = shortcuts.ToList();
         }
     }
-
-    public AppShortcut Find(string id)
-    {
-        lock (_lock)
-        {
-            return _shortcuts.Find(shortcut => shortcut.Id == id);
-        }
-    }
 }
