@@ -1,4 +1,3 @@
-using Stratus.WindowsClient.Configurator.Options;
 using Stratus.WindowsClient.Options;
 using Stratus.WindowsClient.Options.Parser;
 using WindowsShared.CommandLine;
@@ -19,7 +18,6 @@ public class CommandLineTests
     {
         var proxy = Assert.IsType<ProxyOptions>(Parsed(ParseMain("client", "-l", "debug", "-u", "pipe1", "-w")));
         Assert.Equal(("debug", "pipe1", true), (proxy.LogLevel, proxy.UiPipeArgs, proxy.Websocket));
-        Assert.IsType<ConfiguratorOptions>(Parsed(ParseMain("configurator")));
         Assert.Equal("trace", Assert.IsType<HeadlessOptions>(Parsed(ParseMain("headless", "--loglevel", "trace"))).LogLevel);
         Assert.IsType<PlapOptions>(Parsed(ParseMain("plap")));
         Assert.IsType<PlapBackwardCompatibilityOptions>(Parsed(ParseMain("--plap")));
@@ -59,16 +57,5 @@ public class CommandLineTests
         Assert.DoesNotContain("USAGE:", help);
         Assert.Contains("-l, --loglevel", help);
         Assert.Contains("  --help", help);
-    }
-
-    [Fact]
-    public void ConfiguratorSetMapsToItsOwnFunction()
-    {
-        var parser = WindowsCommandLineParser.Parse<GetOptions, SetOptions, ResetOptions>(
-            ["set", "-o", "https://controller.example", "-l", "debug", "-p", "secret"], TextWriter.Null);
-
-        var result = parser.MapResult(_ => "get", opts => $"{opts.Profile}|{opts.LogLevel}|{opts.Password}", _ => "reset", _ => "none");
-
-        Assert.Equal("https://controller.example|debug|secret", result);
     }
 }

@@ -90,7 +90,8 @@ public sealed class ConfiguratorTests : IDisposable
     [Fact]
     public void FailuresExitWithMinusOne()
     {
-        Assert.Equal((-1, ""), (Run("set").exitCode, Run("set").output));
+        var set = Run("set");
+        Assert.Equal((-1, ""), (set.exitCode, set.output));
         Assert.Null(_service.Received);
 
         _service.FailConfig = true;

@@ -166,8 +166,8 @@ internal class FakeControllerLoginApi : IControllerLoginApi
     public void ResetConnection() => throw new NotSupportedException();
     public void LoginWithOnBoardingOtp(LoginData loginData, string otp, Func<bool> isCanceled) => throw new NotSupportedException();
     public IOtpSeed InitializeOnBoardingOtpSeed() => throw new NotSupportedException();
-    public void CleanUp() => _initialized = false;
-    public void Dispose() => CleanUp();
+    public void CleanUp() => throw new NotSupportedException();
+    public void Dispose() => throw new NotSupportedException();
 }
 
 internal class FakeActionCenter : IActionCenter
@@ -183,7 +183,7 @@ internal class FakeActionCenter : IActionCenter
 #pragma warning restore CS0067
 
     public AppShortcutStore AppShortcutStore => null;
-    public List<IAction> GetPendingConsumerActions() => LastRequest == null ? [] : [LastRequest];
+    public List<IAction> GetPendingConsumerActions() => throw new NotSupportedException();
     public IUserAction GetUserActionFromId(string id) => null;
     public void RequestNewInput(ILoginAction action) => LastRequest = action;
 
@@ -195,33 +195,31 @@ internal class FakeActionCenter : IActionCenter
         }
     }
 
-    public void CleanUp() => LastRequest = null;
+    public void CleanUp() => throw new NotSupportedException();
 }
 
 /// <summary>
-/// Keeps credentials, refresh tokens, profiles and CA certificates in memory; nothing else is needed by the sign-in and the setup.
+/// Keeps credentials and profiles in memory, and has no CA certificate; nothing else is needed by the sign-in and the setup.
 /// </summary>
 internal class FakeSecureStorage : ISecureStorage
 {
     private readonly Dictionary<string, Credentials> _credentials = new();
     private readonly Dictionary<string, string> _profiles = new();
-    private readonly Dictionary<string, string> _caCertificates = new();
-    public Dictionary<string, string> RefreshTokens { get; } = new();
 
     public void StoreCredentials(Credentials credentials, string profileId) => _credentials[profileId] = credentials;
     public Credentials FetchCredentials(string profileId) => _credentials.GetValueOrDefault(profileId);
     public void RemoveCredentials(string profileId) => _credentials.Remove(profileId);
-    public string FetchOidcRefreshToken(string id) => RefreshTokens.GetValueOrDefault(id);
-    public void StoreOidcRefreshToken(string id, string data) => RefreshTokens[id] = data;
-    public void RemoveOidcRefreshToken(string id) => RefreshTokens.Remove(id);
+    public string FetchOidcRefreshToken(string id) => throw new NotSupportedException();
+    public void StoreOidcRefreshToken(string id, string data) => throw new NotSupportedException();
+    public void RemoveOidcRefreshToken(string id) => throw new NotSupportedException();
 
 #pragma warning disable CS0067
     public event Action OnReload;
 #pragma warning restore CS0067
     public void StoreOnBoardingCookie(string key, string value) => throw new NotSupportedException();
     public string FetchOnBoardingCookie(string key) => throw new NotSupportedException();
-    public void StoreCaCertificate(string hostname, string base64EncodedCaCertificate) => _caCertificates[hostname] = base64EncodedCaCertificate;
-    public string FetchCaCertificate(string hostname, bool useSystemStore) => _caCertificates.GetValueOrDefault(hostname);
+    public void StoreCaCertificate(string hostname, string base64EncodedCaCertificate) => throw new NotSupportedException();
+    public string FetchCaCertificate(string hostname, bool useSystemStore) => null;
     public void StoreNextCaCertificate(string hostname, string base64EncodedCaCertificate) => throw new NotSupportedException();
     public string FetchNextCaCertificate(string hostname) => throw new NotSupportedException();
     public void MigrateNextCaCertificate(string hostname, string previousOnBoardingPrefix, string nextOnBoardingPrefix) => throw new NotSupportedException();
@@ -231,7 +229,7 @@ internal class FakeSecureStorage : ISecureStorage
     public List<string> FetchProfileIds() => _profiles.Keys.ToList();
     public void StoreProfile(string id, string data) => _profiles[id] = data;
     public string LoadProfile(string id) => _profiles.GetValueOrDefault(id);
-    public void RemoveProfile(string id) => _profiles.Remove(id);
+    public void RemoveProfile(string id) => throw new NotSupportedException();
     public void StoreProfileConfiguration(string configuringCollectiveIdentifier, string data) => throw new NotSupportedException();
     public IEnumerable<(string configuringCollectiveIdentifier, string configurationJson)> GetAndDeleteProfileConfigurations() => [];
     public void Wipe() => throw new NotSupportedException();

@@ -50,7 +50,7 @@ public class SharedRulesTests
     [Fact]
     public void CreateDirectoryReplacesALinkWithAFolder()
     {
-        var root = Directory.CreateTempSubdirectory().FullName;
+        var root = Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "links")).FullName;
         var target = Directory.CreateDirectory(Path.Combine(root, "elsewhere")).FullName;
         var path = Path.Combine(root, "scripts");
         Directory.CreateSymbolicLink(path, target);

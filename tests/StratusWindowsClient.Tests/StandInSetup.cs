@@ -3,7 +3,8 @@ using System.Runtime.CompilerServices;
 namespace StratusWindowsClient.Tests;
 
 /// <summary>
-/// Points the Windows stand-ins at a fresh state folder before any test runs.
+/// Points the managed Windows stand-ins, and the programs the tests start, at a fresh state folder
+/// before any test runs; the folder goes when the tests end.
 /// </summary>
 internal static class StandInSetup
 {
@@ -14,5 +15,12 @@ internal static class StandInSetup
         Environment.SetEnvironmentVariable("WINDOWS_STANDIN_DIR", folder);
         // Logs and profiles (LocalApplicationData) go there too.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+        };
     }
 }

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Stratus.WindowsClient;
+using Stratus.WindowsClient.Resources;
 
 namespace StratusWindowsClient.Tests;
 
@@ -9,6 +10,7 @@ public class UtilityApplicationTests
     public void NoOptionReturnsMinusOne()
     {
         Assert.Equal(-1, Program.Main(["utility"]));
+        Assert.Contains("No valid utility option found.", File.ReadAllText(Path.Combine(ProgramPaths.GetLogsPath(), "utility.log")));
     }
 
     /// <summary>
@@ -17,7 +19,7 @@ public class UtilityApplicationTests
     [Fact]
     public void InvalidRdpUriPrintsNoValidParametersAndReturnsMinusOne()
     {
-        var systemRoot = Directory.CreateTempSubdirectory().FullName + "/";
+        var systemRoot = Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "systemroot")).FullName + "/";
         File.WriteAllText(systemRoot + @"\system32\mstsc.exe", "");
         var program = Path.Combine(AppContext.BaseDirectory, "StratusWindowsClient");
         var startInfo = new ProcessStartInfo("script", ["-qec", $"{program} utility -r http://nohost", "/dev/null"])

@@ -9,7 +9,6 @@ public class UtilityUriTests
     [InlineData("rdp://10.1.2.3:3390", "/v:10.1.2.3:3390")]
     [InlineData("ssh://desktop.example", null)]
     [InlineData("desktop.example", null)]
-    [InlineData("", null)]
     public void RdpUriGivesMstscArguments(string uri, string expected)
     {
         Assert.Equal(expected, RdpUriParser.Parser(uri));

@@ -102,7 +102,7 @@ public class WindowsExternalAuthenticationHandler : ExternalAuthenticationHandle
             // becomes c:\b\x.exe.
             string? path = settingKey?.GetValue(null)?.ToString()?.ToLower().Replace("\"", "");
             if (path?.EndsWith("exe") == false)
-                path = path.Contains(".exe") ? path[..(path.LastIndexOf(".exe", StringComparison.Ordinal) + 4)] : null;
+                path = path[..(path.LastIndexOf(".exe", StringComparison.Ordinal) + 4)];
 
             return path;
         }

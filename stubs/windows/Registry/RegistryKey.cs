@@ -10,7 +10,7 @@ using StandIn.Windows;
 
 namespace Microsoft.Win32;
 
-public sealed class RegistryKey : IDisposable
+public sealed class RegistryKey
 {
     private static readonly object StoreLock = new();
     private readonly RegistryHive _hive;
@@ -126,10 +126,6 @@ public sealed class RegistryKey : IDisposable
     }
 
     public void Close()
-    {
-    }
-
-    public void Dispose()
     {
     }
 

@@ -64,7 +64,7 @@ public static class WindowsCommandLineParser
         return ParseGeneric(parseArguments, output, types);
     }
     
-    private static WindowsParser<T> ParseGeneric<T>(ParserResult<T> parsed, TextWriter output = null, Type[] verbTypes = null)
+    private static WindowsParser<T> ParseGeneric<T>(ParserResult<T> parsed, TextWriter output, Type[] verbTypes)
     {
         var result = WindowsParsedResult.Success;
         parsed.WithNotParsed(errors =>

@@ -15,9 +15,9 @@ public class WindowsParser<T>
     /// The verb types are those handed to the parser, in their order; a parsed result does not
     /// carry them itself.
     /// </summary>
-    public WindowsParser(WindowsParsedResult result, ParserResult<T> parsed, string help, TextWriter output, Type[] verbTypes = null)
+    public WindowsParser(WindowsParsedResult result, ParserResult<T> parsed, string help, TextWriter output, Type[] verbTypes)
     {
-        _verbTypes = verbTypes ?? [];
+        _verbTypes = verbTypes;
         Result = result;
         InnerParsed = parsed;
         Help = help;
