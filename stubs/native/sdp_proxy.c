@@ -71,7 +71,6 @@ struct sdp_proxy {
     route *routes;
     int64_t next_id;
     volatile int stop;
-    int wake[2];
 };
 
 static void plog(sdp_proxy *px, int level, const char *fmt, ...) __attribute__((format(printf, 3, 4)));
@@ -118,9 +117,6 @@ void *sdp_proxy_new(void)
     px->nports = px->npac_ports = 10;
     px->next_id = 1;
     px->log_level = L_INFO;
-    if (pipe(px->wake) != 0) {
-        px->wake[0] = px->wake[1] = -1;
-    }
     return px;
 }
 
@@ -625,7 +621,7 @@ static int listen_on(sdp_proxy *px, const char *host, int port, int count, int *
 
 int sdp_proxy_run(sdp_proxy *px)
 {
-    int fds[9], pac_bound = 0;
+    int fds[8], pac_bound = 0;
     int n = listen_on(px, px->host, px->port, px->nports, fds, 4, &px->bound_port);
     int npac = listen_on(px, px->pac_host, px->pac_port, px->npac_ports, fds + n, 4, &pac_bound);
     plog(px, L_INFO, "HTTP proxy on %s:%d, PAC on %s:%d", px->host, px->bound_port, px->pac_host, pac_bound);
@@ -634,13 +630,13 @@ int sdp_proxy_run(sdp_proxy *px)
         snprintf(url, sizeof url, "http://%s:%d/proxy.pac", px->pac_host, pac_bound);
         px->pac(url);
     }
-    fds[n + npac] = px->wake[0];
+    /* The loop sees a stop within a second. */
     while (!px->stop) {
-        struct pollfd p[9];
-        for (int i = 0; i <= n + npac; i++) {
+        struct pollfd p[8];
+        for (int i = 0; i < n + npac; i++) {
             p[i] = (struct pollfd){ .fd = fds[i], .events = POLLIN };
         }
-        if (poll(p, n + npac + 1, 1000) <= 0) {
+        if (poll(p, n + npac, 1000) <= 0) {
             continue;
         }
         for (int i = 0; i < n + npac; i++) {
@@ -668,9 +664,6 @@ int sdp_proxy_run(sdp_proxy *px)
 void sdp_proxy_stop(sdp_proxy *px)
 {
     px->stop = 1;
-    if (px->wake[1] >= 0 && write(px->wake[1], "x", 1) < 0) {
-        /* the run loop notices the flag within a second anyway */
-    }
 }
 
 static void free_list(strnode *n)
@@ -689,8 +682,6 @@ void sdp_proxy_free(sdp_proxy *px)
     sdp_proxy_reset(px);
     free_list(px->noproxy);
     free_list(px->search_domains);
-    close(px->wake[0]);
-    close(px->wake[1]);
     free(px->host);
     free(px->pac_host);
     free(px->pac_script);

@@ -30,7 +30,7 @@ typedef void (*log_callback)(const char *);
 static log_callback g_log;
 static int g_log_level = -1;
 
-void shim_logf(int level, const char *fmt, ...)
+static void shim_logf(int level, const char *fmt, ...)
 {
     log_callback cb = g_log;
     if (!cb || level > g_log_level) {
@@ -319,10 +319,6 @@ static int verify_error_code(long v)
     case X509_V_ERR_CERT_UNTRUSTED:
     case X509_V_ERR_INVALID_CA:
         return VPN_BAD_CA_CERT;
-    case X509_V_ERR_UNABLE_TO_GET_CRL:
-        return VPN_CRL_MISSING;
-    case X509_V_ERR_CERT_REVOKED:
-        return VPN_CRL_REVOKED;
     default:
         return VPN_BAD_SERVER_CERT;
     }

@@ -19,6 +19,5 @@ typedef struct { const char *id, *hostname, *ip; int32_t port, timeout, tunnel, 
 typedef struct { const char *mode, *name, *key; } shim_spa_args;
 
 int shim_read_packet(uint32_t h, uint8_t *buf, int len, int timeout);
-void shim_logf(int level, const char *fmt, ...) __attribute__((format(printf, 2, 3)));
 
 #endif

@@ -51,7 +51,7 @@ public class OsProxyConfig
             using var httpClient = new HttpClient { Timeout = PacScriptTimeout };
             return httpClient.GetStringAsync(AutoConfigUrl).GetAwaiter().GetResult();
         }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or InvalidOperationException or UriFormatException)
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or InvalidOperationException or UriFormatException or NotSupportedException)
         {
             Log.Warn($"Could not fetch the proxy auto-config script from '{AutoConfigUrl}': {e.Message}");
             return string.Empty;

@@ -6,6 +6,7 @@ using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Debug;
 using Shared.Utility.Json;
+using Shared.Vpn;
 
 namespace Shared.Proxy;
 
@@ -16,14 +17,21 @@ namespace Shared.Proxy;
 public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication, ITextMessageCommunicationFactory
 {
     private readonly ProxyVpnDevice _device;
-    private string _deployedSiteConfig;
 
     public ProxyVpnDriver(IProxyAutoConfig proxyAutoConfig)
     {
         _device = new ProxyVpnDevice(proxyAutoConfig);
-        // The device raises its live Sites instance; listeners get a copy.
+        // The device raises its live Sites instance; listeners get a copy, and a site's tunnel error
+        // (a refused client certificate among them) is the driver's error.
         _device.OnSiteStatusChanged += (sites, ip4, ip6) =>
+        {
+            foreach (var (siteName, status) in sites.Statuses.Where(status => status.Value.VpnErrorCode != VpnErrorCode.None))
+            {
+                OnError?.Invoke(status.VpnErrorCode, $"site '{siteName}'");
+            }
+
             OnSiteStatusChanged?.Invoke(new Sites(sites.Statuses.ToDictionary(status => status.Key, status => status.Value)), ip4, ip6);
+        };
         _device.OnControlChannelMessageReceived += (siteId, message) => OnControlChannelMessageReceived?.Invoke(siteId, message);
         _device.OnControlChannelErrorReceived += siteId => OnControlChannelErrorReceived?.Invoke(siteId);
     }
@@ -51,7 +59,6 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication,
     public void Close()
     {
         _device.Logout();
-        _deployedSiteConfig = null;
         Connected = false;
         OnConnectionChanged?.Invoke(false);
     }
@@ -68,17 +75,13 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication,
     {
     }
 
+    /// <summary>
+    /// The device itself skips a configuration it has deployed already.
+    /// </summary>
     public void SynchronizeSiteConfig(SiteConfig siteConfig)
     {
-        var json = siteConfig.ToJson();
-        if (json == _deployedSiteConfig)
-        {
-            return;
-        }
-
         OutOfSync = true;
-        _device.Deploy(json, siteConfig.ClientCertificate, siteConfig.CaCertificate);
-        _deployedSiteConfig = json;
+        _device.Deploy(siteConfig.ToJson(), siteConfig.ClientCertificate, siteConfig.CaCertificate);
         OutOfSync = false;
     }
 
