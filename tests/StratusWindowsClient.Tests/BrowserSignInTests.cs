@@ -62,4 +62,29 @@ public class BrowserSignInTests
         Assert.Equal(LoginState.LoggingIn, (await handler.ProcessAsync()).LoginState);
         await Assert.ThrowsAsync<HttpRequestException>(() => client.PostAsync(callback, new FormUrlEncodedContent([])));
     }
+
+    /// <summary>
+    /// A session renews its token with one provider handler, through the browser each time.
+    /// </summary>
+    [Fact]
+    public async Task EachRenewalOfAHandlerTakesItsOwnAnswer()
+    {
+        var browser = new TestExternalAuthenticationHandler();
+        var provider = new SamlProvider { Name = "idp", RedirectUrl = "https://idp.test/sso" };
+        var handler = new ProviderHandlerFactory(browser, new FakeSecureStorage()).CreateProviderHandler(provider);
+        using var client = new HttpClient();
+
+        foreach (var response in new[] { "Zmlyc3Q=", "c2Vjb25k" })
+        {
+            var renewed = new TaskCompletionSource();
+            Assert.False(handler.RenewToken(renewed.SetResult, null, false, false));
+            string callback = HttpUtility.ParseQueryString(new Uri(browser.OpenedUrl).Query)[ExternalProviderService.CallbackParameter];
+
+            var answer = await client.PostAsync(callback, new FormUrlEncodedContent(new Dictionary<string, string> { ["SAMLResponse"] = response }));
+
+            Assert.Equal(200, (int)answer.StatusCode);
+            await renewed.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal(response, provider.Token);
+        }
+    }
 }

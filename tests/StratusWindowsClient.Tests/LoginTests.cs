@@ -163,7 +163,6 @@ internal class FakeControllerLoginApi : IControllerLoginApi
     public ProviderNameObject GetProviderDetails(string providerName) =>
         new() { Name = providerName, Type = SamlProvider.ProviderType, RedirectUrl = "https://idp.test/sso?app=1" };
 
-    public void ResetConnection() => throw new NotSupportedException();
     public void LoginWithOnBoardingOtp(LoginData loginData, string otp, Func<bool> isCanceled) => throw new NotSupportedException();
     public IOtpSeed InitializeOnBoardingOtpSeed() => throw new NotSupportedException();
     public void CleanUp() => throw new NotSupportedException();

@@ -11,10 +11,15 @@ public class OidcRefreshToken
     public string RefreshToken { get; set; }
 
     /// <summary>
-    /// Throws FormatException when the text is not such a token.
+    /// Null when nothing is stored; throws FormatException when the text is not such a token.
     /// </summary>
     public static OidcRefreshToken CreateFromJson(string json)
     {
+        if (string.IsNullOrEmpty(json))
+        {
+            return null;
+        }
+
         var token = json.ToObject<OidcRefreshToken>();
         if (string.IsNullOrEmpty(token?.RefreshToken))
         {

@@ -1,5 +1,6 @@
 using Shared.Base.Stream.Interfaces;
 using Shared.Base.Types;
+using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
@@ -33,6 +34,7 @@ public class ConnectedLogicFactory(
     Func<IVpnDriver> createVpnDriver,
     DeviceClaimsHandler deviceClaimsHandler,
     ActionCenter actionCenter,
+    ISecureStorage secureStorage,
     ProviderHandlerFactory providerHandlerFactory,
     LogPackageHandler logPackageHandler,
     int updateDeviceClaimsFrequencySeconds)
@@ -51,7 +53,7 @@ public class ConnectedLogicFactory(
     }
 
     public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) =>
-        new(actionCenter, controllerApi, providerHandlerFactory, loginData.IdentityProvider);
+        new(actionCenter, controllerApi, providerHandlerFactory, loginData.IdentityProvider, secureStorage);
 
     public SitesLogic CreateSitesLogic(ITokenProvider sessionTokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic,
                                        SiteStatusProvider siteStatusProvider)

@@ -42,7 +42,7 @@ public class SessionLogicFactory(
                                                       _providerHandlerFactory, profile, controllerApi, certificateProvider, tokenProvider);
         var connectedLogicFactory = new ConnectedLogicFactory(appConfiguration.SettingsManager.IsService, controllerApi, tokenProvider,
                                                               certificateProvider, appConfiguration.SystemInformationProvider, createVpnDriver,
-                                                              deviceClaimsHandler, actionCenter, _providerHandlerFactory, logPackageHandler,
+                                                              deviceClaimsHandler, actionCenter, appConfiguration.SecureStorage, _providerHandlerFactory, logPackageHandler,
                                                               UpdateDeviceClaimsFrequencySeconds);
         return new SessionLogic(actionCenter, profile, tokenProvider, deviceClaimsHandler, loginLogicFactory, connectedLogicFactory,
                                 appConfiguration, versionUpdateLogic, statusProvider, new SessionDetailsHandler(), certificateProvider,

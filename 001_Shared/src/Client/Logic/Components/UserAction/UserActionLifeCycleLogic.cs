@@ -1,7 +1,10 @@
 using System.Collections.Concurrent;
+using System.Net;
+using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -12,6 +15,7 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Resources;
+using Shared.Client.Tokens;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.UserAction;
@@ -27,18 +31,20 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IDisposable
     private readonly IRemedyActionHandler _remedyActionHandler;
     private readonly ProviderHandlerFactory _providerHandlerFactory;
     private readonly IdentityProvider _identityProvider;
+    private readonly ISignableSecureCertificate _certificateStore;
     private readonly ConcurrentQueue<Ui.UserAction> _answers = new();
     private readonly ConcurrentQueue<(string id, string hostname, string zipPath)> _logUploads = new();
     private readonly Dictionary<string, RenewalMfaConsumable> _renewals = new();
     private readonly Dictionary<string, UpdateClientResult> _updates = new();
 
     public UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHandler remedyActionHandler,
-                                    ProviderHandlerFactory providerHandlerFactory, IdentityProvider identityProvider)
+                                    ProviderHandlerFactory providerHandlerFactory, IdentityProvider identityProvider, ISecureStorage secureStorage)
     {
         _actionCenter = actionCenter;
         _remedyActionHandler = remedyActionHandler;
         _providerHandlerFactory = providerHandlerFactory;
         _identityProvider = identityProvider;
+        _certificateStore = secureStorage as ISignableSecureCertificate;
     }
 
     public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider) => _providerHandlerFactory.CreateProviderHandler(identityProvider);
@@ -78,7 +84,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IDisposable
                 Add(new UnsupportedShortcutAction(shortcut.Source));
                 break;
             case RenewalMfaConsumable renewal:
-                var renewalAction = new RenewalMfaAction(renewal.OtpMessage, null);
+                var renewalAction = new RenewalMfaAction(renewal.OtpMessage);
                 _renewals[renewalAction.Id] = renewal;
                 Add(renewalAction);
                 break;
@@ -110,6 +116,14 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IDisposable
         {
             SamlProvider or OidcProvider => new EnterPasswordExternalAction(remedy.ActionIdentifier, _identityProvider.Name, remedy.Message,
                                                                             remedy.RemedyProperties, remedy.GroupId),
+            // The certificate of the sign-in signs again, with the PIN that its key needs.
+            CertificateIdentityProvider { SecureCertificate: { } certificate } when _certificateStore != null =>
+                _certificateStore.GetSmartCardProperties(certificate).PinRequired
+                    ? new EnterPasswordCertificatePinAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties,
+                                                            pin => ConnectCertificateLoginHandler.Sign(_certificateStore, certificate, new NetworkCredential(string.Empty, pin).SecurePassword, out _),
+                                                            remedy.GroupId)
+                    : new EnterPasswordCertificateAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties,
+                                                         () => ConnectCertificateLoginHandler.Sign(_certificateStore, certificate, null, out _), remedy.GroupId),
             _ => new EnterPasswordCredentialsAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, remedy.GroupId)
         };
         Add(action);
@@ -189,13 +203,24 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IDisposable
                 AnswerExternally(external);
                 return false;
             case MfaAction mfa:
-                _remedyActionHandler.ValidateOtp(_identityProvider, new OtpRequestInformation
+                try
                 {
-                    RemedyProperties = mfa.RemedyProperties, Otp = mfa.Otp, Push = mfa.Push, FIDO2 = mfa.FIDO2,
-                    State = (mfa.Seed as Types.Otp.RadiusChallenge)?.State,
-                    SendPassword = (mfa.Seed as Types.Otp.PushOtp)?.SendPassword ?? false,
-                    Timeout = (mfa.Seed as Types.Otp.OtpSeedWithTimeout)?.Timeout ?? 0
-                }, () => false);
+                    _remedyActionHandler.ValidateOtp(_identityProvider, new OtpRequestInformation
+                    {
+                        RemedyProperties = mfa.RemedyProperties, Otp = mfa.Otp, Push = mfa.Push, FIDO2 = mfa.FIDO2,
+                        State = (mfa.Seed as Types.Otp.RadiusChallenge)?.State,
+                        SendPassword = (mfa.Seed as Types.Otp.PushOtp)?.SendPassword ?? false,
+                        Timeout = (mfa.Seed as Types.Otp.OtpSeedWithTimeout)?.Timeout ?? 0
+                    }, () => false);
+                }
+                catch (RadiusReinitializeException)
+                {
+                    // The RADIUS challenge was used up; the user answers a new one.
+                    _remedyActionHandler.InitializeOtpSeed(_identityProvider, mfa.RemedyProperties.ProviderId, out var seed);
+                    mfa.Seed = seed;
+                    throw new ErrorMessageException(DisplayMessages.InvalidOtp);
+                }
+
                 return true;
             case ReasonAction reason:
                 _remedyActionHandler.ValidateOtp(_identityProvider, new OtpRequestInformation { RemedyProperties = reason.RemedyProperties, Otp = reason.Reason }, () => false);
@@ -225,8 +250,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IDisposable
     /// </summary>
     private void AnswerExternally(EnterPasswordExternalAction action)
     {
-        var handler = CreateProviderHandler(_identityProvider);
-        handler.RenewToken(() =>
+        void Answer()
         {
             var info = new EnterPasswordInfo
             {
@@ -238,20 +262,20 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IDisposable
             {
                 _actionCenter.RemoveUserActions(existing => existing == action);
             }
-        }, null, false, false);
+        }
+
+        // A renewal without the user (a refresh token) answers at once.
+        if (CreateProviderHandler(_identityProvider).RenewToken(Answer, null, false, false))
+        {
+            Answer();
+        }
     }
 
     private void AnswerRenewal(RenewalMfaAction action, RenewalMfaConsumable renewal)
     {
-        if (_remedyActionHandler is not ControllerApi controllerApi)
-        {
-            renewal.OnFailure();
-            return;
-        }
-
         try
         {
-            var response = controllerApi.ValidateOnBoardingOtp(_identityProvider, action.Seed, action.Otp, () => false);
+            var response = _remedyActionHandler.ValidateOnBoardingOtp(_identityProvider, null, action.Otp, () => false);
             if (response == null)
             {
                 renewal.OnFailure();

@@ -8,7 +8,8 @@ namespace Shared.Client.Logic.IdentityProviders.Handler;
 
 /// <summary>
 /// Gets a new sign-in token of an identity provider whose sign-in needs the user in the browser.
-/// The HTTP server that waits for the answer lives from the first browser start until CleanUp.
+/// The HTTP server that waits for the answer lives from the browser start of a renewal until its
+/// answer, or until CleanUp.
 /// </summary>
 public abstract class ProviderHandler
 {
@@ -48,8 +49,8 @@ public abstract class ProviderHandler
 
     /// <summary>
     /// Opens the browser at the sign-in address and tells it where to send the answer (see
-    /// ExternalProviderService); a server that already waits is kept, so a retry reuses it, and
-    /// without onCompleted the answer completes the renewal already started.
+    /// ExternalProviderService); a new renewal (with onCompleted) waits on a new server, while a
+    /// retry (without it) reuses the one that waits and completes the renewal already started.
     /// </summary>
     protected void NavigateToSignIn(string signInUrl, Guid? liveAppInstance, Action onCompleted, bool forceLogin = false)
     {
@@ -60,7 +61,12 @@ public abstract class ProviderHandler
         }
 
         bool saml = _takeSamlResponse != null;
-        _onCompleted = onCompleted ?? _onCompleted;
+        if (onCompleted != null)
+        {
+            CleanUp();
+            _onCompleted = onCompleted;
+        }
+
         _httpServer ??= _externalAuthenticationHandler.StartHttpServer(new ExternalProviderService(
             saml ? response => Completed(() => _takeSamlResponse(response)) : null,
             saml ? null : (idToken, refreshToken) => Completed(() => _takeOidcTokens(idToken, refreshToken))));
@@ -76,6 +82,8 @@ public abstract class ProviderHandler
     {
         Log.Info("The identity provider's answer came in.");
         takeAnswer();
-        _onCompleted?.Invoke();
+        var onCompleted = _onCompleted;
+        CleanUp();
+        onCompleted?.Invoke();
     }
 }

@@ -21,8 +21,6 @@ public interface IControllerLoginApi : IDisposable
     void InitializeController(ControllerUrl controllerUrl, string caFingerprint, string identityProviderName, string nextCaFingerprint,
                               out IdentityProvider identityProvider, out string newCertificate, out string newCertificateFingerprint);
 
-    void ResetConnection();
-
     void Login(LoginData loginData, AuthenticationDisplayMessages displayMessages);
 
     void LoginWithOnBoardingOtp(LoginData loginData, string otp, Func<bool> isCanceled);

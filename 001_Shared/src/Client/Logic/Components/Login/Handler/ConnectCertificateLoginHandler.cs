@@ -92,7 +92,7 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
         }
 
         var cachedPin = action.Pin == null && AppSettings.PinCaching ? _certificateStore.FetchCertificatePin(certificate.Id) : null;
-        var signedData = Sign(certificate, action.Pin ?? cachedPin, out bool pinNeeded);
+        var signedData = Sign(_certificateStore, certificate, action.Pin ?? cachedPin, out bool pinNeeded);
         if (signedData == null)
         {
             if (pinNeeded)
@@ -137,9 +137,10 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
     }
 
     /// <summary>
-    /// Null when signing failed, or with pinNeeded when the key needs a PIN that was not given.
+    /// The sign-in proof of the certificate (also what a remedy asks for); null when signing
+    /// failed, or with pinNeeded when the key needs a PIN that was not given.
     /// </summary>
-    private SignedData Sign(SecureCertificate certificate, SecureString pin, out bool pinNeeded)
+    internal static SignedData Sign(ISignableSecureCertificate certificateStore, SecureCertificate certificate, SecureString pin, out bool pinNeeded)
     {
         pinNeeded = false;
         byte[] data = Encoding.UTF8.GetBytes(DateTime.UtcNow.ToString("o"));
@@ -148,16 +149,16 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
         {
             if (pin != null)
             {
-                signature = _certificateStore.SignSecureCertificateDataUsingPin(certificate, data, pin);
+                signature = certificateStore.SignSecureCertificateDataUsingPin(certificate, data, pin);
             }
-            else if (_certificateStore.GetSmartCardProperties(certificate).PinRequired)
+            else if (certificateStore.GetSmartCardProperties(certificate).PinRequired)
             {
                 pinNeeded = true;
                 return null;
             }
             else
             {
-                signature = _certificateStore.SignSecureCertificateData(certificate, data, out pinNeeded);
+                signature = certificateStore.SignSecureCertificateData(certificate, data, out pinNeeded);
             }
         }
         catch (CryptographicException ex)
@@ -166,7 +167,7 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
             return null;
         }
 
-        byte[] der = _certificateStore.FetchSecureCertificateDer(certificate);
+        byte[] der = certificateStore.FetchSecureCertificateDer(certificate);
         if (signature == null || der == null)
         {
             return null;

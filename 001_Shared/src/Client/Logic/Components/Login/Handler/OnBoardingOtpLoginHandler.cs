@@ -84,6 +84,11 @@ public class OnBoardingOtpLoginHandler : LoginHandler<OnBoardingOtpAction>
             Log.Info("The first sign-in expired during on-boarding; signing in again.");
             Finish(new LoginHandlerResult(LoginState.Login, new ErrorMessage(DisplayMessages.LoginFailed)));
         }
+        catch (NoEntitlementException)
+        {
+            // A SAML sign-in gets the exception itself; the user signs in again.
+            Finish(new LoginHandlerResult(LoginState.Login, new ErrorMessage(DisplayMessages.NoEntitlementToken)));
+        }
         catch (RadiusReinitializeException)
         {
             // The RADIUS challenge was used up; the user answers a new one.

@@ -1,4 +1,4 @@
-using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
@@ -11,8 +11,6 @@ namespace Shared.Client.Logic.Components.UserAction.Interfaces;
 /// </summary>
 public interface IRemedyActionHandler
 {
-    ProviderNameObject FetchIdentityProviderById(Guid id);
-
     bool InitializeOtpSeed(IdentityProvider identityProvider, Guid providerId, out IOtpSeed otpSeed);
 
     void ValidateOtp(IdentityProvider identityProvider, OtpRequestInformation info, Func<bool> isCanceled);
@@ -20,4 +18,6 @@ public interface IRemedyActionHandler
     bool ValidateEnterPassword(EnterPasswordInfo info, out ErrorMessage errorMessage);
 
     void UploadLogs(string id, string hostname, string zipPath);
+
+    PostAuthenticationResponse ValidateOnBoardingOtp(IdentityProvider identityProvider, IOtpSeed seed, string otp, Func<bool> isCanceled);
 }
