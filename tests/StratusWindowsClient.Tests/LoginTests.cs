@@ -184,6 +184,7 @@ internal class FakeActionCenter : IActionCenter
     public AppShortcutStore AppShortcutStore => null;
     public List<IAction> GetPendingConsumerActions() => throw new NotSupportedException();
     public IUserAction GetUserActionFromId(string id) => null;
+    public void AppShortcutLaunched(string uri, string source, bool succeeded) => throw new NotSupportedException();
     public void RequestNewInput(ILoginAction action) => LastRequest = action;
 
     public void RemoveRequest(ILoginAction action, bool notify)

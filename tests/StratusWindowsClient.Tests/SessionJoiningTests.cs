@@ -22,7 +22,7 @@ public class SessionJoiningTests
     /// <summary>
     /// A profile whose CA fingerprint is the port's digit repeated, so the collective tells which one is current.
     /// </summary>
-    private static (string id, string caFingerprint) StoreProfile(FakeSecureStorage storage, int port)
+    internal static (string id, string caFingerprint) StoreProfile(FakeSecureStorage storage, int port)
     {
         var profile = new Profile($"p{port}", new ControllerUrl(new Uri($"https://127.0.0.1:{port}"), null), new string((char)('0' + port), 64),
                                   new CredentialProvider { Name = "users" });

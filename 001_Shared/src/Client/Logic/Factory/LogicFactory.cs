@@ -50,7 +50,7 @@ public class LogicFactory
         var sessionLogicFactory = new SessionLogicFactory(appConfiguration, versionUpdateLogic, StatusProvider, clientType, createVpnDriver, logPackageHandler);
         _sessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new ClientIdleLogic(appConfiguration.PlatformTools));
         StatusProvider.SessionCollectionLogic = _sessionCollectionLogic;
-        EmpowerLiveAppFactory = new EmpowerLiveAppFactory(StatusProvider);
+        EmpowerLiveAppFactory = new EmpowerLiveAppFactory(StatusProvider, appConfiguration.ShortcutHandler);
         OsInformation = appConfiguration.SystemInformationProvider.OsInformation;
     }
 

@@ -38,6 +38,8 @@ public class ActionCenter : IActionCenter
         }
     }
 
+    public void AppShortcutLaunched(string uri, string source, bool succeeded) => OnAppShortcutLaunched?.Invoke(uri, source, succeeded);
+
     public void RequestNewInput(ILoginAction action)
     {
         lock (_lock)

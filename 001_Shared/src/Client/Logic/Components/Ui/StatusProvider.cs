@@ -259,6 +259,16 @@ namespace Shared.Client.Logic.Components.Ui
             SetupLogic.SetProfileAsync(id);
         }
 
+        /// <summary>
+        /// The sign-in the client started on its own stops, and none starts again by itself.
+        /// </summary>
+        public void CancelAutoLogin()
+        {
+            _sessionCollectionLogic.ShouldAutoLogin = false;
+            OnAutoLoginCancelled?.Invoke();
+            SendCurrentState();
+        }
+
         public void AbortProfileSelection()
         {
             _sessionCollectionLogic.AbortProfileSelection();

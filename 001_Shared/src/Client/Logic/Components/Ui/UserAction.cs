@@ -20,6 +20,11 @@ public abstract class UserAction(string id, string message = null, string displa
     public abstract string Type { get; }
 
     /// <summary>
+    /// The prompt the user picked in its remedy group.
+    /// </summary>
+    public bool Active { get; set; }
+
+    /// <summary>
     /// Why the last answer was not accepted.
     /// </summary>
     public ErrorMessage ErrorMessage { get; set; }

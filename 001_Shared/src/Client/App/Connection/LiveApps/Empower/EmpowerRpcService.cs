@@ -474,7 +474,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
         }
         /// <summary>
         /// Throws for web connections and returns for all others. The exception is a
-        /// RemoteInvocationException, so StreamJsonRpc reports it to the caller as an error
+        /// LocalRpcException, so StreamJsonRpc reports it to the caller as an error
         /// response with code -10 and does not treat it as a local crash. Callers run this before
         /// creating any contract, so a rejected call has no side effect beyond its log line.
         /// </summary>
@@ -484,7 +484,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
                 return;
 
             Log.Warn("Web Client attempted an API that is not allowed.");
-            throw new RemoteInvocationException("Not allowed", -10);
+            throw new LocalRpcException("Not allowed") { ErrorCode = -10 };
         }
 
         /// <summary>
@@ -502,7 +502,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
 
             // Enforce JSON-RPC exception
             Log.Warn("API requires main connection");
-            throw new RemoteInvocationException("API can only be called from main connection", -10);
+            throw new LocalRpcException("API can only be called from main connection") { ErrorCode = -10 };
         }
     }
 }

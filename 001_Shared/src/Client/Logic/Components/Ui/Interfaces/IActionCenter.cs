@@ -20,6 +20,11 @@ public interface IActionCenter
 
     IUserAction GetUserActionFromId(string id);
 
+    /// <summary>
+    /// Tells whether the app shortcut the user opened could be opened.
+    /// </summary>
+    void AppShortcutLaunched(string uri, string source, bool succeeded);
+
     void RequestNewInput(ILoginAction action);
 
     void RemoveRequest(ILoginAction action, bool notify);
