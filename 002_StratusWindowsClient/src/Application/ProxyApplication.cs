@@ -16,7 +16,6 @@ using Stratus.WindowsClient.Migration;
 using Stratus.WindowsClient.Options;
 using Stratus.WindowsClient.Proxy;
 using Stratus.WindowsClient.Service;
-using Stratus.WindowsClient.Service.Pipe;
 using Stratus.WindowsClient.Service.Websocket;
 using Stratus.WindowsClient.SettingsManagement;
 using Stratus.WindowsClient.SystemInformation;
