@@ -1,0 +1,21 @@
+// Stand-in (Linux host) for the client's peers: the first argument picks the peer it plays
+// (`ui`: the UI on the client's UI connection).
+namespace StandIn;
+
+/// <summary>
+/// Picks the verb.
+/// </summary>
+internal static class Program
+{
+    private static async Task<int> Main(string[] args)
+    {
+        switch (args.FirstOrDefault())
+        {
+            case "ui":
+                return await UiVerb.Run(args[1..]);
+            default:
+                Console.Error.WriteLine("usage: StandIn <verb> [options]   verbs: ui");
+                return 1;
+        }
+    }
+}
