@@ -1,7 +1,7 @@
 namespace Stratus.WindowsClient.Resources;
 
 /// <summary>
-/// Folders where the client keeps its logs, profiles and temporary files.
+/// Folders and files where the client keeps its logs, profiles, secrets and temporary files.
 /// </summary>
 public static class ProgramPaths
 {
@@ -11,14 +11,47 @@ public static class ProgramPaths
 
     public static string GetLogsPath()
     {
-        return Path.Combine(GetLocalProfilePath(), "Logs");
+        return Path.Combine(GetLocalFolder(), "Logs");
     }
 
     /// <summary>
-    /// The profile folder of the account the process runs as (the user's, or the service account's).
+    /// The DPAPI file of the profiles of the account the process runs as.
     /// </summary>
     public static string GetLocalProfilePath()
     {
-        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ProductFolder);
+        return Path.Combine(GetLocalFolder(), "Profiles.dat");
+    }
+
+    /// <summary>
+    /// The DPAPI file of the profile configurations waiting to be created.
+    /// </summary>
+    public static string GetLocalProfileConfigurationsPath()
+    {
+        return Path.Combine(GetLocalFolder(), "ProfileConfigurations.dat");
+    }
+
+    /// <summary>
+    /// The DPAPI file of the OIDC refresh tokens.
+    /// </summary>
+    public static string GetRefreshTokensPath()
+    {
+        return Path.Combine(GetLocalFolder(), "RefreshTokens.dat");
+    }
+
+    /// <summary>
+    /// The DPAPI file of the certificates that the certificate manager of that name stores by name.
+    /// </summary>
+    public static string GetCertificatesPath(string name)
+    {
+        return Path.Combine(GetLocalFolder(), name + "Certificates.dat");
+    }
+
+    /// <summary>
+    /// The profile folder of the account the process runs as (the user's, or the service account's);
+    /// created if missing, as a missing one would give a path relative to the working folder.
+    /// </summary>
+    private static string GetLocalFolder()
+    {
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), ProductFolder);
     }
 }
