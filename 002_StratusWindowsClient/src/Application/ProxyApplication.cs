@@ -18,6 +18,7 @@ using Stratus.WindowsClient.Proxy;
 using Stratus.WindowsClient.Service;
 using Stratus.WindowsClient.Service.Websocket;
 using Stratus.WindowsClient.SettingsManagement;
+using Stratus.WindowsClient.SettingsManagement.Certificate;
 using Stratus.WindowsClient.SystemInformation;
 using Stratus.WindowsClient.SystemInformation.DeviceId;
 using Stratus.WindowsClient.SystemInformation.Script;

@@ -7,7 +7,7 @@ namespace Torlavio.Stratus.WindowsClient.Properties;
 /// version starts with UpgradeRequired set, so the settings of the earlier version are carried
 /// over (Upgrade) once.
 /// </summary>
-public sealed class Application : ApplicationSettingsBase
+internal sealed class Application : ApplicationSettingsBase
 {
     public static Application Default { get; } = (Application)Synchronized(new Application());
 

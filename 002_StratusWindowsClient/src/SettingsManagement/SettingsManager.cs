@@ -97,7 +97,7 @@ public class SettingsManager : ISettingsManager
         set => Save(() => Settings.Default.ManagedAppConfig = value);
     }
 
-    public string ScriptsPath => Path.Combine(ProgramPaths.GetLocalProfilePath(), "Scripts");
+    public string ScriptsPath => Path.Combine(Path.GetDirectoryName(ProgramPaths.GetLocalProfilePath())!, "Scripts");
 
     public bool HasPendingVersionUpdate
     {

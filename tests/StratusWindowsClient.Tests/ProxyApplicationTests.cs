@@ -1,0 +1,86 @@
+using System.Text.Json;
+using Shared.Communication.Rpc.Factory;
+using Stratus.WindowsClient;
+using Stratus.WindowsClient.SettingsManagement;
+using Stratus.WindowsClient.WindowsUtils.Registry;
+using StreamJsonRpc;
+
+namespace StratusWindowsClient.Tests;
+
+/// <summary>
+/// The `client` verb through Program.Main, with a UI over its pipe.
+/// </summary>
+public class ProxyApplicationTests
+{
+    static ProxyApplicationTests()
+    {
+        RegistryManager.WriteRegValue(new RegistryQuery("HKLM", "Software\\EvsaTix\\Lite", "deviceId"), Guid.NewGuid().ToString());
+    }
+
+    private sealed class RunningClient : IDisposable
+    {
+        private readonly Task<int> _main;
+
+        public RunningClient()
+        {
+            var name = Guid.NewGuid().ToString("N");
+            _main = Task.Run(() => Program.Main(["client", "-u", name]));
+            Rpc = JsonRpcFactory.CreateJsonRpc(new Stratus.WindowsClient.WindowsUtils.Pipe.PipeClientFactory($"evsatix.ui.{name}", 10000).Create(), "ui", this);
+            Rpc.StartListening();
+        }
+
+        public JsonRpc Rpc { get; }
+
+        public TaskCompletionSource<JsonElement> State { get; } = new();
+
+        // ReSharper disable once InconsistentNaming, UnusedMember.Local
+        public void currentState(JsonElement state) => State.TrySetResult(state.Clone());
+
+        /// <summary>
+        /// Quits through the UI and returns the exit code.
+        /// </summary>
+        public int Quit()
+        {
+            Rpc.NotifyAsync("quit").Wait();
+            return _main.Wait(TimeSpan.FromSeconds(20)) ? _main.Result : throw new TimeoutException("The client did not quit.");
+        }
+
+        public void Dispose() => Rpc.Dispose();
+    }
+
+    [Fact]
+    public void TheClientServesTheUiUntilItQuits()
+    {
+        using var client = new RunningClient();
+
+        client.Rpc.InvokeAsync("ready", false).Wait();
+
+        Assert.True(client.State.Task.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal(0, client.State.Task.Result.GetProperty("profiles").GetArrayLength());
+        Assert.Equal(0, client.Quit());
+    }
+
+    [Fact]
+    public void ASecondClientIsRefused()
+    {
+        using var client = new RunningClient();
+        client.Rpc.InvokeAsync("ready", false).Wait();
+
+        Assert.Equal(-1, Program.Main(["client", "-u", "second"]));
+        client.Quit();
+    }
+
+    [Fact]
+    public void ASettingOfTheUiIsKept()
+    {
+        using (var client = new RunningClient())
+        {
+            client.Rpc.InvokeAsync("setAutoStart", true).Wait();
+            client.Quit();
+        }
+
+        Torlavio.Stratus.WindowsClient.Properties.Application.Default.Reload();
+        Assert.True(new SettingsManager().AutoStart);
+        Assert.NotNull(RegistryManager.ReadRegValue(new RegistryQuery("HKCU", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", "EvsaTix")));
+    }
+}
