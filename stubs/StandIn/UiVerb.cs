@@ -11,11 +11,11 @@ namespace StandIn;
 
 /// <summary>
 /// StandIn ui [--name &lt;name&gt; | --pipe &lt;pipe&gt; | --websocket &lt;port&gt;] [--wait &lt;notification&gt;]
-/// [--seconds &lt;n&gt;] &lt;method&gt; [&lt;arg&gt; ...]
+/// [--seconds &lt;n&gt;] &lt;method&gt; [&lt;arg&gt; ...] [--then &lt;method&gt; [&lt;arg&gt; ...] ...]
 /// </summary>
 internal static class UiVerb
 {
-    private const string Usage = "usage: StandIn ui [--name <name> | --pipe <pipe> | --websocket <port>] [--wait <notification>] [--seconds <n>] <method> [<arg> ...]";
+    private const string Usage = "usage: StandIn ui [--name <name> | --pipe <pipe> | --websocket <port>] [--wait <notification>] [--seconds <n>] <method> [<arg> ...] [--then <method> [<arg> ...] ...]";
 
     public static async Task<int> Run(string[] args)
     {
@@ -43,13 +43,14 @@ internal static class UiVerb
             return 1;
         }
 
-        var parameters = new JsonArray();
-        foreach (var arg in args[(i + 1)..])
+        // Several calls go over the one connection, separated by --then (the client quits when its UI goes).
+        var calls = new List<JsonObject>();
+        foreach (var call in string.Join('\0', args[i..]).Split("\0--then\0"))
         {
-            parameters.Add(ParseArg(arg));
+            var parts = call.Split('\0');
+            var parameters = new JsonArray(parts[1..].Select(ParseArg).ToArray());
+            calls.Add(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = calls.Count + 1, ["method"] = parts[0], ["params"] = parameters });
         }
-
-        var request = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = args[i], ["params"] = parameters };
 
         var connection = port is { } p ? await WebSocketConnection.Connect(p) : await PipeConnection.Connect(pipe);
         if (connection == null)
@@ -58,13 +59,14 @@ internal static class UiVerb
             return 1;
         }
 
-        await connection.Send(request.ToJsonString());
+        await connection.Send(calls[0].ToJsonString());
 
+        var answered = 0;
         int? exitCode = null;
         var waited = false;
         DateTime? deadline = null;
         var read = connection.Receive();
-        while (exitCode == null || !waited)
+        while (answered < calls.Count || !waited)
         {
             if (deadline is { } end)
             {
@@ -103,7 +105,13 @@ internal static class UiVerb
                 else
                 {
                     Console.WriteLine("result: " + (root.TryGetProperty("result", out var result) ? result.GetRawText() : "null"));
-                    exitCode = 0;
+                    exitCode ??= 0;
+                }
+
+                if (++answered < calls.Count)
+                {
+                    await connection.Send(calls[answered].ToJsonString());
+                    continue;
                 }
 
                 deadline = DateTime.UtcNow.AddSeconds(seconds);
