@@ -1,5 +1,5 @@
 // Stand-in (Linux host) for the client's peers: the first argument picks the peer it plays
-// (`ui`: the UI on the client's UI connection).
+// (`controller`: the Controller over HTTPS; `ui`: the UI on the client's UI connection).
 namespace StandIn;
 
 /// <summary>
@@ -11,10 +11,12 @@ internal static class Program
     {
         switch (args.FirstOrDefault())
         {
+            case "controller":
+                return await ControllerVerb.Run(args[1..]);
             case "ui":
                 return await UiVerb.Run(args[1..]);
             default:
-                Console.Error.WriteLine("usage: StandIn <verb> [options]   verbs: ui");
+                Console.Error.WriteLine("usage: StandIn <verb> [options]   verbs: controller, ui");
                 return 1;
         }
     }

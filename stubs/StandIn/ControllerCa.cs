@@ -1,0 +1,184 @@
+// Stand-in (Linux host) for the Controller's certificate authority and its configuration: the CA
+// the Controller stand-in creates on first start (ca.crt and ca.key, PEM, in its folder), the
+// certificates it issues (its own HTTPS certificate, the VPN client certificates) and the tokens it
+// signs (RS256 with the CA key); and the JSON file of users, identity providers and sites.
+using System.Buffers.Text;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace StandIn;
+
+/// <summary>
+/// The CA of the Controller stand-in, kept as ca.crt and ca.key (PEM) in its folder.
+/// </summary>
+public sealed class ControllerCa : IDisposable
+{
+    private static readonly JsonSerializerOptions PayloadJson = new(JsonSerializerDefaults.Web)
+    {
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
+    };
+
+    private ControllerCa(X509Certificate2 certificate)
+    {
+        Certificate = certificate;
+    }
+
+    /// <summary>
+    /// The CA certificate with its private key.
+    /// </summary>
+    public X509Certificate2 Certificate { get; }
+
+    /// <summary>
+    /// The certificate as E1 sends it: base64 DER.
+    /// </summary>
+    public string Base64Der => Convert.ToBase64String(Certificate.RawData);
+
+    /// <summary>
+    /// SHA-256 of the DER bytes, lower-case hex: the ca= of the profile link.
+    /// </summary>
+    public string Fingerprint => Convert.ToHexStringLower(SHA256.HashData(Certificate.RawData));
+
+    public static ControllerCa LoadOrCreate(string folder)
+    {
+        Directory.CreateDirectory(folder);
+        var certificatePath = Path.Combine(folder, "ca.crt");
+        var keyPath = Path.Combine(folder, "ca.key");
+        if (!File.Exists(certificatePath) || !File.Exists(keyPath))
+        {
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=StandIn Controller CA", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign | X509KeyUsageFlags.DigitalSignature, true));
+            request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
+            using var ca = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10));
+            File.WriteAllText(keyPath, key.ExportPkcs8PrivateKeyPem());
+            File.WriteAllText(certificatePath, ca.ExportCertificatePem());
+        }
+
+        return new ControllerCa(X509Certificate2.CreateFromPemFile(certificatePath, keyPath));
+    }
+
+    /// <summary>
+    /// The HTTPS certificate for 127.0.0.1 and localhost, with its private key.
+    /// </summary>
+    public X509Certificate2 IssueServerCertificate()
+    {
+        var key = RSA.Create(2048);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(System.Net.IPAddress.Loopback);
+        names.AddDnsName("localhost");
+        using var certificate = Issue("CN=127.0.0.1", key, "1.3.6.1.5.5.7.3.1", names.Build());
+        return certificate.CopyWithPrivateKey(key);
+    }
+
+    /// <summary>
+    /// A VPN client certificate for the given public key.
+    /// </summary>
+    public X509Certificate2 IssueClientCertificate(string subject, RSA publicKey) => Issue(subject, publicKey, "1.3.6.1.5.5.7.3.2", null);
+
+    /// <summary>
+    /// header.payload.signature, each base64url; the payload is the object as camelCase JSON, the
+    /// signature RS256 (RSA PKCS#1 v1.5, SHA-256) with the CA key over "header.payload".
+    /// </summary>
+    public string CreateToken(object payload)
+    {
+        var signed = Base64Url.EncodeToString("{\"alg\":\"RS256\",\"typ\":\"JWT\"}"u8) + "."
+                     + Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(payload, PayloadJson));
+        using var key = Certificate.GetRSAPrivateKey()!;
+        return signed + "." + Base64Url.EncodeToString(key.SignData(Encoding.ASCII.GetBytes(signed), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+    }
+
+    private X509Certificate2 Issue(string subject, RSA key, string usage, X509Extension alternativeNames)
+    {
+        var request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
+        request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true));
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid(usage)], false));
+        request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
+        request.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromCertificate(Certificate, true, false));
+        if (alternativeNames != null)
+        {
+            request.CertificateExtensions.Add(alternativeNames);
+        }
+
+        var notAfter = DateTimeOffset.UtcNow.AddYears(1);
+        return request.Create(Certificate, DateTimeOffset.UtcNow.AddDays(-1), notAfter < Certificate.NotAfter ? notAfter : Certificate.NotAfter, RandomNumberGenerator.GetBytes(16));
+    }
+
+    public void Dispose()
+    {
+        Certificate.Dispose();
+    }
+}
+
+/// <summary>
+/// The Controller stand-in's JSON file (camelCase): the profile name of the link, the users with
+/// their entitlements, the identity providers (the first one goes into the link) and the sites.
+/// </summary>
+public sealed class ControllerConfig
+{
+    public string ProfileName { get; set; }
+    public List<ControllerUser> Users { get; set; } = [];
+    public List<ControllerIdentityProvider> IdentityProviders { get; set; } = [];
+    public List<ControllerSite> Sites { get; set; } = [];
+}
+
+public sealed class ControllerUser
+{
+    public string Name { get; set; }
+    public string Password { get; set; }
+    public List<ControllerEntitlement> Entitlements { get; set; } = [];
+}
+
+/// <summary>
+/// One entitlement of a user on the site named by Site.
+/// </summary>
+public sealed class ControllerEntitlement
+{
+    public string Name { get; set; }
+    public string Site { get; set; }
+    public List<ControllerAppShortcut> AppShortcuts { get; set; } = [];
+}
+
+public sealed class ControllerAppShortcut
+{
+    public string Id { get; set; }
+    public string Name { get; set; }
+    public string Url { get; set; }
+}
+
+public sealed class ControllerIdentityProvider
+{
+    public string Name { get; set; }
+    public string Type { get; set; } = "Credentials";
+    public Guid Id { get; set; }
+}
+
+/// <summary>
+/// A site as its entitlement tokens describe it; AllocatedIpv4 is the address the tokens give the
+/// client there.
+/// </summary>
+public sealed class ControllerSite
+{
+    public string Id { get; set; }
+    public string Name { get; set; }
+    public string ShortName { get; set; }
+    public List<string> Routes { get; set; } = [];
+    public string AllocatedIpv4 { get; set; }
+    public int ApiVersion { get; set; } = 1;
+    public List<ControllerGateway> Gateways { get; set; } = [];
+}
+
+/// <summary>
+/// A gateway of a site: Host is "address:port".
+/// </summary>
+public sealed class ControllerGateway
+{
+    public string Name { get; set; }
+    public string Host { get; set; }
+    public string VpnProtocol { get; set; } = "Tls";
+    public int Weight { get; set; } = 1;
+}

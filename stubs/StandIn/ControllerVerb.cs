@@ -1,0 +1,282 @@
+// Stand-in (Linux host) for the Controller of the network: HTTPS on 127.0.0.1 with a certificate from
+// its own CA, and the endpoints the client uses to fetch and pin the CA, look up an identity provider,
+// sign in with a password, refresh the claims token, get a VPN client certificate and get the
+// entitlement tokens of its sites. Users, identity providers and sites come from a JSON file
+// (controller.json beside the program unless --config names another).
+using System.Collections.Concurrent;
+using System.Net;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.Extensions.Logging;
+
+namespace StandIn;
+
+/// <summary>
+/// StandIn controller [--port &lt;port&gt;] --folder &lt;dir&gt; [--config &lt;file&gt;]: prints the profile
+/// link and the Controller URL, then serves until Ctrl-C or SIGTERM.
+/// </summary>
+internal static class ControllerVerb
+{
+    private const string Usage = "usage: StandIn controller [--port <port>] --folder <dir> [--config <file>]";
+
+    public static async Task<int> Run(string[] args)
+    {
+        var port = 0;
+        string folder = null;
+        string config = null;
+        for (var i = 0; i < args.Length; i += 2)
+        {
+            switch (i + 1 < args.Length ? args[i] : null)
+            {
+                case "--port": port = int.Parse(args[i + 1]); break;
+                case "--folder": folder = args[i + 1]; break;
+                case "--config": config = args[i + 1]; break;
+                default: Console.Error.WriteLine(Usage); return 1;
+            }
+        }
+
+        if (folder == null)
+        {
+            Console.Error.WriteLine(Usage);
+            return 1;
+        }
+
+        await using var controller = await ControllerStandIn.StartAsync(port, folder, config);
+        Console.WriteLine("profile link: " + controller.ProfileLink);
+        Console.WriteLine("controller: " + controller.ControllerUrl);
+        var stop = new TaskCompletionSource();
+        Console.CancelKeyPress += (_, e) =>
+        {
+            e.Cancel = true;
+            stop.TrySetResult();
+        };
+        using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+        {
+            context.Cancel = true;
+            stop.TrySetResult();
+        });
+        await stop.Task;
+        return 0;
+    }
+}
+
+/// <summary>
+/// The Controller stand-in, started in-process by the verb or by tests. Claims tokens it issued are
+/// kept in memory; a restart forgets them.
+/// </summary>
+public sealed class ControllerStandIn : IAsyncDisposable
+{
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(1);
+
+    private readonly ControllerConfig _config;
+    private readonly ConcurrentDictionary<string, IssuedClaims> _claimsTokens = new();
+    private WebApplication _app;
+
+    private ControllerStandIn(ControllerConfig config, ControllerCa ca)
+    {
+        _config = config;
+        Ca = ca;
+    }
+
+    /// <summary>
+    /// controller.json beside the program.
+    /// </summary>
+    public static string DefaultConfigPath => Path.Combine(AppContext.BaseDirectory, "controller.json");
+
+    public ControllerCa Ca { get; }
+    public int Port { get; private set; }
+    public string CaFingerprint => Ca.Fingerprint;
+    public string ControllerUrl => $"https://127.0.0.1:{Port}/";
+
+    /// <summary>
+    /// The link a user adds the profile with, for the first identity provider of the file.
+    /// </summary>
+    public string ProfileLink => ControllerUrl + "?ca=" + CaFingerprint + "&idp=" + Uri.EscapeDataString(_config.IdentityProviders[0].Name)
+                                 + (string.IsNullOrEmpty(_config.ProfileName) ? "" : "&name=" + Uri.EscapeDataString(_config.ProfileName));
+
+    /// <summary>
+    /// Port 0 picks a free port; the CA is created in folder unless it is there already.
+    /// </summary>
+    public static async Task<ControllerStandIn> StartAsync(int port, string folder, string configPath = null)
+    {
+        var config = JsonSerializer.Deserialize<ControllerConfig>(await File.ReadAllTextAsync(configPath ?? DefaultConfigPath), Json);
+        var controller = new ControllerStandIn(config, ControllerCa.LoadOrCreate(folder));
+        await controller.Start(port);
+        return controller;
+    }
+
+    private async Task Start(int port)
+    {
+        var serverCertificate = Ca.IssueServerCertificate();
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen =>
+        {
+            listen.Protocols = HttpProtocols.Http1;
+            listen.UseHttps(https =>
+            {
+                https.ServerCertificate = serverCertificate;
+                https.ServerCertificateChain = [Ca.Certificate];
+            });
+        }));
+        _app = builder.Build();
+        _app.Use(async (context, next) =>
+        {
+            await next(context);
+            Console.WriteLine($"{context.Request.Method} {context.Request.Path}{context.Request.QueryString} -> {context.Response.StatusCode}");
+        });
+        MapEndpoints(_app);
+        await _app.StartAsync();
+        Port = new Uri(_app.Urls.First()).Port;
+    }
+
+    private void MapEndpoints(WebApplication app)
+    {
+        // E1, E2: the CA (base64 DER); there is never a next CA.
+        app.MapGet("/certificate-authority/ca/", () => Results.Json(new { certificate = Ca.Base64Der }));
+        app.MapGet("/certificate-authority/ca/next", (HttpRequest request) => Claims(request) == null ? Results.Unauthorized() : Results.NotFound());
+
+        // E4, E5: an identity provider by name or id.
+        app.MapGet("/identity-providers/by-id/{id}", (string id) => Provider(_config.IdentityProviders.Find(p => p.Id.ToString().Equals(id, StringComparison.OrdinalIgnoreCase))));
+        app.MapGet("/identity-providers/{name}", (string name) => Provider(_config.IdentityProviders.Find(p => p.Name == name)));
+
+        // E6, E7: sign-in with a password, and a new claims token for the same user.
+        app.MapPost("/authentication/", (LoginRequest login) =>
+        {
+            var provider = _config.IdentityProviders.Find(p => p.Name == login.ProviderName);
+            var user = _config.Users.Find(u => u.Name == login.Username);
+            return provider == null || user == null || user.Password != login.Password
+                ? Results.Unauthorized()
+                : Results.Json(new { claimsToken = IssueClaimsToken(user.Name, $"CN={user.Name},OU={provider.Name}") });
+        });
+        app.MapGet("/authentication/refresh-token", (HttpRequest request) => Claims(request) is { } claims
+            ? Results.Json(new { claimsToken = IssueClaimsToken(claims.Username, claims.DistinguishedName) })
+            : Results.Unauthorized());
+
+        // E3: a VPN client certificate (PEM) for the public key (PEM SubjectPublicKeyInfo, or base64 DER).
+        app.MapPost("/certificate-authority/csr/client/", (HttpRequest request, PublicKeyRequest body) =>
+        {
+            if (Claims(request) is not { } claims)
+            {
+                return Results.Unauthorized();
+            }
+
+            using var key = RSA.Create();
+            try
+            {
+                if (body.PublicKey.Contains("-----BEGIN"))
+                {
+                    key.ImportFromPem(body.PublicKey);
+                }
+                else
+                {
+                    key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(body.PublicKey), out _);
+                }
+            }
+            catch (Exception e) when (e is ArgumentException or FormatException or CryptographicException or NullReferenceException)
+            {
+                return Results.BadRequest();
+            }
+
+            using var certificate = Ca.IssueClientCertificate(claims.DistinguishedName, key);
+            return Results.Json(new { certificate = certificate.ExportCertificatePem() });
+        });
+
+        // E14: one entitlement token per site the user has entitlements on.
+        app.MapGet("/authorization/", (HttpRequest request) => Claims(request) is { } claims
+            ? Results.Json(new { entitlementTokens = EntitlementTokens(claims.Username) })
+            : Results.Unauthorized());
+    }
+
+    private static IResult Provider(ControllerIdentityProvider provider) => provider == null
+        ? Results.NotFound()
+        : Results.Json(new { id = provider.Id, name = provider.Name, displayName = provider.Name, type = provider.Type });
+
+    private string IssueClaimsToken(string username, string distinguishedName)
+    {
+        var expirationTime = DateTime.UtcNow.Add(TokenLifetime);
+        var token = Ca.CreateToken(new { tokenId = Guid.NewGuid().ToString(), username, distinguishedName, expirationTime });
+        _claimsTokens[token] = new IssuedClaims(username, distinguishedName, expirationTime);
+        return token;
+    }
+
+    private List<string> EntitlementTokens(string username)
+    {
+        var expirationTime = DateTime.UtcNow.Add(TokenLifetime);
+        var entitlements = _config.Users.Find(u => u.Name == username)?.Entitlements ?? [];
+        return _config.Sites
+            .Select(site => (Site: site, Entitlements: entitlements.Where(e => e.Site == site.Name).ToList()))
+            .Where(s => s.Entitlements.Count > 0)
+            .Select(s => Ca.CreateToken(new
+            {
+                tokenInfo = new { tokenId = Guid.NewGuid().ToString(), allocatedIpv4 = s.Site.AllocatedIpv4, expirationTime },
+                siteInfo = new { s.Site.Id, s.Site.Name, s.Site.ShortName, s.Site.Routes, s.Site.Gateways, s.Site.ApiVersion },
+                siteEntitlements = new
+                {
+                    siteName = s.Site.Name,
+                    entitlements = s.Entitlements.Select(e => new
+                    {
+                        e.Name,
+                        appShortcuts = e.AppShortcuts.Select(a => new { a.Id, a.Name, a.Url, siteName = s.Site.Name })
+                    })
+                }
+            }))
+            .ToList();
+    }
+
+    /// <summary>
+    /// The claims of "Authorization: Bearer &lt;base64 of {"claimsToken": ...}&gt;" when this stand-in
+    /// issued the token and it has not expired; else null.
+    /// </summary>
+    private IssuedClaims Claims(HttpRequest request)
+    {
+        var header = request.Headers.Authorization.ToString();
+        if (!header.StartsWith("Bearer ", StringComparison.Ordinal))
+        {
+            return null;
+        }
+
+        try
+        {
+            var contract = JsonSerializer.Deserialize<AuthTokenRequest>(Convert.FromBase64String(header[7..]), Json);
+            return contract?.ClaimsToken != null && _claimsTokens.TryGetValue(contract.ClaimsToken, out var claims) && claims.ExpirationTime > DateTime.UtcNow
+                ? claims
+                : null;
+        }
+        catch (Exception e) when (e is FormatException or JsonException)
+        {
+            return null;
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (_app != null)
+        {
+            await _app.StopAsync();
+            await _app.DisposeAsync();
+        }
+
+        Ca.Dispose();
+    }
+
+    private sealed record IssuedClaims(string Username, string DistinguishedName, DateTime ExpirationTime);
+
+    /// <summary>
+    /// The fields of the client's LoginContract that a password sign-in needs.
+    /// </summary>
+    public sealed record LoginRequest(string ProviderName, string Username, string Password);
+
+    public sealed record PublicKeyRequest(string PublicKey);
+
+    /// <summary>
+    /// The JSON in the Bearer header (the client's AuthTokenContract).
+    /// </summary>
+    public sealed record AuthTokenRequest(string ClaimsToken, string UntrustedClaimsToken);
+}
