@@ -11,11 +11,11 @@ namespace StandIn;
 
 /// <summary>
 /// StandIn ui [--name &lt;name&gt; | --pipe &lt;pipe&gt; | --websocket &lt;port&gt;] [--wait &lt;notification&gt;]
-/// [--seconds &lt;n&gt;] &lt;method&gt; [&lt;arg&gt; ...] [--then &lt;method&gt; [&lt;arg&gt; ...] ...]
+/// [--seconds &lt;n&gt;] &lt;method&gt; [&lt;arg&gt; ...] [--then [--after &lt;text&gt;] &lt;method&gt; [&lt;arg&gt; ...] ...]
 /// </summary>
 internal static class UiVerb
 {
-    private const string Usage = "usage: StandIn ui [--name <name> | --pipe <pipe> | --websocket <port>] [--wait <notification>] [--seconds <n>] <method> [<arg> ...] [--then <method> [<arg> ...] ...]";
+    private const string Usage = "usage: StandIn ui [--name <name> | --pipe <pipe> | --websocket <port>] [--wait <notification>] [--seconds <n>] <method> [<arg> ...] [--then [--after <text>] <method> [<arg> ...] ...]";
 
     public static async Task<int> Run(string[] args)
     {
@@ -44,10 +44,14 @@ internal static class UiVerb
         }
 
         // Several calls go over the one connection, separated by --then (the client quits when its UI goes).
+        // "--then --after <text> <method> …" sends the call once a notification holding the text came.
         var calls = new List<JsonObject>();
+        var afters = new List<string>();
         foreach (var call in string.Join('\0', args[i..]).Split("\0--then\0"))
         {
             var parts = call.Split('\0');
+            afters.Add(parts[0] == "--after" ? parts[1] : null);
+            parts = parts[0] == "--after" ? parts[2..] : parts;
             var parameters = new JsonArray(parts[1..].Select(ParseArg).ToArray());
             calls.Add(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = calls.Count + 1, ["method"] = parts[0], ["params"] = parameters });
         }
@@ -62,6 +66,8 @@ internal static class UiVerb
         await connection.Send(calls[0].ToJsonString());
 
         var answered = 0;
+        var heard = new StringBuilder();
+        string pendingAfter = null;
         int? exitCode = null;
         var waited = false;
         DateTime? deadline = null;
@@ -110,7 +116,13 @@ internal static class UiVerb
 
                 if (++answered < calls.Count)
                 {
-                    await connection.Send(calls[answered].ToJsonString());
+                    pendingAfter = afters[answered];
+                    if (pendingAfter == null || heard.ToString().Contains(pendingAfter))
+                    {
+                        (pendingAfter, heard) = (null, new StringBuilder());
+                        await connection.Send(calls[answered].ToJsonString());
+                    }
+
                     continue;
                 }
 
@@ -126,6 +138,12 @@ internal static class UiVerb
             {
                 Console.WriteLine($"{method}: {paramsText}");
                 waited |= method == wait;
+                heard.Append(paramsText);
+                if (pendingAfter != null && paramsText.Contains(pendingAfter))
+                {
+                    (pendingAfter, heard) = (null, new StringBuilder());
+                    await connection.Send(calls[answered].ToJsonString());
+                }
             }
         }
 

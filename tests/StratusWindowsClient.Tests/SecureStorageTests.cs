@@ -4,6 +4,7 @@ using Stratus.WindowsClient.SettingsManagement.Certificate;
 
 namespace StratusWindowsClient.Tests;
 
+[Collection(nameof(SecureStorage))]
 public class SecureStorageTests
 {
     /// <summary>

@@ -12,6 +12,8 @@ internal static class StandInSetup
     internal static void Initialize()
     {
         var folder = Path.Combine(Path.GetTempPath(), "stratus-tests-" + Guid.NewGuid().ToString("N"));
+        // Created now: .NET takes a LocalApplicationData folder that does not exist as none.
+        Directory.CreateDirectory(folder);
         Environment.SetEnvironmentVariable("WINDOWS_STANDIN_DIR", folder);
         // Logs and profiles (LocalApplicationData) go there too.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);

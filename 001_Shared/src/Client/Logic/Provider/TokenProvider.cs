@@ -49,8 +49,12 @@ public class TokenProvider : ITokenProvider
         set
         {
             _authorizationData = value;
-            EntitlementTokensValidity = TokenValidity.Valid;
-            OnEntitlementTokensUpdated?.Invoke(value);
+            // Clearing the tokens (before a new sign-in) is no update.
+            if (value != null)
+            {
+                EntitlementTokensValidity = TokenValidity.Valid;
+                OnEntitlementTokensUpdated?.Invoke(value);
+            }
         }
     }
 

@@ -829,6 +829,11 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
         Log.Info($"NewLogicState '{newState}', prev '{_internalState}' ({Profile.ToLogString()})");
 
+        var changed = _internalState.ConnectionStatus != newState.ConnectionStatus;
         _internalState = newState;
+        if (changed)
+        {
+            HandleConnectionStatusChanged();
+        }
     }
 }
