@@ -49,6 +49,8 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication,
 
     public bool OutOfSync { get; private set; }
 
+    private Task _deployment = Task.CompletedTask;
+
     public void Connect()
     {
         _device.Connect();
@@ -76,13 +78,25 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication,
     }
 
     /// <summary>
-    /// The device itself skips a configuration it has deployed already.
+    /// The device itself skips a configuration it has deployed already. It waits until a site's
+    /// tunnel is registered, so deployments run one after the other beside the logic: a gateway
+    /// that cannot be reached holds up no sign-out.
     /// </summary>
     public void SynchronizeSiteConfig(SiteConfig siteConfig)
     {
         OutOfSync = true;
-        _device.Deploy(siteConfig.ToJson(), siteConfig.ClientCertificate, siteConfig.CaCertificate);
-        OutOfSync = false;
+        _deployment = _deployment.ContinueWith(_ =>
+        {
+            try
+            {
+                _device.Deploy(siteConfig.ToJson(), siteConfig.ClientCertificate, siteConfig.CaCertificate);
+                OutOfSync = false;
+            }
+            catch (Exception e)
+            {
+                Log.Error($"Deploying the sites failed: {e.Message}");
+            }
+        }, TaskScheduler.Default);
     }
 
     /// <summary>
