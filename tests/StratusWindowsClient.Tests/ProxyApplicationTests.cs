@@ -25,7 +25,7 @@ public class ProxyApplicationTests
         {
             var name = Guid.NewGuid().ToString("N");
             _main = Task.Run(() => Program.Main(["client", "-u", name]));
-            Rpc = JsonRpcFactory.CreateJsonRpc(new Stratus.WindowsClient.WindowsUtils.Pipe.PipeClientFactory($"evsatix.ui.{name}", 10000).Create(), "ui", this);
+            Rpc = JsonRpcFactory.CreateJsonRpc(new Stratus.WindowsClient.WindowsUtils.Pipe.PipeClientFactory($"evsatix.ui.{name}", 10).Create(), "ui", this);
             Rpc.StartListening();
         }
 

@@ -59,7 +59,7 @@ public sealed class UiConnectionTests : IDisposable
     private (JsonRpc rpc, Ui ui) Connect(string pipeSuffix = "")
     {
         var ui = new Ui();
-        var rpc = JsonRpcFactory.CreateJsonRpc(new PipeClientFactory(_pipeName + pipeSuffix, 5000).Create(), "ui", ui);
+        var rpc = JsonRpcFactory.CreateJsonRpc(new PipeClientFactory(_pipeName + pipeSuffix, 5).Create(), "ui", ui);
         rpc.StartListening();
         rpc.InvokeAsync("ready", false).Wait();
         return (rpc, ui);
