@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 
 namespace StandIn;
@@ -89,6 +90,31 @@ public sealed class ControllerCa : IDisposable
                      + Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(payload, PayloadJson));
         using var key = Certificate.GetRSAPrivateKey()!;
         return signed + "." + Base64Url.EncodeToString(key.SignData(Encoding.ASCII.GetBytes(signed), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+    }
+
+    /// <summary>
+    /// The payload of a token that this CA signed (RS256 over "header.payload"), or null when the
+    /// token is malformed or its signature does not verify.
+    /// </summary>
+    public JsonObject ReadVerifiedToken(string token)
+    {
+        var parts = token?.Split('.');
+        if (parts is not { Length: 3 })
+        {
+            return null;
+        }
+
+        try
+        {
+            using var key = Certificate.GetRSAPublicKey()!;
+            return key.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), Base64Url.DecodeFromChars(parts[2]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                ? JsonNode.Parse(Base64Url.DecodeFromChars(parts[1])) as JsonObject
+                : null;
+        }
+        catch (Exception e) when (e is FormatException or JsonException or CryptographicException)
+        {
+            return null;
+        }
     }
 
     private X509Certificate2 Issue(string subject, RSA key, string usage, X509Extension alternativeNames)

@@ -2,7 +2,8 @@
 // its own CA, and the endpoints the client uses to fetch and pin the CA, look up an identity provider,
 // sign in with a password, refresh the claims token, get a VPN client certificate and get the
 // entitlement tokens of its sites. Users, identity providers and sites come from a JSON file
-// (controller.json beside the program unless --config names another).
+// (controller.json beside the program unless --config names another). The verb also starts the
+// Gateway stand-in (GatewayVerb.cs) on the port of the file's first gateway unless --gateway says otherwise.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Runtime.InteropServices;
@@ -17,18 +18,20 @@ using Microsoft.Extensions.Logging;
 namespace StandIn;
 
 /// <summary>
-/// StandIn controller [--port &lt;port&gt;] --folder &lt;dir&gt; [--config &lt;file&gt;]: prints the profile
-/// link and the Controller URL, then serves until Ctrl-C or SIGTERM.
+/// StandIn controller [--port &lt;port&gt;] --folder &lt;dir&gt; [--config &lt;file&gt;] [--gateway &lt;port&gt;]:
+/// prints the profile link, the Controller URL and the gateway address, then serves until Ctrl-C or
+/// SIGTERM. The gateway port defaults to the port of the file's first gateway host; 0: no gateway.
 /// </summary>
 internal static class ControllerVerb
 {
-    private const string Usage = "usage: StandIn controller [--port <port>] --folder <dir> [--config <file>]";
+    private const string Usage = "usage: StandIn controller [--port <port>] --folder <dir> [--config <file>] [--gateway <port>]";
 
     public static async Task<int> Run(string[] args)
     {
         var port = 0;
         string folder = null;
         string config = null;
+        int? gatewayPort = null;
         for (var i = 0; i < args.Length; i += 2)
         {
             switch (i + 1 < args.Length ? args[i] : null)
@@ -36,6 +39,7 @@ internal static class ControllerVerb
                 case "--port": port = int.Parse(args[i + 1]); break;
                 case "--folder": folder = args[i + 1]; break;
                 case "--config": config = args[i + 1]; break;
+                case "--gateway": gatewayPort = int.Parse(args[i + 1]); break;
                 default: Console.Error.WriteLine(Usage); return 1;
             }
         }
@@ -49,6 +53,13 @@ internal static class ControllerVerb
         await using var controller = await ControllerStandIn.StartAsync(port, folder, config);
         Console.WriteLine("profile link: " + controller.ProfileLink);
         Console.WriteLine("controller: " + controller.ControllerUrl);
+        gatewayPort ??= controller.ConfiguredGatewayPort;
+        await using var gateway = gatewayPort is > 0 ? await GatewayStandIn.StartAsync(controller.Ca, gatewayPort.Value) : null;
+        if (gateway != null)
+        {
+            Console.WriteLine($"gateway: 127.0.0.1:{gateway.Port}");
+        }
+
         var stop = new TaskCompletionSource();
         Console.CancelKeyPress += (_, e) =>
         {
@@ -93,6 +104,12 @@ public sealed class ControllerStandIn : IAsyncDisposable
     public int Port { get; private set; }
     public string CaFingerprint => Ca.Fingerprint;
     public string ControllerUrl => $"https://127.0.0.1:{Port}/";
+
+    /// <summary>
+    /// The port of the first gateway host ("address:port") of the file's sites; 0 when there is none.
+    /// </summary>
+    public int ConfiguredGatewayPort => _config.Sites.SelectMany(s => s.Gateways).Select(g => g.Host).FirstOrDefault() is { } host
+                                        && int.TryParse(host[(host.LastIndexOf(':') + 1)..], out var port) ? port : 0;
 
     /// <summary>
     /// The link a user adds the profile with, for the first identity provider of the file.

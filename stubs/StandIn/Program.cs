@@ -1,5 +1,5 @@
 // Stand-in (Linux host) for the client's peers: the first argument picks the peer it plays
-// (`controller`: the Controller over HTTPS; `ui`: the UI on the client's UI connection).
+// (`controller`: the Controller over HTTPS, with the Gateway; `ui`: the UI on the client's UI connection).
 namespace StandIn;
 
 /// <summary>

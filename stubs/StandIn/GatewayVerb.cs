@@ -1,0 +1,273 @@
+// Stand-in (Linux host) for the Gateway of a site: TLS on 127.0.0.1 with a certificate from the
+// Controller stand-in's CA, speaking the tunnel framing of control packets (READY, PING, JSONRPC)
+// so the client's tunnel to the site comes Up and its login/update-tokens calls are answered.
+using System.Buffers.Binary;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace StandIn;
+
+/// <summary>
+/// The Gateway stand-in, started with the controller verb or by tests. Per connection it sends
+/// READY after the handshake and PING every 10 s, and answers the JSON-RPC requests login (with a
+/// claims token signed by the CA and not expired), update-tokens and unreachable-sites with true.
+/// It never fragments and never compresses; IP packets from the client are skipped.
+/// </summary>
+public sealed class GatewayStandIn : IAsyncDisposable
+{
+    private const byte Control = 0xFA;
+    private const byte Ready = 0;
+    private const byte Ping = 2;
+    private const byte JsonRpc = 7;
+    private const int ClaimsTokenInvalid = 3;
+    private const int ClaimsTokenExpired = 5;
+    private const int MethodNotFound = -32601;
+    private static readonly TimeSpan PingInterval = TimeSpan.FromSeconds(10);
+
+    private readonly ControllerCa _ca;
+    private readonly SslStreamCertificateContext _certificate;
+    private readonly TcpListener _listener;
+    private readonly CancellationTokenSource _stop = new();
+    private Task _accepting;
+
+    private GatewayStandIn(ControllerCa ca, int port)
+    {
+        _ca = ca;
+        _certificate = SslStreamCertificateContext.Create(ca.IssueServerCertificate(), [ca.Certificate], offline: true);
+        _listener = new TcpListener(IPAddress.Loopback, port);
+    }
+
+    public int Port { get; private set; }
+
+    /// <summary>
+    /// Listens on 127.0.0.1:port (0: any free port).
+    /// </summary>
+    public static Task<GatewayStandIn> StartAsync(ControllerCa ca, int port)
+    {
+        var gateway = new GatewayStandIn(ca, port);
+        gateway._listener.Start();
+        gateway.Port = ((IPEndPoint)gateway._listener.LocalEndpoint).Port;
+        gateway._accepting = gateway.AcceptAsync();
+        return Task.FromResult(gateway);
+    }
+
+    private async Task AcceptAsync()
+    {
+        while (!_stop.IsCancellationRequested)
+        {
+            TcpClient client;
+            try
+            {
+                client = await _listener.AcceptTcpClientAsync(_stop.Token);
+            }
+            catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException or SocketException)
+            {
+                return;
+            }
+
+            _ = ServeAsync(client);
+        }
+    }
+
+    private async Task ServeAsync(TcpClient client)
+    {
+        var peer = client.Client.RemoteEndPoint?.ToString();
+        using var connection = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
+        var writeLock = new SemaphoreSlim(1, 1);
+        try
+        {
+            using (client)
+            await using (var tls = new SslStream(client.GetStream(), false, (_, _, _, _) => true))
+            {
+                await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
+                {
+                    ServerCertificateContext = _certificate,
+                    ClientCertificateRequired = true
+                }, connection.Token);
+                Console.WriteLine($"gateway: connection from {peer}, client certificate {tls.RemoteCertificate?.Subject ?? "none"}");
+                await SendAsync(tls, writeLock, Ready, [], connection.Token);
+                _ = PingAsync(tls, writeLock, connection.Token);
+                while (await ReadPacketAsync(tls, connection.Token) is { } packet)
+                {
+                    if (packet[0] == Control && packet[1] == JsonRpc && packet.Length > 4 &&
+                        Answer(Decode(packet), peer) is { } answer)
+                    {
+                        await SendAsync(tls, writeLock, JsonRpc, [0, .. Encoding.UTF8.GetBytes(answer.ToJsonString())], connection.Token);
+                    }
+                }
+            }
+        }
+        catch (Exception e) when (e is IOException or OperationCanceledException or ObjectDisposedException or System.Security.Authentication.AuthenticationException or InvalidDataException or SocketException)
+        {
+            Console.WriteLine($"gateway: {peer}: {e.GetType().Name}: {e.Message}");
+        }
+        finally
+        {
+            await connection.CancelAsync();
+            Console.WriteLine($"gateway: connection from {peer} closed");
+        }
+    }
+
+    private static async Task PingAsync(SslStream tls, SemaphoreSlim writeLock, CancellationToken token)
+    {
+        try
+        {
+            using var timer = new PeriodicTimer(PingInterval);
+            while (await timer.WaitForNextTickAsync(token))
+            {
+                await SendAsync(tls, writeLock, Ping, [], token);
+            }
+        }
+        catch (Exception e) when (e is IOException or OperationCanceledException or ObjectDisposedException)
+        {
+        }
+    }
+
+    private static async Task SendAsync(SslStream tls, SemaphoreSlim writeLock, byte subtype, byte[] body, CancellationToken token)
+    {
+        var packet = new byte[4 + body.Length];
+        packet[0] = Control;
+        packet[1] = subtype;
+        BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(2), checked((ushort)body.Length));
+        body.CopyTo(packet, 4);
+        await writeLock.WaitAsync(token);
+        try
+        {
+            await tls.WriteAsync(packet, token);
+            await tls.FlushAsync(token);
+        }
+        finally
+        {
+            writeLock.Release();
+        }
+    }
+
+    /// <summary>
+    /// One packet: control 4+N bytes, IPv4 by its total length, IPv6 40+payload length; null at the end.
+    /// </summary>
+    private static async Task<byte[]> ReadPacketAsync(Stream stream, CancellationToken token)
+    {
+        var first = new byte[6];
+        if (await stream.ReadAtLeastAsync(first.AsMemory(0, 1), 1, false, token) == 0)
+        {
+            return null;
+        }
+
+        int headerLength, length;
+        switch (first[0] >> 4)
+        {
+            case 0xF when first[0] == Control:
+                await stream.ReadExactlyAsync(first.AsMemory(1, 3), token);
+                (headerLength, length) = (4, 4 + BinaryPrimitives.ReadUInt16BigEndian(first.AsSpan(2)));
+                break;
+            case 4:
+                await stream.ReadExactlyAsync(first.AsMemory(1, 3), token);
+                (headerLength, length) = (4, BinaryPrimitives.ReadUInt16BigEndian(first.AsSpan(2)));
+                break;
+            case 6:
+                await stream.ReadExactlyAsync(first.AsMemory(1, 5), token);
+                (headerLength, length) = (6, 40 + BinaryPrimitives.ReadUInt16BigEndian(first.AsSpan(4)));
+                break;
+            default:
+                throw new InvalidDataException($"unknown packet starting with 0x{first[0]:X2}");
+        }
+
+        if (length < headerLength)
+        {
+            throw new InvalidDataException($"packet length {length}");
+        }
+
+        var packet = new byte[length];
+        first.AsSpan(0, headerLength).CopyTo(packet);
+        await stream.ReadExactlyAsync(packet.AsMemory(headerLength), token);
+        return packet;
+    }
+
+    /// <summary>
+    /// The JSON-RPC message of a JSONRPC packet: [4]=compression (0, or 2 for zlib), then UTF-8 JSON.
+    /// </summary>
+    private static JsonNode Decode(byte[] packet)
+    {
+        var body = packet.AsSpan(5).ToArray();
+        if (packet[4] == 2)
+        {
+            using var zlib = new ZLibStream(new MemoryStream(body), CompressionMode.Decompress);
+            using var plain = new MemoryStream();
+            zlib.CopyTo(plain);
+            body = plain.ToArray();
+        }
+
+        try
+        {
+            return JsonNode.Parse(body);
+        }
+        catch (JsonException)
+        {
+            throw new InvalidDataException("a JSONRPC packet that is not JSON");
+        }
+    }
+
+    /// <summary>
+    /// The response to a request; null for notifications and responses.
+    /// </summary>
+    private JsonObject Answer(JsonNode message, string peer)
+    {
+        if (message is not JsonObject request || request["method"]?.GetValue<string>() is not { } method || request["id"] is not { } id)
+        {
+            return null;
+        }
+
+        var parameters = request["params"] is JsonArray array ? array.FirstOrDefault() as JsonObject : request["params"] as JsonObject;
+        int? error = method switch
+        {
+            "login" => CheckClaimsToken(parameters?["claimsToken"]?.GetValue<string>(), peer),
+            "update-tokens" or "unreachable-sites" => null,
+            _ => MethodNotFound
+        };
+        if (method != "login")
+        {
+            Console.WriteLine($"gateway: {peer}: {method} -> {(error == null ? "true" : error.ToString())}");
+        }
+
+        var response = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id.DeepClone() };
+        if (error is { } code)
+        {
+            response["error"] = new JsonObject { ["code"] = code, ["message"] = code == MethodNotFound ? "Method not found: " + method : "Claims token refused" };
+        }
+        else
+        {
+            response["result"] = true;
+        }
+
+        return response;
+    }
+
+    private int? CheckClaimsToken(string claimsToken, string peer)
+    {
+        var claims = _ca.ReadVerifiedToken(claimsToken);
+        var user = claims?["username"]?.ToString() ?? "?";
+        int? error = claims == null ? ClaimsTokenInvalid
+            : claims["expirationTime"] is JsonValue expiration && expiration.TryGetValue(out DateTime expires) && expires.ToUniversalTime() > DateTime.UtcNow ? null
+            : ClaimsTokenExpired;
+        Console.WriteLine($"gateway: {peer}: login {user} -> {error switch { null => "true", ClaimsTokenInvalid => "error 3 (claims token invalid)", _ => "error 5 (claims token expired)" }}");
+        return error;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await _stop.CancelAsync();
+        _listener.Stop();
+        if (_accepting != null)
+        {
+            await _accepting;
+        }
+
+        _stop.Dispose();
+    }
+}
