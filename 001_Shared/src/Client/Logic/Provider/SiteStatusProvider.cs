@@ -57,7 +57,7 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
             {
                 if (IsUp(status) && (!value.Statuses.TryGetValue(siteName, out var newStatus) || !IsUp(newStatus)))
                 {
-                    _disconnectedGateways.Add(new DisconnectedGateway(siteName, GetGatewayId(siteName, status.Host)));
+                    _disconnectedGateways.Add(new DisconnectedGateway(siteName, GetGatewayId(siteName, status)));
                 }
             }
 
@@ -136,12 +136,12 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
     public static bool IsUp(SiteStatus status) => status.Status is "connected" or "up";
 
     /// <summary>
-    /// The id of the site's gateway at this address, as deployed.
+    /// The id of the site's gateway that the status names, or that is at its address, as deployed.
     /// </summary>
-    public string GetGatewayId(string siteName, string gatewayAddress)
+    public string GetGatewayId(string siteName, SiteStatus status)
     {
-        return SiteConfig?.Sites.Find(site => site.Name == siteName)?.Gateways
-                         .FirstOrDefault(gateway => gateway.Address == gatewayAddress).Id ?? gatewayAddress;
+        return status.GatewayId ?? SiteConfig?.Sites.Find(site => site.Name == siteName)?.Gateways
+                                             .FirstOrDefault(gateway => gateway.Address == status.Host).Id ?? status.Host;
     }
 
     /// <summary>

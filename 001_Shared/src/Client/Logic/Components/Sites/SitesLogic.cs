@@ -37,7 +37,7 @@ public class SitesLogic(IGatewayLogicFactory gatewayLogicFactory, SiteStatusProv
         foreach (var site in _sites)
         {
             var up = sites.Statuses.TryGetValue(site.Name, out var status) && SiteStatusProvider.IsUp(status);
-            var gatewayId = up ? siteStatusProvider.GetGatewayId(site.Name, status.Host) : null;
+            var gatewayId = up ? siteStatusProvider.GetGatewayId(site.Name, status) : null;
             if (_gatewayLogics.TryGetValue(site.Name, out var existing) && (!up || existing.GatewayName != gatewayId))
             {
                 RemoveGatewayLogic(site.Name);

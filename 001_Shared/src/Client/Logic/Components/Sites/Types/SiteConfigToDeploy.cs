@@ -17,6 +17,7 @@ public static class SiteConfigToDeploy
         yield return new KeyValuePair<string, SiteStatus>(site, new SiteStatus
         {
             Host = gatewayHost,
+            GatewayId = gatewayId,
             Ip = gatewayIp,
             Status = status == VpnSiteStatus.Down ? "disconnected" : status.ToString().ToLowerInvariant(),
             VpnErrorCode = vpnErrorCode

@@ -19,4 +19,10 @@ public class SiteStatus
 
     [JsonPropertyName("error")]
     public VpnErrorCode VpnErrorCode { get; set; }
+
+    /// <summary>
+    /// The deployed gateway, when the VPN device names it (the proxy does; the driver gives its host).
+    /// </summary>
+    [JsonIgnore]
+    public string GatewayId { get; set; }
 }
