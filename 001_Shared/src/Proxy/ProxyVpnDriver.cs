@@ -49,8 +49,6 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication,
 
     public bool OutOfSync { get; private set; }
 
-    private Task _deployment = Task.CompletedTask;
-
     public void Connect()
     {
         _device.Connect();
@@ -79,13 +77,13 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication,
 
     /// <summary>
     /// The device itself skips a configuration it has deployed already. It waits until a site's
-    /// tunnel is registered, so deployments run one after the other beside the logic: a gateway
-    /// that cannot be reached holds up no sign-out.
+    /// tunnel is registered, so each deployment runs beside the logic: a gateway that cannot be
+    /// reached holds up no sign-out, and one that waits goes on when a later one registers a site.
     /// </summary>
     public void SynchronizeSiteConfig(SiteConfig siteConfig)
     {
         OutOfSync = true;
-        _deployment = _deployment.ContinueWith(_ =>
+        Task.Run(() =>
         {
             try
             {
@@ -96,7 +94,7 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication,
             {
                 Log.Error($"Deploying the sites failed: {e.Message}");
             }
-        }, TaskScheduler.Default);
+        });
     }
 
     /// <summary>
