@@ -46,6 +46,11 @@ public sealed class GatewayStandIn : IAsyncDisposable
     public int Port { get; private set; }
 
     /// <summary>
+    /// The users whose login it accepted, one per login.
+    /// </summary>
+    public System.Collections.Concurrent.ConcurrentQueue<string> Logins { get; } = new();
+
+    /// <summary>
     /// Listens on 127.0.0.1:port (0: any free port).
     /// </summary>
     public static Task<GatewayStandIn> StartAsync(ControllerCa ca, int port)
@@ -255,6 +260,11 @@ public sealed class GatewayStandIn : IAsyncDisposable
         int? error = claims == null ? ClaimsTokenInvalid
             : claims["expirationTime"] is JsonValue expiration && expiration.TryGetValue(out DateTime expires) && expires.ToUniversalTime() > DateTime.UtcNow ? null
             : ClaimsTokenExpired;
+        if (error == null)
+        {
+            Logins.Enqueue(user);
+        }
+
         Console.WriteLine($"gateway: {peer}: login {user} -> {error switch { null => "true", ClaimsTokenInvalid => "error 3 (claims token invalid)", _ => "error 5 (claims token expired)" }}");
         return error;
     }
