@@ -60,6 +60,15 @@ internal static class ControllerVerb
             Console.WriteLine($"gateway: 127.0.0.1:{gateway.Port}");
         }
 
+        await WaitForStop();
+        return 0;
+    }
+
+    /// <summary>
+    /// Until Ctrl-C or SIGTERM.
+    /// </summary>
+    internal static async Task WaitForStop()
+    {
         var stop = new TaskCompletionSource();
         Console.CancelKeyPress += (_, e) =>
         {
@@ -72,7 +81,6 @@ internal static class ControllerVerb
             stop.TrySetResult();
         });
         await stop.Task;
-        return 0;
     }
 }
 

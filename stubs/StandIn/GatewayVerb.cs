@@ -53,6 +53,27 @@ public sealed class GatewayStandIn : IAsyncDisposable
     /// <summary>
     /// Listens on 127.0.0.1:port (0: any free port).
     /// </summary>
+    /// <summary>
+    /// StandIn gateway --folder &lt;the controller's folder&gt; [--port &lt;port&gt;]: the Gateway alone (8443 by
+    /// default), with the CA of the controller that keeps it in that folder, until Ctrl-C or SIGTERM.
+    /// </summary>
+    public static async Task<int> Run(string[] args)
+    {
+        var folder = args.SkipWhile(arg => arg != "--folder").Skip(1).FirstOrDefault();
+        var port = int.Parse(args.SkipWhile(arg => arg != "--port").Skip(1).FirstOrDefault() ?? "8443");
+        if (folder == null)
+        {
+            Console.Error.WriteLine("usage: StandIn gateway --folder <controller folder> [--port <port>]");
+            return 1;
+        }
+
+        using var ca = ControllerCa.LoadOrCreate(folder);
+        await using var gateway = await StartAsync(ca, port);
+        Console.WriteLine($"gateway: 127.0.0.1:{gateway.Port}");
+        await ControllerVerb.WaitForStop();
+        return 0;
+    }
+
     public static Task<GatewayStandIn> StartAsync(ControllerCa ca, int port)
     {
         var gateway = new GatewayStandIn(ca, port);
