@@ -147,6 +147,12 @@ public sealed class ControllerCa : IDisposable
 public sealed class ControllerConfig
 {
     public string ProfileName { get; set; }
+
+    /// <summary>
+    /// Minutes of user inactivity after which the client signs out; 0: never.
+    /// </summary>
+    public int InactivityTimeoutMinutes { get; set; }
+
     public List<ControllerUser> Users { get; set; } = [];
     public List<ControllerIdentityProvider> IdentityProviders { get; set; } = [];
     public List<ControllerSite> Sites { get; set; } = [];

@@ -178,7 +178,11 @@ public sealed class ControllerStandIn : IAsyncDisposable
             var user = _config.Users.Find(u => u.Name == login.Username);
             return provider == null || user == null || user.Password != login.Password
                 ? Results.Unauthorized()
-                : Results.Json(new { claimsToken = IssueClaimsToken(user.Name, $"CN={user.Name},OU={provider.Name}") });
+                : Results.Json(new
+                {
+                    claimsToken = IssueClaimsToken(user.Name, $"CN={user.Name},OU={provider.Name}"),
+                    inactivityTimeoutMinutes = _config.InactivityTimeoutMinutes
+                });
         });
         app.MapGet("/authentication/refresh-token", (HttpRequest request) => Claims(request) is { } claims
             ? Results.Json(new { claimsToken = IssueClaimsToken(claims.Username, claims.DistinguishedName) })

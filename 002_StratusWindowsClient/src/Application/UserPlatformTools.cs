@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Shared.Client.App.Interfaces;
 using Stratus.WindowsClient.Proxy;
 
@@ -11,6 +12,16 @@ public class UserPlatformTools : IPlatformTools
 {
     private const int InternetOptionEndBrowserSession = 42;
 
+    [StructLayout(LayoutKind.Sequential)]
+    private struct LastInputInfo
+    {
+        public uint cbSize;
+        public uint dwTime;
+    }
+
+    [DllImport("user32.dll")]
+    private static extern bool GetLastInputInfo(ref LastInputInfo plii);
+
     public bool ShouldIBeRunning => true;
 
     public bool Pause
@@ -18,6 +29,18 @@ public class UserPlatformTools : IPlatformTools
         set
         {
             // The desktop client is never paused.
+        }
+    }
+
+    /// <summary>
+    /// Seconds since the user's last keyboard or mouse input in this session.
+    /// </summary>
+    public int UserSecondsIdle
+    {
+        get
+        {
+            var lastInput = new LastInputInfo { cbSize = (uint)Marshal.SizeOf<LastInputInfo>() };
+            return GetLastInputInfo(ref lastInput) ? (int)(((uint)Environment.TickCount - lastInput.dwTime) / 1000) : 0;
         }
     }
 
