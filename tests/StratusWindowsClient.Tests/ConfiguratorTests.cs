@@ -11,8 +11,10 @@ namespace StratusWindowsClient.Tests;
 
 /// <summary>
 /// The configurator verb through Program.Main and its pipe client, against a pipe server that
-/// answers as the headless service would.
+/// answers as the headless service would. It reads the console, so it does not run beside the
+/// stand-ins' tests (their collection), which write to it.
 /// </summary>
+[Collection("SecureStorage")]
 public sealed class ConfiguratorTests : IDisposable
 {
     private readonly FakeService _service = new();
