@@ -51,6 +51,11 @@ public sealed class GatewayStandIn : IAsyncDisposable
     public System.Collections.Concurrent.ConcurrentQueue<string> Logins { get; } = new();
 
     /// <summary>
+    /// How many of the next logins it answers with false, as a gateway that refuses the session.
+    /// </summary>
+    public int LoginsToRefuse { get; set; }
+
+    /// <summary>
     /// Listens on 127.0.0.1:port (0: any free port).
     /// </summary>
     /// <summary>
@@ -268,7 +273,7 @@ public sealed class GatewayStandIn : IAsyncDisposable
         }
         else
         {
-            response["result"] = true;
+            response["result"] = method != "login" || LoginsToRefuse-- <= 0;
         }
 
         return response;
@@ -281,7 +286,7 @@ public sealed class GatewayStandIn : IAsyncDisposable
         int? error = claims == null ? ClaimsTokenInvalid
             : claims["expirationTime"] is JsonValue expiration && expiration.TryGetValue(out DateTime expires) && expires.ToUniversalTime() > DateTime.UtcNow ? null
             : ClaimsTokenExpired;
-        if (error == null)
+        if (error == null && LoginsToRefuse <= 0)
         {
             Logins.Enqueue(user);
         }

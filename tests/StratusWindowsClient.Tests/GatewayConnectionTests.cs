@@ -78,14 +78,18 @@ public sealed class GatewayConnectionTests : IDisposable
         }
     }
 
-    [Fact]
-    public void TheSiteComesUpWithTheUsersLoginAndSuspendCloseAndResumeReopenIt()
+    private void SignIn()
     {
         _ui.ContractResponse(new SetMimeUrlContractLogic(new UrlContract { Url = _controller.ProfileLink }));
         WaitFor(() => _factory.StatusProvider.GetPendingConsumerActions().OfType<CredentialsLoginAction>().Any(), "the sign-in form");
         _ui.ContractResponse(new LoginCredentialsContractLogic(new LoginCredentialsContract { Username = "alice", Password = "alice-password" }));
-
         WaitFor(() => _factory.StatusProvider.ConnectionStatus == ConnectionStatus.Connected, "Connected");
+    }
+
+    [Fact]
+    public void TheSiteComesUpWithTheUsersLoginAndSuspendCloseAndResumeReopenIt()
+    {
+        SignIn();
         Assert.Equal(["alice"], _gateway.Logins);
 
         _ui.Suspend();
@@ -93,5 +97,17 @@ public sealed class GatewayConnectionTests : IDisposable
         _ui.Resume();
 
         WaitFor(() => _factory.StatusProvider.ConnectionStatus == ConnectionStatus.Connected && _gateway.Logins.Count == 2, "Connected again");
+    }
+
+    [Fact]
+    public void ARefusedLoginIsTriedAgain()
+    {
+        _gateway.LoginsToRefuse = 1;
+
+        SignIn();
+
+        // One login refused, one accepted.
+        Assert.Equal(["alice"], _gateway.Logins);
+        Assert.Equal(-1, _gateway.LoginsToRefuse);
     }
 }
