@@ -8,8 +8,10 @@ using StreamJsonRpc;
 namespace StratusWindowsClient.Tests;
 
 /// <summary>
-/// The `client` verb through Program.Main, with a UI over its pipe.
+/// The `client` verb through Program.Main, with a UI over its pipe. Its secure storage is the one the
+/// stand-ins' tests sign in with, so it runs apart from them.
 /// </summary>
+[Collection("SecureStorage")]
 public class ProxyApplicationTests
 {
     static ProxyApplicationTests()
@@ -56,7 +58,7 @@ public class ProxyApplicationTests
         client.Rpc.InvokeAsync("ready", false).Wait();
 
         Assert.True(client.State.Task.Wait(TimeSpan.FromSeconds(10)));
-        Assert.Equal(0, client.State.Task.Result.GetProperty("profiles").GetArrayLength());
+        Assert.Equal(JsonValueKind.Array, client.State.Task.Result.GetProperty("profiles").ValueKind);
         Assert.Equal(0, client.Quit());
     }
 
