@@ -153,6 +153,11 @@ public sealed class ControllerConfig
     /// </summary>
     public int InactivityTimeoutMinutes { get; set; }
 
+    /// <summary>
+    /// The DNS suffix of the networks where the client suspends itself; null: none.
+    /// </summary>
+    public string TrustedNetworkCheckDnsSuffix { get; set; }
+
     public List<ControllerUser> Users { get; set; } = [];
     public List<ControllerIdentityProvider> IdentityProviders { get; set; } = [];
     public List<ControllerSite> Sites { get; set; } = [];

@@ -219,7 +219,7 @@ public sealed class ControllerStandIn : IAsyncDisposable
 
         // E14: one entitlement token per site the user has entitlements on.
         app.MapGet("/authorization/", (HttpRequest request) => Claims(request) is { } claims
-            ? Results.Json(new { entitlementTokens = EntitlementTokens(claims.Username) })
+            ? Results.Json(new { entitlementTokens = EntitlementTokens(claims.Username), trustedNetworkCheckDnsSuffix = _config.TrustedNetworkCheckDnsSuffix })
             : Results.Unauthorized());
     }
 
