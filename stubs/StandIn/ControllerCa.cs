@@ -206,6 +206,7 @@ public sealed class ControllerSite
     public List<string> Routes { get; set; } = [];
     public string AllocatedIpv4 { get; set; }
     public int ApiVersion { get; set; } = 1;
+    public bool EntitlementBasedRouting { get; set; }
     public List<ControllerGateway> Gateways { get; set; } = [];
 }
 

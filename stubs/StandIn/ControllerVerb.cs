@@ -245,7 +245,7 @@ public sealed class ControllerStandIn : IAsyncDisposable
             .Select(s => Ca.CreateToken(new
             {
                 tokenInfo = new { tokenId = Guid.NewGuid().ToString(), allocatedIpv4 = s.Site.AllocatedIpv4, expirationTime },
-                siteInfo = new { s.Site.Id, s.Site.Name, s.Site.ShortName, s.Site.Routes, s.Site.Gateways, s.Site.ApiVersion },
+                siteInfo = new { s.Site.Id, s.Site.Name, s.Site.ShortName, s.Site.Routes, s.Site.Gateways, s.Site.ApiVersion, s.Site.EntitlementBasedRouting },
                 siteEntitlements = new
                 {
                     siteName = s.Site.Name,

@@ -24,6 +24,7 @@ public sealed class GatewayStandIn : IAsyncDisposable
     private const byte Control = 0xFA;
     private const byte Ready = 0;
     private const byte Ping = 2;
+    private const byte RoutesSubtype = 5;
     private const byte JsonRpc = 7;
     private const int ClaimsTokenInvalid = 3;
     private const int ClaimsTokenExpired = 5;
@@ -56,10 +57,12 @@ public sealed class GatewayStandIn : IAsyncDisposable
     public int LoginsToRefuse { get; set; }
 
     /// <summary>
-    /// Listens on 127.0.0.1:port (0: any free port).
+    /// The routes (CIDR, IPv4) it pushes after READY, for a site with entitlement-based routing.
     /// </summary>
+    public List<string> Routes { get; } = [];
+
     /// <summary>
-    /// StandIn gateway --folder &lt;the controller's folder&gt; [--port &lt;port&gt;]: the Gateway alone (8443 by
+    /// StandIn gateway --folder &lt;the controller's folder&gt; [--port &lt;port&gt;] [--route &lt;cidr&gt; ...]: the Gateway alone (8443 by
     /// default), with the CA of the controller that keeps it in that folder, until Ctrl-C or SIGTERM.
     /// </summary>
     public static async Task<int> Run(string[] args)
@@ -68,17 +71,21 @@ public sealed class GatewayStandIn : IAsyncDisposable
         var port = int.Parse(args.SkipWhile(arg => arg != "--port").Skip(1).FirstOrDefault() ?? "8443");
         if (folder == null)
         {
-            Console.Error.WriteLine("usage: StandIn gateway --folder <controller folder> [--port <port>]");
+            Console.Error.WriteLine("usage: StandIn gateway --folder <controller folder> [--port <port>] [--route <cidr> ...]");
             return 1;
         }
 
         using var ca = ControllerCa.LoadOrCreate(folder);
         await using var gateway = await StartAsync(ca, port);
+        gateway.Routes.AddRange(args.Where((_, i) => i > 0 && args[i - 1] == "--route"));
         Console.WriteLine($"gateway: 127.0.0.1:{gateway.Port}");
         await ControllerVerb.WaitForStop();
         return 0;
     }
 
+    /// <summary>
+    /// Listens on 127.0.0.1:port (0: any free port).
+    /// </summary>
     public static Task<GatewayStandIn> StartAsync(ControllerCa ca, int port)
     {
         var gateway = new GatewayStandIn(ca, port);
@@ -123,6 +130,14 @@ public sealed class GatewayStandIn : IAsyncDisposable
                 }, connection.Token);
                 Console.WriteLine($"gateway: connection from {peer}, client certificate {tls.RemoteCertificate?.Subject ?? "none"}");
                 await SendAsync(tls, writeLock, Ready, [], connection.Token);
+                if (Routes.Count > 0)
+                {
+                    // ROUTES: uncompressed, then per route its family (4), mask length and address.
+                    var routes = Routes.Select(IPNetwork.Parse).SelectMany(route => new[] { (byte)4, (byte)route.PrefixLength }
+                                                                                        .Concat(route.BaseAddress.GetAddressBytes()));
+                    await SendAsync(tls, writeLock, RoutesSubtype, [0, .. routes], connection.Token);
+                }
+
                 _ = PingAsync(tls, writeLock, connection.Token);
                 while (await ReadPacketAsync(tls, connection.Token) is { } packet)
                 {
