@@ -61,8 +61,29 @@ public sealed class GatewayStandIn : IAsyncDisposable
     /// </summary>
     public List<string> Routes { get; } = [];
 
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<SslStream, SemaphoreSlim> _tunnels = new();
+
     /// <summary>
-    /// StandIn gateway --folder &lt;the controller's folder&gt; [--port &lt;port&gt;] [--route &lt;cidr&gt; ...]: the Gateway alone (8443 by
+    /// Sends a JSON-RPC message of the gateway (a request such as display-message) to every client
+    /// connected; the client's answer is logged.
+    /// </summary>
+    public async Task SendToClientsAsync(string message)
+    {
+        foreach (var (tls, writeLock) in _tunnels)
+        {
+            try
+            {
+                await SendAsync(tls, writeLock, JsonRpc, [0, .. Encoding.UTF8.GetBytes(message)], _stop.Token);
+            }
+            catch (Exception e) when (e is IOException or OperationCanceledException or ObjectDisposedException)
+            {
+                Console.WriteLine($"gateway: not sent: {e.Message}");
+            }
+        }
+    }
+
+    /// <summary>
+    /// StandIn gateway --folder &lt;the controller's folder&gt; [--port &lt;port&gt;] [--route &lt;cidr&gt; ...] [--commands &lt;folder&gt;]: the Gateway alone (8443 by
     /// default), with the CA of the controller that keeps it in that folder, until Ctrl-C or SIGTERM.
     /// </summary>
     public static async Task<int> Run(string[] args)
@@ -71,7 +92,7 @@ public sealed class GatewayStandIn : IAsyncDisposable
         var port = int.Parse(args.SkipWhile(arg => arg != "--port").Skip(1).FirstOrDefault() ?? "8443");
         if (folder == null)
         {
-            Console.Error.WriteLine("usage: StandIn gateway --folder <controller folder> [--port <port>] [--route <cidr> ...]");
+            Console.Error.WriteLine("usage: StandIn gateway --folder <controller folder> [--port <port>] [--route <cidr> ...] [--commands <folder>]");
             return 1;
         }
 
@@ -79,8 +100,34 @@ public sealed class GatewayStandIn : IAsyncDisposable
         await using var gateway = await StartAsync(ca, port);
         gateway.Routes.AddRange(args.Where((_, i) => i > 0 && args[i - 1] == "--route"));
         Console.WriteLine($"gateway: 127.0.0.1:{gateway.Port}");
+        if (args.SkipWhile(arg => arg != "--commands").Skip(1).FirstOrDefault() is { } commands)
+        {
+            _ = SendCommandsAsync(gateway, commands);
+        }
+
         await ControllerVerb.WaitForStop();
         return 0;
+    }
+
+    /// <summary>
+    /// Each *.json file put into the folder is one JSON-RPC message the gateway sends to its clients
+    /// (display-message, otp-authentication, …); the file goes once it is sent.
+    /// </summary>
+    private static async Task SendCommandsAsync(GatewayStandIn gateway, string folder)
+    {
+        Directory.CreateDirectory(folder);
+        while (true)
+        {
+            foreach (var file in Directory.GetFiles(folder, "*.json").Order())
+            {
+                var message = await File.ReadAllTextAsync(file);
+                File.Delete(file);
+                Console.WriteLine($"gateway: sending {Path.GetFileName(file)}");
+                await gateway.SendToClientsAsync(message.Trim());
+            }
+
+            await Task.Delay(500);
+        }
     }
 
     /// <summary>
@@ -118,10 +165,11 @@ public sealed class GatewayStandIn : IAsyncDisposable
         var peer = client.Client.RemoteEndPoint?.ToString();
         using var connection = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
         var writeLock = new SemaphoreSlim(1, 1);
+        SslStream tunnel = null;
         try
         {
             using (client)
-            await using (var tls = new SslStream(client.GetStream(), false, (_, _, _, _) => true))
+            await using (var tls = tunnel = new SslStream(client.GetStream(), false, (_, _, _, _) => true))
             {
                 await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
                 {
@@ -138,11 +186,20 @@ public sealed class GatewayStandIn : IAsyncDisposable
                     await SendAsync(tls, writeLock, RoutesSubtype, [0, .. routes], connection.Token);
                 }
 
+                _tunnels[tls] = writeLock;
                 _ = PingAsync(tls, writeLock, connection.Token);
                 while (await ReadPacketAsync(tls, connection.Token) is { } packet)
                 {
-                    if (packet[0] == Control && packet[1] == JsonRpc && packet.Length > 4 &&
-                        Answer(Decode(packet), peer) is { } answer)
+                    if (packet[0] != Control || packet[1] != JsonRpc || packet.Length <= 4 || Decode(packet) is not { } message)
+                    {
+                        continue;
+                    }
+
+                    if (message is JsonObject { } reply && reply["method"] == null)
+                    {
+                        Console.WriteLine($"gateway: {peer}: answer {reply.ToJsonString()}");
+                    }
+                    else if (Answer(message, peer) is { } answer)
                     {
                         await SendAsync(tls, writeLock, JsonRpc, [0, .. Encoding.UTF8.GetBytes(answer.ToJsonString())], connection.Token);
                     }
@@ -155,6 +212,11 @@ public sealed class GatewayStandIn : IAsyncDisposable
         }
         finally
         {
+            if (tunnel != null)
+            {
+                _tunnels.TryRemove(tunnel, out _);
+            }
+
             await connection.CancelAsync();
             Console.WriteLine($"gateway: connection from {peer} closed");
         }
