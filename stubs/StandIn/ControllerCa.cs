@@ -167,6 +167,12 @@ public sealed class ControllerUser
 {
     public string Name { get; set; }
     public string Password { get; set; }
+
+    /// <summary>
+    /// The one-time code the user answers a gateway's second-factor prompt with.
+    /// </summary>
+    public string Otp { get; set; }
+
     public List<ControllerEntitlement> Entitlements { get; set; } = [];
 }
 

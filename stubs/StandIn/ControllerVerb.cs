@@ -188,6 +188,16 @@ public sealed class ControllerStandIn : IAsyncDisposable
             ? Results.Json(new { claimsToken = IssueClaimsToken(claims.Username, claims.DistinguishedName) })
             : Results.Unauthorized());
 
+        // E10: a gateway's second factor (the user's fixed code), or the reason the user gave; E13: the password again.
+        app.MapPost("/authentication/otp/", (HttpRequest request, OtpRequest body) =>
+            Claims(request) is { } claims && (body.ClaimSuffix == "reason" || body.Otp == _config.Users.Find(u => u.Name == claims.Username)?.Otp)
+                ? Results.Json(new { claimsToken = IssueClaimsToken(claims.Username, claims.DistinguishedName) })
+                : Results.Unauthorized());
+        app.MapPost("/authentication/enter-password", (HttpRequest request, EnterPasswordRequest body) =>
+            Claims(request) is { } claims && body.Password == _config.Users.Find(u => u.Name == claims.Username)?.Password
+                ? Results.Json(new { claimsToken = IssueClaimsToken(claims.Username, claims.DistinguishedName) })
+                : Results.Unauthorized());
+
         // E3: a VPN client certificate (PEM) for the public key (PEM SubjectPublicKeyInfo, or base64 DER).
         app.MapPost("/certificate-authority/csr/client/", (HttpRequest request, PublicKeyRequest body) =>
         {
@@ -303,6 +313,10 @@ public sealed class ControllerStandIn : IAsyncDisposable
     public sealed record LoginRequest(string ProviderName, string Username, string Password);
 
     public sealed record PublicKeyRequest(string PublicKey);
+
+    public sealed record OtpRequest(string ClaimSuffix, string Otp);
+
+    public sealed record EnterPasswordRequest(string Password);
 
     /// <summary>
     /// The JSON in the Bearer header (the client's AuthTokenContract).
