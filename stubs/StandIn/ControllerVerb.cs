@@ -188,15 +188,20 @@ public sealed class ControllerStandIn : IAsyncDisposable
             ? Results.Json(new { claimsToken = IssueClaimsToken(claims.Username, claims.DistinguishedName) })
             : Results.Unauthorized());
 
+        // E8: the second factor needs no seed here: the user types the code.
+        app.MapPost("/authentication/otp/initialize/", (HttpRequest request) =>
+            Claims(request) is not null ? Results.Json(new { inputType = "numeric" }) : Results.Unauthorized());
+
         // E10: a gateway's second factor (the user's fixed code), or the reason the user gave; E13: the password again.
+        // A refusal carries the error body the client reads.
         app.MapPost("/authentication/otp/", (HttpRequest request, OtpRequest body) =>
             Claims(request) is { } claims && (body.ClaimSuffix == "reason" || body.Otp == _config.Users.Find(u => u.Name == claims.Username)?.Otp)
                 ? Results.Json(new { claimsToken = IssueClaimsToken(claims.Username, claims.DistinguishedName) })
-                : Results.Unauthorized());
+                : Results.Json(new { message = "The code is not valid." }, statusCode: StatusCodes.Status401Unauthorized));
         app.MapPost("/authentication/enter-password", (HttpRequest request, EnterPasswordRequest body) =>
             Claims(request) is { } claims && body.Password == _config.Users.Find(u => u.Name == claims.Username)?.Password
                 ? Results.Json(new { claimsToken = IssueClaimsToken(claims.Username, claims.DistinguishedName) })
-                : Results.Unauthorized());
+                : Results.Json(new { message = "The password is not valid." }, statusCode: StatusCodes.Status401Unauthorized));
 
         // E3: a VPN client certificate (PEM) for the public key (PEM SubjectPublicKeyInfo, or base64 DER).
         app.MapPost("/certificate-authority/csr/client/", (HttpRequest request, PublicKeyRequest body) =>
