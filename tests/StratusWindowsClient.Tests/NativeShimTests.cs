@@ -18,8 +18,10 @@ using Shared.Ssl.Exceptions;
 namespace StratusWindowsClient.Tests;
 
 /// <summary>
-/// The native shim stand-in (libshim.so) through the classes that call it.
+/// The native shim stand-in (libshim.so) through the classes that call it. Its proxy device is the
+/// process's one, as is the one of the gateway tests, so they do not run side by side.
 /// </summary>
+[Collection("SecureStorage")]
 public class NativeShimTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
