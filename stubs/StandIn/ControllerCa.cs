@@ -158,6 +158,22 @@ public sealed class ControllerConfig
     /// </summary>
     public string TrustedNetworkCheckDnsSuffix { get; set; }
 
+    /// <summary>
+    /// The message the client shows after sign-in; null: none.
+    /// </summary>
+    public string MessageOfTheDay { get; set; }
+
+    /// <summary>
+    /// The checks the client answers in its device claims (claimName, command, parameters).
+    /// </summary>
+    public List<JsonObject> OnDemandClaims { get; set; } = [];
+
+    /// <summary>
+    /// File names of the device scripts in the folder "scripts" of the stand-in's folder; each
+    /// script's output becomes the claim named after the file without its extension.
+    /// </summary>
+    public List<string> DeviceScripts { get; set; } = [];
+
     public List<ControllerUser> Users { get; set; } = [];
     public List<ControllerIdentityProvider> IdentityProviders { get; set; } = [];
     public List<ControllerSite> Sites { get; set; } = [];
@@ -172,6 +188,11 @@ public sealed class ControllerUser
     /// The one-time code the user answers a gateway's second-factor prompt with.
     /// </summary>
     public string Otp { get; set; }
+
+    /// <summary>
+    /// The warning sent with the sign-in ({ "message": …, "expires": … }); null: none.
+    /// </summary>
+    public JsonObject PasswordWarning { get; set; }
 
     public List<ControllerEntitlement> Entitlements { get; set; } = [];
 }

@@ -94,12 +94,14 @@ public sealed class ControllerStandIn : IAsyncDisposable
     private static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(1);
 
     private readonly ControllerConfig _config;
+    private readonly string _folder;
     private readonly ConcurrentDictionary<string, IssuedClaims> _claimsTokens = new();
     private WebApplication _app;
 
-    private ControllerStandIn(ControllerConfig config, ControllerCa ca)
+    private ControllerStandIn(ControllerConfig config, ControllerCa ca, string folder)
     {
         _config = config;
+        _folder = folder;
         Ca = ca;
     }
 
@@ -131,7 +133,7 @@ public sealed class ControllerStandIn : IAsyncDisposable
     public static async Task<ControllerStandIn> StartAsync(int port, string folder, string configPath = null)
     {
         var config = JsonSerializer.Deserialize<ControllerConfig>(await File.ReadAllTextAsync(configPath ?? DefaultConfigPath), Json);
-        var controller = new ControllerStandIn(config, ControllerCa.LoadOrCreate(folder));
+        var controller = new ControllerStandIn(config, ControllerCa.LoadOrCreate(folder), folder);
         await controller.Start(port);
         return controller;
     }
@@ -181,7 +183,15 @@ public sealed class ControllerStandIn : IAsyncDisposable
                 : Results.Json(new
                 {
                     claimsToken = IssueClaimsToken(user.Name, $"CN={user.Name},OU={provider.Name}"),
-                    inactivityTimeoutMinutes = _config.InactivityTimeoutMinutes
+                    inactivityTimeoutMinutes = _config.InactivityTimeoutMinutes,
+                    onDemandClaims = _config.OnDemandClaims,
+                    deviceScriptChecksums = _config.DeviceScripts.Select(file => new
+                    {
+                        name = Path.GetFileNameWithoutExtension(file),
+                        filename = file,
+                        checksumSha256 = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(ScriptPath(file))))
+                    }),
+                    passwordWarning = user.PasswordWarning
                 });
         });
         app.MapGet("/authentication/refresh-token", (HttpRequest request) => Claims(request) is { } claims
@@ -234,9 +244,43 @@ public sealed class ControllerStandIn : IAsyncDisposable
 
         // E14: one entitlement token per site the user has entitlements on.
         app.MapGet("/authorization/", (HttpRequest request) => Claims(request) is { } claims
-            ? Results.Json(new { entitlementTokens = EntitlementTokens(claims.Username), trustedNetworkCheckDnsSuffix = _config.TrustedNetworkCheckDnsSuffix })
+            ? Results.Json(new
+            {
+                entitlementTokens = EntitlementTokens(claims.Username),
+                trustedNetworkCheckDnsSuffix = _config.TrustedNetworkCheckDnsSuffix,
+                messageOfTheDay = _config.MessageOfTheDay
+            })
             : Results.Unauthorized());
+
+        // E15: the device scripts asked for by name, from the folder "scripts"; E16: a log package, kept in the folder "logs".
+        app.MapGet("/device-scripts/download", (HttpRequest request) => Claims(request) is null
+            ? Results.Unauthorized()
+            : Results.Json(new
+            {
+                data = _config.DeviceScripts.Where(file => request.Query["name"].Contains(Path.GetFileNameWithoutExtension(file)))
+                    .Select(file => new { name = Path.GetFileNameWithoutExtension(file), filename = file, file = File.ReadAllBytes(ScriptPath(file)) })
+            }));
+        app.MapPost("/logs/{id}", async (HttpRequest request, string id) =>
+        {
+            if (Claims(request) is null)
+            {
+                return Results.Unauthorized();
+            }
+
+            var path = Path.Combine(Directory.CreateDirectory(Path.Combine(_folder, "logs")).FullName, Path.GetFileName(id) + ".zip");
+            await using (var file = File.Create(path + ".part"))
+            {
+                await request.Body.CopyToAsync(file);
+            }
+
+            File.Move(path + ".part", path, true);
+
+            Console.WriteLine($"log package of {request.Query["hostname"]} kept as {path}");
+            return Results.Ok();
+        });
     }
+
+    private string ScriptPath(string file) => Path.Combine(_folder, "scripts", file);
 
     private static IResult Provider(ControllerIdentityProvider provider) => provider == null
         ? Results.NotFound()

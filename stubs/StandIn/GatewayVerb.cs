@@ -57,6 +57,11 @@ public sealed class GatewayStandIn : IAsyncDisposable
     public int LoginsToRefuse { get; set; }
 
     /// <summary>
+    /// The device claims of each login and update-tokens (the untrusted claims token's payload).
+    /// </summary>
+    public System.Collections.Concurrent.ConcurrentQueue<JsonObject> DeviceClaims { get; } = new();
+
+    /// <summary>
     /// The routes (CIDR, IPv4) it pushes after READY, for a site with entitlement-based routing.
     /// </summary>
     public List<string> Routes { get; } = [];
@@ -332,6 +337,18 @@ public sealed class GatewayStandIn : IAsyncDisposable
         }
 
         var parameters = request["params"] is JsonArray array ? array.FirstOrDefault() as JsonObject : request["params"] as JsonObject;
+        if (method is "login" or "update-tokens" && parameters?["untrustedClaimsToken"]?.GetValue<string>()?.Split('.') is [_, var payload, _])
+        {
+            var claims = JsonNode.Parse(System.Buffers.Text.Base64Url.DecodeFromChars(payload)) as JsonObject;
+            DeviceClaims.Enqueue(claims);
+            Console.WriteLine($"gateway: {peer}: {method} device claims {claims?.ToJsonString()}");
+        }
+
+        if (method is "login" or "update-tokens" && _ca.ReadVerifiedToken(parameters?["entitlementToken"]?.GetValue<string>()) is { } entitlement)
+        {
+            Console.WriteLine($"gateway: {peer}: {method} entitlement token {entitlement["tokenInfo"]?["tokenId"]}");
+        }
+
         int? error = method switch
         {
             "login" => CheckClaimsToken(parameters?["claimsToken"]?.GetValue<string>(), peer),
@@ -340,7 +357,8 @@ public sealed class GatewayStandIn : IAsyncDisposable
         };
         if (method != "login")
         {
-            Console.WriteLine($"gateway: {peer}: {method} -> {(error == null ? "true" : error.ToString())}");
+            var claimsTokenId = _ca.ReadVerifiedToken(parameters?["claimsToken"]?.GetValue<string>())?["tokenId"];
+            Console.WriteLine($"gateway: {peer}: {method}{(claimsTokenId == null ? "" : $" (claims token {claimsTokenId})")} -> {(error == null ? "true" : error.ToString())}");
         }
 
         var response = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id.DeepClone() };
@@ -368,7 +386,7 @@ public sealed class GatewayStandIn : IAsyncDisposable
             Logins.Enqueue(user);
         }
 
-        Console.WriteLine($"gateway: {peer}: login {user} -> {error switch { null => "true", ClaimsTokenInvalid => "error 3 (claims token invalid)", _ => "error 5 (claims token expired)" }}");
+        Console.WriteLine($"gateway: {peer}: login {user} (claims token {claims?["tokenId"]}) -> {error switch { null => "true", ClaimsTokenInvalid => "error 3 (claims token invalid)", _ => "error 5 (claims token expired)" }}");
         return error;
     }
 

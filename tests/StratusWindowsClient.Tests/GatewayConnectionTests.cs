@@ -1,20 +1,19 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
-using Shared.Client.App.Configuration;
+using System.Text.Json.Nodes;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic;
-using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Factory;
-using Shared.Proxy;
+using Shared.Debug;
 using StandIn;
-using Stratus.WindowsClient.Proxy;
-using Stratus.WindowsClient.SettingsManagement;
-using Stratus.WindowsClient.SettingsManagement.Certificate;
+using Stratus.WindowsClient.Application;
+using Stratus.WindowsClient.Options;
 
 namespace StratusWindowsClient.Tests;
 
@@ -22,9 +21,10 @@ namespace StratusWindowsClient.Tests;
 /// A signed-in user's site through the proxy driver as the desktop client joins it, against the
 /// Controller and Gateway stand-ins.
 /// </summary>
-[Collection(nameof(SecureStorage))]
+[Collection("SecureStorage")]
 public sealed class GatewayConnectionTests : IDisposable
 {
+    private readonly string _folder;
     private readonly ControllerStandIn _controller;
     private readonly GatewayStandIn _gateway;
     private readonly LogicFactory _factory;
@@ -34,17 +34,22 @@ public sealed class GatewayConnectionTests : IDisposable
 
     public GatewayConnectionTests()
     {
-        var folder = Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "gateway-test");
-        Directory.CreateDirectory(folder);
+        _folder = Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "gateway-test");
+        Directory.CreateDirectory(Path.Combine(_folder, "scripts"));
+        File.WriteAllText(Path.Combine(_folder, "scripts", "antivirus.ps1"), "echo compliant\n");
         var port = FreePort();
-        var config = Path.Combine(folder, "controller.json");
-        File.WriteAllText(config, File.ReadAllText(ControllerStandIn.DefaultConfigPath).Replace("127.0.0.1:8443", $"127.0.0.1:{port}"));
-        _controller = ControllerStandIn.StartAsync(0, folder, config).Result;
+        var config = JsonNode.Parse(File.ReadAllText(ControllerStandIn.DefaultConfigPath).Replace("127.0.0.1:8443", $"127.0.0.1:{port}"))!;
+        config["onDemandClaims"] = JsonNode.Parse($$"""[{ "claimName": "scriptsFolder", "command": "fileExists", "parameters": { "path": "{{_folder}}/scripts/antivirus.ps1" } }]""");
+        config["deviceScripts"] = new JsonArray("antivirus.ps1");
+        File.WriteAllText(Path.Combine(_folder, "controller.json"), config.ToJsonString());
+        _controller = ControllerStandIn.StartAsync(0, _folder, Path.Combine(_folder, "controller.json")).Result;
         _gateway = GatewayStandIn.StartAsync(_controller.Ca, port).Result;
-        var storage = new SecureStorage(new CertificateManager("Evsatix"), new Keychain("Evsatix:"));
-        storage.Wipe();
-        _factory = LogicFactory.Proxy(new AppConfiguration(new FakeSettingsManager(), storage), () => new ProxyVpnDriver(new WindowsProxyAutoConfig()),
-                                      new NullVersionUpdateLogic());
+        // The desktop client's own configuration, as `client` makes it.
+        var application = new ProxyApplication(new ProxyOptions());
+        application.SetupLog(LogLevel.Info);
+        var configuration = application.CreateConfiguration();
+        configuration.SecureStorage.Wipe();
+        _factory = configuration.LogicFactory;
         _logic = _factory.CreateBusinessLogic(false);
         _loop = Task.Run(_logic.Start);
         _ui = new EmpowerIncomingContractLogic(_factory.StatusProvider, new DummyShortcutHandler());
@@ -109,5 +114,46 @@ public sealed class GatewayConnectionTests : IDisposable
         // One login refused, one accepted.
         Assert.Equal(["alice"], _gateway.Logins);
         Assert.Equal(-1, _gateway.LoginsToRefuse);
+    }
+
+    [Fact]
+    public void TheDeviceClaimsWithTheControllersChecksAndScriptsGoWithTheLogin()
+    {
+        SignIn();
+
+        var claims = _gateway.DeviceClaims.First();
+        Assert.True(claims["scriptsFolder"]!.GetValue<bool>());
+        Assert.Equal("compliant", claims["antivirus"]!.GetValue<string>());
+        Assert.NotNull(claims["os"]);
+    }
+
+    [Fact]
+    public void AGatewaysSecondFactorPromptIsAnsweredAtTheController()
+    {
+        SignIn();
+        _gateway.SendToClientsAsync("""
+            {"jsonrpc":"2.0","id":"g1","method":"otp-authentication","params":{"message":"Second factor","claimSuffix":"mfa",
+             "providerId":"dccdde80-332f-466b-9b94-1d1f8d53964d","actionIdentifier":"otp-1"}}
+            """).Wait();
+        WaitFor(() => _factory.StatusProvider.GetUserActionFromId("otp-1") is MfaAction, "the prompt");
+
+        _ui.ContractResponse(new RespondMfaContractLogic(new RespondMfaContract { Id = "otp-1", Pin = "000000" }));
+        WaitFor(() => (_factory.StatusProvider.GetUserActionFromId("otp-1") as UserAction)?.ErrorMessage != null, "the refusal");
+        _ui.ContractResponse(new RespondMfaContractLogic(new RespondMfaContract { Id = "otp-1", Pin = "123456" }));
+
+        WaitFor(() => _factory.StatusProvider.GetUserActionFromId("otp-1") == null, "the answered prompt to go");
+    }
+
+    [Fact]
+    public void SendLogsUploadsALogPackageToTheController()
+    {
+        SignIn();
+
+        _gateway.SendToClientsAsync("""{"jsonrpc":"2.0","id":"l1","method":"send-logs","params":{"id":"case-1","hostname":"support"}}""").Wait();
+
+        var package = Path.Combine(_folder, "logs", "case-1.zip");
+        WaitFor(() => File.Exists(package), "the log package");
+        using var zip = ZipFile.OpenRead(package);
+        Assert.Contains(zip.Entries, entry => entry.FullName.StartsWith("session/"));
     }
 }

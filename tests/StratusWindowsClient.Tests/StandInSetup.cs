@@ -17,6 +17,14 @@ internal static class StandInSetup
         Environment.SetEnvironmentVariable("WINDOWS_STANDIN_DIR", folder);
         // Logs and profiles (LocalApplicationData) go there too.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        // The programs the client starts (powershell.exe, cscript, ...) are the stand-ins of stubs/windows/tools.
+        var tools = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(tools, "stubs", "windows", "tools")))
+        {
+            tools = Path.GetDirectoryName(tools.TrimEnd(Path.DirectorySeparatorChar))!;
+        }
+
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(tools, "stubs", "windows", "tools") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
             if (Directory.Exists(folder))

@@ -24,10 +24,15 @@ public class TokenProvider : ITokenProvider
         get => _claimsToken;
         set
         {
-            _claimsToken = value;
-            if (value != null)
+            SetClaimsToken(value);
+            // A claims token renewed within the session (a refresh, a remedy's answer) is told as a
+            // sign-in's is, so the gateways and the session details get it.
+            if (value != null && _authenticationData is { } data && data.ClaimsToken != value)
             {
-                ClaimsTokenValidity = TokenValidity.Valid;
+                _authenticationData = new AuthenticationData(value, data.OnDemandClaims, data.DeviceScriptChecksums, data.OnBoardingCookie,
+                    data.DnsServers, data.DnsSearchDomains, data.BlockLocalDnsRequests, data.EnforceWindowsNetworkProfileAsDomain,
+                    data.PasswordWarning, data.InactivityTimeoutMinutes, data.NetworkInactivityTimeoutEnabled);
+                OnClaimsTokenUpdated?.Invoke(_authenticationData);
             }
         }
     }
@@ -38,8 +43,17 @@ public class TokenProvider : ITokenProvider
         set
         {
             _authenticationData = value;
-            ClaimsToken = value?.ClaimsToken;
+            SetClaimsToken(value?.ClaimsToken);
             OnClaimsTokenUpdated?.Invoke(value);
+        }
+    }
+
+    private void SetClaimsToken(ClaimsToken value)
+    {
+        _claimsToken = value;
+        if (value != null)
+        {
+            ClaimsTokenValidity = TokenValidity.Valid;
         }
     }
 

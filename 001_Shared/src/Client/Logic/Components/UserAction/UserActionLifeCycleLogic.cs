@@ -153,7 +153,8 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IDisposable
             {
                 if (Answer(action))
                 {
-                    _actionCenter.RemoveUserActions(existing => existing == action);
+                    // One answered remedy of a one-of group answers the group.
+                    _actionCenter.RemoveUserActions(existing => existing == action || (action.GroupId != null && (existing as Ui.UserAction)?.GroupId == action.GroupId));
                 }
             }
             catch (ErrorMessageException e)
