@@ -9,6 +9,7 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -88,7 +89,7 @@ internal static class ControllerVerb
 /// The Controller stand-in, started in-process by the verb or by tests. Claims tokens it issued are
 /// kept in memory; a restart forgets them.
 /// </summary>
-public sealed class ControllerStandIn : IAsyncDisposable
+public sealed partial class ControllerStandIn : IAsyncDisposable
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(1);
@@ -173,26 +174,15 @@ public sealed class ControllerStandIn : IAsyncDisposable
         app.MapGet("/identity-providers/by-id/{id}", (string id) => Provider(_config.IdentityProviders.Find(p => p.Id.ToString().Equals(id, StringComparison.OrdinalIgnoreCase))));
         app.MapGet("/identity-providers/{name}", (string name) => Provider(_config.IdentityProviders.Find(p => p.Name == name)));
 
-        // E6, E7: sign-in with a password, and a new claims token for the same user.
+        // E6: a sign-in, as its provider's type proves the user; E7: a new claims token for the same user.
         app.MapPost("/authentication/", (LoginRequest login) =>
         {
             var provider = _config.IdentityProviders.Find(p => p.Name == login.ProviderName);
-            var user = _config.Users.Find(u => u.Name == login.Username);
-            return provider == null || user == null || user.Password != login.Password
-                ? Results.Unauthorized()
-                : Results.Json(new
-                {
-                    claimsToken = IssueClaimsToken(user.Name, $"CN={user.Name},OU={provider.Name}"),
-                    inactivityTimeoutMinutes = _config.InactivityTimeoutMinutes,
-                    onDemandClaims = _config.OnDemandClaims,
-                    deviceScriptChecksums = _config.DeviceScripts.Select(file => new
-                    {
-                        name = Path.GetFileNameWithoutExtension(file),
-                        filename = file,
-                        checksumSha256 = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(ScriptPath(file))))
-                    }),
-                    passwordWarning = user.PasswordWarning
-                });
+            return provider?.Type switch
+            {
+                "Credentials" => SignIn(_config.Users.Find(u => u.Name == login.Username && u.Password == login.Password), provider),
+                _ => Results.Unauthorized()
+            };
         });
         app.MapGet("/authentication/refresh-token", (HttpRequest request) => Claims(request) is { } claims
             ? Results.Json(new { claimsToken = IssueClaimsToken(claims.Username, claims.DistinguishedName) })
@@ -282,6 +272,25 @@ public sealed class ControllerStandIn : IAsyncDisposable
 
     private string ScriptPath(string file) => Path.Combine(_folder, "scripts", file);
 
+    /// <summary>
+    /// The sign-in's answer for the user the provider proved; 401 for none.
+    /// </summary>
+    private IResult SignIn(ControllerUser user, ControllerIdentityProvider provider) => user == null
+        ? Results.Unauthorized()
+        : Results.Json(new
+        {
+            claimsToken = IssueClaimsToken(user.Name, $"CN={user.Name},OU={provider.Name}"),
+            inactivityTimeoutMinutes = _config.InactivityTimeoutMinutes,
+            onDemandClaims = _config.OnDemandClaims,
+            deviceScriptChecksums = _config.DeviceScripts.Select(file => new
+            {
+                name = Path.GetFileNameWithoutExtension(file),
+                filename = file,
+                checksumSha256 = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(ScriptPath(file))))
+            }),
+            passwordWarning = user.PasswordWarning
+        });
+
     private static IResult Provider(ControllerIdentityProvider provider) => provider == null
         ? Results.NotFound()
         : Results.Json(new { id = provider.Id, name = provider.Name, displayName = provider.Name, type = provider.Type });
@@ -357,9 +366,10 @@ public sealed class ControllerStandIn : IAsyncDisposable
     private sealed record IssuedClaims(string Username, string DistinguishedName, DateTime ExpirationTime);
 
     /// <summary>
-    /// The fields of the client's LoginContract that a password sign-in needs.
+    /// The client's LoginContract: the provider, what proves the user, and the on-boarding step.
     /// </summary>
-    public sealed record LoginRequest(string ProviderName, string Username, string Password);
+    public sealed record LoginRequest(string ProviderName, string ProviderType, string Username, string Password, string SamlResponse, string IdToken,
+                                      string RefreshToken, JsonObject SignedData, string OnBoardingCookie, JsonObject Otp);
 
     public sealed record PublicKeyRequest(string PublicKey);
 
