@@ -190,6 +190,17 @@ public sealed class ControllerUser
     public string Otp { get; set; }
 
     /// <summary>
+    /// The user answers a gateway's second-factor prompt with a FIDO2 security key (ControllerFido2.cs).
+    /// </summary>
+    public bool Fido2 { get; set; }
+
+    /// <summary>
+    /// The public key of the user's registered security key (base64url DER SubjectPublicKeyInfo); null:
+    /// the key registers at the next prompt.
+    /// </summary>
+    public string Fido2PublicKey { get; set; }
+
+    /// <summary>
     /// The warning sent with the sign-in ({ "message": …, "expires": … }); null: none.
     /// </summary>
     public JsonObject PasswordWarning { get; set; }

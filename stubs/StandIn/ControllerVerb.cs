@@ -188,14 +188,16 @@ public sealed partial class ControllerStandIn : IAsyncDisposable
             ? Results.Json(new { claimsToken = IssueClaimsToken(claims.Username, claims.DistinguishedName) })
             : Results.Unauthorized());
 
-        // E8: the second factor needs no seed here: the user types the code.
-        app.MapPost("/authentication/otp/initialize/", (HttpRequest request) =>
-            Claims(request) is not null ? Results.Json(new { inputType = "numeric" }) : Results.Unauthorized());
+        // E8: the second factor needs no seed here: the user types the code; a FIDO2 user's key answers a challenge.
+        app.MapPost("/authentication/otp/initialize/", (HttpRequest request) => Claims(request) is { } claims
+            ? Fido2Seed(claims.Username, request.Host.Host) ?? Results.Json(new { inputType = "numeric" })
+            : Results.Unauthorized());
 
-        // E10: a gateway's second factor (the user's fixed code), or the reason the user gave; E13: the password again.
+        // E10: a gateway's second factor (the user's fixed code or security key), or the reason the user gave; E13: the password again.
         // A refusal carries the error body the client reads.
         app.MapPost("/authentication/otp/", (HttpRequest request, OtpRequest body) =>
-            Claims(request) is { } claims && (body.ClaimSuffix == "reason" || body.Otp == _config.Users.Find(u => u.Name == claims.Username)?.Otp)
+            Claims(request) is { } claims && (body.ClaimSuffix == "reason" || body.Otp == _config.Users.Find(u => u.Name == claims.Username)?.Otp
+                                              || Fido2Verified(claims.Username, body.Otp))
                 ? Results.Json(new { claimsToken = IssueClaimsToken(claims.Username, claims.DistinguishedName) })
                 : Results.Json(new { message = "The code is not valid." }, statusCode: StatusCodes.Status401Unauthorized));
         app.MapPost("/authentication/enter-password", (HttpRequest request, EnterPasswordRequest body) =>

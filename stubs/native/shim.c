@@ -1,7 +1,7 @@
 /* Stand-in for the native "shim" library that Shared.Ssl.SslWrapper and Shared.FIDO2.Fido2Wrapper
  * load: TLS and DTLS client connections with a pinned CA (OpenSSL), reads and writes with
- * timeouts in seconds, tunnel packet framing, zlib pack/unpack, RSA keys and PKCS#12. The SDP
- * proxy part of the same library is in sdp_proxy.c. */
+ * timeouts in seconds, tunnel packet framing, zlib pack/unpack, RSA keys and PKCS#12, and a FIDO2
+ * security key on USB. The SDP proxy part of the same library is in sdp_proxy.c. */
 #define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>
@@ -13,6 +13,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/socket.h>
+#include <sys/stat.h>
 #include <time.h>
 #include <unistd.h>
 #include <openssl/err.h>
@@ -50,9 +51,11 @@ void shim_set_log_callback(log_callback cb, int level)
     g_log = cb;
 }
 
+static log_callback g_fido2_log;
+
 void shim_fido2_set_log_callback(log_callback cb, int level)
 {
-    (void)cb, (void)level; /* no FIDO2 device code here, so there is nothing to log */
+    g_fido2_log = level > 0 ? cb : NULL;
 }
 
 void shim_log_device(const char *msg)
@@ -754,4 +757,133 @@ int shim_mum_add_mapping(const char *ip)
 int shim_mum_remove_mapping(void)
 {
     return 0;
+}
+
+/* ---- FIDO2 security key ------------------------------------------------------------------ */
+
+/* The key stand-in: one EC P-256 credential, its private key made on first use and kept as
+ * fido2/key.pem in the stand-in folder (WINDOWS_STANDIN_DIR, default ~/.windows-standin); its PIN
+ * is FIDO2_PIN. Failures are CTAP2 status codes. */
+#define FIDO2_PIN "1234"
+enum { CTAP2_ERR_PIN_INVALID = 0x31, CTAP2_ERR_PIN_REQUIRED = 0x36, CTAP2_ERR_OTHER = 0x7F };
+
+static EVP_PKEY *fido2_key(void)
+{
+    char path[4096];
+    const char *dir = getenv("WINDOWS_STANDIN_DIR");
+    if (dir && *dir) {
+        snprintf(path, sizeof path, "%s", dir);
+    } else {
+        snprintf(path, sizeof path, "%s/.windows-standin", getenv("HOME") ? getenv("HOME") : ".");
+    }
+    mkdir(path, 0700);
+    strncat(path, "/fido2", sizeof path - strlen(path) - 1);
+    mkdir(path, 0700);
+    strncat(path, "/key.pem", sizeof path - strlen(path) - 1);
+    FILE *f = fopen(path, "r");
+    EVP_PKEY *key = f ? PEM_read_PrivateKey(f, NULL, NULL, NULL) : NULL;
+    if (f) {
+        fclose(f);
+    }
+    if (!key && (key = EVP_EC_gen("P-256"))) {
+        int fd = open(path, O_WRONLY | O_CREAT | O_TRUNC, 0600);
+        f = fd >= 0 ? fdopen(fd, "w") : NULL;
+        if (!f || !PEM_write_PrivateKey(f, key, NULL, NULL, 0, NULL, NULL)) {
+            EVP_PKEY_free(key);
+            key = NULL;
+        }
+        if (f) {
+            fclose(f);
+        }
+    }
+    ERR_clear_error();
+    return key;
+}
+
+/* base64url without padding into out (4 * ((n + 2) / 3) + 1 bytes). */
+static char *b64url(char *out, const unsigned char *in, int n)
+{
+    int len = EVP_EncodeBlock((unsigned char *)out, in, n);
+    while (len > 0 && out[len - 1] == '=') {
+        out[--len] = 0;
+    }
+    for (char *p = out; *p; p++) {
+        *p = *p == '+' ? '-' : *p == '/' ? '_' : *p;
+    }
+    return out;
+}
+
+/* The key's answer for rp_id and the 32-byte client data hash, once the user touched it; JSON with
+ * base64url fields, malloc'ed: credentialId (SHA-256 of the public key), authenticatorData (rpIdHash,
+ * flags UP, UV when the PIN was given, AT for a new credential, counter 0, then for a new credential
+ * AAGUID 0, the credential id and its COSE key), signature (ECDSA with SHA-256 over
+ * authenticatorData + clientDataHash; for a new credential its self-attestation) and for a new
+ * credential publicKey (DER SubjectPublicKeyInfo). NULL with *error set on failure. */
+static char *fido2_answer(int make_credential, const char *rp_id, const unsigned char *hash, int hash_len, const char *pin, int *error)
+{
+    int pin_given = pin && *pin;
+    *error = pin_given && strcmp(pin, FIDO2_PIN) ? CTAP2_ERR_PIN_INVALID
+             : make_credential && !pin_given ? CTAP2_ERR_PIN_REQUIRED
+             : !rp_id || !hash || hash_len != 32 ? CTAP2_ERR_OTHER : 0;
+    EVP_PKEY *key = *error ? NULL : fido2_key();
+    unsigned char *spki = NULL;
+    int spki_len = key ? i2d_PUBKEY(key, &spki) : -1;
+    unsigned char data[164 + 32], signature[80];
+    size_t data_len = 37, signature_len = sizeof signature;
+    if (spki_len == 91) {
+        SHA256((const unsigned char *)rp_id, strlen(rp_id), data);
+        data[32] = 0x01 | (pin_given ? 0x04 : 0) | (make_credential ? 0x40 : 0);
+        memset(data + 33, 0, 4);
+        if (make_credential) {
+            static const unsigned char cose_x[] = { 0xa5, 0x01, 0x02, 0x03, 0x26, 0x20, 0x01, 0x21, 0x58, 0x20 };
+            static const unsigned char cose_y[] = { 0x22, 0x58, 0x20 };
+            memset(data + 37, 0, 16);
+            data[53] = 0, data[54] = 32;
+            SHA256(spki, spki_len, data + 55);
+            memcpy(data + 87, cose_x, sizeof cose_x);
+            memcpy(data + 97, spki + 27, 32);
+            memcpy(data + 129, cose_y, sizeof cose_y);
+            memcpy(data + 132, spki + 59, 32);
+            data_len = 164;
+        }
+        memcpy(data + data_len, hash, 32);
+    }
+    EVP_MD_CTX *md = EVP_MD_CTX_new();
+    char *json = NULL;
+    if (spki_len == 91 && EVP_DigestSignInit(md, NULL, EVP_sha256(), NULL, key) == 1
+        && EVP_DigestSign(md, signature, &signature_len, data, data_len + 32) == 1) {
+        unsigned char credential[32];
+        char c[45], a[221], s[109], k[125] = "";
+        SHA256(spki, spki_len, credential);
+        if (asprintf(&json, "{\"credentialId\":\"%s\",\"authenticatorData\":\"%s\",\"signature\":\"%s\"%s%s%s}",
+                     b64url(c, credential, 32), b64url(a, data, (int)data_len), b64url(s, signature, (int)signature_len),
+                     make_credential ? ",\"publicKey\":\"" : "", make_credential ? b64url(k, spki, spki_len) : "",
+                     make_credential ? "\"" : "") < 0) {
+            json = NULL;
+        }
+    } else if (!*error) {
+        *error = CTAP2_ERR_OTHER;
+    }
+    if (g_fido2_log) {
+        char msg[512];
+        snprintf(msg, sizeof msg, "security key: %s for %s: %s", make_credential ? "new credential" : "assertion", rp_id ? rp_id : "", json ? "done" : "refused");
+        g_fido2_log(msg);
+    }
+    EVP_MD_CTX_free(md);
+    OPENSSL_free(spki);
+    EVP_PKEY_free(key);
+    ERR_clear_error();
+    return json;
+}
+
+/* authenticatorGetAssertion: the PIN may be NULL (then no user verification). */
+char *shim_fido2_get_assertion(const char *rp_id, const unsigned char *client_data_hash, int hash_len, const char *pin, int *error)
+{
+    return fido2_answer(0, rp_id, client_data_hash, hash_len, pin, error);
+}
+
+/* authenticatorMakeCredential: the key's PIN is required. */
+char *shim_fido2_make_credential(const char *rp_id, const unsigned char *client_data_hash, int hash_len, const char *pin, int *error)
+{
+    return fido2_answer(1, rp_id, client_data_hash, hash_len, pin, error);
 }

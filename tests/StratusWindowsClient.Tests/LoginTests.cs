@@ -38,7 +38,7 @@ public class LoginTests
     }
 
     private LoginLogic CreateLoginLogic(bool shouldAutoLogin) =>
-        new(_actionCenter, FakeControllerLoginApi.AppSettings(), _controller, _storage, null, _profile, _loginData, shouldAutoLogin, false);
+        new(_actionCenter, FakeControllerLoginApi.AppSettings(), _controller, _storage, null, _profile, _loginData, shouldAutoLogin, false, null);
 
     private static bool ProcessUntil(LoginLogic logic, Func<bool> done)
     {

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 
 namespace StratusWindowsClient.Tests;
 
@@ -15,6 +16,8 @@ internal static class StandInSetup
         // Created now: .NET takes a LocalApplicationData folder that does not exist as none.
         Directory.CreateDirectory(folder);
         Environment.SetEnvironmentVariable("WINDOWS_STANDIN_DIR", folder);
+        // The native stand-ins (libshim's security key) read the process environment, which the line above leaves alone.
+        setenv("WINDOWS_STANDIN_DIR", folder, 1);
         // Logs and profiles (LocalApplicationData) go there too.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
         // The programs the client starts (powershell.exe, cscript, ...) are the stand-ins of stubs/windows/tools.
@@ -33,4 +36,7 @@ internal static class StandInSetup
             }
         };
     }
+
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
 }

@@ -93,7 +93,7 @@ public sealed class UiConnectionTests : IDisposable
     {
         var (main, ui) = Connect();
         ui.WaitFor(state => state.GetProperty("actions").GetArrayLength() > 0);
-        var lifeCycle = new UserActionLifeCycleLogic((ActionCenter)_factory.StatusProvider.ActionCenter, null, null, null, _storage);
+        var lifeCycle = new UserActionLifeCycleLogic((ActionCenter)_factory.StatusProvider.ActionCenter, null, null, null, _storage, null);
 
         lifeCycle.HandleDisplayMessage(new RemedyDisplayMessage("Maintenance tonight.", "message-1", null));
         ui.WaitFor(state => Prompts(state).Contains("message-1:displayMessage:Maintenance tonight."));

@@ -17,6 +17,7 @@ using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Debug;
+using Shared.FIDO2;
 
 namespace Shared.Client.Logic.Factory;
 
@@ -37,7 +38,8 @@ public class ConnectedLogicFactory(
     ISecureStorage secureStorage,
     ProviderHandlerFactory providerHandlerFactory,
     LogPackageHandler logPackageHandler,
-    int updateDeviceClaimsFrequencySeconds)
+    int updateDeviceClaimsFrequencySeconds,
+    Fido2Handler fido2Handler)
 {
     private IVpnDriver _vpnDriver;
 
@@ -53,7 +55,7 @@ public class ConnectedLogicFactory(
     }
 
     public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData) =>
-        new(actionCenter, controllerApi, providerHandlerFactory, loginData.IdentityProvider, secureStorage);
+        new(actionCenter, controllerApi, providerHandlerFactory, loginData.IdentityProvider, secureStorage, fido2Handler);
 
     public SitesLogic CreateSitesLogic(ITokenProvider sessionTokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic,
                                        SiteStatusProvider siteStatusProvider)

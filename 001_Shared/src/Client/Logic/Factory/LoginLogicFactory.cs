@@ -6,6 +6,7 @@ using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider.Interfaces;
+using Shared.FIDO2;
 
 namespace Shared.Client.Logic.Factory;
 
@@ -20,12 +21,13 @@ public class LoginLogicFactory(
     Profile profile,
     ControllerApi controllerApi,
     ICertificateProvider certificateProvider,
-    ITokenProvider tokenProvider)
+    ITokenProvider tokenProvider,
+    Fido2Handler fido2Handler)
 {
     public LoginLogic Create(LoginData loginData, bool shouldAutoLogin, bool isSso)
     {
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false);
         return new LoginLogic(actionCenter, appSettings, controllerLoginApi, secureStorage, providerHandlerFactory, profile, loginData,
-                              shouldAutoLogin, isSso);
+                              shouldAutoLogin, isSso, fido2Handler);
     }
 }

@@ -39,11 +39,12 @@ public class SessionLogicFactory(
                                               tokenProvider, setup, deviceClaimsHandler, _overrideSrcIpProvider,
                                               appConfiguration.SettingsManager.TimeoutSettings.ConnectionTimeout);
         var loginLogicFactory = new LoginLogicFactory(actionCenter, statusProvider.AppSettings, appConfiguration.SecureStorage,
-                                                      _providerHandlerFactory, profile, controllerApi, certificateProvider, tokenProvider);
+                                                      _providerHandlerFactory, profile, controllerApi, certificateProvider, tokenProvider,
+                                                      appConfiguration.Fido2Handler);
         var connectedLogicFactory = new ConnectedLogicFactory(appConfiguration.SettingsManager.IsService, controllerApi, tokenProvider,
                                                               certificateProvider, appConfiguration.SystemInformationProvider, createVpnDriver,
                                                               deviceClaimsHandler, actionCenter, appConfiguration.SecureStorage, _providerHandlerFactory, logPackageHandler,
-                                                              UpdateDeviceClaimsFrequencySeconds);
+                                                              UpdateDeviceClaimsFrequencySeconds, appConfiguration.Fido2Handler);
         return new SessionLogic(actionCenter, profile, tokenProvider, deviceClaimsHandler, loginLogicFactory, connectedLogicFactory,
                                 appConfiguration, versionUpdateLogic, statusProvider, new SessionDetailsHandler(), certificateProvider,
                                 shouldAutoLogin, clientType, controllerApi);

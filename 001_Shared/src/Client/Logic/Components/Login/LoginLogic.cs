@@ -11,6 +11,7 @@ using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Resources;
 using Shared.Debug;
+using Shared.FIDO2;
 
 namespace Shared.Client.Logic.Components.Login;
 
@@ -30,6 +31,7 @@ public class LoginLogic : IDisposable
     private readonly ProviderHandlerFactory _providerHandlerFactory;
     private readonly Profile _profile;
     private readonly LoginData _loginData;
+    private readonly Fido2Handler _fido2Handler;
     private readonly RetryTimer _autoLoginRetryTimer = new RetryTimerIncreasing(1, 60, RetryTimer.Behavior.Normal);
 
     private bool _allowAutoLogin;
@@ -51,7 +53,8 @@ public class LoginLogic : IDisposable
         Profile profile,
         LoginData loginData,
         bool shouldAutoLogin,
-        bool isSso)
+        bool isSso,
+        Fido2Handler fido2Handler)
     {
         _actionCenter = actionCenter;
         _appSettings = appSettings;
@@ -61,6 +64,7 @@ public class LoginLogic : IDisposable
         _profile = profile;
         _loginData = loginData;
         _allowAutoLogin = shouldAutoLogin || isSso;
+        _fido2Handler = fido2Handler;
     }
 
     /// <summary>
@@ -169,7 +173,7 @@ public class LoginLogic : IDisposable
             case LoginState.OnBoardingOtp:
                 _handler.Dispose();
                 _state = LoginState.OnBoardingOtp;
-                _handler = new OnBoardingOtpLoginHandler(_actionCenter, _controllerLoginApi, _loginData);
+                _handler = new OnBoardingOtpLoginHandler(_actionCenter, _controllerLoginApi, _loginData, _fido2Handler);
                 _task = _handler.StartAsync();
                 break;
             case LoginState.Login:

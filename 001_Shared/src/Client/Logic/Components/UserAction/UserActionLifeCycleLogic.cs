@@ -17,6 +17,7 @@ using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Debug;
+using Shared.FIDO2;
 
 namespace Shared.Client.Logic.Components.UserAction;
 
@@ -32,19 +33,22 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IDisposable
     private readonly ProviderHandlerFactory _providerHandlerFactory;
     private readonly IdentityProvider _identityProvider;
     private readonly ISignableSecureCertificate _certificateStore;
+    private readonly Fido2Handler _fido2Handler;
     private readonly ConcurrentQueue<Ui.UserAction> _answers = new();
     private readonly ConcurrentQueue<(string id, string hostname, string zipPath)> _logUploads = new();
     private readonly Dictionary<string, RenewalMfaConsumable> _renewals = new();
     private readonly Dictionary<string, UpdateClientResult> _updates = new();
 
     public UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHandler remedyActionHandler,
-                                    ProviderHandlerFactory providerHandlerFactory, IdentityProvider identityProvider, ISecureStorage secureStorage)
+                                    ProviderHandlerFactory providerHandlerFactory, IdentityProvider identityProvider, ISecureStorage secureStorage,
+                                    Fido2Handler fido2Handler)
     {
         _actionCenter = actionCenter;
         _remedyActionHandler = remedyActionHandler;
         _providerHandlerFactory = providerHandlerFactory;
         _identityProvider = identityProvider;
         _certificateStore = secureStorage as ISignableSecureCertificate;
+        _fido2Handler = fido2Handler;
     }
 
     public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider) => _providerHandlerFactory.CreateProviderHandler(identityProvider);
@@ -208,7 +212,9 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IDisposable
                 {
                     _remedyActionHandler.ValidateOtp(_identityProvider, new OtpRequestInformation
                     {
-                        RemedyProperties = mfa.RemedyProperties, Otp = mfa.Otp, Push = mfa.Push, FIDO2 = mfa.FIDO2,
+                        // The security key answers a FIDO2 challenge, with the PIN the user gave, if any.
+                        RemedyProperties = mfa.RemedyProperties, Otp = mfa.Seed is Types.Otp.FIDO2Otp fido2 ? _fido2Handler.Answer(fido2, mfa.Otp) : mfa.Otp,
+                        Push = mfa.Push, FIDO2 = mfa.FIDO2,
                         State = (mfa.Seed as Types.Otp.RadiusChallenge)?.State,
                         SendPassword = (mfa.Seed as Types.Otp.PushOtp)?.SendPassword ?? false,
                         Timeout = (mfa.Seed as Types.Otp.OtpSeedWithTimeout)?.Timeout ?? 0

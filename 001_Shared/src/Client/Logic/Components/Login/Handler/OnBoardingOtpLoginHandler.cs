@@ -6,28 +6,31 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using Shared.Debug;
+using Shared.FIDO2;
 
 namespace Shared.Client.Logic.Components.Login.Handler;
 
 /// <summary>
 /// Second step of a sign-in that the Controller answered with an on-boarding request: the user
 /// gives the one-time password for the seed in LoginData (for a push the literal "push" is sent,
-/// and the request waits for the approval). Success goes on to LoggingIn; a cancel, or an expired
-/// first sign-in, goes back to Login. The sign-in runs off the caller's thread, so a cancel can
-/// come while it waits.
+/// and the request waits for the approval; the security key answers a FIDO2 challenge). Success
+/// goes on to LoggingIn; a cancel, or an expired first sign-in, goes back to Login. The sign-in
+/// runs off the caller's thread, so a cancel can come while it waits.
 /// </summary>
 public class OnBoardingOtpLoginHandler : LoginHandler<OnBoardingOtpAction>
 {
     private readonly IControllerLoginApi _controllerLoginApi;
     private readonly LoginData _loginData;
+    private readonly Fido2Handler _fido2Handler;
     private volatile bool _canceled;
     private volatile bool _validating;
 
-    public OnBoardingOtpLoginHandler(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi, LoginData loginData)
+    public OnBoardingOtpLoginHandler(IActionCenter actionCenter, IControllerLoginApi controllerLoginApi, LoginData loginData, Fido2Handler fido2Handler)
         : base(actionCenter)
     {
         _controllerLoginApi = controllerLoginApi;
         _loginData = loginData;
+        _fido2Handler = fido2Handler;
     }
 
     protected override bool CanAutoLogin(bool allowAutoLogin)
@@ -60,7 +63,7 @@ public class OnBoardingOtpLoginHandler : LoginHandler<OnBoardingOtpAction>
     {
         string otp = action.Push ? "push" : action.Otp;
         action.Otp = null;
-        if (string.IsNullOrEmpty(otp))
+        if (string.IsNullOrEmpty(otp) && !action.FIDO2)
         {
             action.ErrorMessage = new ErrorMessage(DisplayMessages.InvalidOtp);
             RequestNewInput(action);
@@ -73,6 +76,13 @@ public class OnBoardingOtpLoginHandler : LoginHandler<OnBoardingOtpAction>
         RequestNewInput(action, true);
         try
         {
+            if (_loginData.OnBoardingOtpSeed is FIDO2Otp fido2)
+            {
+                // The key asks for its PIN when it registers.
+                otp = _fido2Handler.Answer(fido2, action.Fido2Pin);
+                action.Fido2Pin = null;
+            }
+
             _controllerLoginApi.LoginWithOnBoardingOtp(_loginData, otp, () => _canceled);
             if (!_canceled)
             {

@@ -14,7 +14,7 @@ public class MfaAction(string id, string message, RemedyProperties remedyPropert
     public IOtpSeed Seed { get; set; } = seed;
     public string Otp { get; set; }
     public bool Push { get; set; }
-    public bool FIDO2 { get; set; }
+    public bool FIDO2 { get; set; } = seed is FIDO2Otp;
 
     public override string Type => "mfa";
 }
