@@ -17,6 +17,7 @@ namespace Shared.Proxy;
 public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication, ITextMessageCommunicationFactory
 {
     private readonly ProxyVpnDevice _device;
+    private string _deploying;
 
     public ProxyVpnDriver(IProxyAutoConfig proxyAutoConfig)
     {
@@ -83,16 +84,29 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication,
     public void SynchronizeSiteConfig(SiteConfig siteConfig)
     {
         OutOfSync = true;
+        var json = siteConfig.ToJson();
+        var deployment = json + siteConfig.ClientCertificate + siteConfig.CaCertificate;
+        // The logic asks again while the device still deploys the same configuration: that
+        // deployment goes on, as a second one beside it would open the sites twice.
+        if (Interlocked.Exchange(ref _deploying, deployment) == deployment)
+        {
+            return;
+        }
+
         Task.Run(() =>
         {
             try
             {
-                _device.Deploy(siteConfig.ToJson(), siteConfig.ClientCertificate, siteConfig.CaCertificate);
+                _device.Deploy(json, siteConfig.ClientCertificate, siteConfig.CaCertificate);
                 OutOfSync = false;
             }
             catch (Exception e)
             {
                 Log.Error($"Deploying the sites failed: {e.Message}");
+            }
+            finally
+            {
+                Interlocked.CompareExchange(ref _deploying, null, deployment);
             }
         });
     }
