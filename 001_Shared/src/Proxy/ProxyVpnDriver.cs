@@ -60,6 +60,8 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication,
     public void Close()
     {
         _device.Logout();
+        // A deployment still waiting for its sites waits on; the next one is deployed anew.
+        _deploying = null;
         Connected = false;
         OnConnectionChanged?.Invoke(false);
     }
