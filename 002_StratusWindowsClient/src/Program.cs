@@ -25,7 +25,8 @@ public static class Program
         var parser = WindowsCommandLineParser.Parse<ProxyOptions, ConfiguratorOptions, HeadlessOptions, PlapOptions,
             PlapBackwardCompatibilityOptions, UtilityOptions, UpdaterOptions>(args, Console.Out);
 
-        return parser.MapResult<int>(options => Run(new ProxyApplication(options), options), NotAvailable, NotAvailable, NotAvailable, NotAvailable,
+        return parser.MapResult<int>(options => Run(new ProxyApplication(options), options), NotAvailable,
+                                options => Run(new HeadlessApplication(), options), NotAvailable, NotAvailable,
                                 options => Run(new UtilityApplication(options), options),
                                 NotAvailable,
                                 _ => parser.Result == WindowsParsedResult.VersionRequested ? 0 : -1);

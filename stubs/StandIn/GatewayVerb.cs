@@ -242,7 +242,7 @@ public sealed class GatewayStandIn : IAsyncDisposable
         }
     }
 
-    private static async Task SendAsync(SslStream tls, SemaphoreSlim writeLock, byte subtype, byte[] body, CancellationToken token)
+    internal static async Task SendAsync(SslStream tls, SemaphoreSlim writeLock, byte subtype, byte[] body, CancellationToken token)
     {
         var packet = new byte[4 + body.Length];
         packet[0] = Control;
@@ -264,7 +264,7 @@ public sealed class GatewayStandIn : IAsyncDisposable
     /// <summary>
     /// One packet: control 4+N bytes, IPv4 by its total length, IPv6 40+payload length; null at the end.
     /// </summary>
-    private static async Task<byte[]> ReadPacketAsync(Stream stream, CancellationToken token)
+    internal static async Task<byte[]> ReadPacketAsync(Stream stream, CancellationToken token)
     {
         var first = new byte[6];
         if (await stream.ReadAtLeastAsync(first.AsMemory(0, 1), 1, false, token) == 0)
@@ -305,7 +305,7 @@ public sealed class GatewayStandIn : IAsyncDisposable
     /// <summary>
     /// The JSON-RPC message of a JSONRPC packet: [4]=compression (0, or 2 for zlib), then UTF-8 JSON.
     /// </summary>
-    private static JsonNode Decode(byte[] packet)
+    internal static JsonNode Decode(byte[] packet)
     {
         var body = packet.AsSpan(5).ToArray();
         if (packet[4] == 2)

@@ -1,6 +1,6 @@
 // Stand-in (Linux host) for the client's peers: the first argument picks the peer it plays
-// (`controller`: the Controller over HTTPS, with the Gateway; `gateway`: the Gateway alone; `ui`: the UI
-// on the client's UI connection).
+// (`controller`: the Controller over HTTPS, with the Gateway; `gateway`: the Gateway alone; `driver`: the
+// VPN driver of the services; `ui`: the UI on the client's UI connection).
 namespace StandIn;
 
 /// <summary>
@@ -16,10 +16,12 @@ internal static class Program
                 return await ControllerVerb.Run(args[1..]);
             case "gateway":
                 return await GatewayStandIn.Run(args[1..]);
+            case "driver":
+                return await DriverStandIn.Run(args[1..]);
             case "ui":
                 return await UiVerb.Run(args[1..]);
             default:
-                Console.Error.WriteLine("usage: StandIn <verb> [options]   verbs: controller, gateway, ui");
+                Console.Error.WriteLine("usage: StandIn <verb> [options]   verbs: controller, gateway, driver, ui");
                 return 1;
         }
     }

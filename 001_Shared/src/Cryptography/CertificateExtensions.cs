@@ -20,4 +20,27 @@ public static class CertificateExtensions
     {
         return certificate.GetCertHashString(HashAlgorithmName.SHA256);
     }
+
+    /// <summary>
+    /// The certificate a file is signed with (Authenticode), or null when it is not signed.
+    /// </summary>
+    public static X509Certificate2 GetAppCertificate(this string path)
+    {
+        try
+        {
+            return new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
+        }
+        catch (CryptographicException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// The subject's simple name (its common name).
+    /// </summary>
+    public static string GetSimpleName(this X509Certificate2 certificate)
+    {
+        return certificate.GetNameInfo(X509NameType.SimpleName, false);
+    }
 }

@@ -11,6 +11,7 @@ using Stratus.WindowsClient.Application.Interfaces;
 using Stratus.WindowsClient.Application.Service;
 using Stratus.WindowsClient.Resources;
 using Stratus.WindowsClient.SettingsManagement;
+using Stratus.WindowsClient.SettingsManagement.Certificate;
 using Stratus.WindowsClient.SystemInformation;
 using Stratus.WindowsClient.SystemInformation.DeviceId;
 using Stratus.WindowsClient.SystemInformation.Script;

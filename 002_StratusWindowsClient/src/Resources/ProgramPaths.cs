@@ -23,6 +23,14 @@ public static class ProgramPaths
     }
 
     /// <summary>
+    /// The DPAPI file of the profiles of a service (the headless service's), apart from a user's.
+    /// </summary>
+    public static string GetLocalServiceProfilePath()
+    {
+        return Path.Combine(GetLocalFolder(), "ServiceProfiles.dat");
+    }
+
+    /// <summary>
     /// The DPAPI file of the profile configurations waiting to be created.
     /// </summary>
     public static string GetLocalProfileConfigurationsPath()

@@ -48,9 +48,12 @@ public class ServiceUiHandler : ServiceConfigHandler, IDisposable
             return;
         }
 
+        // A form showing an error is not answered again (the configuration was refused, or the
+        // Controller was not reached): a reload, or the session's own retry, signs in again.
         if (loginAction.ErrorMessage.HasError())
         {
             _error = loginAction.ErrorMessage.Message;
+            return;
         }
 
         try

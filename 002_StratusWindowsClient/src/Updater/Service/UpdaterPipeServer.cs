@@ -20,7 +20,7 @@ public class UpdaterPipeServer : IDisposable
     public UpdaterPipeServer(IInstaller installer, string pipeName, string debugName)
     {
         _installer = installer;
-        _pipeServer = new PipeServerFactory(pipeName, PipeServerFactory.UserAccessRule, debugName).Create();
+        _pipeServer = new PipeServerFactory(pipeName, PipeServerFactory.UserAccessRule, debugName).Create(start: false);
         _pipeServer.OnConnectionOpen += PipeServerOnConnectionOpen;
     }
 

@@ -489,11 +489,10 @@ public class SetupLogic
                 OnSetupUpdated?.Invoke();
             }
         }
-        else if (_settingsManager.IsService || _settingsManager.IsWeb)
+        else if ((_settingsManager.IsService || _settingsManager.IsWeb) && !_currentSetup.Created)
         {
-            // Headless clients retry retrieval only when the queue is idle and the increasing
-            // retry timer has expired. CreateProfile resets that timer after a profile is stored
-            // successfully.
+            // Headless clients without a profile retry retrieval only when the queue is idle and
+            // the increasing retry timer has expired; one with a profile keeps its session.
             if (!_headlessRetryRetryTimer.HasTimedOut(currentTime))
             {
                 return false;
