@@ -190,6 +190,11 @@ public sealed class ControllerUser
     public string Otp { get; set; }
 
     /// <summary>
+    /// The password of the user's certificate (users/&lt;name&gt;.p12 in the folder); null: none.
+    /// </summary>
+    public string CertificatePassword { get; set; }
+
+    /// <summary>
     /// The warning sent with the sign-in ({ "message": …, "expires": … }); null: none.
     /// </summary>
     public JsonObject PasswordWarning { get; set; }

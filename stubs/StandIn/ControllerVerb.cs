@@ -181,6 +181,7 @@ public sealed partial class ControllerStandIn : IAsyncDisposable
             return provider?.Type switch
             {
                 "Credentials" => SignIn(_config.Users.Find(u => u.Name == login.Username && u.Password == login.Password), provider),
+                "Certificate" => CertificateSignIn(login.SignedData, provider),
                 _ => Results.Unauthorized()
             };
         });
@@ -268,6 +269,7 @@ public sealed partial class ControllerStandIn : IAsyncDisposable
             Console.WriteLine($"log package of {request.Query["hostname"]} kept as {path}");
             return Results.Ok();
         });
+        MapCertificatesEndpoints(app);
     }
 
     private string ScriptPath(string file) => Path.Combine(_folder, "scripts", file);

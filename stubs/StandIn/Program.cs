@@ -1,6 +1,6 @@
 // Stand-in (Linux host) for the client's peers: the first argument picks the peer it plays
 // (`controller`: the Controller over HTTPS, with the Gateway; `gateway`: the Gateway alone; `ui`: the UI
-// on the client's UI connection).
+// on the client's UI connection; `import-pfx`: Windows' import of a PKCS#12 into the user's store).
 namespace StandIn;
 
 /// <summary>
@@ -18,8 +18,10 @@ internal static class Program
                 return await GatewayStandIn.Run(args[1..]);
             case "ui":
                 return await UiVerb.Run(args[1..]);
+            case "import-pfx":
+                return ImportPfxVerb.Run(args[1..]);
             default:
-                Console.Error.WriteLine("usage: StandIn <verb> [options]   verbs: controller, gateway, ui");
+                Console.Error.WriteLine("usage: StandIn <verb> [options]   verbs: controller, gateway, ui, import-pfx");
                 return 1;
         }
     }

@@ -4,6 +4,7 @@ using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Tokens;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 
@@ -71,7 +72,8 @@ public class UiStateContract
 
     /// <summary>
     /// A form or prompt as the UI reads it: its type (a prompt's own, or the form's class name
-    /// without "Action", e.g. "credentialsLogin") and its plain fields, an error as its message.
+    /// without "Action", e.g. "credentialsLogin") and its plain fields and certificates to pick, an
+    /// error as its message.
     /// </summary>
     public static Dictionary<string, object> FromAction(IAction action)
     {
@@ -83,7 +85,7 @@ public class UiStateContract
             {
                 ErrorMessage error => error.Message,
                 Enum choice => choice.ToString(),
-                var plain and (string or bool or int or DateTime or Guid) => plain,
+                var plain and (string or bool or int or DateTime or Guid or SecureCertificate or List<SecureCertificate>) => plain,
                 _ => null
             };
             if (value != null)
