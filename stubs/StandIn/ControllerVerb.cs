@@ -181,6 +181,8 @@ public sealed partial class ControllerStandIn : IAsyncDisposable
             return provider?.Type switch
             {
                 "Credentials" => SignIn(_config.Users.Find(u => u.Name == login.Username && u.Password == login.Password), provider),
+                "Saml" => SamlSignIn(login, provider),
+                "Oidc" => OidcSignIn(login, provider),
                 _ => Results.Unauthorized()
             };
         });
@@ -268,6 +270,7 @@ public sealed partial class ControllerStandIn : IAsyncDisposable
             Console.WriteLine($"log package of {request.Query["hostname"]} kept as {path}");
             return Results.Ok();
         });
+        MapBrowserSignInEndpoints(app);
     }
 
     private string ScriptPath(string file) => Path.Combine(_folder, "scripts", file);
@@ -291,9 +294,9 @@ public sealed partial class ControllerStandIn : IAsyncDisposable
             passwordWarning = user.PasswordWarning
         });
 
-    private static IResult Provider(ControllerIdentityProvider provider) => provider == null
+    private IResult Provider(ControllerIdentityProvider provider) => provider == null
         ? Results.NotFound()
-        : Results.Json(new { id = provider.Id, name = provider.Name, displayName = provider.Name, type = provider.Type });
+        : Results.Json(new { id = provider.Id, name = provider.Name, displayName = provider.Name, type = provider.Type, redirectUrl = RedirectUrl(provider) });
 
     private string IssueClaimsToken(string username, string distinguishedName)
     {
