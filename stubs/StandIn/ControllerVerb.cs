@@ -182,6 +182,8 @@ public sealed partial class ControllerStandIn : IAsyncDisposable
             {
                 "Credentials" => SignIn(_config.Users.Find(u => u.Name == login.Username && u.Password == login.Password), provider),
                 "Certificate" => CertificateSignIn(login.SignedData, provider),
+                "Saml" => SamlSignIn(login, provider),
+                "Oidc" => OidcSignIn(login, provider),
                 _ => Results.Unauthorized()
             };
         });
@@ -272,6 +274,7 @@ public sealed partial class ControllerStandIn : IAsyncDisposable
             return Results.Ok();
         });
         MapCertificatesEndpoints(app);
+        MapBrowserSignInEndpoints(app);
     }
 
     private string ScriptPath(string file) => Path.Combine(_folder, "scripts", file);
@@ -295,9 +298,9 @@ public sealed partial class ControllerStandIn : IAsyncDisposable
             passwordWarning = user.PasswordWarning
         });
 
-    private static IResult Provider(ControllerIdentityProvider provider) => provider == null
+    private IResult Provider(ControllerIdentityProvider provider) => provider == null
         ? Results.NotFound()
-        : Results.Json(new { id = provider.Id, name = provider.Name, displayName = provider.Name, type = provider.Type });
+        : Results.Json(new { id = provider.Id, name = provider.Name, displayName = provider.Name, type = provider.Type, redirectUrl = RedirectUrl(provider) });
 
     private string IssueClaimsToken(string username, string distinguishedName)
     {
