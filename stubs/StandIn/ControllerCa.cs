@@ -190,6 +190,17 @@ public sealed class ControllerUser
     public string Otp { get; set; }
 
     /// <summary>
+    /// The second factor the user on-boards a device with at sign-in: "totp" (with TotpSecret), "radius"
+    /// (a challenge answered with Otp) or "push"; null: none.
+    /// </summary>
+    public string OnBoarding { get; set; }
+
+    /// <summary>
+    /// The base32 TOTP secret (RFC 6238, 30 s, 6 digits) of an on-boarding with "totp".
+    /// </summary>
+    public string TotpSecret { get; set; }
+
+    /// <summary>
     /// The warning sent with the sign-in ({ "message": …, "expires": … }); null: none.
     /// </summary>
     public JsonObject PasswordWarning { get; set; }

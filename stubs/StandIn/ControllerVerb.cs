@@ -180,7 +180,7 @@ public sealed partial class ControllerStandIn : IAsyncDisposable
             var provider = _config.IdentityProviders.Find(p => p.Name == login.ProviderName);
             return provider?.Type switch
             {
-                "Credentials" => SignIn(_config.Users.Find(u => u.Name == login.Username && u.Password == login.Password), provider),
+                "Credentials" => OnBoardingSignIn(login, _config.Users.Find(u => u.Name == login.Username && u.Password == login.Password), provider),
                 _ => Results.Unauthorized()
             };
         });
@@ -268,14 +268,15 @@ public sealed partial class ControllerStandIn : IAsyncDisposable
             Console.WriteLine($"log package of {request.Query["hostname"]} kept as {path}");
             return Results.Ok();
         });
+        MapOnBoardingStepsEndpoints(app);
     }
 
     private string ScriptPath(string file) => Path.Combine(_folder, "scripts", file);
 
     /// <summary>
-    /// The sign-in's answer for the user the provider proved; 401 for none.
+    /// The sign-in's answer for the user the provider proved, with a new on-boarding cookie if given; 401 for none.
     /// </summary>
-    private IResult SignIn(ControllerUser user, ControllerIdentityProvider provider) => user == null
+    private IResult SignIn(ControllerUser user, ControllerIdentityProvider provider, string onBoardingCookie = null) => user == null
         ? Results.Unauthorized()
         : Results.Json(new
         {
@@ -288,7 +289,8 @@ public sealed partial class ControllerStandIn : IAsyncDisposable
                 filename = file,
                 checksumSha256 = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(ScriptPath(file))))
             }),
-            passwordWarning = user.PasswordWarning
+            passwordWarning = user.PasswordWarning,
+            onBoardingCookie
         });
 
     private static IResult Provider(ControllerIdentityProvider provider) => provider == null

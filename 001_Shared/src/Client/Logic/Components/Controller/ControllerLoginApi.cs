@@ -309,7 +309,13 @@ namespace Shared.Client.Logic.Components.Controller
             try
             {
                 var onBoardingResponse = controllerApi.ValidateOnBoardingOtp(_identityProvider!, loginData.OnBoardingOtpSeed!, otp!, isCanceled);
-                AddPasswordWarningUserActionIfNeeded(loginData, onBoardingResponse?.PasswordWarning);
+                if (onBoardingResponse == null)
+                {
+                    // The user canceled: only the on-boarding cookie was kept.
+                    return;
+                }
+
+                AddPasswordWarningUserActionIfNeeded(loginData, onBoardingResponse.PasswordWarning);
 
                 RetrieveEntitlementToken(loginData);
                 UpdateVpnToken();
