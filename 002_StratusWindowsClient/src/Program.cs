@@ -26,7 +26,8 @@ public static class Program
             PlapBackwardCompatibilityOptions, UtilityOptions, UpdaterOptions>(args, Console.Out);
 
         return parser.MapResult<int>(options => Run(new ProxyApplication(options), options), NotAvailable,
-                                options => Run(new HeadlessApplication(), options), NotAvailable, NotAvailable,
+                                options => Run(new HeadlessApplication(), options),
+                                options => Run(new PlapApplication(), options), options => Run(new PlapApplication(), options),
                                 options => Run(new UtilityApplication(options), options),
                                 NotAvailable,
                                 _ => parser.Result == WindowsParsedResult.VersionRequested ? 0 : -1);

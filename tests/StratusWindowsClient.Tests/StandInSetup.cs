@@ -20,6 +20,8 @@ internal static class StandInSetup
         setenv("WINDOWS_STANDIN_DIR", folder, 1);
         // Logs and profiles (LocalApplicationData) go there too.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        // And those of the programs a service starts as the user (advapi32's stand-in takes the process environment).
+        setenv("XDG_DATA_HOME", folder, 1);
         // The programs the client starts (powershell.exe, cscript, ...) are the stand-ins of stubs/windows/tools.
         var tools = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(tools, "stubs", "windows", "tools")))

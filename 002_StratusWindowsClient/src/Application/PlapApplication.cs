@@ -21,7 +21,7 @@ using System.IO.Pipes;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Implementations;
-using Shared.Cryptography.Certificates;
+using Stratus.WindowsClient.SettingsManagement.Certificate;
 using Stratus.WindowsClient.Resources;
 using Microsoft.Win32;
 using System.Threading;

@@ -26,6 +26,7 @@ public class ServiceSettingsManager : ISettingsManager, IConfiguratorManager
 
     private readonly SecureStorage _secureStorage;
     private readonly Keychain _keychain;
+    private bool _isService = true;
 
     public ServiceSettingsManager(SecureStorage secureStorage, Keychain keychain)
     {
@@ -54,7 +55,7 @@ public class ServiceSettingsManager : ISettingsManager, IConfiguratorManager
 
     public bool NoIntroMessage { get; set; } = true;
 
-    public bool IsService => true;
+    public bool IsService => _isService;
 
     public bool IsWeb => false;
 
@@ -121,20 +122,31 @@ public class ServiceSettingsManager : ISettingsManager, IConfiguratorManager
         }
     }
 
+    /// <summary>
+    /// The secure storage gets them too, as the credentials a session of the service signs in with
+    /// (the pre-logon service's, held in memory, are the only way its session gets them).
+    /// </summary>
     public void StoreCredentials(Credentials credentials)
     {
         var password = ProtectedData.Protect(Encoding.UTF8.GetBytes(credentials.Password), SecureStorage.CredentialsEntropy, DataProtectionScope.CurrentUser);
         Store(UsernameKey, credentials.Username);
         Store(PasswordKey, Convert.ToBase64String(password));
+        _secureStorage.StoreCredentials(credentials, string.Empty);
     }
 
     public void RemoveCredentials()
     {
         Store(UsernameKey, null);
         Store(PasswordKey, null);
+        _secureStorage.RemoveCredentials(string.Empty);
     }
 
     public string StoreAuthenticationCertificate(byte[] pkcs12, string password) => _secureStorage.StoreAuthenticationCertificate(pkcs12, password);
+
+    /// <summary>
+    /// The pre-logon service works as a user's client (false) while that user's session runs.
+    /// </summary>
+    public void OverrideIsService(bool isService) => _isService = isService;
 
     /// <summary>
     /// Forgets every keychain entry of the service, the configured credentials with them.

@@ -6,6 +6,7 @@ using Optional.Unsafe;
 using Shared.Base.Types;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Interfaces;
+using Stratus.WindowsClient.Plap;
 using Stratus.WindowsClient.Resources;
 using Stratus.WindowsClient.SystemInformation.DeviceId.Interfaces;
 using Stratus.WindowsClient.WindowsUtils.Registry;
@@ -18,6 +19,17 @@ namespace Stratus.WindowsClient.SystemInformation;
 /// </summary>
 public class SystemInformationProvider(IDeviceIdRetriever deviceIdRetriever) : ISystemInformationProvider
 {
+    private readonly PlapImpersonator _impersonator;
+
+    /// <summary>
+    /// For the pre-logon service: whether the user is an administrator is asked as the user of the
+    /// UI connected to it, if any.
+    /// </summary>
+    public SystemInformationProvider(IDeviceIdRetriever deviceIdRetriever, PlapImpersonator impersonator) : this(deviceIdRetriever)
+    {
+        _impersonator = impersonator;
+    }
+
     private static readonly RegistryQuery FirewallQuery =
         new("HKLM", "SYSTEM\\CurrentControlSet\\Services\\SharedAccess\\Parameters\\FirewallPolicy\\StandardProfile", "EnableFirewall");
 
@@ -32,7 +44,7 @@ public class SystemInformationProvider(IDeviceIdRetriever deviceIdRetriever) : I
         Platform = "windows"
     };
 
-    public bool IsAdmin() => Environment.IsPrivilegedProcess;
+    public bool IsAdmin() => _impersonator?.ImpersonateOrRun(() => Environment.IsPrivilegedProcess) ?? Environment.IsPrivilegedProcess;
 
     public string GetClientVersion() => Assembly.GetExecutingAssembly().GetName().Version?.ToString();
 

@@ -19,6 +19,7 @@ public static class ProcessExtensions
     private const uint StartfUseShowWindow = 0x00000001;
     private const short SwHide = 0;
     private const short SwShow = 5;
+    private const uint WaitTimeout = 0x102;
 
     /// <summary>
     /// PROCESS_INFORMATION of a started program.
@@ -111,6 +112,22 @@ public static class ProcessExtensions
     }
 
     /// <summary>
+    /// Waits at most timeoutMs for the started program, if any, to end, then lets go of its handle.
+    /// </summary>
+    public static void WaitForProcess(ProcessInformation? processInformation, int timeoutMs)
+    {
+        if (processInformation is { } started)
+        {
+            if (WaitForSingleObject(started.hProcess, (uint)timeoutMs) == WaitTimeout)
+            {
+                Log.Warn($"Process {started.dwProcessId} still runs after {timeoutMs} ms.");
+            }
+
+            CloseHandle(started.hProcess);
+        }
+    }
+
+    /// <summary>
     /// Ends the started program, if any, and lets go of its handle.
     /// </summary>
     public static void TerminateProcess(this ProcessInformation? processInformation)
@@ -145,6 +162,9 @@ public static class ProcessExtensions
 
     [DllImport("kernel32.dll", SetLastError = true, EntryPoint = "TerminateProcess")]
     private static extern bool NativeTerminateProcess(IntPtr process, uint exitCode);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern uint WaitForSingleObject(IntPtr handle, uint milliseconds);
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool CloseHandle(IntPtr handle);

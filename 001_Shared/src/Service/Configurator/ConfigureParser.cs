@@ -5,6 +5,7 @@ using Shared.Client.Url;
 using Shared.Debug;
 using Shared.Extensions;
 using Shared.Service.Configurator.Contracts;
+using System.Web;
 
 namespace Shared.Service.Configurator;
 
@@ -16,8 +17,11 @@ public class ConfigureParser(IConfiguratorManager configuratorManager, Setup set
 {
     public ConfiguredResponse GetControllerUrlResponse() => new(configuratorManager.ControllerUrl != null);
 
+    /// <summary>
+    /// Whether the profile link names the identity provider to sign in with.
+    /// </summary>
     public ConfiguredResponse GetProviderResponse() =>
-        new(configuratorManager.GetCredentials() != null || !string.IsNullOrEmpty(configuratorManager.LocalComputerCertificateName));
+        new(!string.IsNullOrEmpty(HttpUtility.ParseQueryString(configuratorManager.ControllerUrl?.Query ?? "")["idp"]));
 
     /// <summary>
     /// With ignoreAuthenticationParameters, credentials and certificates are left alone (the user

@@ -3,8 +3,6 @@ using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Debug;
 using Shared.Client.DeviceClaims;
-using Shared.Client.DeviceClaims.Updater;
-using Stratus.WindowsClient.Plap.Configuration.Scripts;
 using Stratus.WindowsClient.WindowsUtils.Pipe.Interfaces;
 using Shared.Client.App.Interfaces;
 

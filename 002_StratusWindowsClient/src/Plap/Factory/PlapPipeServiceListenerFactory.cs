@@ -35,7 +35,7 @@ public class PlapPipeServiceListenerFactory : IServiceListenerFactory
     
     public IServiceListener CreateServiceListener(string allowedUser, string pipeName)
     {
-        var pipeServiceListener = new PipeServiceListener(_empowerLiveAppFactory, pipeName, _quitOnConnectionLost, _debugName, handleNewStreams: true, restrictToUser: allowedUser);
+        var pipeServiceListener = new PipeServiceListener(_empowerLiveAppFactory, pipeName, _quitOnConnectionLost, _debugName, useLimitedRpc: false, allowedUser: allowedUser);
         // Registered before the listener is returned, so the impersonator already knows it when
         // the caller starts using it.
         _plapImpersonator.AddStreamListener(pipeServiceListener);

@@ -1,4 +1,3 @@
-using Shared.Security;
 using Stratus.WindowsClient.Plap.Factory;
 using Stratus.WindowsClient.Plap.Login.Interfaces;
 using Stratus.WindowsClient.WindowsUtils;

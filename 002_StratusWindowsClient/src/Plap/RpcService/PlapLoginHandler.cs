@@ -5,14 +5,10 @@ using Shared;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Components.Ui.Endpoint;
 using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
-using Shared.Client.Logic.Interfaces;
-using Shared.Client.Models.Profiles;
-using Shared.Client.Models.Ui;
 using Shared.Client.Resources;
 using Shared.Client.Service;
 using Shared.Client.Tokens;
@@ -21,7 +17,6 @@ using Shared.Service;
 using Shared.Service.Exceptions;
 using Stratus.WindowsClient.Plap.RpcService.Contracts;
 using Stratus.WindowsClient.Utility;
-using Action = Shared.Client.Logic.Components.Ui.Action;
 
 namespace Stratus.WindowsClient.Plap.RpcService
 {

@@ -139,11 +139,19 @@ public class Setup
         _sessionCollection.UpdateProfiles(_profiles);
     }
 
+    /// <summary>
+    /// A service's credentials stay: they are its configuration's (its storage gives them to every
+    /// profile), and its profiles are cleared to set up again.
+    /// </summary>
     public void RemoveProfile(Profile profile)
     {
         Log.Info($"Removing {profile.ToLogString()}.");
         _secureStorage.RemoveProfile(profile.ExtractedId);
-        _secureStorage.RemoveCredentials(profile.ExtractedId);
+        if (!_settingsManager.IsService)
+        {
+            _secureStorage.RemoveCredentials(profile.ExtractedId);
+        }
+
         _sessionCollection.QueueSessionRemoval(profile);
         if (SelectedProfile?.ExtractedId == profile.ExtractedId)
         {

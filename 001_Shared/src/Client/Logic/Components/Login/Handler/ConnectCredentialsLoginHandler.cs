@@ -37,10 +37,13 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
         _profileId = profileId;
     }
 
+    private Credentials _storedCredentials;
+
     /// <summary>
-    /// The credentials of the last sign-in of this session, else the stored ones.
+    /// The credentials of the last sign-in of this session, else the stored ones, fetched once (a
+    /// storage may hand them out only once).
     /// </summary>
-    private Credentials StoredCredentials => _provider.Credentials ?? _secureStorage.FetchCredentials(_profileId);
+    private Credentials StoredCredentials => _provider.Credentials ?? (_storedCredentials ??= _secureStorage.FetchCredentials(_profileId));
 
     protected override bool CanAutoLogin(bool allowAutoLogin)
     {

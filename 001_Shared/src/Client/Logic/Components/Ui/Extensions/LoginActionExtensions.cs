@@ -1,3 +1,5 @@
+using Shared.Client.Logic.Components.Ui.Interfaces;
+
 namespace Shared.Client.Logic.Components.Ui.Extensions;
 
 public static class LoginActionExtensions
@@ -12,4 +14,9 @@ public static class LoginActionExtensions
             authenticationsAction.AutoLoginOngoing = autoLoginOngoing;
         }
     }
+
+    /// <summary>
+    /// The first sign-in form among the pending actions, or null.
+    /// </summary>
+    public static ILoginAction FindFirstLoginAction(this List<IAction> actions) => actions.OfType<ILoginAction>().FirstOrDefault();
 }
