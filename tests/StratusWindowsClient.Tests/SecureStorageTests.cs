@@ -25,6 +25,8 @@ public class SecureStorageTests
         var (username, password) = next.FetchCredentials(id);
         Assert.Equal(("alice", "secret-password"), (username, password));
         Assert.NotEqual("secret-password", Keychain.GetCredentials(id).Password);
+        // The services share the profile files: they must not find this one.
+        next.RemoveProfile(id);
     }
 
     /// <summary>
