@@ -38,10 +38,13 @@ public class CertificateLoginAction : AuthenticationLoginAction
     }
 
     /// <summary>
-    /// Submits the current selection unchanged, taking nothing from the configurator.
+    /// Submits the certificate of the computer's store that the configuration names, else the one
+    /// the service was given (the store's certificate).
     /// </summary>
     public override void ServiceResponse(IConfiguratorManager configurationManager)
     {
+        var name = configurationManager.LocalComputerCertificateName;
+        SelectedCertificate ??= Certificates?.Find(certificate => name == null || certificate.Name == name);
         Submit();
     }
 }
