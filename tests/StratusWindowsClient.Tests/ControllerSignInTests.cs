@@ -32,7 +32,7 @@ public sealed class ControllerSignInTests : IDisposable
 
     public ControllerSignInTests()
     {
-        _storage.Wipe();
+        _storage.WipeWithProfiles();
         _factory = LogicFactory.Proxy(new AppConfiguration(new FakeSettingsManager(), _storage), () => null, new NullVersionUpdateLogic());
         _logic = _factory.CreateBusinessLogic(false);
         _loop = Task.Run(_logic.Start);

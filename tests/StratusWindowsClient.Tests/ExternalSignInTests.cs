@@ -33,7 +33,7 @@ public sealed class ExternalSignInTests : IDisposable
 
     public ExternalSignInTests()
     {
-        _storage.Wipe();
+        _storage.WipeWithProfiles();
     }
 
     private static string ConfigPath()

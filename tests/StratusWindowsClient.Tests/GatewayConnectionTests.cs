@@ -48,7 +48,7 @@ public sealed class GatewayConnectionTests : IDisposable
         var application = new ProxyApplication(new ProxyOptions());
         application.SetupLog(LogLevel.Info);
         var configuration = application.CreateConfiguration();
-        configuration.SecureStorage.Wipe();
+        ((Stratus.WindowsClient.SettingsManagement.SecureStorage)configuration.SecureStorage).WipeWithProfiles();
         _factory = configuration.LogicFactory;
         _logic = _factory.CreateBusinessLogic(false);
         _loop = Task.Run(_logic.Start);

@@ -28,7 +28,7 @@ public sealed class HeadlessApplicationTests : IDisposable
     public HeadlessApplicationTests()
     {
         RegistryManager.WriteRegValue(new RegistryQuery("HKLM", "Software\\EvsaTix\\Lite", "deviceId"), Guid.NewGuid().ToString());
-        new ServiceSecureStorage(new CertificateManager("Evsatix"), new Keychain("EvsaTixService:")).Wipe();
+        new ServiceSecureStorage(new CertificateManager("Evsatix"), new Keychain("EvsaTixService:")).WipeWithProfiles();
         var folder = Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "headless-test");
         Directory.CreateDirectory(folder);
         var listener = new TcpListener(IPAddress.Loopback, 0);

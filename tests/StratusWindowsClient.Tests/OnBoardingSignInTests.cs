@@ -33,7 +33,7 @@ public sealed class OnBoardingSignInTests : IDisposable
 
     public OnBoardingSignInTests()
     {
-        _storage.Wipe();
+        _storage.WipeWithProfiles();
         _factory = LogicFactory.Proxy(new AppConfiguration(new FakeSettingsManager(), _storage), () => null, new NullVersionUpdateLogic());
         _logic = _factory.CreateBusinessLogic(false);
         _loop = Task.Run(_logic.Start);

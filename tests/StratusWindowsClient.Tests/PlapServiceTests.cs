@@ -34,7 +34,7 @@ public sealed class PlapServiceTests : IDisposable
         RegistryManager.WriteRegValue(RegistryQueries.RegistryApplicationServiceExecutable, Path.Combine(AppContext.BaseDirectory, "StratusWindowsClient"));
         RegistryManager.WriteRegValue(RegistryQueries.RegistryApplicationUiExecutable, Path.Combine(
             Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator)[0], "standin-ui"));
-        new ServiceSecureStorage(new CertificateManager("Evsatix"), new Keychain("EvsaTixService:")).Wipe();
+        new ServiceSecureStorage(new CertificateManager("Evsatix"), new Keychain("EvsaTixService:")).WipeWithProfiles();
         var folder = Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "plap-test");
         Directory.CreateDirectory(folder);
         var listener = new TcpListener(IPAddress.Loopback, 0);

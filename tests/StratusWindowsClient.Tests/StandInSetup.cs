@@ -41,4 +41,14 @@ internal static class StandInSetup
 
     [DllImport("libc")]
     private static extern int setenv(string name, string value, int overwrite);
+
+    /// <summary>
+    /// Wipes the storage and the profiles an earlier test stored in the files all tests share, so that
+    /// no earlier Controller's profile is selected first.
+    /// </summary>
+    internal static void WipeWithProfiles(this Stratus.WindowsClient.SettingsManagement.SecureStorage storage)
+    {
+        storage.Wipe();
+        storage.FetchProfileIds().ForEach(storage.RemoveProfile);
+    }
 }
