@@ -29,7 +29,7 @@ public static class Program
                                 options => Run(new HeadlessApplication(), options),
                                 options => Run(new PlapApplication(), options), options => Run(new PlapApplication(), options),
                                 options => Run(new UtilityApplication(options), options),
-                                NotAvailable,
+                                options => Run(new UpdaterApplication(), options),
                                 _ => parser.Result == WindowsParsedResult.VersionRequested ? 0 : -1);
     }
 

@@ -11,11 +11,11 @@ namespace StandIn;
 
 /// <summary>
 /// StandIn ui [--name &lt;name&gt; | --pipe &lt;pipe&gt; | --websocket &lt;port&gt;] [--wait &lt;notification&gt;]
-/// [--seconds &lt;n&gt;] &lt;method&gt; [&lt;arg&gt; ...] [--then [--after &lt;text&gt;] &lt;method&gt; [&lt;arg&gt; ...] ...]
+/// [--seconds &lt;n&gt;] [--params object] &lt;method&gt; [&lt;arg&gt; ...] [--then [--after &lt;text&gt;] &lt;method&gt; [&lt;arg&gt; ...] ...]
 /// </summary>
 internal static class UiVerb
 {
-    private const string Usage = "usage: StandIn ui [--name <name> | --pipe <pipe> | --websocket <port>] [--wait <notification>] [--seconds <n>] <method> [<arg> ...] [--then [--after <text>] <method> [<arg> ...] ...]";
+    private const string Usage = "usage: StandIn ui [--name <name> | --pipe <pipe> | --websocket <port>] [--wait <notification>] [--seconds <n>] [--params object] <method> [<arg> ...] [--then [--after <text>] <method> [<arg> ...] ...]";
 
     public static async Task<int> Run(string[] args)
     {
@@ -23,6 +23,7 @@ internal static class UiVerb
         int? port = null;
         string wait = null;
         var seconds = 3;
+        var paramsObject = false; // "--params object": the one argument is the params object (named parameters)
         var i = 0;
         for (; i < args.Length - 1 && args[i].StartsWith("--"); i += 2)
         {
@@ -33,6 +34,7 @@ internal static class UiVerb
                 case "--websocket": port = int.Parse(args[i + 1]); break;
                 case "--wait": wait = args[i + 1]; break;
                 case "--seconds": seconds = int.Parse(args[i + 1]); break;
+                case "--params": paramsObject = args[i + 1] == "object"; break;
                 default: Console.Error.WriteLine(Usage); return 1;
             }
         }
@@ -52,7 +54,7 @@ internal static class UiVerb
             var parts = call.Split('\0');
             afters.Add(parts[0] == "--after" ? parts[1] : null);
             parts = parts[0] == "--after" ? parts[2..] : parts;
-            var parameters = new JsonArray(parts[1..].Select(ParseArg).ToArray());
+            JsonNode parameters = paramsObject ? ParseArg(parts[1]) : new JsonArray(parts[1..].Select(ParseArg).ToArray());
             calls.Add(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = calls.Count + 1, ["method"] = parts[0], ["params"] = parameters });
         }
 
