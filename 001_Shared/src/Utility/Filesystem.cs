@@ -270,7 +270,7 @@ public static class Filesystem
         {
             // Once fullSuccess is false, the && short-circuit skips the recursive removal for the
             // remaining subfolders. Their non-recursive Delete is still attempted.
-            fullSuccess = fullSuccess && RemoveFolder(cSubFolder.FullName);
+            fullSuccess = fullSuccess && RemoveFilesInFolder(cSubFolder, logFileErrors);
 
             try
             {
