@@ -1,19 +1,11 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Shared.Client.App.Configuration;
-using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
-using Shared.Client.Logic;
-using Shared.Client.Logic.Components.AutoUpdate;
-using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Client.Logic.Factory;
 using Shared.Client.Tokens;
-using StandIn;
 using Stratus.WindowsClient.SettingsManagement;
-using Stratus.WindowsClient.SettingsManagement.Certificate;
 
 namespace StratusWindowsClient.Tests;
 
@@ -22,36 +14,22 @@ namespace StratusWindowsClient.Tests;
 /// whose CA issued it, through the client logic and the UI's contract logics.
 /// </summary>
 [Collection(nameof(SecureStorage))]
-public sealed class CertificateSignInTests : IDisposable
+public sealed class CertificateSignInTests : ControllerClientTest
 {
     private static readonly string Folder = Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "controller-certificate");
     // The smart cards of the stand-in for CNG keys, by thumbprint.
     private static readonly string Cards = Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "smartcards");
-    private readonly ControllerStandIn _controller =
-        ControllerStandIn.StartAsync(0, Folder, Path.Combine(AppContext.BaseDirectory, "controller-certificate.json")).Result;
-    private readonly SecureStorage _storage = new(new CertificateManager("Evsatix"), new Keychain("Evsatix:"));
     private readonly List<string> _imported = [];
-    private readonly LogicFactory _factory;
-    private readonly BusinessLogic _logic;
-    private readonly Task _loop;
-    private readonly EmpowerIncomingContractLogic _ui;
     private bool _linked;
 
     public CertificateSignInTests()
+        : base("controller-certificate", Path.Combine(AppContext.BaseDirectory, "controller-certificate.json"))
     {
-        _storage.WipeWithProfiles();
-        _factory = LogicFactory.Proxy(new AppConfiguration(new FakeSettingsManager(), _storage), () => null, new NullVersionUpdateLogic());
-        _logic = _factory.CreateBusinessLogic(false);
-        _loop = Task.Run(_logic.Start);
-        _ui = new EmpowerIncomingContractLogic(_factory.StatusProvider, new DummyShortcutHandler());
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        _logic.Shutdown();
-        _loop.Wait();
-        _logic.Dispose();
-        _controller.DisposeAsync().AsTask().Wait();
+        base.Dispose();
         if (Directory.Exists(Cards))
         {
             Directory.Delete(Cards, true);
@@ -65,18 +43,6 @@ public sealed class CertificateSignInTests : IDisposable
         }
     }
 
-    private static T WaitFor<T>(Func<T> read) where T : class
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        T value;
-        while ((value = read()) == null && DateTime.UtcNow < deadline)
-        {
-            Thread.Sleep(50);
-        }
-
-        return value ?? throw new TimeoutException();
-    }
-
     /// <summary>
     /// The certificate sign-in form of the profile link, once it waits on the user and is ready.
     /// </summary>
@@ -85,10 +51,10 @@ public sealed class CertificateSignInTests : IDisposable
         if (!_linked)
         {
             _linked = true;
-            Assert.Null(_ui.ContractResponse(new SetMimeUrlContractLogic(new UrlContract { Url = _controller.ProfileLink })));
+            Assert.Null(Ui.ContractResponse(new SetMimeUrlContractLogic(new UrlContract { Url = Controller.ProfileLink })));
         }
 
-        return WaitFor(() => _factory.StatusProvider.GetPendingConsumerActions().OfType<CertificateLoginAction>().FirstOrDefault(form => !form.Processing && ready(form)));
+        return WaitFor(() => Factory.StatusProvider.GetPendingConsumerActions().OfType<CertificateLoginAction>().FirstOrDefault(form => !form.Processing && ready(form)));
     }
 
     /// <summary>
@@ -96,12 +62,12 @@ public sealed class CertificateSignInTests : IDisposable
     /// </summary>
     private string Import(byte[] pkcs12, string password)
     {
-        _storage.StoreAuthenticationCertificate(pkcs12, password);
+        Storage.StoreAuthenticationCertificate(pkcs12, password);
         _imported.Add(X509CertificateLoader.LoadPkcs12(pkcs12, password).Thumbprint);
         return _imported[^1];
     }
 
-    private string SignedInUser() => WaitFor(() => _factory.StatusProvider.SessionDetailsHandler.SessionDetails?.Username);
+    private string SignedInUser() => WaitFor(() => Factory.StatusProvider.SessionDetailsHandler.SessionDetails?.Username);
 
     [Fact]
     public void ACertificateOfTheControllersCaImportedWhileTheFormIsShownSignsItsUserIn()
@@ -109,11 +75,11 @@ public sealed class CertificateSignInTests : IDisposable
         Form(_ => true);
         var thumbprint = Import(File.ReadAllBytes(Path.Combine(Folder, "users", "alice.p12")), "alice-p12");
 
-        _ui.ContractResponse(new LoginCertificateRefreshLogic(new LoginCertificateContract { Refresh = true }));
+        Ui.ContractResponse(new LoginCertificateRefreshLogic(new LoginCertificateContract { Refresh = true }));
         // The list as the UI gets it.
         Form(form => UiStateContract.FromAction(form).GetValueOrDefault("certificates") is List<SecureCertificate> list
                      && list.Exists(certificate => certificate.Id == thumbprint));
-        _ui.ContractResponse(new LoginCertificateContractLogic(new LoginCertificateContract { Thumbprint = thumbprint }));
+        Ui.ContractResponse(new LoginCertificateContractLogic(new LoginCertificateContract { Thumbprint = thumbprint }));
 
         Assert.Equal("alice", SignedInUser());
     }
@@ -125,11 +91,11 @@ public sealed class CertificateSignInTests : IDisposable
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Cards).FullName, thumbprint), "2468");
         Form(form => form.Certificates.Exists(certificate => certificate.Id == thumbprint));
 
-        _ui.ContractResponse(new LoginCertificateContractLogic(new LoginCertificateContract { Thumbprint = thumbprint }));
+        Ui.ContractResponse(new LoginCertificateContractLogic(new LoginCertificateContract { Thumbprint = thumbprint }));
         Form(form => form.ShowPinUi);
-        _ui.ContractResponse(new LoginCertificatePinContractLogic(new LoginCertificateContract { Pin = "1111" }));
+        Ui.ContractResponse(new LoginCertificatePinContractLogic(new LoginCertificateContract { Pin = "1111" }));
         Assert.Equal("Signing in with the certificate failed.", Form(form => form.ErrorMessage != null).ErrorMessage.Message);
-        _ui.ContractResponse(new LoginCertificatePinContractLogic(new LoginCertificateContract { Pin = "2468" }));
+        Ui.ContractResponse(new LoginCertificatePinContractLogic(new LoginCertificateContract { Pin = "2468" }));
 
         Assert.Equal("alice", SignedInUser());
     }
@@ -143,9 +109,9 @@ public sealed class CertificateSignInTests : IDisposable
         var thumbprint = Import(selfSigned.Export(X509ContentType.Pkcs12, "pw"), "pw");
         Form(form => form.Certificates.Exists(certificate => certificate.Id == thumbprint));
 
-        _ui.ContractResponse(new LoginCertificateContractLogic(new LoginCertificateContract { Thumbprint = thumbprint }));
+        Ui.ContractResponse(new LoginCertificateContractLogic(new LoginCertificateContract { Thumbprint = thumbprint }));
 
         Assert.Equal("Sign-in failed.", Form(form => form.ErrorMessage != null).ErrorMessage.Message);
-        Assert.Null(_factory.StatusProvider.SessionDetailsHandler.SessionDetails?.Username);
+        Assert.Null(Factory.StatusProvider.SessionDetailsHandler.SessionDetails?.Username);
     }
 }

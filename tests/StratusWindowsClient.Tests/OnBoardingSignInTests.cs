@@ -1,17 +1,10 @@
 using OtpNet;
-using Shared.Client.App.Configuration;
-using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
-using Shared.Client.Logic;
-using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Factory;
-using StandIn;
 using Stratus.WindowsClient.SettingsManagement;
-using Stratus.WindowsClient.SettingsManagement.Certificate;
 
 namespace StratusWindowsClient.Tests;
 
@@ -21,54 +14,22 @@ namespace StratusWindowsClient.Tests;
 /// LogicFactory joins it.
 /// </summary>
 [Collection(nameof(SecureStorage))]
-public sealed class OnBoardingSignInTests : IDisposable
+public sealed class OnBoardingSignInTests : ControllerClientTest
 {
-    private readonly ControllerStandIn _controller = ControllerStandIn.StartAsync(0,
-        Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "controller"), Path.Combine(AppContext.BaseDirectory, "onboarding.json")).Result;
-    private readonly SecureStorage _storage = new(new CertificateManager("Evsatix"), new Keychain("Evsatix:"));
-    private readonly LogicFactory _factory;
-    private readonly BusinessLogic _logic;
-    private readonly Task _loop;
-    private readonly EmpowerIncomingContractLogic _ui;
-
     public OnBoardingSignInTests()
+        : base("controller", Path.Combine(AppContext.BaseDirectory, "onboarding.json"))
     {
-        _storage.WipeWithProfiles();
-        _factory = LogicFactory.Proxy(new AppConfiguration(new FakeSettingsManager(), _storage), () => null, new NullVersionUpdateLogic());
-        _logic = _factory.CreateBusinessLogic(false);
-        _loop = Task.Run(_logic.Start);
-        _ui = new EmpowerIncomingContractLogic(_factory.StatusProvider, new DummyShortcutHandler());
     }
 
-    public void Dispose()
-    {
-        _logic.Shutdown();
-        _loop.Wait();
-        _logic.Dispose();
-        _controller.DisposeAsync().AsTask().Wait();
-    }
+    private OnBoardingOtpAction OnBoardingPrompt() => Factory.StatusProvider.GetPendingConsumerActions().OfType<OnBoardingOtpAction>().FirstOrDefault();
 
-    private T WaitFor<T>(Func<T> read) where T : class
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        T value;
-        while ((value = read()) == null && DateTime.UtcNow < deadline)
-        {
-            Thread.Sleep(50);
-        }
-
-        return value ?? throw new TimeoutException();
-    }
-
-    private OnBoardingOtpAction OnBoardingPrompt() => _factory.StatusProvider.GetPendingConsumerActions().OfType<OnBoardingOtpAction>().FirstOrDefault();
-
-    private CredentialsLoginAction CredentialsForm() => _factory.StatusProvider.GetPendingConsumerActions().OfType<CredentialsLoginAction>().FirstOrDefault();
+    private CredentialsLoginAction CredentialsForm() => Factory.StatusProvider.GetPendingConsumerActions().OfType<CredentialsLoginAction>().FirstOrDefault();
 
     private void SignIn(string user)
     {
-        _ui.ContractResponse(new SetMimeUrlContractLogic(new UrlContract { Url = _controller.ProfileLink }));
+        Ui.ContractResponse(new SetMimeUrlContractLogic(new UrlContract { Url = Controller.ProfileLink }));
         WaitFor(CredentialsForm);
-        _ui.ContractResponse(new LoginCredentialsContractLogic(new LoginCredentialsContract { Username = user, Password = user + "-password" }));
+        Ui.ContractResponse(new LoginCredentialsContractLogic(new LoginCredentialsContract { Username = user, Password = user + "-password" }));
     }
 
     /// <summary>
@@ -78,7 +39,7 @@ public sealed class OnBoardingSignInTests : IDisposable
     {
         SignIn("tom");
         var secret = WaitFor(() => OnBoardingPrompt()?.Secret);
-        _ui.ContractResponse(new LoginMfaCodeContractLogic(new LoginMfaCodeContract { Pin = new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp(codeTime) }));
+        Ui.ContractResponse(new LoginMfaCodeContractLogic(new LoginMfaCodeContract { Pin = new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp(codeTime) }));
     }
 
     [Fact]
@@ -86,7 +47,7 @@ public sealed class OnBoardingSignInTests : IDisposable
     {
         AnswerOnBoarding(DateTime.UtcNow);
 
-        Assert.Equal("tom", WaitFor(() => _factory.StatusProvider.SessionDetailsHandler.SessionDetails.Username));
+        Assert.Equal("tom", WaitFor(() => Factory.StatusProvider.SessionDetailsHandler.SessionDetails.Username));
     }
 
     [Fact]
@@ -95,7 +56,7 @@ public sealed class OnBoardingSignInTests : IDisposable
         AnswerOnBoarding(DateTime.UtcNow.AddMinutes(10));
 
         Assert.Equal("The one-time password is not valid.", WaitFor(() => OnBoardingPrompt()?.ErrorMessage?.Message));
-        Assert.Equal(ConnectionStatus.Idle, _factory.StatusProvider.ConnectionStatus);
+        Assert.Equal(ConnectionStatus.Idle, Factory.StatusProvider.ConnectionStatus);
     }
 
     [Fact]
@@ -103,9 +64,9 @@ public sealed class OnBoardingSignInTests : IDisposable
     {
         SignIn("paul");
         WaitFor(OnBoardingPrompt);
-        _ui.ContractResponse(new LoginMfaPushContractLogic(new EmptyContract()));
+        Ui.ContractResponse(new LoginMfaPushContractLogic(new EmptyContract()));
         WaitFor(() => OnBoardingPrompt() is { WaitingPush: true } prompt ? prompt : null);
-        _ui.ContractResponse(new CancelLoginContractLogic(new EmptyContract()));
+        Ui.ContractResponse(new CancelLoginContractLogic(new EmptyContract()));
 
         Assert.Null(WaitFor(CredentialsForm).ErrorMessage);
     }

@@ -1,0 +1,56 @@
+using Shared.Client.App.Configuration;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
+using Shared.Client.Logic;
+using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Factory;
+using StandIn;
+using Stratus.WindowsClient.SettingsManagement;
+using Stratus.WindowsClient.SettingsManagement.Certificate;
+
+namespace StratusWindowsClient.Tests;
+
+/// <summary>
+/// The desktop client's logic as LogicFactory joins it with its secure storage, against a Controller
+/// stand-in started in-process, and the UI's calls through its contract logics.
+/// </summary>
+public abstract class ControllerClientTest : IDisposable
+{
+    private readonly BusinessLogic _logic;
+    private readonly Task _loop;
+
+    protected ControllerClientTest(string folder, string configPath = null)
+    {
+        Controller = ControllerStandIn.StartAsync(0, Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, folder), configPath).Result;
+        Storage.WipeWithProfiles();
+        Factory = LogicFactory.Proxy(new AppConfiguration(new FakeSettingsManager(), Storage), () => null, new NullVersionUpdateLogic());
+        _logic = Factory.CreateBusinessLogic(false);
+        _loop = Task.Run(_logic.Start);
+        Ui = new EmpowerIncomingContractLogic(Factory.StatusProvider, new DummyShortcutHandler());
+    }
+
+    protected ControllerStandIn Controller { get; }
+    protected SecureStorage Storage { get; } = new(new CertificateManager("Evsatix"), new Keychain("Evsatix:"));
+    protected LogicFactory Factory { get; }
+    protected EmpowerIncomingContractLogic Ui { get; }
+
+    public virtual void Dispose()
+    {
+        _logic.Shutdown();
+        _loop.Wait();
+        _logic.Dispose();
+        Controller.DisposeAsync().AsTask().Wait();
+    }
+
+    protected static T WaitFor<T>(Func<T> read) where T : class
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        T value;
+        while ((value = read()) == null && DateTime.UtcNow < deadline)
+        {
+            Thread.Sleep(50);
+        }
+
+        return value ?? throw new TimeoutException();
+    }
+}
