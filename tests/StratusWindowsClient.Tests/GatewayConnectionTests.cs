@@ -41,6 +41,10 @@ public sealed class GatewayConnectionTests : IDisposable
         var config = JsonNode.Parse(File.ReadAllText(ControllerStandIn.DefaultConfigPath).Replace("127.0.0.1:8443", $"127.0.0.1:{port}"))!;
         config["onDemandClaims"] = JsonNode.Parse($$"""[{ "claimName": "scriptsFolder", "command": "fileExists", "parameters": { "path": "{{_folder}}/scripts/antivirus.ps1" } }]""");
         config["deviceScripts"] = new JsonArray("antivirus.ps1");
+        // bob answers a gateway's second factor with a FIDO2 security key.
+        var bob = config["users"]![0]!.DeepClone();
+        (bob["name"], bob["password"], bob["fido2"]) = ("bob", "bob-password", true);
+        config["users"]!.AsArray().Add(bob);
         File.WriteAllText(Path.Combine(_folder, "controller.json"), config.ToJsonString());
         _controller = ControllerStandIn.StartAsync(0, _folder, Path.Combine(_folder, "controller.json")).Result;
         _gateway = GatewayStandIn.StartAsync(_controller.Ca, port).Result;
@@ -83,11 +87,11 @@ public sealed class GatewayConnectionTests : IDisposable
         }
     }
 
-    private void SignIn()
+    private void SignIn(string user = "alice")
     {
         _ui.ContractResponse(new SetMimeUrlContractLogic(new UrlContract { Url = _controller.ProfileLink }));
         WaitFor(() => _factory.StatusProvider.GetPendingConsumerActions().OfType<CredentialsLoginAction>().Any(), "the sign-in form");
-        _ui.ContractResponse(new LoginCredentialsContractLogic(new LoginCredentialsContract { Username = "alice", Password = "alice-password" }));
+        _ui.ContractResponse(new LoginCredentialsContractLogic(new LoginCredentialsContract { Username = user, Password = user + "-password" }));
         WaitFor(() => _factory.StatusProvider.ConnectionStatus == ConnectionStatus.Connected, "Connected");
     }
 
@@ -155,5 +159,33 @@ public sealed class GatewayConnectionTests : IDisposable
         WaitFor(() => File.Exists(package), "the log package");
         using var zip = ZipFile.OpenRead(package);
         Assert.Contains(zip.Entries, entry => entry.FullName.StartsWith("session/"));
+    }
+
+    [Fact]
+    public void ASecurityKeyRegistersWithItsPinAndItsAssertionIsAccepted()
+    {
+        SignIn("bob");
+
+        // No key is registered yet: the key makes a credential, and refuses a wrong PIN.
+        Assert.True(SecurityKeyPrompt("fido-1").FIDO2);
+        _ui.ContractResponse(new RespondMfaFido2PinContractLogic(new RespondMfaContract { Id = "fido-1", Pin = "0000" }));
+        WaitFor(() => (_factory.StatusProvider.GetUserActionFromId("fido-1") as UserAction)?.ErrorMessage != null, "the refusal");
+        _ui.ContractResponse(new RespondMfaFido2PinContractLogic(new RespondMfaContract { Id = "fido-1", Pin = "1234" }));
+        WaitFor(() => _factory.StatusProvider.GetUserActionFromId("fido-1") == null, "the registration");
+
+        // The registered key's assertion, without a PIN.
+        SecurityKeyPrompt("fido-2");
+        _ui.ContractResponse(new RespondMfaFido2ContractLogic(new RespondGenericContract { Id = "fido-2" }));
+        WaitFor(() => _factory.StatusProvider.GetUserActionFromId("fido-2") == null, "the assertion to be accepted");
+    }
+
+    private MfaAction SecurityKeyPrompt(string id)
+    {
+        _gateway.SendToClientsAsync($$$"""
+            {"jsonrpc":"2.0","id":"{{{id}}}","method":"otp-authentication","params":{"message":"Security key","claimSuffix":"mfa",
+             "providerId":"dccdde80-332f-466b-9b94-1d1f8d53964d","actionIdentifier":"{{{id}}}"}}
+            """).Wait();
+        WaitFor(() => _factory.StatusProvider.GetUserActionFromId(id) is MfaAction, "the prompt");
+        return (MfaAction)_factory.StatusProvider.GetUserActionFromId(id);
     }
 }
