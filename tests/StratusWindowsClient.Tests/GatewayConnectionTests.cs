@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
@@ -37,7 +35,7 @@ public sealed class GatewayConnectionTests : IDisposable
         _folder = Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "gateway-test");
         Directory.CreateDirectory(Path.Combine(_folder, "scripts"));
         File.WriteAllText(Path.Combine(_folder, "scripts", "antivirus.ps1"), "echo compliant\n");
-        var port = FreePort();
+        var port = StandInSetup.FreePort();
         var config = JsonNode.Parse(File.ReadAllText(ControllerStandIn.DefaultConfigPath).Replace("127.0.0.1:8443", $"127.0.0.1:{port}"))!;
         config["onDemandClaims"] = JsonNode.Parse($$"""[{ "claimName": "scriptsFolder", "command": "fileExists", "parameters": { "path": "{{_folder}}/scripts/antivirus.ps1" } }]""");
         config["deviceScripts"] = new JsonArray("antivirus.ps1");
@@ -66,15 +64,6 @@ public sealed class GatewayConnectionTests : IDisposable
         _logic.Dispose();
         _gateway.DisposeAsync().AsTask().Wait();
         _controller.DisposeAsync().AsTask().Wait();
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     private void WaitFor(Func<bool> condition, string what)

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using Shared.Communication.Rpc.Factory;
 using Shared.Service.Configurator.Contracts;
@@ -31,10 +29,7 @@ public sealed class HeadlessApplicationTests : IDisposable
         new ServiceSecureStorage(new CertificateManager("Evsatix"), new Keychain("EvsaTixService:")).WipeWithProfiles();
         var folder = Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "headless-test");
         Directory.CreateDirectory(folder);
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = StandInSetup.FreePort();
         File.WriteAllText(Path.Combine(folder, "controller.json"),
                           File.ReadAllText(ControllerStandIn.DefaultConfigPath).Replace("127.0.0.1:8443", $"127.0.0.1:{port}"));
         _controller = ControllerStandIn.StartAsync(0, folder, Path.Combine(folder, "controller.json")).Result;

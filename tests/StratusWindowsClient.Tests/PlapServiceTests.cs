@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using Shared.Communication.Rpc.Factory;
 using Shared.Service.Configurator.Contracts;
@@ -37,10 +35,7 @@ public sealed class PlapServiceTests : IDisposable
         new ServiceSecureStorage(new CertificateManager("Evsatix"), new Keychain("EvsaTixService:")).WipeWithProfiles();
         var folder = Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "plap-test");
         Directory.CreateDirectory(folder);
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = StandInSetup.FreePort();
         // The Windows user who logs on is the user the tests run as.
         File.WriteAllText(Path.Combine(folder, "controller.json"), File.ReadAllText(ControllerStandIn.DefaultConfigPath)
                               .Replace("127.0.0.1:8443", $"127.0.0.1:{port}").Replace("\"alice\"", $"\"{Environment.UserName}\""));
