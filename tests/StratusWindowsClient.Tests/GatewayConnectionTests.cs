@@ -35,7 +35,8 @@ public sealed class GatewayConnectionTests : IDisposable
         _folder = Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "gateway-test");
         Directory.CreateDirectory(Path.Combine(_folder, "scripts"));
         File.WriteAllText(Path.Combine(_folder, "scripts", "antivirus.ps1"), "echo compliant\n");
-        var port = StandInSetup.FreePort();
+        _gateway = GatewayStandIn.StartAsync(ControllerCa.LoadOrCreate(_folder), 0).Result;
+        var port = _gateway.Port;
         var config = JsonNode.Parse(File.ReadAllText(ControllerStandIn.DefaultConfigPath).Replace("127.0.0.1:8443", $"127.0.0.1:{port}"))!;
         config["onDemandClaims"] = JsonNode.Parse($$"""[{ "claimName": "scriptsFolder", "command": "fileExists", "parameters": { "path": "{{_folder}}/scripts/antivirus.ps1" } }]""");
         config["deviceScripts"] = new JsonArray("antivirus.ps1");
@@ -45,7 +46,6 @@ public sealed class GatewayConnectionTests : IDisposable
         config["users"]!.AsArray().Add(bob);
         File.WriteAllText(Path.Combine(_folder, "controller.json"), config.ToJsonString());
         _controller = ControllerStandIn.StartAsync(0, _folder, Path.Combine(_folder, "controller.json")).Result;
-        _gateway = GatewayStandIn.StartAsync(_controller.Ca, port).Result;
         // The desktop client's own configuration, as `client` makes it.
         var application = new ProxyApplication(new ProxyOptions());
         application.SetupLog(LogLevel.Info);

@@ -29,11 +29,11 @@ public sealed class HeadlessApplicationTests : IDisposable
         new ServiceSecureStorage(new CertificateManager("Evsatix"), new Keychain("EvsaTixService:")).WipeWithProfiles();
         var folder = Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "headless-test");
         Directory.CreateDirectory(folder);
-        var port = StandInSetup.FreePort();
+        _gateway = GatewayStandIn.StartAsync(ControllerCa.LoadOrCreate(folder), 0).Result;
+        var port = _gateway.Port;
         File.WriteAllText(Path.Combine(folder, "controller.json"),
                           File.ReadAllText(ControllerStandIn.DefaultConfigPath).Replace("127.0.0.1:8443", $"127.0.0.1:{port}"));
         _controller = ControllerStandIn.StartAsync(0, folder, Path.Combine(folder, "controller.json")).Result;
-        _gateway = GatewayStandIn.StartAsync(_controller.Ca, port).Result;
         _main = Task.Run(() => Program.Main(["headless"]));
     }
 

@@ -51,16 +51,4 @@ internal static class StandInSetup
         storage.Wipe();
         storage.FetchProfileIds().ForEach(storage.RemoveProfile);
     }
-
-    /// <summary>
-    /// A port that is free now, for a stand-in whose port goes into a file before it starts.
-    /// </summary>
-    internal static int FreePort()
-    {
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 }
