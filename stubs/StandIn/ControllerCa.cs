@@ -174,6 +174,12 @@ public sealed class ControllerConfig
     /// </summary>
     public List<string> DeviceScripts { get; set; } = [];
 
+    /// <summary>
+    /// The client update the policy names: a file name in the folder "downloads" of the stand-in's folder,
+    /// served at /downloads/&lt;name&gt;; null: none.
+    /// </summary>
+    public string ClientUpdate { get; set; }
+
     public List<ControllerUser> Users { get; set; } = [];
     public List<ControllerIdentityProvider> IdentityProviders { get; set; } = [];
     public List<ControllerSite> Sites { get; set; } = [];

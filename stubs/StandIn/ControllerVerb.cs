@@ -243,9 +243,13 @@ public sealed partial class ControllerStandIn : IAsyncDisposable
             {
                 entitlementTokens = EntitlementTokens(claims.Username),
                 trustedNetworkCheckDnsSuffix = _config.TrustedNetworkCheckDnsSuffix,
-                messageOfTheDay = _config.MessageOfTheDay
+                messageOfTheDay = _config.MessageOfTheDay,
+                clientUpdateUrl = _config.ClientUpdate == null ? null : $"{ControllerUrl}downloads/{_config.ClientUpdate}"
             })
             : Results.Unauthorized());
+        app.MapGet("/downloads/{name}", (string name) => File.Exists(Path.Combine(_folder, "downloads", name))
+            ? Results.File(Path.Combine(_folder, "downloads", name), "application/octet-stream")
+            : Results.NotFound());
 
         // E15: the device scripts asked for by name, from the folder "scripts"; E16: a log package, kept in the folder "logs".
         app.MapGet("/device-scripts/download", (HttpRequest request) => Claims(request) is null

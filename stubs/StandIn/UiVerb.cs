@@ -1,6 +1,7 @@
 // Stand-in (Linux host) for the UI on the client's UI connection: JSON-RPC 2.0 over the pipe
 // evsatix.ui.<name> (one message per line) or the local websocket (one message per text message).
 // Calls one method, prints its result and the notifications the client pushes.
+// With --updater progress it is the updater's progress window instead: it serves the pipe evsatix.updater.ui.
 using System.IO.Pipes;
 using System.Net.WebSockets;
 using System.Text;
@@ -12,13 +13,19 @@ namespace StandIn;
 /// <summary>
 /// StandIn ui [--name &lt;name&gt; | --pipe &lt;pipe&gt; | --websocket &lt;port&gt;] [--wait &lt;notification&gt;]
 /// [--seconds &lt;n&gt;] [--params object] &lt;method&gt; [&lt;arg&gt; ...] [--then [--after &lt;text&gt;] &lt;method&gt; [&lt;arg&gt; ...] ...]
+/// | --updater progress [true|false ...]
 /// </summary>
 internal static class UiVerb
 {
-    private const string Usage = "usage: StandIn ui [--name <name> | --pipe <pipe> | --websocket <port>] [--wait <notification>] [--seconds <n>] [--params object] <method> [<arg> ...] [--then [--after <text>] <method> [<arg> ...] ...]";
+    private const string Usage = "usage: StandIn ui [--name <name> | --pipe <pipe> | --websocket <port>] [--wait <notification>] [--seconds <n>] [--params object] <method> [<arg> ...] [--then [--after <text>] <method> [<arg> ...] ...] | StandIn ui --updater progress [true|false ...]";
 
     public static async Task<int> Run(string[] args)
     {
+        if (args is ["--updater", _, ..])
+        {
+            return await ServeUpdaterProgress(args[2..].Select(bool.Parse));
+        }
+
         var pipe = "evsatix.ui.global";
         int? port = null;
         string wait = null;
@@ -150,6 +157,40 @@ internal static class UiVerb
         }
 
         return exitCode ?? 1;
+    }
+
+    /// <summary>
+    /// The updater service's progress window: prints each call of the service (show, progress, retry_with_input,
+    /// exit), answers retry_with_input with the next answer given (false when there is none) and ends at exit.
+    /// </summary>
+    private static async Task<int> ServeUpdaterProgress(IEnumerable<bool> retryAnswers)
+    {
+        var answers = new Queue<bool>(retryAnswers);
+        await using var pipe = new NamedPipeServerStream("evsatix.updater.ui", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        await pipe.WaitForConnectionAsync();
+        using var reader = new StreamReader(pipe, new UTF8Encoding(false));
+        await using var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { NewLine = "\n", AutoFlush = true };
+        while (await reader.ReadLineAsync() is { } line)
+        {
+            var message = JsonNode.Parse(line)!;
+            var method = message["method"]?.GetValue<string>();
+            if (method == "retry_with_input")
+            {
+                var retry = answers.TryDequeue(out var answer) && answer;
+                Console.WriteLine($"{method}: {retry}");
+                await writer.WriteLineAsync(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = message["id"]!.DeepClone(), ["result"] = retry }.ToJsonString());
+                continue;
+            }
+
+            Console.WriteLine(method);
+            if (method == "exit")
+            {
+                return 0;
+            }
+        }
+
+        Console.WriteLine("closed");
+        return 1;
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Shared.Client.Resources;
 using Shared.Communication.Rpc.Factory;
 using Shared.Service.Configurator.Contracts;
 using StandIn;
@@ -31,8 +32,11 @@ public sealed class HeadlessApplicationTests : IDisposable
         Directory.CreateDirectory(folder);
         _gateway = GatewayStandIn.StartAsync(ControllerCa.LoadOrCreate(folder), 0).Result;
         var port = _gateway.Port;
-        File.WriteAllText(Path.Combine(folder, "controller.json"),
-                          File.ReadAllText(ControllerStandIn.DefaultConfigPath).Replace("127.0.0.1:8443", $"127.0.0.1:{port}"));
+        // The policy names a client update, which no installer's signature passes here.
+        Directory.CreateDirectory(Path.Combine(folder, "downloads"));
+        File.WriteAllText(Path.Combine(folder, "downloads", "update.exe"), "#!/bin/sh\n");
+        File.WriteAllText(Path.Combine(folder, "controller.json"), File.ReadAllText(ControllerStandIn.DefaultConfigPath)
+                              .Replace("127.0.0.1:8443", $"127.0.0.1:{port}").Replace("\"profileName\": \"StandIn\",", "\"profileName\": \"StandIn\", \"clientUpdate\": \"update.exe\","));
         _controller = ControllerStandIn.StartAsync(0, folder, Path.Combine(folder, "controller.json")).Result;
         _main = Task.Run(() => Program.Main(["headless"]));
     }
@@ -90,6 +94,7 @@ public sealed class HeadlessApplicationTests : IDisposable
         WaitFor(() => Call<StatusResponseContract>("get-status", new StatusContract()).Status == "Connected", "Connected");
         Assert.Equal("Stand-in Site", _driver.Deployments.Single()["sites"]![0]!["name"]!.GetValue<string>());
         Assert.Equal(["alice"], _gateway.Logins);
+        WaitFor(() => Call<StatusResponseContract>("get-status", new StatusContract()).Errors.SequenceEqual([DisplayMessages.ClientUpdateStartError]), "the failed update");
 
         Assert.True(Call<GenericContract>("remove-config").Success);
         WaitFor(() => Call<StatusResponseContract>("get-status", new StatusContract()).Status == "Idle" && _driver.Undeployments == 1, "signed out");

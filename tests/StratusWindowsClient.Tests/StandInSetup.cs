@@ -15,13 +15,9 @@ internal static class StandInSetup
         var folder = Path.Combine(Path.GetTempPath(), "stratus-tests-" + Guid.NewGuid().ToString("N"));
         // Created now: .NET takes a LocalApplicationData folder that does not exist as none.
         Directory.CreateDirectory(folder);
-        Environment.SetEnvironmentVariable("WINDOWS_STANDIN_DIR", folder);
-        // The native stand-ins (libshim's security key) read the process environment, which the line above leaves alone.
-        setenv("WINDOWS_STANDIN_DIR", folder, 1);
-        // Logs and profiles (LocalApplicationData) go there too.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
-        // And those of the programs a service starts as the user (advapi32's stand-in takes the process environment).
-        setenv("XDG_DATA_HOME", folder, 1);
+        SetEnvironment("WINDOWS_STANDIN_DIR", folder);
+        // Logs and profiles (LocalApplicationData) go there too, also those of the programs a service starts as the user.
+        SetEnvironment("XDG_DATA_HOME", folder);
         // The programs the client starts (powershell.exe, cscript, ...) are the stand-ins of stubs/windows/tools.
         var tools = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(tools, "stubs", "windows", "tools")))
@@ -41,6 +37,16 @@ internal static class StandInSetup
 
     [DllImport("libc")]
     private static extern int setenv(string name, string value, int overwrite);
+
+    /// <summary>
+    /// For the runtime and the programs it starts, and for the native stand-ins (libshim's security key,
+    /// advapi32's process start as the user), which read the process environment that the runtime leaves alone.
+    /// </summary>
+    internal static void SetEnvironment(string name, string value)
+    {
+        Environment.SetEnvironmentVariable(name, value);
+        setenv(name, value, 1);
+    }
 
     /// <summary>
     /// Wipes the storage and the profiles an earlier test stored in the files all tests share, so that

@@ -1,13 +1,16 @@
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Stratus.WindowsClient.Resources;
 using Stratus.WindowsClient.Updater;
 using Stratus.WindowsClient.Updater.Service;
+using Stratus.WindowsClient.WindowsUtils.Registry;
 
 namespace StratusWindowsClient.Tests;
 
 /// <summary>
-/// The update service's pipe as the desktop client calls it (UpdaterClient): installers it must refuse.
+/// The update service's pipe as the desktop client calls it (UpdaterClient): installers it must refuse;
+/// the installation that follows a passed check, with the progress window and installer stand-ins.
 /// </summary>
 [Collection("SecureStorage")]
 public sealed class UpdaterServiceTests
@@ -37,5 +40,27 @@ public sealed class UpdaterServiceTests
         {
             service.Dispose();
         }
+    }
+
+    [Fact]
+    public void AFailedInstallerRunsAgainWhenTheUiAnswersRetryAndASuccessEndsTheUi()
+    {
+        var tools = Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator)[0];
+        var folder = Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!;
+        var codes = Path.Combine(folder, "installer-codes");
+        var heard = Path.Combine(folder, "updater-ui.out");
+        File.WriteAllText(codes, "1\n0\n");
+        File.Delete(heard);
+        StandInSetup.SetEnvironment("STANDIN_INSTALLER_CODES", codes);
+        StandInSetup.SetEnvironment("STANDIN_UI_RETRY", "true");
+        StandInSetup.SetEnvironment("STANDIN_UI_OUT", heard);
+        RegistryManager.WriteRegValue(RegistryQueries.RegistryApplicationUiExecutable, Path.Combine(tools, "standin-ui"));
+
+        // Behind the signature check, which no installer passes on this host: the installation from where it begins.
+        typeof(Installer).GetMethod("InstallClient", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(new Installer("/S /X"), [Path.Combine(tools, "standin-installer")]);
+
+        Assert.Empty(File.ReadAllText(codes));
+        Assert.Equal(["show", "retry_with_input: True", "progress", "show", "exit"], File.ReadAllLines(heard));
     }
 }

@@ -1,5 +1,6 @@
 using Shared.Debug;
 using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.Ui.Types;
 
 namespace Stratus.WindowsClient.Updater
@@ -41,7 +42,7 @@ namespace Stratus.WindowsClient.Updater
             Log.Error("Client update download error: $" + _downloadUrl + " , $" + exception.Message);
             Log.Debug(exception.ToString());
 
-            OnUpdateError();
+            UpdateFailed();
         }
 
         public bool TriggerVersionUpdate(string url, bool forceUpdate)
@@ -79,14 +80,14 @@ namespace Stratus.WindowsClient.Updater
             if (string.IsNullOrEmpty(filePath))
             {
                 Log.Error("Update failed, filepath is missing");
-                OnUpdateError();
+                UpdateFailed();
                 return false;
             }
 
             if (!Verification.VerifyCert(filePath))
             {
                 Log.Error("Could not verify certificate to run auto-update");
-                OnUpdateError();
+                UpdateFailed();
                 return false;
             }
 
@@ -95,19 +96,28 @@ namespace Stratus.WindowsClient.Updater
             // a rejected exit code.
             if (!InstallerUtils.RunInstaller(filePath, InstallerArgs, out int exitCode))
             {
-                OnUpdateError();
+                UpdateFailed();
                 return false;
             }
 
             if (!InstallerUtils.VerifyExitCode(exitCode))
             {
                 Log.Error($"Installer failed with exit code: {exitCode}");
-                OnUpdateError();
+                UpdateFailed();
                 return false;
             }
 
             OnUpdateSuccessfullyFinished();
             return true;
+        }
+
+        /// <summary>
+        /// The session hears of the failure (its status shows it), then the subclass releases its state.
+        /// </summary>
+        private void UpdateFailed()
+        {
+            UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
+            OnUpdateError();
         }
 
         protected abstract bool CanTriggerUpdate();

@@ -1,5 +1,7 @@
 using Shared.Client.App.Interfaces;
+using Shared.Client.Resources;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Debug;
 using Shared.Service.Exceptions;
@@ -27,7 +29,11 @@ public class ServiceUiHandler : ServiceConfigHandler, IDisposable
 
     public override bool Suspended => base.Suspended || !_platformTools.ShouldIBeRunning;
 
-    protected override string GetError() => _error;
+    /// <summary>
+    /// A sign-in error, else a client update that failed (the session holds it as a pending notice).
+    /// </summary>
+    protected override string GetError() => _error ?? (_statusProvider.GetPendingConsumerActions().OfType<NewClientUpdateAction>()
+                                                             .Any(update => !update.IsDownloading) ? DisplayMessages.ClientUpdateStartError : null);
 
     public override void Reload()
     {
