@@ -151,7 +151,7 @@ public class NativeShimTests
             gatewayRequest.SetResult((tls.RemoteCertificate!.GetCertHashString(), [.. header, .. body]));
         });
         var autoConfig = new RecordingProxyAutoConfig();
-        var portBase = (ushort)Random.Shared.Next(20000, 40000);
+        var portBase = (ushort)Random.Shared.Next(20000, 32000); // below the ports the system hands out for connections
         var device = new ProxyVpnDevice(autoConfig, listenPort: portBase, listenPacScriptPort: (ushort)(portBase + 10));
         var messages = new BlockingCollection<(string Site, JsonNode Message)>();
         device.OnControlChannelMessageReceived += (site, message) => messages.Add((site, message));
