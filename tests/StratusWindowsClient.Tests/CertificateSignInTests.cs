@@ -6,6 +6,7 @@ using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Tokens;
 using Stratus.WindowsClient.SettingsManagement;
+using static StratusWindowsClient.Tests.StandInSetup;
 
 namespace StratusWindowsClient.Tests;
 

@@ -41,16 +41,4 @@ public abstract class ControllerClientTest : IDisposable
         _logic.Dispose();
         Controller.DisposeAsync().AsTask().Wait();
     }
-
-    protected static T WaitFor<T>(Func<T> read) where T : class
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        T value;
-        while ((value = read()) == null && DateTime.UtcNow < deadline)
-        {
-            Thread.Sleep(50);
-        }
-
-        return value ?? throw new TimeoutException();
-    }
 }

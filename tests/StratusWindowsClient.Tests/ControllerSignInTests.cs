@@ -5,6 +5,7 @@ using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Tokens;
 using Stratus.WindowsClient.SettingsManagement;
+using static StratusWindowsClient.Tests.StandInSetup;
 
 namespace StratusWindowsClient.Tests;
 

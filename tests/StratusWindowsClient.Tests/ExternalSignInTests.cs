@@ -12,6 +12,7 @@ using StandIn;
 using Stratus.WindowsClient.External;
 using Stratus.WindowsClient.SettingsManagement;
 using Stratus.WindowsClient.SettingsManagement.Certificate;
+using static StratusWindowsClient.Tests.StandInSetup;
 
 namespace StratusWindowsClient.Tests;
 
@@ -58,18 +59,6 @@ public sealed class ExternalSignInTests : IDisposable
         _logic?.Shutdown();
         _loop?.Wait();
         _logic?.Dispose();
-    }
-
-    private static T WaitFor<T>(Func<T> read) where T : class
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        T value;
-        while ((value = read()) == null && DateTime.UtcNow < deadline)
-        {
-            Thread.Sleep(50);
-        }
-
-        return value ?? throw new TimeoutException();
     }
 
     /// <summary>

@@ -12,6 +12,7 @@ using Shared.Debug;
 using StandIn;
 using Stratus.WindowsClient.Application;
 using Stratus.WindowsClient.Options;
+using static StratusWindowsClient.Tests.StandInSetup;
 
 namespace StratusWindowsClient.Tests;
 
@@ -64,16 +65,6 @@ public sealed class GatewayConnectionTests : IDisposable
         _logic.Dispose();
         _gateway.DisposeAsync().AsTask().Wait();
         _controller.DisposeAsync().AsTask().Wait();
-    }
-
-    private void WaitFor(Func<bool> condition, string what)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, $"Timed out waiting for {what}.");
-            Thread.Sleep(50);
-        }
     }
 
     private void SignIn(string user = "alice")

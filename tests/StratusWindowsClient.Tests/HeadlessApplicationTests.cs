@@ -8,6 +8,7 @@ using Stratus.WindowsClient.SettingsManagement;
 using Stratus.WindowsClient.SettingsManagement.Certificate;
 using Stratus.WindowsClient.WindowsUtils.Pipe;
 using Stratus.WindowsClient.WindowsUtils.Registry;
+using static StratusWindowsClient.Tests.StandInSetup;
 
 namespace StratusWindowsClient.Tests;
 
@@ -72,16 +73,6 @@ public sealed class HeadlessApplicationTests : IDisposable
         var result = (contract == null ? rpc.InvokeWithParameterObjectAsync<T>(method) : rpc.InvokeWithParameterObjectAsync<T>(method, contract)).Result;
         _answered = true;
         return result;
-    }
-
-    private static void WaitFor(Func<bool> condition, string what)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, $"Timed out waiting for {what}.");
-            Thread.Sleep(200);
-        }
     }
 
     [Fact]

@@ -9,6 +9,7 @@ using Stratus.WindowsClient.SettingsManagement;
 using Stratus.WindowsClient.SettingsManagement.Certificate;
 using Stratus.WindowsClient.WindowsUtils.Pipe;
 using Stratus.WindowsClient.WindowsUtils.Registry;
+using static StratusWindowsClient.Tests.StandInSetup;
 
 namespace StratusWindowsClient.Tests;
 
@@ -70,16 +71,6 @@ public sealed class PlapServiceTests : IDisposable
                           : rpc.InvokeAsync<T>(method, arguments)).Result;
         _answered = true;
         return result;
-    }
-
-    private static void WaitFor(Func<bool> condition, string what)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, $"Timed out waiting for {what}.");
-            Thread.Sleep(200);
-        }
     }
 
     private static string ServiceLog() => File.ReadAllText(Path.Combine(ProgramPaths.GetLogsPath(), "service.log"));

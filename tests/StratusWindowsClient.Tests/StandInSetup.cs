@@ -57,4 +57,32 @@ internal static class StandInSetup
         storage.Wipe();
         storage.FetchProfileIds().ForEach(storage.RemoveProfile);
     }
+
+    /// <summary>
+    /// Polls until the condition holds; fails after 30 s, naming what was awaited.
+    /// </summary>
+    internal static void WaitFor(Func<bool> condition, string what)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, $"Timed out waiting for {what}.");
+            Thread.Sleep(100);
+        }
+    }
+
+    /// <summary>
+    /// Polls until read gives a value; throws TimeoutException after 20 s.
+    /// </summary>
+    internal static T WaitFor<T>(Func<T> read) where T : class
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        T value;
+        while ((value = read()) == null && DateTime.UtcNow < deadline)
+        {
+            Thread.Sleep(50);
+        }
+
+        return value ?? throw new TimeoutException();
+    }
 }
