@@ -23,11 +23,7 @@ namespace StandIn;
 /// </summary>
 public sealed class DriverStandIn : IAsyncDisposable
 {
-    private const byte Control = 0xFA;
-    private const byte Ready = 0;
-    private const byte Ping = 2;
     private const byte Pong = 3;
-    private const byte JsonRpc = 7;
     private const int BadServerCertificate = 2;
     private const int ConnectionFailed = 8;
     private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(2);
@@ -257,21 +253,21 @@ public sealed class DriverStandIn : IAsyncDisposable
                 await ReportAsync(site, address, ip, "connected", 0);
                 while (await GatewayStandIn.ReadPacketAsync(tls, token) is { } packet)
                 {
-                    if (packet[0] != Control)
+                    if (packet[0] != GatewayStandIn.Control)
                     {
                         continue;
                     }
 
                     switch (packet[1])
                     {
-                        case Ready:
+                        case GatewayStandIn.Ready:
                             Console.WriteLine($"driver: {site}: READY");
                             await ReportAsync(site, address, ip, "up", 0);
                             break;
-                        case Ping:
+                        case GatewayStandIn.Ping:
                             await GatewayStandIn.SendAsync(tls, writeLock, Pong, packet[4..], token);
                             break;
-                        case JsonRpc when packet.Length > 4 && GatewayStandIn.Decode(packet) is { } message:
+                        case GatewayStandIn.JsonRpc when packet.Length > 4 && GatewayStandIn.Decode(packet) is { } message:
                             await SendToServiceAsync(new JsonObject
                             {
                                 ["jsonrpc"] = "2.0", ["method"] = "send-to",
@@ -343,7 +339,7 @@ public sealed class DriverStandIn : IAsyncDisposable
 
         try
         {
-            await GatewayStandIn.SendAsync(tunnel.tls, tunnel.writeLock, JsonRpc, [0, .. Encoding.UTF8.GetBytes(message!.ToJsonString())], _stop.Token);
+            await GatewayStandIn.SendAsync(tunnel.tls, tunnel.writeLock, GatewayStandIn.JsonRpc, [0, .. Encoding.UTF8.GetBytes(message!.ToJsonString())], _stop.Token);
         }
         catch (Exception e) when (e is IOException or ObjectDisposedException or OperationCanceledException)
         {

@@ -21,11 +21,11 @@ namespace StandIn;
 /// </summary>
 public sealed class GatewayStandIn : IAsyncDisposable
 {
-    private const byte Control = 0xFA;
-    private const byte Ready = 0;
-    private const byte Ping = 2;
+    internal const byte Control = 0xFA;
+    internal const byte Ready = 0;
+    internal const byte Ping = 2;
     private const byte RoutesSubtype = 5;
-    private const byte JsonRpc = 7;
+    internal const byte JsonRpc = 7;
     private const int ClaimsTokenInvalid = 3;
     private const int ClaimsTokenExpired = 5;
     private const int MethodNotFound = -32601;
