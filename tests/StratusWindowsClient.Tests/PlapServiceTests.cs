@@ -2,6 +2,7 @@ using Shared.Communication.Rpc.Factory;
 using Shared.Service.Configurator.Contracts;
 using Stratus.WindowsClient.Plap.RpcService.Contracts;
 using Stratus.WindowsClient.Resources;
+using Stratus.WindowsClient.SettingsManagement;
 using Stratus.WindowsClient.WindowsUtils.Pipe;
 using Stratus.WindowsClient.WindowsUtils.Registry;
 using static StratusWindowsClient.Tests.StandInSetup;
@@ -56,6 +57,8 @@ public sealed class PlapServiceTests : ServiceTest
         Assert.True(Call<GenericContract>("request-login", user, domain, "alice-password").Success);
         WaitFor(() => Call<LoginContract>("get-login-status").Status == "Success", "the sign-in");
         WaitFor(() => Driver.Deployments.Count == 1 && Gateway.Logins.Contains(user), "the site through the driver");
+        // The password is held in memory only.
+        Assert.Null(new Keychain("EvsaTixService:").GetCustomValue("Password"));
 
         kill(Environment.ProcessId, 10);
         WaitFor(() => ServiceLog().Contains("User process successfully started."), "the user's UI");

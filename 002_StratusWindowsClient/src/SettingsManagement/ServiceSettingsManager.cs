@@ -5,6 +5,7 @@ using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Debug;
+using Stratus.WindowsClient.Plap.Configuration;
 using Stratus.WindowsClient.Resources;
 
 namespace Stratus.WindowsClient.SettingsManagement;
@@ -123,15 +124,21 @@ public class ServiceSettingsManager : ISettingsManager, IConfiguratorManager
     }
 
     /// <summary>
-    /// The secure storage gets them too, as the credentials a session of the service signs in with
-    /// (the pre-logon service's, held in memory, are the only way its session gets them).
+    /// The secure storage gets them too, as the credentials a session of the service signs in with.
+    /// The pre-logon service's go there only: its storage holds them in memory, the only way its
+    /// session gets them, and nothing of the password is written.
     /// </summary>
     public void StoreCredentials(Credentials credentials)
     {
+        _secureStorage.StoreCredentials(credentials, string.Empty);
+        if (_secureStorage is PlapSecureStorage)
+        {
+            return;
+        }
+
         var password = ProtectedData.Protect(Encoding.UTF8.GetBytes(credentials.Password), SecureStorage.CredentialsEntropy, DataProtectionScope.CurrentUser);
         Store(UsernameKey, credentials.Username);
         Store(PasswordKey, Convert.ToBase64String(password));
-        _secureStorage.StoreCredentials(credentials, string.Empty);
     }
 
     public void RemoveCredentials()
