@@ -45,6 +45,10 @@ public sealed class HeadlessApplicationTests : ServiceTest
 
         Assert.True(Call<GenericContract>("remove-config").Success);
         WaitFor(() => Call<StatusResponseContract>("get-status", new StatusContract()).Status == "Idle" && Driver.Undeployments == 1, "signed out");
+        // The credentials went with the configuration: the profile link alone does not sign in.
+        Call<ConfigurationResponseContract>("send-config", new ConfigurationContract { ProfileLink = Controller.ProfileLink });
+        WaitFor(() => Call<StatusResponseContract>("get-status", new StatusContract()).Errors.Contains(DisplayMessages.InvalidPassword), "the form answered without credentials");
+        Assert.Equal(["alice"], Gateway.Logins);
 
         Assert.Equal(0, Stop());
     }

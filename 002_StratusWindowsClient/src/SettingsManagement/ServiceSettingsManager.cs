@@ -156,12 +156,14 @@ public class ServiceSettingsManager : ISettingsManager, IConfiguratorManager
     public void OverrideIsService(bool isService) => _isService = isService;
 
     /// <summary>
-    /// Forgets every keychain entry of the service, the configured credentials with them.
+    /// Forgets every keychain entry of the service, the configured credentials with them, and the
+    /// credentials its secure storage got from the configuration or a sign-in with it.
     /// </summary>
     public void Wipe()
     {
         Log.Info("Wiping the service configuration.");
         _keychain.Wipe();
+        _secureStorage.RemoveCredentials(string.Empty);
     }
 
     /// <summary>
