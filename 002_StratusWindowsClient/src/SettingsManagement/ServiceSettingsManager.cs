@@ -12,9 +12,9 @@ namespace Stratus.WindowsClient.SettingsManagement;
 
 /// <summary>
 /// The settings of a Windows service, given by an administrator through the configurator: the
-/// profile link, the credentials, the log level and the computer's certificate are kept in the
-/// service's keychain entries. A service has no user at a UI, so the user's choices are kept in
-/// memory only.
+/// profile link, the credentials, the log level, the computer's certificate and the imported one's
+/// name are kept in the service's keychain entries. A service has no user at a UI, so the user's
+/// choices are kept in memory only.
 /// </summary>
 public class ServiceSettingsManager : ISettingsManager, IConfiguratorManager
 {
@@ -22,6 +22,7 @@ public class ServiceSettingsManager : ISettingsManager, IConfiguratorManager
     private const string ControllerUrlKey = "ControllerUrl";
     private const string LogLevelKey = "LogLevel";
     private const string LocalComputerCertificateNameKey = "LocalComputerCertificateName";
+    private const string AuthenticationCertificateNameKey = "AuthenticationCertificateName";
     private const string UsernameKey = "Username";
     private const string PasswordKey = "Password";
 
@@ -90,6 +91,12 @@ public class ServiceSettingsManager : ISettingsManager, IConfiguratorManager
             Store(LocalComputerCertificateNameKey, value);
             _secureStorage.UseLocalComputerCertificateStore = !string.IsNullOrEmpty(value);
         }
+    }
+
+    public string AuthenticationCertificateName
+    {
+        get => _keychain.GetCustomValue(AuthenticationCertificateNameKey);
+        set => Store(AuthenticationCertificateNameKey, value);
     }
 
     public string LogLevel

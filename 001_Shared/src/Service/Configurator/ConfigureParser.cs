@@ -111,6 +111,7 @@ public class ConfigureParser(IConfiguratorManager configuratorManager, Setup set
         try
         {
             var name = configuratorManager.StoreAuthenticationCertificate(File.ReadAllBytes(path), password);
+            configuratorManager.AuthenticationCertificateName = name;
             return Result(true, $"Authentication certificate '{name}' set.");
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)

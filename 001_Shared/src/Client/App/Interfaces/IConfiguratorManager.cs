@@ -28,6 +28,11 @@ public interface IConfiguratorManager
     string StoreAuthenticationCertificate(byte[] pkcs12, string password);
 
     /// <summary>
+    /// The name of the certificate the configurator imported, to sign in with.
+    /// </summary>
+    string AuthenticationCertificateName { get; set; }
+
+    /// <summary>
     /// The certificate of the computer's store to sign in with, by its simple name.
     /// </summary>
     string LocalComputerCertificateName { get; set; }

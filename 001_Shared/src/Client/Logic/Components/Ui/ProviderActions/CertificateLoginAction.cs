@@ -39,11 +39,11 @@ public class CertificateLoginAction : AuthenticationLoginAction
 
     /// <summary>
     /// Submits the certificate of the computer's store that the configuration names, else the one
-    /// the service was given (the store's certificate).
+    /// the configurator imported, else the store's first.
     /// </summary>
     public override void ServiceResponse(IConfiguratorManager configurationManager)
     {
-        var name = configurationManager.LocalComputerCertificateName;
+        var name = configurationManager.LocalComputerCertificateName ?? configurationManager.AuthenticationCertificateName;
         SelectedCertificate ??= Certificates?.Find(certificate => name == null || certificate.Name == name);
         Submit();
     }
