@@ -60,7 +60,7 @@ typedef struct gateway {
 struct sdp_proxy {
     pthread_mutex_t lock;
     char *host, *pac_host, *pac_script, *default_proxy;
-    int port, nports, pac_port, npac_ports, bound_port;
+    int port, nports, pac_port, npac_ports, bound_port, pac_bound_port;
     proxy_log_callback log;
     int log_level;
     proxy_error_callback error;
@@ -106,6 +106,18 @@ static void push_str(sdp_proxy *px, strnode **list, const char *value)
     pthread_mutex_unlock(&px->lock);
 }
 
+/* The PAC address goes to the client once the PAC port is bound and again each time the script
+ * served there changes (routes, search domains, the current script), as connected again means
+ * the address is in the user's settings again. */
+static void pac_changed(sdp_proxy *px)
+{
+    if (px->pac && px->pac_bound_port) {
+        char url[300];
+        snprintf(url, sizeof url, "http://%s:%d/proxy.pac", px->pac_host, px->pac_bound_port);
+        px->pac(url);
+    }
+}
+
 void *sdp_proxy_new(void)
 {
     sdp_proxy *px = calloc(1, sizeof *px);
@@ -127,12 +139,12 @@ void sdp_proxy_set_pac_listen_port_range(sdp_proxy *px, uint16_t port, int8_t n)
 void sdp_proxy_set_logcallback(sdp_proxy *px, proxy_log_callback cb, int level) { px->log_level = level; px->log = cb; }
 void sdp_proxy_set_errorcallback(sdp_proxy *px, proxy_error_callback cb, void *ctx) { px->error_ctx = ctx; px->error = cb; }
 void sdp_proxy_set_paccallback(sdp_proxy *px, pac_callback cb) { px->pac = cb; }
-void sdp_proxy_set_current_pac_script(sdp_proxy *px, const char *script) { set_str(px, &px->pac_script, script); }
-void sdp_proxy_update_current_pac_script(sdp_proxy *px, const char *script) { set_str(px, &px->pac_script, script); }
+void sdp_proxy_set_current_pac_script(sdp_proxy *px, const char *script) { set_str(px, &px->pac_script, script); pac_changed(px); }
+void sdp_proxy_update_current_pac_script(sdp_proxy *px, const char *script) { set_str(px, &px->pac_script, script); pac_changed(px); }
 void sdp_proxy_set_default_proxy(sdp_proxy *px, const char *host_port) { set_str(px, &px->default_proxy, host_port); }
 /* The patterns are the OS's ProxyOverride entries (wildcards such as *.example.com). */
 void sdp_proxy_add_noproxy_regexp(sdp_proxy *px, const char *pattern) { push_str(px, &px->noproxy, pattern); }
-void sdp_proxy_add_dns_search_domain(sdp_proxy *px, const char *domain) { push_str(px, &px->search_domains, domain); }
+void sdp_proxy_add_dns_search_domain(sdp_proxy *px, const char *domain) { push_str(px, &px->search_domains, domain); pac_changed(px); }
 
 /* Name resolution is the host's: DNS servers and rewrite rules are only logged. */
 void sdp_proxy_add_dns_server(sdp_proxy *px, const char *server)
@@ -250,6 +262,7 @@ void sdp_proxy_del_gateway(sdp_proxy *px, int64_t id)
         plog(px, L_INFO, "Gateway %lld removed", (long long)id);
         gateway_put(found);
     }
+    pac_changed(px);
 }
 
 void sdp_proxy_reset(sdp_proxy *px)
@@ -265,6 +278,7 @@ void sdp_proxy_reset(sdp_proxy *px)
         gateway_put(g);
         g = next;
     }
+    pac_changed(px);
 }
 
 static void change_route(sdp_proxy *px, const char *addr, const char *masklen, int64_t id, int excluded, int add)
@@ -291,6 +305,7 @@ static void change_route(sdp_proxy *px, const char *addr, const char *masklen, i
         }
     }
     pthread_mutex_unlock(&px->lock);
+    pac_changed(px);
 }
 
 void sdp_proxy_add_route(sdp_proxy *px, const char *a, const char *m, int64_t id) { change_route(px, a, m, id, 0, 1); }
@@ -621,15 +636,11 @@ static int listen_on(sdp_proxy *px, const char *host, int port, int count, int *
 
 int sdp_proxy_run(sdp_proxy *px)
 {
-    int fds[8], pac_bound = 0;
+    int fds[8];
     int n = listen_on(px, px->host, px->port, px->nports, fds, 4, &px->bound_port);
-    int npac = listen_on(px, px->pac_host, px->pac_port, px->npac_ports, fds + n, 4, &pac_bound);
-    plog(px, L_INFO, "HTTP proxy on %s:%d, PAC on %s:%d", px->host, px->bound_port, px->pac_host, pac_bound);
-    if (npac > 0 && px->pac) {
-        char url[300];
-        snprintf(url, sizeof url, "http://%s:%d/proxy.pac", px->pac_host, pac_bound);
-        px->pac(url);
-    }
+    int npac = listen_on(px, px->pac_host, px->pac_port, px->npac_ports, fds + n, 4, &px->pac_bound_port);
+    plog(px, L_INFO, "HTTP proxy on %s:%d, PAC on %s:%d", px->host, px->bound_port, px->pac_host, px->pac_bound_port);
+    pac_changed(px);
     /* The loop sees a stop within a second. */
     while (!px->stop) {
         struct pollfd p[8];

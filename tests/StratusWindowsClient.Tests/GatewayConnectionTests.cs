@@ -12,6 +12,7 @@ using Shared.Debug;
 using StandIn;
 using Stratus.WindowsClient.Application;
 using Stratus.WindowsClient.Options;
+using Stratus.WindowsClient.WindowsUtils.Registry;
 using static StratusWindowsClient.Tests.StandInSetup;
 
 namespace StratusWindowsClient.Tests;
@@ -76,16 +77,21 @@ public sealed class GatewayConnectionTests : IDisposable
     }
 
     [Fact]
-    public void TheSiteComesUpWithTheUsersLoginAndSuspendCloseAndResumeReopenIt()
+    public void TheSiteComesUpWithTheUsersLoginAndSuspendCloseAndResumeReopenItWithThePacAddress()
     {
+        // The user's Internet Settings, which Windows always holds: the PAC address goes there.
+        var pacAddress = new RegistryQuery("HKCU", "Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", "AutoConfigURL");
+        RegistryManager.WriteRegValue(new RegistryQuery("HKCU", pacAddress.Key + "\\Connections", "DefaultConnectionSettings"), new byte[24]);
         SignIn();
         Assert.Equal(["alice"], _gateway.Logins);
+        var pac = WaitFor(() => RegistryManager.ReadRegValue(pacAddress));
 
         _ui.Suspend();
         WaitFor(() => _factory.StatusProvider.Suspended && _factory.StatusProvider.ConnectionStatus == ConnectionStatus.Idle, "suspended");
         _ui.Resume();
 
         WaitFor(() => _factory.StatusProvider.ConnectionStatus == ConnectionStatus.Connected && _gateway.Logins.Count == 2, "Connected again");
+        WaitFor(() => RegistryManager.ReadRegValue(pacAddress) == pac, "the PAC address in the settings again");
     }
 
     [Fact]
