@@ -95,6 +95,18 @@ public sealed class GatewayConnectionTests : IDisposable
     }
 
     [Fact]
+    public void ASecondSignInServesThePacScriptAndTheProxyOnTheirPortsAgain()
+    {
+        SignIn();
+        _ui.Logout();
+        SignIn();
+
+        var pac = new HttpClient().GetStringAsync("http://127.0.0.1:3198/proxy.pac").Result;
+        Assert.Contains("PROXY localhost:3128", pac);
+        Assert.Contains("[\"10.20.0.0\", \"255.255.0.0\"]", pac);
+    }
+
+    [Fact]
     public void ARefusedLoginIsTriedAgain()
     {
         _gateway.LoginsToRefuse = 1;

@@ -133,6 +133,17 @@ public class ProxyVpnDevice : IVpnDevice
             Log.Info("SdpProxy loop thread stopped.");
         }
     }
+
+    /// <summary>
+    /// Stops the run loop and so frees the ports. The handles given to native code keep the device
+    /// reachable, so the finalizer never runs: the owner stops a device it is done with.
+    /// </summary>
+    public void Stop()
+    {
+        Log.Info("Stopping SdpProxy Loop Thread.");
+        SdpProxyWrapper.sdp_proxy_stop(_proxyPtr);
+        _sdpProxyThread.Join();
+    }
     #endregion
 
     #region Statics

@@ -16,25 +16,13 @@ namespace Shared.Proxy;
 /// </summary>
 public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication, ITextMessageCommunicationFactory
 {
-    private readonly ProxyVpnDevice _device;
+    private readonly IProxyAutoConfig _proxyAutoConfig;
+    private ProxyVpnDevice _device;
     private string _deploying;
 
     public ProxyVpnDriver(IProxyAutoConfig proxyAutoConfig)
     {
-        _device = new ProxyVpnDevice(proxyAutoConfig);
-        // The device raises its live Sites instance; listeners get a copy, and a site's tunnel error
-        // (a refused client certificate among them) is the driver's error.
-        _device.OnSiteStatusChanged += (sites, ip4, ip6) =>
-        {
-            foreach (var (siteName, status) in sites.Statuses.Where(status => status.Value.VpnErrorCode != VpnErrorCode.None))
-            {
-                OnError?.Invoke(status.VpnErrorCode, $"site '{siteName}'");
-            }
-
-            OnSiteStatusChanged?.Invoke(new Sites(sites.Statuses.ToDictionary(status => status.Key, status => status.Value)), ip4, ip6);
-        };
-        _device.OnControlChannelMessageReceived += (siteId, message) => OnControlChannelMessageReceived?.Invoke(siteId, message);
-        _device.OnControlChannelErrorReceived += siteId => OnControlChannelErrorReceived?.Invoke(siteId);
+        _proxyAutoConfig = proxyAutoConfig;
     }
 
     public event SiteStatusChangedDelegate OnSiteStatusChanged;
@@ -52,6 +40,21 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication,
 
     public void Connect()
     {
+        // Each connection has a proxy of its own on the ports, which Close stops.
+        _device = new ProxyVpnDevice(_proxyAutoConfig);
+        // The device raises its live Sites instance; listeners get a copy, and a site's tunnel error
+        // (a refused client certificate among them) is the driver's error.
+        _device.OnSiteStatusChanged += (sites, ip4, ip6) =>
+        {
+            foreach (var (siteName, status) in sites.Statuses.Where(status => status.Value.VpnErrorCode != VpnErrorCode.None))
+            {
+                OnError?.Invoke(status.VpnErrorCode, $"site '{siteName}'");
+            }
+
+            OnSiteStatusChanged?.Invoke(new Sites(sites.Statuses.ToDictionary(status => status.Key, status => status.Value)), ip4, ip6);
+        };
+        _device.OnControlChannelMessageReceived += (siteId, message) => OnControlChannelMessageReceived?.Invoke(siteId, message);
+        _device.OnControlChannelErrorReceived += siteId => OnControlChannelErrorReceived?.Invoke(siteId);
         _device.Connect();
         Connected = true;
         OnConnectionChanged?.Invoke(true);
@@ -59,7 +62,8 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication,
 
     public void Close()
     {
-        _device.Logout();
+        _device?.Logout();
+        _device?.Stop();
         // A deployment still waiting for its sites waits on; the next one is deployed anew.
         _deploying = null;
         Connected = false;
@@ -68,7 +72,7 @@ public class ProxyVpnDriver : IVpnDriver, IVpnDriverControlChannelCommunication,
 
     public void LogExtraInfo()
     {
-        Log.Info($"Proxy: IPv4 '{_device.Ip4}', IPv6 '{_device.Ip6}', redeploying: {_device.IsRedeploying}.");
+        Log.Info($"Proxy: IPv4 '{_device?.Ip4}', IPv6 '{_device?.Ip6}', redeploying: {_device?.IsRedeploying}.");
     }
 
     /// <summary>
