@@ -1,6 +1,10 @@
 /* Stand-in (Linux host) for the user32.dll functions the client P/Invokes; built as user32.dll.so.
- * There are no real windows: every window asked for exists, and none is shown or hidden; there is no input device. */
+ * There are no real windows: every window asked for exists, and none is shown or hidden; there is no input device:
+ * the user's input is the file input in the stand-in folder, touched as a key press would be. */
 #include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <sys/stat.h>
 #include <time.h>
 
 /* Shows or hides nothing; answers that the window was visible before. */
@@ -34,7 +38,8 @@ __attribute__((constructor)) static void remember_load_time(void)
     loaded_at = (uint32_t)(now.tv_sec * 1000 + now.tv_nsec / 1000000);
 }
 
-/* There is no keyboard or mouse here: the last input was when the client started. */
+/* The last input is the modification time of the file input in the stand-in folder (WINDOWS_STANDIN_DIR,
+ * default ~/.windows-standin), touched as a key press would be; without the file, when the client started. */
 int GetLastInputInfo(LastInputInfo *plii)
 {
     if (plii == 0 || plii->cbSize != sizeof(LastInputInfo))
@@ -42,6 +47,28 @@ int GetLastInputInfo(LastInputInfo *plii)
         return 0;
     }
 
+    char path[4096];
+    const char *dir = getenv("WINDOWS_STANDIN_DIR");
+    struct stat input;
+    struct timespec now, wall;
+    if (dir && *dir)
+    {
+        snprintf(path, sizeof path, "%s/input", dir);
+    }
+    else
+    {
+        snprintf(path, sizeof path, "%s/.windows-standin/input", getenv("HOME") ? getenv("HOME") : ".");
+    }
+
     plii->dwTime = loaded_at;
+    if (stat(path, &input) == 0)
+    {
+        /* The tick count now, less how long ago the file was touched. */
+        clock_gettime(CLOCK_MONOTONIC, &now);
+        clock_gettime(CLOCK_REALTIME, &wall);
+        int64_t ago = (int64_t)(wall.tv_sec - input.st_mtim.tv_sec) * 1000 + (wall.tv_nsec - input.st_mtim.tv_nsec) / 1000000;
+        plii->dwTime = (uint32_t)(now.tv_sec * 1000 + now.tv_nsec / 1000000 - ago);
+    }
+
     return 1;
 }
