@@ -147,6 +147,25 @@ public sealed class GatewayConnectionTests : IDisposable
     }
 
     [Fact]
+    public void ARemovedSessionIsSignedOutAndTheSignInFormSaysWhy()
+    {
+        SignIn();
+        var why = new TaskCompletionSource<string>();
+        _factory.StatusProvider.OnPendingConsumerActionsUpdated += () =>
+        {
+            if (_factory.StatusProvider.GetPendingConsumerActions().OfType<CredentialsLoginAction>().FirstOrDefault()?.LogoutErrorMessage is { } message)
+            {
+                why.TrySetResult(message.Message);
+            }
+        };
+
+        _gateway.SendToClientsAsync("""{"jsonrpc":"2.0","id":"s1","method":"session-removed","params":{"reason":"Removed by the administrator"}}""").Wait();
+
+        Assert.Equal("Removed by the administrator", why.Task.WaitAsync(TimeSpan.FromSeconds(30)).Result);
+        Assert.NotEqual(ConnectionStatus.Connected, _factory.StatusProvider.ConnectionStatus);
+    }
+
+    [Fact]
     public void SendLogsUploadsALogPackageToTheController()
     {
         SignIn();

@@ -755,6 +755,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
                 }
 
                 _userActionLifeCycleLogic = _connectedLogicFactory.CreateUserActionLifeCycleLogic(_loginData);
+                _userActionLifeCycleLogic.OnLogout += Logout;
                 _userActionLifeCycleLogic.Consume(_loginData.Consumables);
                 _sitesLogic = _connectedLogicFactory.CreateSitesLogic(_tokenProvider, _userActionLifeCycleLogic, _siteStatusProvider);
                 _clientAppLogic = _connectedLogicFactory.CreateClientAppLogic(_tokenProvider, _sitesLogic, _userActionLifeCycleLogic);
@@ -779,6 +780,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
             // so they can still be torn down in order.
             case LoggedInState:
                 _controllerLogic.Dispose();
+                _userActionLifeCycleLogic.OnLogout -= Logout;
                 _userActionLifeCycleLogic.Dispose();
                 _userActionLifeCycleLogic = null;
                 _controllerLogic.OnLogout -= Logout;

@@ -51,6 +51,8 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IDisposable
         _fido2Handler = fido2Handler;
     }
 
+    public event LogoutDelegate OnLogout;
+
     public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider) => _providerHandlerFactory.CreateProviderHandler(identityProvider);
 
     public void Consume(List<IConsumable> consumables)
@@ -136,8 +138,10 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IDisposable
     public void HandleReason(RemedyReason remedy) =>
         Add(new ReasonAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, remedy.GroupId));
 
-    public void HandleSessionRemoved(SessionRemoved sessionRemoved) =>
-        Add(new DisplayMessageAction("session-removed", sessionRemoved.Reason, null));
+    /// <summary>
+    /// The gateway removed the session: the user is signed out, and the sign-in form tells why.
+    /// </summary>
+    public void HandleSessionRemoved(SessionRemoved sessionRemoved) => OnLogout?.Invoke(false, new ErrorMessage(sessionRemoved.Reason));
 
     public void HandleSendLogs(string id, string hostname, string zipPath) => _logUploads.Enqueue((id, hostname, zipPath));
 
