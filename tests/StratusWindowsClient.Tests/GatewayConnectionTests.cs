@@ -166,6 +166,24 @@ public sealed class GatewayConnectionTests : IDisposable
     }
 
     [Fact]
+    public void TheAppsOfAnAppUpdateArePushedToTheUi()
+    {
+        SignIn();
+        var pushed = new TaskCompletionSource();
+        _factory.StatusProvider.OnSendCurrentState += () =>
+        {
+            if (_factory.StatusProvider.AppShortcutStore.Shortcuts.Any(app => app.Url == "rdp://10.20.0.12/"))
+            {
+                pushed.TrySetResult();
+            }
+        };
+
+        _gateway.SendToClientsAsync("""{"jsonrpc":"2.0","id":"a1","method":"app-update","params":{"apps":{"rdp-1":{"name":"Remote desktop","url":"rdp://10.20.0.12/"}}}}""").Wait();
+
+        Assert.True(pushed.Task.Wait(TimeSpan.FromSeconds(30)), "The state with the new app was not sent.");
+    }
+
+    [Fact]
     public void SendLogsUploadsALogPackageToTheController()
     {
         SignIn();

@@ -22,6 +22,12 @@ public class ActionCenter : IActionCenter
 
     public AppShortcutStore AppShortcutStore { get; } = new();
 
+    public ActionCenter()
+    {
+        // New apps go to the UI with the state, as new session details do.
+        AppShortcutStore.OnReplaced += () => OnSendCurrentState?.Invoke();
+    }
+
     public List<IAction> GetPendingConsumerActions()
     {
         lock (_lock)

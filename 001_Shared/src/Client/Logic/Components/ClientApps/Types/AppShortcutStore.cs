@@ -8,6 +8,11 @@ public class AppShortcutStore
     private readonly object _lock = new();
     private List<AppShortcut> _shortcuts = new();
 
+    /// <summary>
+    /// Raised once the shortcuts were replaced.
+    /// </summary>
+    public event Action OnReplaced;
+
     public List<AppShortcut> Shortcuts
     {
         get
@@ -25,5 +30,7 @@ public class AppShortcutStore
         {
             _shortcuts = shortcuts.ToList();
         }
+
+        OnReplaced?.Invoke();
     }
 }
