@@ -23,7 +23,9 @@ public sealed class PlapServiceTests : ServiceTest
         RegistryManager.WriteRegValue(RegistryQueries.RegistryApplicationServiceExecutable, Path.Combine(AppContext.BaseDirectory, "StratusWindowsClient"));
         RegistryManager.WriteRegValue(RegistryQueries.RegistryApplicationUiExecutable, Path.Combine(
             Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator)[0], "standin-ui"));
-        Start("plap");
+        // The user's UI opens the intranet app once it has it, and what it hears goes to a file.
+        SetEnvironment("STANDIN_UI_THEN", "--then --after intranet appTriggered intranet");
+        SetEnvironment("STANDIN_UI_OUT", Path.Combine(Folder, "ui.out"));
     }
 
     private T Call<T>(string method, params object[] arguments)
@@ -40,9 +42,17 @@ public sealed class PlapServiceTests : ServiceTest
 
     private static string ServiceLog() => File.ReadAllText(Path.Combine(ProgramPaths.GetLogsPath(), "service.log"));
 
+    private void SignIn(string user, string domain)
+    {
+        WaitFor(() => Call<StatusResponseContract>("request-initialize", user, domain).Status == "Initialized", "the sign-in form");
+        Assert.True(Call<GenericContract>("request-login", user, domain, "alice-password").Success);
+        WaitFor(() => Call<LoginContract>("get-login-status").Status == "Success", "the sign-in");
+    }
+
     [Fact]
     public void TheLogonScreenSignsTheUserInAndNoOtherLoginIsTakenWhileTheUsersSessionRuns()
     {
+        Start("plap");
         var (user, domain) = (Environment.UserName, Environment.UserDomainName);
         Assert.False(Call<GenericContract>("check-config").Success);
         Call<ConfigurationResponseContract>("send-config", new ConfigurationContract { ProfileLink = Controller.ProfileLink });
@@ -52,9 +62,7 @@ public sealed class PlapServiceTests : ServiceTest
         Assert.True(Call<GenericContract>("request-login", user, domain, "wrong-password").Success);
         WaitFor(() => Call<LoginContract>("get-login-status").Status == "Error", "the refused sign-in");
 
-        WaitFor(() => Call<StatusResponseContract>("request-initialize", user, domain).Status == "Initialized", "the sign-in form again");
-        Assert.True(Call<GenericContract>("request-login", user, domain, "alice-password").Success);
-        WaitFor(() => Call<LoginContract>("get-login-status").Status == "Success", "the sign-in");
+        SignIn(user, domain);
         WaitFor(() => Driver.Deployments.Count == 1 && Gateway.Logins.Contains(user), "the site through the driver");
 
         kill(Environment.ProcessId, 10);
@@ -63,5 +71,21 @@ public sealed class PlapServiceTests : ServiceTest
 
         kill(Environment.ProcessId, 12);
         WaitFor(() => Driver.Undeployments == 1, "the sign-out at the logoff");
+    }
+
+    [Fact]
+    public void AShortcutThatCannotStartRaisesTheUnsupportedShortcutPrompt()
+    {
+        // The service's executable, with which the user's shortcuts start, is not there.
+        RegistryManager.WriteRegValue(RegistryQueries.RegistryApplicationServiceExecutable, Path.Combine(Folder, "missing"));
+        Start("plap");
+        Call<ConfigurationResponseContract>("send-config", new ConfigurationContract { ProfileLink = Controller.ProfileLink });
+        SignIn(Environment.UserName, Environment.UserDomainName);
+
+        kill(Environment.ProcessId, 10);
+
+        var heard = Path.Combine(Folder, "ui.out");
+        WaitFor(() => File.Exists(heard) && File.ReadAllText(heard).Contains("\"type\":\"unsupportedShortcut\""), "the prompt of the shortcut that did not start");
+        kill(Environment.ProcessId, 12);
     }
 }

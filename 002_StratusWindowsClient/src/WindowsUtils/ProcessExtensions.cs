@@ -112,19 +112,18 @@ public static class ProcessExtensions
     }
 
     /// <summary>
-    /// Waits at most timeoutMs for the started program, if any, to end, then lets go of its handle.
+    /// Waits at most timeoutMs for the started program to end, then lets go of its handle; throws
+    /// when none was started, as its callers take a failed start.
     /// </summary>
     public static void WaitForProcess(ProcessInformation? processInformation, int timeoutMs)
     {
-        if (processInformation is { } started)
+        var started = processInformation ?? throw new InvalidOperationException("No program was started as the console user.");
+        if (WaitForSingleObject(started.hProcess, (uint)timeoutMs) == WaitTimeout)
         {
-            if (WaitForSingleObject(started.hProcess, (uint)timeoutMs) == WaitTimeout)
-            {
-                Log.Warn($"Process {started.dwProcessId} still runs after {timeoutMs} ms.");
-            }
-
-            CloseHandle(started.hProcess);
+            Log.Warn($"Process {started.dwProcessId} still runs after {timeoutMs} ms.");
         }
+
+        CloseHandle(started.hProcess);
     }
 
     /// <summary>
