@@ -28,6 +28,7 @@ public class LogPackageHandler(IEnumerable<(string path, string label)> logPaths
         }
 
         var zipPath = Filesystem.CreateTempZipFromPaths(logPaths.Append((extraDirectory, "session")));
+        Filesystem.RemoveFolder(extraDirectory);
         Log.Info($"Logs saved to '{zipPath}'.");
         return zipPath;
     }
