@@ -386,7 +386,7 @@ public sealed class GatewayStandIn : IAsyncDisposable
             Logins.Enqueue(user);
         }
 
-        Console.WriteLine($"gateway: {peer}: login {user} (claims token {claims?["tokenId"]}) -> {error switch { null => "true", ClaimsTokenInvalid => "error 3 (claims token invalid)", _ => "error 5 (claims token expired)" }}");
+        Console.WriteLine($"gateway: {peer}: login {user} (claims token {claims?["tokenId"]}) -> {error switch { null => LoginsToRefuse <= 0 ? "true" : "false", ClaimsTokenInvalid => "error 3 (claims token invalid)", _ => "error 5 (claims token expired)" }}");
         return error;
     }
 
