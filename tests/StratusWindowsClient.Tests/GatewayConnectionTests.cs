@@ -12,6 +12,7 @@ using Shared.Debug;
 using StandIn;
 using Stratus.WindowsClient.Application;
 using Stratus.WindowsClient.Options;
+using Stratus.WindowsClient.WindowsUtils.Registry;
 using static StratusWindowsClient.Tests.StandInSetup;
 
 namespace StratusWindowsClient.Tests;
@@ -76,16 +77,33 @@ public sealed class GatewayConnectionTests : IDisposable
     }
 
     [Fact]
-    public void TheSiteComesUpWithTheUsersLoginAndSuspendCloseAndResumeReopenIt()
+    public void TheSiteComesUpWithTheUsersLoginAndSuspendCloseAndResumeReopenItWithThePacAddress()
     {
+        // The user's Internet Settings, which Windows always holds: the PAC address goes there.
+        var pacAddress = new RegistryQuery("HKCU", "Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", "AutoConfigURL");
+        RegistryManager.WriteRegValue(new RegistryQuery("HKCU", pacAddress.Key + "\\Connections", "DefaultConnectionSettings"), new byte[24]);
         SignIn();
         Assert.Equal(["alice"], _gateway.Logins);
+        var pac = WaitFor(() => RegistryManager.ReadRegValue(pacAddress));
 
         _ui.Suspend();
         WaitFor(() => _factory.StatusProvider.Suspended && _factory.StatusProvider.ConnectionStatus == ConnectionStatus.Idle, "suspended");
         _ui.Resume();
 
         WaitFor(() => _factory.StatusProvider.ConnectionStatus == ConnectionStatus.Connected && _gateway.Logins.Count == 2, "Connected again");
+        WaitFor(() => RegistryManager.ReadRegValue(pacAddress) == pac, "the PAC address in the settings again");
+    }
+
+    [Fact]
+    public void ASecondSignInServesThePacScriptAndTheProxyOnTheirPortsAgain()
+    {
+        SignIn();
+        _ui.Logout();
+        SignIn();
+
+        var pac = new HttpClient().GetStringAsync("http://127.0.0.1:3198/proxy.pac").Result;
+        Assert.Contains("PROXY localhost:3128", pac);
+        Assert.Contains("[\"10.20.0.0\", \"255.255.0.0\"]", pac);
     }
 
     [Fact]
@@ -126,6 +144,43 @@ public sealed class GatewayConnectionTests : IDisposable
         _ui.ContractResponse(new RespondMfaContractLogic(new RespondMfaContract { Id = "otp-1", Pin = "123456" }));
 
         WaitFor(() => _factory.StatusProvider.GetUserActionFromId("otp-1") == null, "the answered prompt to go");
+    }
+
+    [Fact]
+    public void ARemovedSessionIsSignedOutAndTheSignInFormSaysWhy()
+    {
+        SignIn();
+        var why = new TaskCompletionSource<string>();
+        _factory.StatusProvider.OnPendingConsumerActionsUpdated += () =>
+        {
+            if (_factory.StatusProvider.GetPendingConsumerActions().OfType<CredentialsLoginAction>().FirstOrDefault()?.LogoutErrorMessage is { } message)
+            {
+                why.TrySetResult(message.Message);
+            }
+        };
+
+        _gateway.SendToClientsAsync("""{"jsonrpc":"2.0","id":"s1","method":"session-removed","params":{"reason":"Removed by the administrator"}}""").Wait();
+
+        Assert.Equal("Removed by the administrator", why.Task.WaitAsync(TimeSpan.FromSeconds(30)).Result);
+        Assert.NotEqual(ConnectionStatus.Connected, _factory.StatusProvider.ConnectionStatus);
+    }
+
+    [Fact]
+    public void TheAppsOfAnAppUpdateArePushedToTheUi()
+    {
+        SignIn();
+        var pushed = new TaskCompletionSource();
+        _factory.StatusProvider.OnSendCurrentState += () =>
+        {
+            if (_factory.StatusProvider.AppShortcutStore.Shortcuts.Any(app => app.Url == "rdp://10.20.0.12/"))
+            {
+                pushed.TrySetResult();
+            }
+        };
+
+        _gateway.SendToClientsAsync("""{"jsonrpc":"2.0","id":"a1","method":"app-update","params":{"apps":{"rdp-1":{"name":"Remote desktop","url":"rdp://10.20.0.12/"}}}}""").Wait();
+
+        Assert.True(pushed.Task.Wait(TimeSpan.FromSeconds(30)), "The state with the new app was not sent.");
     }
 
     [Fact]
