@@ -47,6 +47,9 @@ public sealed class ControllerCa : IDisposable
         Directory.CreateDirectory(folder);
         var certificatePath = Path.Combine(folder, "ca.crt");
         var keyPath = Path.Combine(folder, "ca.key");
+        // Two stand-ins started together on one folder (the Controller and the Gateway) make one CA:
+        // the first makes it under the lock, the other waits for it and loads it.
+        using var guard = LockFile(Path.Combine(folder, "ca.lock"));
         if (!File.Exists(certificatePath) || !File.Exists(keyPath))
         {
             using var key = RSA.Create(2048);
@@ -60,6 +63,21 @@ public sealed class ControllerCa : IDisposable
         }
 
         return new ControllerCa(X509Certificate2.CreateFromPemFile(certificatePath, keyPath));
+    }
+
+    private static FileStream LockFile(string path)
+    {
+        while (true)
+        {
+            try
+            {
+                return new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            }
+            catch (IOException)
+            {
+                Thread.Sleep(50);
+            }
+        }
     }
 
     /// <summary>

@@ -748,17 +748,6 @@ int shim_mum_enable(void)
     return -2; /* NO_DLL: single-user host */
 }
 
-int shim_mum_add_mapping(const char *ip)
-{
-    (void)ip;
-    return 0;
-}
-
-int shim_mum_remove_mapping(void)
-{
-    return 0;
-}
-
 /* ---- FIDO2 security key ------------------------------------------------------------------ */
 
 /* The key stand-in: one EC P-256 credential, its private key made on first use and kept as

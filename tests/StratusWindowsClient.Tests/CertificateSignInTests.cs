@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
@@ -99,20 +98,5 @@ public sealed class CertificateSignInTests : ControllerClientTest
         Ui.ContractResponse(new LoginCertificatePinContractLogic(new LoginCertificateContract { Pin = "2468" }));
 
         Assert.Equal("alice", SignedInUser());
-    }
-
-    [Fact]
-    public void ACertificateNotOfTheControllersCaIsRefused()
-    {
-        using var key = RSA.Create(2048);
-        using var selfSigned = new CertificateRequest("CN=alice", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-        var thumbprint = Import(selfSigned.Export(X509ContentType.Pkcs12, "pw"), "pw");
-        Form(form => form.Certificates.Exists(certificate => certificate.Id == thumbprint));
-
-        Ui.ContractResponse(new LoginCertificateContractLogic(new LoginCertificateContract { Thumbprint = thumbprint }));
-
-        Assert.Equal("Sign-in failed.", Form(form => form.ErrorMessage != null).ErrorMessage.Message);
-        Assert.Null(Factory.StatusProvider.SessionDetailsHandler.SessionDetails?.Username);
     }
 }

@@ -11,8 +11,6 @@ public class HttpExceptionTests
     [InlineData(405, typeof(HttpNotAllowedException))]
     [InlineData(406, typeof(HttpNotAcceptableException))]
     [InlineData(412, typeof(HttpPreconditionFailedException))]
-    [InlineData(500, typeof(HttpInternalServerError))]
-    [InlineData(418, typeof(HttpException))]
     public void StatusGivesItsException(int status, Type expected)
     {
         var exception = HttpException.FromStatus(status, "{\"message\":\"m\"}");

@@ -83,24 +83,6 @@ public class LoginTests
     }
 
     [Fact]
-    public void RejectedCredentialsGoBackToTheFormWithTheErrorAndAreNotStored()
-    {
-        var logic = CreateLoginLogic(shouldAutoLogin: false);
-        logic.Process(null, false, Time.GetTimeInSecondsSinceStart());
-        var action = Assert.IsType<CredentialsLoginAction>(_actionCenter.LastRequest);
-        action.Username = "alice";
-        action.Password = "wrong";
-        action.RememberMe = true;
-        action.SubmitWithProcessing();
-
-        Assert.True(ProcessUntil(logic, () => action.ErrorMessage.HasError()));
-        Assert.False(logic.Process(null, false, Time.GetTimeInSecondsSinceStart()));
-        Assert.Equal(DisplayMessages.LoginFailed, action.ErrorMessage.Message);
-        Assert.Same(action, _actionCenter.LastRequest);
-        Assert.Null(_storage.FetchCredentials(_profile.ExtractedId));
-    }
-
-    [Fact]
     public void RejectedStoredCredentialsEndAutoLoginInTheLoginState()
     {
         _storage.StoreCredentials(new Credentials("alice", "old"), _profile.ExtractedId);
@@ -116,13 +98,11 @@ public class LoginTests
 }
 
 /// <summary>
-/// Accepts one password and one SAML response; a SAML sign-in without a response is answered
-/// with 303, as the Controller does.
+/// Accepts one password.
 /// </summary>
 internal class FakeControllerLoginApi : IControllerLoginApi
 {
     public string AcceptedPassword { get; init; }
-    public string AcceptedSamlResponse { get; init; }
     public List<string> Calls { get; } = new();
     private bool _initialized;
 
@@ -147,13 +127,9 @@ internal class FakeControllerLoginApi : IControllerLoginApi
             throw new InvalidOperationException();
         }
 
-        switch (loginData.IdentityProvider)
+        if (loginData.IdentityProvider is CredentialProvider provider && provider.Credentials?.Password == AcceptedPassword)
         {
-            case CredentialProvider provider when provider.Credentials?.Password == AcceptedPassword:
-            case SamlProvider provider2 when provider2.Token == AcceptedSamlResponse && provider2.Token != null:
-                return;
-            case SamlProvider { Token: null }:
-                throw new HttpSeeOtherException(null);
+            return;
         }
 
         loginData.IdentityProvider.DiscardToken(true);

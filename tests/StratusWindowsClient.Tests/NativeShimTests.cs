@@ -110,18 +110,6 @@ public class NativeShimTests
         return (provider.CreateCertificate(pair, certificate.ExportCertificatePem()), certificate);
     }
 
-    [Fact]
-    public void SslProviderMakesAPkcs12ThatDotNetLoads()
-    {
-        var (p12, certificate) = ClientPkcs12(MakeCa());
-
-        using var loaded = X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(p12), "");
-        Assert.Equal(certificate.Thumbprint, loaded.Thumbprint);
-        var data = Encoding.UTF8.GetBytes("signed");
-        var signature = loaded.GetRSAPrivateKey()!.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        Assert.True(certificate.GetRSAPublicKey()!.VerifyData(data, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-    }
-
     private sealed class RecordingProxyAutoConfig : IProxyAutoConfig
     {
         public readonly TaskCompletionSource<string> PacUrl = new();

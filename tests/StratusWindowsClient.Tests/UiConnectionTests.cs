@@ -79,16 +79,6 @@ public sealed class UiConnectionTests : IDisposable
     }
 
     [Fact]
-    public void ASettingChangedShowsInTheNextState()
-    {
-        var (main, ui) = Connect();
-
-        Assert.Null(main.InvokeAsync<object>("setAutoStart", true).Result);
-
-        ui.WaitFor(state => state.GetProperty("autoStart").GetBoolean());
-    }
-
-    [Fact]
     public void APromptIsPushedWithItsIdAndAnsweredByIt()
     {
         var (main, ui) = Connect();

@@ -23,7 +23,7 @@ namespace Stratus.WindowsClient.Application
         /// These values are passed as nCmdShow to ShowWindow to hide or show the console window.
         /// </summary>
         public const int SW_HIDE = 0;
-        private const int SW_SHOW = 5;
+        public const int SW_SHOW = 5;
 
         public UtilityApplication(UtilityOptions options)
         {

@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
+using Stratus.WindowsClient.Application;
 using Stratus.WindowsClient.Resources;
 
 namespace Stratus.WindowsClient.Utility;
@@ -9,8 +9,6 @@ namespace Stratus.WindowsClient.Utility;
 /// </summary>
 public static class SshUri
 {
-    private const int SW_SHOW = 5;
-
     /// <summary>
     /// Shows the console, runs ssh in it and waits until the session ends. Throws when the URI is
     /// not a valid ssh URI or ssh cannot be started.
@@ -39,11 +37,8 @@ public static class SshUri
 
         startInfo.ArgumentList.Add(sshUri.Host);
 
-        ShowWindow(consoleHandle, SW_SHOW);
+        UtilityApplication.ShowWindow(consoleHandle, UtilityApplication.SW_SHOW);
         using var process = Process.Start(startInfo)!;
         process.WaitForExit();
     }
-
-    [DllImport("user32.dll")]
-    private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
 }

@@ -3,6 +3,5 @@ namespace System.Security.Cryptography;
 
 public enum DataProtectionScope
 {
-    CurrentUser = 0,
-    LocalMachine = 1
+    CurrentUser = 0
 }

@@ -4,15 +4,8 @@ namespace System.ServiceProcess;
 
 public enum SessionChangeReason
 {
-    ConsoleConnect = 1,
-    ConsoleDisconnect = 2,
-    RemoteConnect = 3,
-    RemoteDisconnect = 4,
     SessionLogon = 5,
-    SessionLogoff = 6,
-    SessionLock = 7,
-    SessionUnlock = 8,
-    SessionRemoteControl = 9
+    SessionLogoff = 6
 }
 
 public readonly struct SessionChangeDescription(SessionChangeReason reason, int sessionId)
