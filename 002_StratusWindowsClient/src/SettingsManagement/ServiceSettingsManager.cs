@@ -5,15 +5,16 @@ using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Debug;
+using Stratus.WindowsClient.Plap.Configuration;
 using Stratus.WindowsClient.Resources;
 
 namespace Stratus.WindowsClient.SettingsManagement;
 
 /// <summary>
 /// The settings of a Windows service, given by an administrator through the configurator: the
-/// profile link, the credentials, the log level and the computer's certificate are kept in the
-/// service's keychain entries. A service has no user at a UI, so the user's choices are kept in
-/// memory only.
+/// profile link, the credentials, the log level, the computer's certificate and the imported one's
+/// name are kept in the service's keychain entries. A service has no user at a UI, so the user's
+/// choices are kept in memory only.
 /// </summary>
 public class ServiceSettingsManager : ISettingsManager, IConfiguratorManager
 {
@@ -21,6 +22,7 @@ public class ServiceSettingsManager : ISettingsManager, IConfiguratorManager
     private const string ControllerUrlKey = "ControllerUrl";
     private const string LogLevelKey = "LogLevel";
     private const string LocalComputerCertificateNameKey = "LocalComputerCertificateName";
+    private const string AuthenticationCertificateNameKey = "AuthenticationCertificateName";
     private const string UsernameKey = "Username";
     private const string PasswordKey = "Password";
 
@@ -91,6 +93,12 @@ public class ServiceSettingsManager : ISettingsManager, IConfiguratorManager
         }
     }
 
+    public string AuthenticationCertificateName
+    {
+        get => _keychain.GetCustomValue(AuthenticationCertificateNameKey);
+        set => Store(AuthenticationCertificateNameKey, value);
+    }
+
     public string LogLevel
     {
         get => _keychain.GetCustomValue(LogLevelKey);
@@ -123,15 +131,21 @@ public class ServiceSettingsManager : ISettingsManager, IConfiguratorManager
     }
 
     /// <summary>
-    /// The secure storage gets them too, as the credentials a session of the service signs in with
-    /// (the pre-logon service's, held in memory, are the only way its session gets them).
+    /// The secure storage gets them too, as the credentials a session of the service signs in with.
+    /// The pre-logon service's go there only: its storage holds them in memory, the only way its
+    /// session gets them, and nothing of the password is written.
     /// </summary>
     public void StoreCredentials(Credentials credentials)
     {
+        _secureStorage.StoreCredentials(credentials, string.Empty);
+        if (_secureStorage is PlapSecureStorage)
+        {
+            return;
+        }
+
         var password = ProtectedData.Protect(Encoding.UTF8.GetBytes(credentials.Password), SecureStorage.CredentialsEntropy, DataProtectionScope.CurrentUser);
         Store(UsernameKey, credentials.Username);
         Store(PasswordKey, Convert.ToBase64String(password));
-        _secureStorage.StoreCredentials(credentials, string.Empty);
     }
 
     public void RemoveCredentials()
@@ -149,12 +163,14 @@ public class ServiceSettingsManager : ISettingsManager, IConfiguratorManager
     public void OverrideIsService(bool isService) => _isService = isService;
 
     /// <summary>
-    /// Forgets every keychain entry of the service, the configured credentials with them.
+    /// Forgets every keychain entry of the service, the configured credentials with them, and the
+    /// credentials its secure storage got from the configuration or a sign-in with it.
     /// </summary>
     public void Wipe()
     {
         Log.Info("Wiping the service configuration.");
         _keychain.Wipe();
+        _secureStorage.RemoveCredentials(string.Empty);
     }
 
     /// <summary>
