@@ -9,7 +9,6 @@ using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Factory;
 using Shared.Debug;
-using StandIn;
 using Stratus.WindowsClient.Application;
 using Stratus.WindowsClient.Options;
 using Stratus.WindowsClient.WindowsUtils.Registry;
@@ -22,32 +21,16 @@ namespace StratusWindowsClient.Tests;
 /// Controller and Gateway stand-ins.
 /// </summary>
 [Collection("SecureStorage")]
-public sealed class GatewayConnectionTests : IDisposable
+public sealed class GatewayConnectionTests : GatewayTest
 {
-    private readonly string _folder;
-    private readonly ControllerStandIn _controller;
-    private readonly GatewayStandIn _gateway;
     private readonly LogicFactory _factory;
     private readonly BusinessLogic _logic;
     private readonly Task _loop;
     private readonly EmpowerIncomingContractLogic _ui;
 
     public GatewayConnectionTests()
+        : base("gateway-test", Config)
     {
-        _folder = Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "gateway-test");
-        Directory.CreateDirectory(Path.Combine(_folder, "scripts"));
-        File.WriteAllText(Path.Combine(_folder, "scripts", "antivirus.ps1"), "echo compliant\n");
-        _gateway = GatewayStandIn.StartAsync(ControllerCa.LoadOrCreate(_folder), 0).Result;
-        var port = _gateway.Port;
-        var config = JsonNode.Parse(File.ReadAllText(ControllerStandIn.DefaultConfigPath).Replace("127.0.0.1:8443", $"127.0.0.1:{port}"))!;
-        config["onDemandClaims"] = JsonNode.Parse($$"""[{ "claimName": "scriptsFolder", "command": "fileExists", "parameters": { "path": "{{_folder}}/scripts/antivirus.ps1" } }]""");
-        config["deviceScripts"] = new JsonArray("antivirus.ps1");
-        // bob answers a gateway's second factor with a FIDO2 security key.
-        var bob = config["users"]![0]!.DeepClone();
-        (bob["name"], bob["password"], bob["fido2"]) = ("bob", "bob-password", true);
-        config["users"]!.AsArray().Add(bob);
-        File.WriteAllText(Path.Combine(_folder, "controller.json"), config.ToJsonString());
-        _controller = ControllerStandIn.StartAsync(0, _folder, Path.Combine(_folder, "controller.json")).Result;
         // The desktop client's own configuration, as `client` makes it.
         var application = new ProxyApplication(new ProxyOptions());
         application.SetupLog(LogLevel.Info);
@@ -59,18 +42,35 @@ public sealed class GatewayConnectionTests : IDisposable
         _ui = new EmpowerIncomingContractLogic(_factory.StatusProvider, new DummyShortcutHandler());
     }
 
-    public void Dispose()
+    /// <summary>
+    /// The Controller's checks of the device: a file that exists and a script of its folder.
+    /// </summary>
+    private static string Config(string json)
+    {
+        var scripts = Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "gateway-test", "scripts");
+        Directory.CreateDirectory(scripts);
+        File.WriteAllText(Path.Combine(scripts, "antivirus.ps1"), "echo compliant\n");
+        var config = JsonNode.Parse(json)!;
+        config["onDemandClaims"] = JsonNode.Parse($$"""[{ "claimName": "scriptsFolder", "command": "fileExists", "parameters": { "path": "{{scripts}}/antivirus.ps1" } }]""");
+        config["deviceScripts"] = new JsonArray("antivirus.ps1");
+        // bob answers a gateway's second factor with a FIDO2 security key.
+        var bob = config["users"]![0]!.DeepClone();
+        (bob["name"], bob["password"], bob["fido2"]) = ("bob", "bob-password", true);
+        config["users"]!.AsArray().Add(bob);
+        return config.ToJsonString();
+    }
+
+    public override void Dispose()
     {
         _logic.Shutdown();
         _loop.Wait();
         _logic.Dispose();
-        _gateway.DisposeAsync().AsTask().Wait();
-        _controller.DisposeAsync().AsTask().Wait();
+        base.Dispose();
     }
 
     private void SignIn(string user = "alice")
     {
-        _ui.ContractResponse(new SetMimeUrlContractLogic(new UrlContract { Url = _controller.ProfileLink }));
+        _ui.ContractResponse(new SetMimeUrlContractLogic(new UrlContract { Url = Controller.ProfileLink }));
         WaitFor(() => _factory.StatusProvider.GetPendingConsumerActions().OfType<CredentialsLoginAction>().Any(), "the sign-in form");
         _ui.ContractResponse(new LoginCredentialsContractLogic(new LoginCredentialsContract { Username = user, Password = user + "-password" }));
         WaitFor(() => _factory.StatusProvider.ConnectionStatus == ConnectionStatus.Connected, "Connected");
@@ -83,14 +83,14 @@ public sealed class GatewayConnectionTests : IDisposable
         var pacAddress = new RegistryQuery("HKCU", "Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", "AutoConfigURL");
         RegistryManager.WriteRegValue(new RegistryQuery("HKCU", pacAddress.Key + "\\Connections", "DefaultConnectionSettings"), new byte[24]);
         SignIn();
-        Assert.Equal(["alice"], _gateway.Logins);
+        Assert.Equal(["alice"], Gateway.Logins);
         var pac = WaitFor(() => RegistryManager.ReadRegValue(pacAddress));
 
         _ui.Suspend();
         WaitFor(() => _factory.StatusProvider.Suspended && _factory.StatusProvider.ConnectionStatus == ConnectionStatus.Idle, "suspended");
         _ui.Resume();
 
-        WaitFor(() => _factory.StatusProvider.ConnectionStatus == ConnectionStatus.Connected && _gateway.Logins.Count == 2, "Connected again");
+        WaitFor(() => _factory.StatusProvider.ConnectionStatus == ConnectionStatus.Connected && Gateway.Logins.Count == 2, "Connected again");
         WaitFor(() => RegistryManager.ReadRegValue(pacAddress) == pac, "the PAC address in the settings again");
     }
 
@@ -109,13 +109,13 @@ public sealed class GatewayConnectionTests : IDisposable
     [Fact]
     public void ARefusedLoginIsTriedAgain()
     {
-        _gateway.LoginsToRefuse = 1;
+        Gateway.LoginsToRefuse = 1;
 
         SignIn();
 
         // One login refused, one accepted.
-        Assert.Equal(["alice"], _gateway.Logins);
-        Assert.Equal(-1, _gateway.LoginsToRefuse);
+        Assert.Equal(["alice"], Gateway.Logins);
+        Assert.Equal(-1, Gateway.LoginsToRefuse);
     }
 
     [Fact]
@@ -123,7 +123,7 @@ public sealed class GatewayConnectionTests : IDisposable
     {
         SignIn();
 
-        var claims = _gateway.DeviceClaims.First();
+        var claims = Gateway.DeviceClaims.First();
         Assert.True(claims["scriptsFolder"]!.GetValue<bool>());
         Assert.Equal("compliant", claims["antivirus"]!.GetValue<string>());
         Assert.NotNull(claims["os"]);
@@ -133,7 +133,7 @@ public sealed class GatewayConnectionTests : IDisposable
     public void AGatewaysSecondFactorPromptIsAnsweredAtTheController()
     {
         SignIn();
-        _gateway.SendToClientsAsync("""
+        Gateway.SendToClientsAsync("""
             {"jsonrpc":"2.0","id":"g1","method":"otp-authentication","params":{"message":"Second factor","claimSuffix":"mfa",
              "providerId":"dccdde80-332f-466b-9b94-1d1f8d53964d","actionIdentifier":"otp-1"}}
             """).Wait();
@@ -159,7 +159,7 @@ public sealed class GatewayConnectionTests : IDisposable
             }
         };
 
-        _gateway.SendToClientsAsync("""{"jsonrpc":"2.0","id":"s1","method":"session-removed","params":{"reason":"Removed by the administrator"}}""").Wait();
+        Gateway.SendToClientsAsync("""{"jsonrpc":"2.0","id":"s1","method":"session-removed","params":{"reason":"Removed by the administrator"}}""").Wait();
 
         Assert.Equal("Removed by the administrator", why.Task.WaitAsync(TimeSpan.FromSeconds(30)).Result);
         Assert.NotEqual(ConnectionStatus.Connected, _factory.StatusProvider.ConnectionStatus);
@@ -178,7 +178,7 @@ public sealed class GatewayConnectionTests : IDisposable
             }
         };
 
-        _gateway.SendToClientsAsync("""{"jsonrpc":"2.0","id":"a1","method":"app-update","params":{"apps":{"rdp-1":{"name":"Remote desktop","url":"rdp://10.20.0.12/"}}}}""").Wait();
+        Gateway.SendToClientsAsync("""{"jsonrpc":"2.0","id":"a1","method":"app-update","params":{"apps":{"rdp-1":{"name":"Remote desktop","url":"rdp://10.20.0.12/"}}}}""").Wait();
 
         Assert.True(pushed.Task.Wait(TimeSpan.FromSeconds(30)), "The state with the new app was not sent.");
     }
@@ -188,9 +188,9 @@ public sealed class GatewayConnectionTests : IDisposable
     {
         SignIn();
 
-        _gateway.SendToClientsAsync("""{"jsonrpc":"2.0","id":"l1","method":"send-logs","params":{"id":"case-1","hostname":"support"}}""").Wait();
+        Gateway.SendToClientsAsync("""{"jsonrpc":"2.0","id":"l1","method":"send-logs","params":{"id":"case-1","hostname":"support"}}""").Wait();
 
-        var package = Path.Combine(_folder, "logs", "case-1.zip");
+        var package = Path.Combine(Folder, "logs", "case-1.zip");
         WaitFor(() => File.Exists(package), "the log package");
         using var zip = ZipFile.OpenRead(package);
         Assert.Contains(zip.Entries, entry => entry.FullName.StartsWith("session/"));
@@ -216,7 +216,7 @@ public sealed class GatewayConnectionTests : IDisposable
 
     private MfaAction SecurityKeyPrompt(string id)
     {
-        _gateway.SendToClientsAsync($$$"""
+        Gateway.SendToClientsAsync($$$"""
             {"jsonrpc":"2.0","id":"{{{id}}}","method":"otp-authentication","params":{"message":"Security key","claimSuffix":"mfa",
              "providerId":"dccdde80-332f-466b-9b94-1d1f8d53964d","actionIdentifier":"{{{id}}}"}}
             """).Wait();

@@ -11,11 +11,8 @@ namespace StratusWindowsClient.Tests;
 /// A service verb through Program.Main with the VPN driver, Controller and Gateway stand-ins, from a
 /// wiped service storage; SIGTERM stops it.
 /// </summary>
-public abstract class ServiceTest : IDisposable
+public abstract class ServiceTest : GatewayTest
 {
-    protected readonly string Folder;
-    protected readonly ControllerStandIn Controller;
-    protected readonly GatewayStandIn Gateway;
     protected readonly DriverStandIn Driver = DriverStandIn.Start("evsatixdriver");
     private Task<int> _main;
 
@@ -27,25 +24,19 @@ public abstract class ServiceTest : IDisposable
     /// <param name="folderName">the stand-ins' folder in the stand-in folder</param>
     /// <param name="config">the Controller stand-in's JSON file from the default one, which names the gateway's port</param>
     protected ServiceTest(string folderName, Func<string, string> config)
+        : base(folderName, config)
     {
         RegistryManager.WriteRegValue(new RegistryQuery("HKLM", "Software\\EvsaTix\\Lite", "deviceId"), Guid.NewGuid().ToString());
         new ServiceSecureStorage(new CertificateManager("Evsatix"), new Keychain("EvsaTixService:")).WipeWithProfiles();
-        Folder = Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, folderName);
-        Directory.CreateDirectory(Folder);
-        Gateway = GatewayStandIn.StartAsync(ControllerCa.LoadOrCreate(Folder), 0).Result;
-        File.WriteAllText(Path.Combine(Folder, "controller.json"),
-                          config(File.ReadAllText(ControllerStandIn.DefaultConfigPath).Replace("127.0.0.1:8443", $"127.0.0.1:{Gateway.Port}")));
-        Controller = ControllerStandIn.StartAsync(0, Folder, Path.Combine(Folder, "controller.json")).Result;
     }
 
     protected void Start(string verb) => _main = Task.Run(() => Program.Main([verb]));
 
-    public void Dispose()
+    public override void Dispose()
     {
         Stop();
         Driver.DisposeAsync().AsTask().Wait();
-        Gateway.DisposeAsync().AsTask().Wait();
-        Controller.DisposeAsync().AsTask().Wait();
+        base.Dispose();
     }
 
     [DllImport("libc", SetLastError = true)]
