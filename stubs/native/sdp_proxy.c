@@ -23,7 +23,6 @@
 
 typedef void (*ctrl_callback)(int64_t id, uint8_t *buf, int32_t len, void *site);
 typedef void (*close_callback)(int64_t id, void *device);
-typedef void (*proxy_log_callback)(const char *msg, int32_t level);
 typedef void (*proxy_error_callback)(const char *msg, void *ctx);
 typedef void (*pac_callback)(const char *url);
 
@@ -73,20 +72,7 @@ struct sdp_proxy {
     volatile int stop;
 };
 
-static void plog(sdp_proxy *px, int level, const char *fmt, ...) __attribute__((format(printf, 3, 4)));
-static void plog(sdp_proxy *px, int level, const char *fmt, ...)
-{
-    proxy_log_callback cb = px->log;
-    if (!cb || level < px->log_level) {
-        return;
-    }
-    char msg[1024];
-    va_list ap;
-    va_start(ap, fmt);
-    vsnprintf(msg, sizeof msg, fmt, ap);
-    va_end(ap);
-    cb(msg, level);
-}
+#define plog(px, level, ...) shim_log(NULL, (level) >= (px)->log_level ? (px)->log : NULL, level, __VA_ARGS__)
 
 static void set_str(sdp_proxy *px, char **field, const char *value)
 {

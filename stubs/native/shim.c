@@ -26,15 +26,14 @@
 
 #define PKT_MAX 70000 /* largest framed packet: IPv6 40 + 65535 */
 
-typedef void (*log_callback)(const char *);
-
 static log_callback g_log;
 static int g_log_level = -1;
 
-static void shim_logf(int level, const char *fmt, ...)
+#define shim_logf(level, ...) shim_log((level) <= g_log_level ? g_log : NULL, NULL, level, __VA_ARGS__)
+
+void shim_log(log_callback text, proxy_log_callback leveled, int level, const char *fmt, ...)
 {
-    log_callback cb = g_log;
-    if (!cb || level > g_log_level) {
+    if (!text && !leveled) {
         return;
     }
     char msg[1024];
@@ -42,7 +41,11 @@ static void shim_logf(int level, const char *fmt, ...)
     va_start(ap, fmt);
     vsnprintf(msg, sizeof msg, fmt, ap);
     va_end(ap);
-    cb(msg);
+    if (text) {
+        text(msg);
+    } else {
+        leveled(msg, level);
+    }
 }
 
 void shim_set_log_callback(log_callback cb, int level)

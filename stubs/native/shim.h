@@ -20,4 +20,11 @@ typedef struct { const char *mode, *name, *key; } shim_spa_args;
 
 int shim_read_packet(uint32_t h, uint8_t *buf, int len, int timeout);
 
+/* The log callbacks: shim's takes the text, the SDP proxy's the text and the level. */
+typedef void (*log_callback)(const char *msg);
+typedef void (*proxy_log_callback)(const char *msg, int32_t level);
+
+/* Formats a log line of at most 1 KiB and hands it to the callback given (none: no line). */
+void shim_log(log_callback text, proxy_log_callback leveled, int level, const char *fmt, ...) __attribute__((format(printf, 4, 5)));
+
 #endif
