@@ -16,29 +16,48 @@ namespace StratusWindowsClient.Tests;
 /// </summary>
 public abstract class ControllerClientTest : IDisposable
 {
-    private readonly BusinessLogic _logic;
-    private readonly Task _loop;
+    private BusinessLogic _logic;
+    private Task _loop;
 
     protected ControllerClientTest(string folder, string configPath = null)
     {
         Controller = ControllerStandIn.StartAsync(0, Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, folder), configPath).Result;
         Storage.WipeWithProfiles();
+        Start();
+    }
+
+    protected ControllerStandIn Controller { get; }
+    protected SecureStorage Storage { get; } = new(new CertificateManager("Evsatix"), new Keychain("Evsatix:"));
+    protected LogicFactory Factory { get; private set; }
+    protected EmpowerIncomingContractLogic Ui { get; private set; }
+
+    private void Start()
+    {
         Factory = LogicFactory.Proxy(new AppConfiguration(new FakeSettingsManager(), Storage), () => null, new NullVersionUpdateLogic());
         _logic = Factory.CreateBusinessLogic(false);
         _loop = Task.Run(_logic.Start);
         Ui = new EmpowerIncomingContractLogic(Factory.StatusProvider, new DummyShortcutHandler());
     }
 
-    protected ControllerStandIn Controller { get; }
-    protected SecureStorage Storage { get; } = new(new CertificateManager("Evsatix"), new Keychain("Evsatix:"));
-    protected LogicFactory Factory { get; }
-    protected EmpowerIncomingContractLogic Ui { get; }
-
-    public virtual void Dispose()
+    private void Stop()
     {
         _logic.Shutdown();
         _loop.Wait();
         _logic.Dispose();
+    }
+
+    /// <summary>
+    /// The client ends and starts again with what it stored.
+    /// </summary>
+    protected void Restart()
+    {
+        Stop();
+        Start();
+    }
+
+    public virtual void Dispose()
+    {
+        Stop();
         Controller.DisposeAsync().AsTask().Wait();
     }
 }

@@ -21,12 +21,18 @@ public sealed class ControllerSignInTests : ControllerClientTest
     {
     }
 
-    private void SignIn(string password)
+    private void SignIn(string password, bool rememberMe = false)
     {
         Assert.Null(Ui.ContractResponse(new SetMimeUrlContractLogic(new UrlContract { Url = Controller.ProfileLink })));
         WaitFor(() => Factory.StatusProvider.GetPendingConsumerActions().OfType<CredentialsLoginAction>().FirstOrDefault());
-        Ui.ContractResponse(new LoginCredentialsContractLogic(new LoginCredentialsContract { Username = "alice", Password = password }));
+        Ui.ContractResponse(new LoginCredentialsContractLogic(new LoginCredentialsContract { Username = "alice", Password = password, RememberMe = rememberMe }));
     }
+
+    /// <summary>
+    /// Until alice is signed in and the form is gone, the credentials kept or removed.
+    /// </summary>
+    private void WaitForSignIn() => WaitFor(() => Factory.StatusProvider.SessionDetailsHandler.SessionDetails?.Username == "alice"
+                                                  && !Factory.StatusProvider.GetPendingConsumerActions().OfType<CredentialsLoginAction>().Any(), "the sign-in");
 
     [Fact]
     public void ASignedInUserHasTheEntitlementsOfTheController()
@@ -36,6 +42,18 @@ public sealed class ControllerSignInTests : ControllerClientTest
         var sites = WaitFor(() => Ui.ContractResponse(new GetEntitlementsContractLogic(new EmptyContract())) is List<SiteEntitlements> { Count: > 0 } list ? list : null);
         Assert.Equal(["intranet", "ssh"], sites.SelectMany(site => site.Entitlements).Select(entitlement => entitlement.Name).Order());
         Assert.Equal("alice", Factory.StatusProvider.SessionDetailsHandler.SessionDetails.Username);
+    }
+
+    [Fact]
+    public void RememberedCredentialsSignInAgainAtEveryStart()
+    {
+        SignIn("alice-password", rememberMe: true);
+        WaitForSignIn();
+
+        Restart();
+        WaitForSignIn();
+        Restart();
+        WaitForSignIn();
     }
 
     [Fact]

@@ -51,7 +51,8 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
     }
 
     /// <summary>
-    /// The password never goes to the UI; stored credentials are only offered.
+    /// The password never goes to the UI; stored credentials are only offered. Those of the storage
+    /// were remembered, also at an earlier start, and stay so.
     /// </summary>
     protected override void DefaultActionData(CredentialsLoginAction action)
     {
@@ -59,7 +60,7 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
         action.Username = stored?.Username;
         action.Password = null;
         action.UseStoredCredentials = stored?.IsNullOrEmpty() == false;
-        action.RememberMe = _provider.RememberMe;
+        action.RememberMe = _provider.RememberMe || (_provider.Credentials == null && action.UseStoredCredentials);
     }
 
     protected override void HandleInput(CredentialsLoginAction action)
