@@ -101,6 +101,28 @@ public class LoginTests
     }
 
     [Fact]
+    public void ACancelledSignInShowsTheFormAgainAndItsLateResultIsDropped()
+    {
+        var logic = CreateLoginLogic(shouldAutoLogin: false);
+        logic.Process(null, false, Time.GetTimeInSecondsSinceStart());
+        var action = Assert.IsType<CredentialsLoginAction>(_actionCenter.LastRequest);
+        _controller.Answer.Reset();
+        action.Username = "alice";
+        action.Password = "secret";
+        action.RememberMe = true;
+        action.SubmitWithProcessing();
+        Assert.True(ProcessUntil(logic, () => _controller.Calls.Contains("Login")));
+
+        action.Cancel();
+        Assert.False(action.Authenticating);
+        _controller.Answer.Set();
+
+        Assert.False(ProcessUntil(logic, () => false));
+        Assert.Same(action, _actionCenter.LastRequest);
+        Assert.Null(_storage.FetchCredentials(_profile.ExtractedId));
+    }
+
+    [Fact]
     public void RejectedStoredCredentialsEndAutoLoginInTheLoginState()
     {
         _storage.StoreCredentials(new Credentials("alice", "old"), _profile.ExtractedId);
@@ -124,6 +146,11 @@ internal class FakeControllerLoginApi : IControllerLoginApi
     public string AcceptedPassword { get; init; }
     public string AcceptedSamlResponse { get; init; }
     public List<string> Calls { get; } = new();
+
+    /// <summary>
+    /// A sign-in is answered once this is set.
+    /// </summary>
+    public ManualResetEventSlim Answer { get; } = new(true);
     private bool _initialized;
 
     public static AppSettings AppSettings() => (AppSettings)RuntimeHelpers.GetUninitializedObject(typeof(AppSettings));
@@ -142,6 +169,7 @@ internal class FakeControllerLoginApi : IControllerLoginApi
     public void Login(LoginData loginData, AuthenticationDisplayMessages displayMessages)
     {
         Calls.Add(nameof(Login));
+        Answer.Wait();
         if (!_initialized)
         {
             throw new InvalidOperationException();

@@ -40,6 +40,11 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
     private Credentials _storedCredentials;
 
     /// <summary>
+    /// Counts the cancels, so that a sign-in under way sees that it was cancelled.
+    /// </summary>
+    private int _cancels;
+
+    /// <summary>
     /// The credentials of the last sign-in of this session, else the stored ones, fetched once (a
     /// storage may hand them out only once).
     /// </summary>
@@ -65,8 +70,14 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
 
     protected override void HandleInput(CredentialsLoginAction action)
     {
+        var cancels = _cancels;
         var credentials = action.UseStoredCredentials ? StoredCredentials : new Credentials(action.Username, action.Password);
         action.Password = null;
+        if (!action.Authenticating)
+        {
+            Log.Info("The sign-in was cancelled before it began.");
+            return;
+        }
 
         if (credentials == null || credentials.IsNullOrEmpty())
         {
@@ -79,6 +90,12 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
         _provider.RememberMe = action.RememberMe;
 
         var state = TryLogin(action);
+        if (cancels != _cancels)
+        {
+            Log.Info("The cancelled sign-in ended; its result is dropped.");
+            return;
+        }
+
         if (state == null)
         {
             RequestNewInput(action);
@@ -109,9 +126,14 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
         };
     }
 
+    /// <summary>
+    /// A sign-in under way is cancelled: the form is shown again, and the result that still comes
+    /// is dropped.
+    /// </summary>
     protected override void HandleCancel(CredentialsLoginAction action)
     {
-        // nothing is pending between two inputs
+        _cancels++;
+        RequestNewInput(action);
     }
 
     protected override void RemoveErrorMessages(CredentialsLoginAction action)
