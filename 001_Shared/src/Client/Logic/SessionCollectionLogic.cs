@@ -244,6 +244,15 @@ namespace Shared.Client.Logic
 
         public void Logout(bool removeCredentials, ErrorMessage errorMessage = null) => CurrentSessionLogic?.Logout(removeCredentials, errorMessage);
 
+        /// <summary>
+        /// No session signs in by itself any more, also the current one, whose sign-in may be under way.
+        /// </summary>
+        public void CancelAutoLogin()
+        {
+            ShouldAutoLogin = false;
+            CurrentSessionLogic?.CancelAutoLogin();
+        }
+
         public void PortalBannerShown() => CurrentSessionLogic?.PortalBannerShown();
 
         /// <summary>

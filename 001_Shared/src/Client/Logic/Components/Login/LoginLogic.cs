@@ -134,7 +134,8 @@ public class LoginLogic : IDisposable
             {
                 Log.Warn($"Auto login could not reach the Controller: '{ex.Message}'");
                 errorMessage = ex.ErrorMessage;
-                _autoLoginRetryPending = true;
+                // Not when the auto login was cancelled meanwhile.
+                _autoLoginRetryPending = _allowAutoLogin;
                 _autoLoginRetryTimer.RestartTimer(currentTime);
             }
             catch (Exception ex)
@@ -239,6 +240,15 @@ public class LoginLogic : IDisposable
                 _providerHandlerFactory, _loginData, provider),
             var provider => throw new NotSupportedException($"No sign-in for the identity provider {provider}.")
         };
+    }
+
+    /// <summary>
+    /// No further automatic sign-in: a retry that waits is dropped, and the form stays for the user.
+    /// </summary>
+    public void CancelAutoLogin()
+    {
+        _allowAutoLogin = false;
+        _autoLoginRetryPending = false;
     }
 
     /// <summary>

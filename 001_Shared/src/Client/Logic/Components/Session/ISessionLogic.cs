@@ -38,6 +38,11 @@ public interface ISessionLogic : IDisposable
 
     void Logout(bool removeCredentials, ErrorMessage errorMessage = null);
 
+    /// <summary>
+    /// The session no longer signs in by itself.
+    /// </summary>
+    void CancelAutoLogin();
+
     void PortalBannerShown();
 
     void HandleProfileConfigurationChanged(Func<Task> applyProfileConfiguration);

@@ -363,6 +363,12 @@ public class SessionLogic : IStateLogic, ISessionLogic
         _queuedState = new DisconnectingState(this);
     }
 
+    public void CancelAutoLogin()
+    {
+        _shouldAutoLogin = false;
+        _loginLogic?.CancelAutoLogin();
+    }
+
     public bool IsControllerReachable(CancellationToken cancellationToken)
     {
         try

@@ -264,7 +264,7 @@ namespace Shared.Client.Logic.Components.Ui
         /// </summary>
         public void CancelAutoLogin()
         {
-            _sessionCollectionLogic.ShouldAutoLogin = false;
+            _sessionCollectionLogic.CancelAutoLogin();
             OnAutoLoginCancelled?.Invoke();
             SendCurrentState();
         }
