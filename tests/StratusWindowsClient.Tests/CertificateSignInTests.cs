@@ -5,6 +5,7 @@ using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Tokens;
+using Shared.Extensions;
 using Stratus.WindowsClient.SettingsManagement;
 using static StratusWindowsClient.Tests.StandInSetup;
 
@@ -99,6 +100,21 @@ public sealed class CertificateSignInTests : ControllerClientTest
         Ui.ContractResponse(new LoginCertificatePinContractLogic(new LoginCertificateContract { Pin = "2468" }));
 
         Assert.Equal("alice", SignedInUser());
+    }
+
+    [Fact]
+    public void ACachedPinThatTheCardRefusesIsForgottenAndThePinAskedFor()
+    {
+        var thumbprint = Import(File.ReadAllBytes(Path.Combine(Folder, "users", "alice.p12")), "alice-p12");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Cards).FullName, thumbprint), "2468");
+        Ui.ContractResponse(new SetPinCachingContractLogic(new SetPinCachingContract { PinCaching = true }));
+        Storage.StoreCertificatePin(thumbprint, "1111".ToSecureString());
+        Form(form => form.Certificates.Exists(certificate => certificate.Id == thumbprint));
+
+        Ui.ContractResponse(new LoginCertificateContractLogic(new LoginCertificateContract { Thumbprint = thumbprint }));
+
+        Form(form => form.ShowPinUi);
+        Assert.Null(Storage.FetchCertificatePin(thumbprint));
     }
 
     [Fact]

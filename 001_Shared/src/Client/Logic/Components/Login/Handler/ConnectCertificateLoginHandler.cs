@@ -95,7 +95,13 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
         var signedData = Sign(_certificateStore, certificate, action.Pin ?? cachedPin, out bool pinNeeded);
         if (signedData == null)
         {
-            if (pinNeeded)
+            if (cachedPin != null)
+            {
+                // A cached PIN that the card refuses is forgotten; the user is asked for the PIN.
+                _certificateStore.RemoveCertificatePin(certificate.Id);
+            }
+
+            if (pinNeeded || cachedPin != null)
             {
                 action.ShowPinUi = true;
             }
