@@ -118,6 +118,7 @@ namespace Shared.Client.Logic.Components.Ui
 
             SetupLogic = setupLogic;
             SetupLogic.OnSetupUpdated += SendCurrentState;
+            SetupLogic.OnSetupWillBeUpdated += HandleSetupWillBeUpdated;
 
             _logPackageHandler = logPackageHandler;
             _logPackageHandler.OnSaveLogs += HandleSaveLogs;
@@ -196,6 +197,19 @@ namespace Shared.Client.Logic.Components.Ui
             sessionLogic.ActionCenter.OnSendWeblink += NotifyOnSendWeblink;
             sessionLogic.ActionCenter.OnSendSamlLink += NotifyOnSendSamlLink;
             sessionLogic.ActionCenter.OnSendCurrentState += SendCurrentState;
+        }
+
+        // The setup shows as loading until its queued work has run; a profile added with auto login
+        // signs in with what is stored, as after Ready with auto login.
+        private void HandleSetupWillBeUpdated(bool autoLogin)
+        {
+            AppSettings.Setup.Loading = true;
+            if (autoLogin)
+            {
+                _sessionCollectionLogic.ShouldAutoLogin = true;
+            }
+
+            SendCurrentState();
         }
 
         // Force (re)send current state to the frontend.
