@@ -28,7 +28,7 @@ public class Setup
 
     public IEnumerable<Profile> Profiles => _profiles;
 
-    public Profile SelectedProfile { get; private set; }
+    public Profile SelectedProfile { get; set; }
 
     /// <summary>
     /// The last error of setting up profiles, for the user.

@@ -80,6 +80,8 @@ namespace Shared.Client.Logic.Components.Ui
                 _sessionCollectionLogic.OnProfileSelected += profileId =>
                 {
                     _settingsManager.Profile = profileId;
+                    // Also a profile the session collection chose by itself: the state names the one in use.
+                    AppSettings.Setup.SelectedProfile = AppSettings.Setup.Profiles.FirstOrDefault(profile => profile.ExtractedId == profileId);
                 };
             }
         }
