@@ -180,6 +180,18 @@ public sealed class ControllerConfig
     /// </summary>
     public string ClientUpdate { get; set; }
 
+    /// <summary>
+    /// The profiles an administrator configures for the client (controlledByAdmin, force, silent, profiles with
+    /// name and url), sent with the entitlement tokens as written; null: none.
+    /// </summary>
+    public JsonObject ProfileSettings { get; set; }
+
+    /// <summary>
+    /// The Controller's policy for the client (showAddAndRemoveProfiles, keepMeSignedIn, ...), sent with the
+    /// entitlement tokens as written; null: none.
+    /// </summary>
+    public JsonObject ClientSettings { get; set; }
+
     public List<ControllerUser> Users { get; set; } = [];
     public List<ControllerIdentityProvider> IdentityProviders { get; set; } = [];
     public List<ControllerSite> Sites { get; set; } = [];

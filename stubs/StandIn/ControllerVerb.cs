@@ -112,6 +112,11 @@ public sealed partial class ControllerStandIn : IAsyncDisposable
     public static string DefaultConfigPath => Path.Combine(AppContext.BaseDirectory, "controller.json");
 
     public ControllerCa Ca { get; }
+
+    /// <summary>
+    /// The JSON file as read; a change applies to the next answers.
+    /// </summary>
+    public ControllerConfig Config => _config;
     public int Port { get; private set; }
     public string CaFingerprint => Ca.Fingerprint;
     public string ControllerUrl => $"https://127.0.0.1:{Port}/";
@@ -237,14 +242,16 @@ public sealed partial class ControllerStandIn : IAsyncDisposable
             return Results.Json(new { certificate = certificate.ExportCertificatePem() });
         });
 
-        // E14: one entitlement token per site the user has entitlements on.
+        // E14: one entitlement token per site the user has entitlements on, and the policy.
         app.MapGet("/authorization/", (HttpRequest request) => Claims(request) is { } claims
             ? Results.Json(new
             {
                 entitlementTokens = EntitlementTokens(claims.Username),
                 trustedNetworkCheckDnsSuffix = _config.TrustedNetworkCheckDnsSuffix,
                 messageOfTheDay = _config.MessageOfTheDay,
-                clientUpdateUrl = _config.ClientUpdate == null ? null : $"{ControllerUrl}downloads/{_config.ClientUpdate}"
+                clientUpdateUrl = _config.ClientUpdate == null ? null : $"{ControllerUrl}downloads/{_config.ClientUpdate}",
+                profileSettings = _config.ProfileSettings,
+                clientSettings = _config.ClientSettings
             })
             : Results.Unauthorized());
         app.MapGet("/downloads/{name}", (string name) => File.Exists(Path.Combine(_folder, "downloads", name))

@@ -89,6 +89,22 @@ public sealed class GatewayConnectionTests : IDisposable
     }
 
     [Fact]
+    public void TheProfilesTheControllerConfiguresAreAppliedOnceTheUserAgrees()
+    {
+        _controller.Config.ProfileSettings = new JsonObject
+        {
+            ["controlledByAdmin"] = true, ["profiles"] = new JsonArray(new JsonObject { ["name"] = "Pushed", ["url"] = _controller.ProfileLink })
+        };
+        SignIn();
+
+        WaitFor(() => _factory.StatusProvider.GetUserActionFromId("profile-configuration-update") is ProfileConfigurationUpdateAction, "the prompt");
+        _ui.ContractResponse(new RespondProfileConfigurationUpdateContractLogic(new RespondGenericContract { Id = "profile-configuration-update" }));
+
+        WaitFor(() => _factory.StatusProvider.SetupLogic.ListProfiles().Any(profile => profile.Name == "Pushed"), "the configured profile");
+        Assert.Equal("Profiles are managed by your administrator.", _ui.ContractResponse(new SetMimeUrlContractLogic(new UrlContract { Url = _controller.ProfileLink })));
+    }
+
+    [Fact]
     public void ARefusedLoginIsTriedAgain()
     {
         _gateway.LoginsToRefuse = 1;
