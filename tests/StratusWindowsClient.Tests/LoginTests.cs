@@ -134,6 +134,7 @@ public class LoginTests
         Assert.Equal(LoginState.Login, result.LoginState);
         Assert.Equal(DisplayMessages.LoginFailed, result.ErrorMessage.Message);
         Assert.Null(_provider.Credentials);
+        Assert.Null(_storage.FetchCredentials(_profile.ExtractedId));
     }
 }
 

@@ -98,6 +98,14 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
 
         if (state == null)
         {
+            if (action.UseStoredCredentials && _provider.Credentials == null)
+            {
+                // The Controller refused (and discarded) the remembered credentials: they are forgotten.
+                _secureStorage.RemoveCredentials(_profileId);
+                _storedCredentials = null;
+                action.UseStoredCredentials = false;
+            }
+
             RequestNewInput(action);
             return;
         }
