@@ -107,6 +107,22 @@ public sealed class GatewayConnectionTests : GatewayTest
     }
 
     [Fact]
+    public void TheProfilesTheControllerConfiguresAreAppliedOnceTheUserAgrees()
+    {
+        Controller.Config.ProfileSettings = new JsonObject
+        {
+            ["controlledByAdmin"] = true, ["profiles"] = new JsonArray(new JsonObject { ["name"] = "Pushed", ["url"] = Controller.ProfileLink })
+        };
+        SignIn();
+
+        WaitFor(() => _factory.StatusProvider.GetUserActionFromId("profile-configuration-update") is ProfileConfigurationUpdateAction, "the prompt");
+        _ui.ContractResponse(new RespondProfileConfigurationUpdateContractLogic(new RespondGenericContract { Id = "profile-configuration-update" }));
+
+        WaitFor(() => _factory.StatusProvider.SetupLogic.ListProfiles().Any(profile => profile.Name == "Pushed"), "the configured profile");
+        Assert.Equal("Profiles are managed by your administrator.", _ui.ContractResponse(new SetMimeUrlContractLogic(new UrlContract { Url = Controller.ProfileLink })));
+    }
+
+    [Fact]
     public void ARefusedLoginIsTriedAgain()
     {
         Gateway.LoginsToRefuse = 1;

@@ -80,6 +80,8 @@ namespace Shared.Client.Logic.Components.Ui
                 _sessionCollectionLogic.OnProfileSelected += profileId =>
                 {
                     _settingsManager.Profile = profileId;
+                    // Also a profile the session collection chose by itself: the state names the one in use.
+                    AppSettings.Setup.SelectedProfile = AppSettings.Setup.Profiles.FirstOrDefault(profile => profile.ExtractedId == profileId);
                 };
             }
         }
@@ -118,6 +120,7 @@ namespace Shared.Client.Logic.Components.Ui
 
             SetupLogic = setupLogic;
             SetupLogic.OnSetupUpdated += SendCurrentState;
+            SetupLogic.OnSetupWillBeUpdated += HandleSetupWillBeUpdated;
 
             _logPackageHandler = logPackageHandler;
             _logPackageHandler.OnSaveLogs += HandleSaveLogs;
@@ -198,6 +201,19 @@ namespace Shared.Client.Logic.Components.Ui
             sessionLogic.ActionCenter.OnSendCurrentState += SendCurrentState;
         }
 
+        // The setup shows as loading until its queued work has run; a profile added with auto login
+        // signs in with what is stored, as after Ready with auto login.
+        private void HandleSetupWillBeUpdated(bool autoLogin)
+        {
+            AppSettings.Setup.Loading = true;
+            if (autoLogin)
+            {
+                _sessionCollectionLogic.ShouldAutoLogin = true;
+            }
+
+            SendCurrentState();
+        }
+
         // Force (re)send current state to the frontend.
         public void SendCurrentState()
         {
@@ -264,7 +280,7 @@ namespace Shared.Client.Logic.Components.Ui
         /// </summary>
         public void CancelAutoLogin()
         {
-            _sessionCollectionLogic.ShouldAutoLogin = false;
+            _sessionCollectionLogic.CancelAutoLogin();
             OnAutoLoginCancelled?.Invoke();
             SendCurrentState();
         }

@@ -40,6 +40,11 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
     private Credentials _storedCredentials;
 
     /// <summary>
+    /// Counts the cancels, so that a sign-in under way sees that it was cancelled.
+    /// </summary>
+    private int _cancels;
+
+    /// <summary>
     /// The credentials of the last sign-in of this session, else the stored ones, fetched once (a
     /// storage may hand them out only once).
     /// </summary>
@@ -51,7 +56,8 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
     }
 
     /// <summary>
-    /// The password never goes to the UI; stored credentials are only offered.
+    /// The password never goes to the UI; stored credentials are only offered. Those of the storage
+    /// were remembered, also at an earlier start, and stay so.
     /// </summary>
     protected override void DefaultActionData(CredentialsLoginAction action)
     {
@@ -59,13 +65,19 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
         action.Username = stored?.Username;
         action.Password = null;
         action.UseStoredCredentials = stored?.IsNullOrEmpty() == false;
-        action.RememberMe = _provider.RememberMe;
+        action.RememberMe = _provider.RememberMe || (_provider.Credentials == null && action.UseStoredCredentials);
     }
 
     protected override void HandleInput(CredentialsLoginAction action)
     {
+        var cancels = _cancels;
         var credentials = action.UseStoredCredentials ? StoredCredentials : new Credentials(action.Username, action.Password);
         action.Password = null;
+        if (!action.Authenticating)
+        {
+            Log.Info("The sign-in was cancelled before it began.");
+            return;
+        }
 
         if (credentials == null || credentials.IsNullOrEmpty())
         {
@@ -78,8 +90,22 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
         _provider.RememberMe = action.RememberMe;
 
         var state = TryLogin(action);
+        if (cancels != _cancels)
+        {
+            Log.Info("The cancelled sign-in ended; its result is dropped.");
+            return;
+        }
+
         if (state == null)
         {
+            if (action.UseStoredCredentials && _provider.Credentials == null)
+            {
+                // The Controller refused (and discarded) the remembered credentials: they are forgotten.
+                _secureStorage.RemoveCredentials(_profileId);
+                _storedCredentials = null;
+                action.UseStoredCredentials = false;
+            }
+
             RequestNewInput(action);
             return;
         }
@@ -108,9 +134,14 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
         };
     }
 
+    /// <summary>
+    /// A sign-in under way is cancelled: the form is shown again, and the result that still comes
+    /// is dropped.
+    /// </summary>
     protected override void HandleCancel(CredentialsLoginAction action)
     {
-        // nothing is pending between two inputs
+        _cancels++;
+        RequestNewInput(action);
     }
 
     protected override void RemoveErrorMessages(CredentialsLoginAction action)
