@@ -4,6 +4,7 @@ using Shared.Client.Logic;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Factory;
+using Shared.Client.Logic.IdentityProviders.Handler;
 using StandIn;
 using Stratus.WindowsClient.SettingsManagement;
 using Stratus.WindowsClient.SettingsManagement.Certificate;
@@ -31,9 +32,17 @@ public abstract class ControllerClientTest : IDisposable
     protected LogicFactory Factory { get; private set; }
     protected EmpowerIncomingContractLogic Ui { get; private set; }
 
+    /// <summary>
+    /// The browser sign-ins' handler of each start; none by default.
+    /// </summary>
+    protected virtual ExternalAuthenticationHandler CreateExternalAuthenticationHandler() => null;
+
     private void Start()
     {
-        Factory = LogicFactory.Proxy(new AppConfiguration(new FakeSettingsManager(), Storage), () => null, new NullVersionUpdateLogic());
+        Factory = LogicFactory.Proxy(new AppConfiguration(new FakeSettingsManager(), Storage)
+        {
+            ExternalAuthenticationHandler = CreateExternalAuthenticationHandler()
+        }, () => null, new NullVersionUpdateLogic());
         _logic = Factory.CreateBusinessLogic(false);
         _loop = Task.Run(_logic.Start);
         Ui = new EmpowerIncomingContractLogic(Factory.StatusProvider, new DummyShortcutHandler());
