@@ -32,10 +32,19 @@ public sealed class ExternalSignInTests : ControllerClientTest
     /// </summary>
     private void SignInThroughTheBrowser(string identityProvider, string username, string password)
     {
+        TypeInTheBrowser(username, password);
+        Ui.ContractResponse(new SetMimeUrlContractLogic(new UrlContract { Url = Controller.ProfileLink.Replace("idp=saml-idp", "idp=" + identityProvider) }));
+        SignIn();
+    }
+
+    private static void TypeInTheBrowser(string username, string password)
+    {
         Directory.CreateDirectory(Path.Combine(StandInFolder, "browser"));
         File.WriteAllText(Path.Combine(StandInFolder, "browser", "form"), $"username={username}\npassword={password}\n");
+    }
 
-        Ui.ContractResponse(new SetMimeUrlContractLogic(new UrlContract { Url = Controller.ProfileLink.Replace("idp=saml-idp", "idp=" + identityProvider) }));
+    private void SignIn()
+    {
         WaitFor(() => Factory.StatusProvider.GetPendingConsumerActions().OfType<ExternalLoginAction>().FirstOrDefault());
         Ui.ContractResponse(new LoginSamlContractLogic(new LoginSamlContract()));
     }
@@ -70,10 +79,10 @@ public sealed class ExternalSignInTests : ControllerClientTest
         SignInThroughTheBrowser("oidc-idp", "alice", "alice-password");
         Assert.Equal("alice", SignedInUser());
         Assert.NotNull(OidcRefreshToken.CreateFromJson(Storage.FetchOidcRefreshToken("oidc-idp")));
-        Restart();
-
         // Through the browser, bob's wrong password would get no token at all.
-        SignInThroughTheBrowser("oidc-idp", "bob", "wrong");
+        TypeInTheBrowser("bob", "wrong");
+        Restart();
+        SignIn();
 
         Assert.Equal("alice", SignedInUser());
     }

@@ -1,8 +1,10 @@
 using Shared.Communication.Rpc.Factory;
 using Shared.Service.Configurator.Contracts;
 using Stratus.WindowsClient.Plap.RpcService.Contracts;
+using Stratus.WindowsClient.Plap.Configuration;
 using Stratus.WindowsClient.Resources;
 using Stratus.WindowsClient.SettingsManagement;
+using Stratus.WindowsClient.SettingsManagement.Certificate;
 using Stratus.WindowsClient.WindowsUtils.Pipe;
 using Stratus.WindowsClient.WindowsUtils.Registry;
 using static StratusWindowsClient.Tests.StandInSetup;
@@ -27,6 +29,8 @@ public sealed class PlapServiceTests : ServiceTest
         // The user's UI opens the intranet app once it has it, and what it hears goes to a file.
         SetEnvironment("STANDIN_UI_THEN", "--then --after intranet appTriggered intranet");
         SetEnvironment("STANDIN_UI_OUT", Path.Combine(Folder, "ui.out"));
+        // The pre-logon service keeps its profiles in the user's profile file: none of an earlier test's.
+        new PlapSecureStorage(new CertificateManager("Evsatix"), new Keychain("EvsaTixService:")).WipeWithProfiles();
     }
 
     private T Call<T>(string method, params object[] arguments)
