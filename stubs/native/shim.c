@@ -762,12 +762,7 @@ enum { CTAP2_ERR_PIN_INVALID = 0x31, CTAP2_ERR_PIN_REQUIRED = 0x36, CTAP2_ERR_OT
 static EVP_PKEY *fido2_key(void)
 {
     char path[4096];
-    const char *dir = getenv("WINDOWS_STANDIN_DIR");
-    if (dir && *dir) {
-        snprintf(path, sizeof path, "%s", dir);
-    } else {
-        snprintf(path, sizeof path, "%s/.windows-standin", getenv("HOME") ? getenv("HOME") : ".");
-    }
+    standin_path(path, sizeof path, "");
     mkdir(path, 0700);
     strncat(path, "/fido2", sizeof path - strlen(path) - 1);
     mkdir(path, 0700);

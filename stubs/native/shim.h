@@ -1,9 +1,24 @@
 /* Stand-in for the native "shim" library (Shared.Ssl.SslWrapper, Shared.FIDO2.Fido2Wrapper,
- * Shared.Proxy.SdpProxyWrapper): declarations shared by shim.c and sdp_proxy.c. */
+ * Shared.Proxy.SdpProxyWrapper): declarations shared by shim.c and sdp_proxy.c, and the stand-in
+ * folder's path, which user32.c takes too. */
 #ifndef SHIM_H
 #define SHIM_H
 
 #include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+
+/* The path of name ("/fido2", "/input"; "" for the folder itself) in the stand-in folder:
+ * WINDOWS_STANDIN_DIR, default ~/.windows-standin. */
+static inline void standin_path(char *path, size_t size, const char *name)
+{
+    const char *dir = getenv("WINDOWS_STANDIN_DIR");
+    if (dir && *dir) {
+        snprintf(path, size, "%s%s", dir, name);
+    } else {
+        snprintf(path, size, "%s/.windows-standin%s", getenv("HOME") ? getenv("HOME") : ".", name);
+    }
+}
 
 /* Shared.Vpn.VpnErrorCode */
 enum { VPN_NONE = 0, VPN_BAD_CLIENT_CERT = 1, VPN_BAD_SERVER_CERT = 2, VPN_BAD_CA_CERT = 3,

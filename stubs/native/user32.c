@@ -2,10 +2,9 @@
  * There are no real windows: every window asked for exists, and none is shown or hidden; there is no input device:
  * the user's input is the file input in the stand-in folder, touched as a key press would be. */
 #include <stdint.h>
-#include <stdio.h>
-#include <stdlib.h>
 #include <sys/stat.h>
 #include <time.h>
+#include "shim.h"
 
 /* Shows or hides nothing; answers that the window was visible before. */
 int ShowWindow(void *hWnd, int nCmdShow)
@@ -48,18 +47,9 @@ int GetLastInputInfo(LastInputInfo *plii)
     }
 
     char path[4096];
-    const char *dir = getenv("WINDOWS_STANDIN_DIR");
     struct stat input;
     struct timespec now, wall;
-    if (dir && *dir)
-    {
-        snprintf(path, sizeof path, "%s/input", dir);
-    }
-    else
-    {
-        snprintf(path, sizeof path, "%s/.windows-standin/input", getenv("HOME") ? getenv("HOME") : ".");
-    }
-
+    standin_path(path, sizeof path, "/input");
     plii->dwTime = loaded_at;
     if (stat(path, &input) == 0)
     {
