@@ -29,7 +29,7 @@ public class ServiceListener(IServiceServerCommunicationFactory communicationSer
         _server?.Dispose();
         lock (_connections)
         {
-            foreach (var connection in _connections)
+            foreach (var connection in _connections.ToArray())
             {
                 connection.Dispose();
             }

@@ -18,6 +18,7 @@ public class BusinessLogic : IDisposable
     private readonly StatusProvider _statusProvider;
     private readonly ManualResetEventSlim _ready = new();
     private readonly CancellationTokenSource _shutdown = new();
+    private readonly ManualResetEventSlim _stopped = new(true);
 
     public BusinessLogic(SetupLogic setupLogic, SessionCollectionLogic sessionCollectionLogic, StatusProvider statusProvider, bool waitForReady)
     {
@@ -36,6 +37,7 @@ public class BusinessLogic : IDisposable
     /// </summary>
     public void Start()
     {
+        _stopped.Reset();
         Log.Info("Business logic started.");
         WaitHandle.WaitAny([_ready.WaitHandle, _shutdown.Token.WaitHandle]);
         while (!_shutdown.IsCancellationRequested)
@@ -56,6 +58,7 @@ public class BusinessLogic : IDisposable
 
         _sessionCollectionLogic.Dispose();
         Log.Info("Business logic stopped.");
+        _stopped.Set();
     }
 
     /// <summary>
@@ -69,9 +72,13 @@ public class BusinessLogic : IDisposable
         }
     }
 
+    /// <summary>
+    /// Ends the loop and waits until it closed the sessions.
+    /// </summary>
     public void Dispose()
     {
         Shutdown();
+        _stopped.Wait();
         _statusProvider.OnReady -= _ready.Set;
     }
 }
