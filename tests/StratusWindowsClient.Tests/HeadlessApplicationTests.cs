@@ -87,4 +87,15 @@ public sealed class HeadlessApplicationTests : ServiceTest
             store.Remove(alice);
         }
     }
+
+    [Fact]
+    public void ALinkThatCannotBeSetUpShowsItsErrorUntilALinkIsSetUp()
+    {
+        Call<ConfigurationResponseContract>("send-config", new ConfigurationContract { ProfileLink = Controller.ProfileLink.Replace(Controller.CaFingerprint, new string('0', 64)) });
+        WaitFor(() => Call<StatusResponseContract>("get-status", new StatusContract()).Errors.SequenceEqual([DisplayMessages.InvalidCertificateError]), "the setup error");
+
+        Call<ConfigurationResponseContract>("send-config", new ConfigurationContract { ProfileLink = Controller.ProfileLink, Username = "alice", Password = "alice-password" });
+        WaitFor(() => Call<StatusResponseContract>("get-status", new StatusContract()) is { Status: "Connected" } status && !status.Errors.Contains(DisplayMessages.InvalidCertificateError),
+                "Connected without the setup error");
+    }
 }

@@ -170,7 +170,7 @@ internal class FakeControllerLoginApi : IControllerLoginApi
 
     public void LoginWithOnBoardingOtp(LoginData loginData, string otp, Func<bool> isCanceled) => throw new NotSupportedException();
     public IOtpSeed InitializeOnBoardingOtpSeed() => throw new NotSupportedException();
-    public void CleanUp() => throw new NotSupportedException();
+    public void CleanUp() => _initialized = false;
     public void Dispose() => throw new NotSupportedException();
 }
 

@@ -18,6 +18,7 @@ public class ServiceUiHandler : ServiceConfigHandler, IDisposable
     private readonly IConfiguratorManager _configuratorManager;
     private readonly IPlatformTools _platformTools;
     private string _error;
+    private string _setupError;
 
     public ServiceUiHandler(StatusProvider statusProvider, IConfiguratorManager configuratorManager, IPlatformTools platformTools) : base(statusProvider)
     {
@@ -25,25 +26,37 @@ public class ServiceUiHandler : ServiceConfigHandler, IDisposable
         _configuratorManager = configuratorManager;
         _platformTools = platformTools;
         _statusProvider.OnPendingConsumerActionsUpdated += AnswerPendingLogin;
+        _statusProvider.SetupLogic.OnInitializeSetupResult += HandleInitializeSetupResult;
     }
 
     public override bool Suspended => base.Suspended || !_platformTools.ShouldIBeRunning;
 
     /// <summary>
-    /// A sign-in error, else a client update that failed (the session holds it as a pending notice).
+    /// The error of setting up the configured link, a sign-in error, else a client update that failed
+    /// (the session holds it as a pending notice).
     /// </summary>
-    protected override string GetError() => _error ?? (_statusProvider.GetPendingConsumerActions().OfType<NewClientUpdateAction>()
-                                                             .Any(update => !update.IsDownloading) ? DisplayMessages.ClientUpdateStartError : null);
+    protected override string GetError() => _setupError ?? _error ?? (_statusProvider.GetPendingConsumerActions().OfType<NewClientUpdateAction>()
+                                                                            .Any(update => !update.IsDownloading) ? DisplayMessages.ClientUpdateStartError : null);
 
     public override void Reload()
     {
         _error = null;
+        _setupError = null;
         base.Reload();
     }
 
     public void Dispose()
     {
         _statusProvider.OnPendingConsumerActionsUpdated -= AnswerPendingLogin;
+        _statusProvider.SetupLogic.OnInitializeSetupResult -= HandleInitializeSetupResult;
+    }
+
+    /// <summary>
+    /// Reported each time the configured link is set up; none once it is.
+    /// </summary>
+    private void HandleInitializeSetupResult(string errorMessage)
+    {
+        _setupError = errorMessage;
     }
 
     private void AnswerPendingLogin()

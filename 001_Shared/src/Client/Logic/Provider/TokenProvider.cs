@@ -25,6 +25,12 @@ public class TokenProvider : ITokenProvider
         set
         {
             SetClaimsToken(value);
+            // Cleared (a sign-in failed or was dropped): the session has no user any more.
+            if (value == null && _authenticationData != null)
+            {
+                AuthenticationData = null;
+            }
+
             // A claims token renewed within the session (a refresh, a remedy's answer) is told as a
             // sign-in's is, so the gateways and the session details get it.
             if (value != null && _authenticationData is { } data && data.ClaimsToken != value)

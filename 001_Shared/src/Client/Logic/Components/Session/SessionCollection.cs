@@ -77,11 +77,13 @@ public class SessionCollection
     public bool TryDequeueSessionSelection(out Profile profile) => _selections.TryDequeue(out profile);
 
     /// <summary>
-    /// The first profile other than the excluded one; null when there is none.
+    /// The first profile other than the excluded one; null when there is none. An excluded profile
+    /// that is held again (stored anew, its session removed) is itself the one, for a fresh session.
     /// </summary>
     public Profile GetFirstPrioritizedProfile(Profile excluded)
     {
-        return _profiles.FirstOrDefault(profile => profile.ExtractedId != excluded?.ExtractedId);
+        return _profiles.Find(profile => profile.ExtractedId == excluded?.ExtractedId)
+               ?? _profiles.FirstOrDefault(profile => profile.ExtractedId != excluded?.ExtractedId);
     }
 
     public bool TryGetSessionLogic(Profile profile, out ISessionLogic sessionLogic)

@@ -119,7 +119,7 @@ namespace Shared.Client.Logic.Components.Ui
         {
 
             SetupLogic = setupLogic;
-            SetupLogic.OnSetupUpdated += SendCurrentState;
+            SetupLogic.OnSetupUpdated += HandleSetupUpdated;
             SetupLogic.OnSetupWillBeUpdated += HandleSetupWillBeUpdated;
 
             _logPackageHandler = logPackageHandler;
@@ -201,14 +201,28 @@ namespace Shared.Client.Logic.Components.Ui
             sessionLogic.ActionCenter.OnSendCurrentState += SendCurrentState;
         }
 
+        // A link added with auto login, until the next update is announced, and the profile selected before it.
+        private bool _linkAutoLogin;
+        private Profile _selectedBeforeLink;
+
         // The setup shows as loading until its queued work has run; a profile added with auto login
-        // signs in with what is stored, as after Ready with auto login.
+        // signs in with what is stored, as after Ready with auto login, once the link is accepted.
         private void HandleSetupWillBeUpdated(bool autoLogin)
         {
             AppSettings.Setup.Loading = true;
-            if (autoLogin)
+            _linkAutoLogin = autoLogin;
+            _selectedBeforeLink = _sessionCollection.SelectedProfile;
+            SendCurrentState();
+        }
+
+        // An accepted link selects its new profile before the sessions are processed; a refused one
+        // selects none.
+        private void HandleSetupUpdated()
+        {
+            if (_linkAutoLogin && _sessionCollection.SelectedProfile != _selectedBeforeLink)
             {
                 _sessionCollectionLogic.ShouldAutoLogin = true;
+                _linkAutoLogin = false;
             }
 
             SendCurrentState();

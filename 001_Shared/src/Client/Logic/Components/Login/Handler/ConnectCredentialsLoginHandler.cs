@@ -93,6 +93,12 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
         if (cancels != _cancels)
         {
             Log.Info("The cancelled sign-in ended; its result is dropped.");
+            // Unless the user signs in again meanwhile, on the same Controller connection.
+            if (!action.Authenticating)
+            {
+                CleanUpLogin();
+            }
+
             return;
         }
 

@@ -51,6 +51,15 @@ public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, 
         _controllerLoginApi.Login(LoginData, _displayMessages);
     }
 
+    /// <summary>
+    /// Drops what a sign-in stored (its tokens and the Controller connection, which the next sign-in
+    /// initializes again).
+    /// </summary>
+    protected void CleanUpLogin()
+    {
+        _controllerLoginApi.CleanUp();
+    }
+
     protected IOtpSeed InitializeOnBoardingOtpSeed()
     {
         return _controllerLoginApi.InitializeOnBoardingOtpSeed();
