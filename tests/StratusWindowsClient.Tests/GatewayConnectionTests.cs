@@ -9,6 +9,7 @@ using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Factory;
 using Shared.Debug;
+using StandIn;
 using Stratus.WindowsClient.Application;
 using Stratus.WindowsClient.Options;
 using Stratus.WindowsClient.WindowsUtils.Registry;
@@ -107,18 +108,24 @@ public sealed class GatewayConnectionTests : GatewayTest
     }
 
     [Fact]
-    public void TheProfilesTheControllerConfiguresAreAppliedOnceTheUserAgrees()
+    public async Task TheProfilesTheControllerConfiguresAreAppliedOnceTheUserAgrees()
     {
+        // Another Controller of the group too, whose profile comes first.
+        await using var other = await ControllerStandIn.StartAsync(0, Folder, Path.Combine(Folder, "controller.json"));
         Controller.Config.ProfileSettings = new JsonObject
         {
-            ["controlledByAdmin"] = true, ["profiles"] = new JsonArray(new JsonObject { ["name"] = "Pushed", ["url"] = Controller.ProfileLink })
+            ["controlledByAdmin"] = true,
+            ["profiles"] = new JsonArray(new JsonObject { ["name"] = "Other", ["url"] = other.ProfileLink }, new JsonObject { ["name"] = "Pushed", ["url"] = Controller.ProfileLink })
         };
         SignIn();
 
         WaitFor(() => _factory.StatusProvider.GetUserActionFromId("profile-configuration-update") is ProfileConfigurationUpdateAction, "the prompt");
         _ui.ContractResponse(new RespondProfileConfigurationUpdateContractLogic(new RespondGenericContract { Id = "profile-configuration-update" }));
 
-        WaitFor(() => _factory.StatusProvider.SetupLogic.ListProfiles().Any(profile => profile.Name == "Pushed"), "the configured profile");
+        // The session stays on the profile it signed in with, now the configured one.
+        WaitFor(() => _factory.StatusProvider.SetupLogic.ListProfiles().Count(profile => profile.Name is "Pushed" or "Other") == 2
+                      && !_factory.StatusProvider.ProfileSelectionOngoing && _factory.StatusProvider.AppSettings.Setup.SelectedProfile?.Name == "Pushed",
+                "the configured profiles, the signed-in one selected");
         Assert.Equal("Profiles are managed by your administrator.", _ui.ContractResponse(new SetMimeUrlContractLogic(new UrlContract { Url = Controller.ProfileLink })));
     }
 

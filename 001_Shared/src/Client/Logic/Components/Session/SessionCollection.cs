@@ -93,13 +93,14 @@ public class SessionCollection
     }
 
     /// <summary>
-    /// The sessions of the profile's group, when the profile belongs to one that has sessions.
+    /// The sessions of the profile's group, its own first, when the profile belongs to one that has sessions.
     /// </summary>
     public bool TryGetSessionLogics(Profile profile, out List<ISessionLogic> sessionLogics)
     {
         sessionLogics = profile.Grouping == null
                             ? new List<ISessionLogic>()
-                            : SessionLogics.FindAll(session => session.Profile.Grouping == profile.Grouping);
+                            : SessionLogics.FindAll(session => session.Profile.Grouping == profile.Grouping)
+                                           .OrderBy(session => session.Profile.ExtractedId != profile.ExtractedId).ToList();
         return sessionLogics.Count > 0;
     }
 

@@ -127,8 +127,14 @@ public class Setup
         }
 
         _secureStorage.StoreProfile(profile.ExtractedId, profile.ToJson());
+        var replaced = _sessionCollection.TryGetSessionLogic(profile, out _);
         _sessionCollection.QueueSessionRemoval(profile);
         Preload();
+        // Preload still sees the replaced session: a profile of a group gets its fresh one after the removal.
+        if (replaced && profile.Grouping != null)
+        {
+            _sessionCollection.QueueSessionAddition(profile);
+        }
     }
 
     /// <summary>
