@@ -38,7 +38,7 @@ public sealed class ControllerSignInTests : ControllerClientTest
     /// Until alice is signed in and the form is gone, the credentials kept or removed.
     /// </summary>
     private void WaitForSignIn() => WaitFor(() => Factory.StatusProvider.SessionDetailsHandler.SessionDetails?.Username == "alice"
-                                                  && !Factory.StatusProvider.GetPendingConsumerActions().OfType<CredentialsLoginAction>().Any(), "the sign-in");
+                                                  && Form == null, "the sign-in");
 
     [Fact]
     public void ASignedInUserHasTheEntitlementsOfTheController()
@@ -67,8 +67,7 @@ public sealed class ControllerSignInTests : ControllerClientTest
     {
         SignIn("wrong");
 
-        var error = WaitFor(() => Factory.StatusProvider.GetPendingConsumerActions().OfType<CredentialsLoginAction>()
-                                          .FirstOrDefault()?.ErrorMessage?.Message);
+        var error = WaitFor(() => Form?.ErrorMessage?.Message);
 
         Assert.Equal("Sign-in failed.", error);
         Assert.Equal(ConnectionStatus.Idle, Factory.StatusProvider.ConnectionStatus);
