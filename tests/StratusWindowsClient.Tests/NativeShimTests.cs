@@ -97,6 +97,19 @@ public class NativeShimTests
         Assert.True(Assert.Throws<CertificateInvalidException>(() => socket.Connect(null)).CA);
     }
 
+    [Fact]
+    public void SocketConnectToAClosedPortFails()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+
+        using var socket = new SocketCommunication(new Uri($"http://127.0.0.1:{port}"), 5, "test");
+
+        Assert.Throws<IOException>(() => socket.Connect());
+    }
+
     /// <summary>
     /// A key pair from SslProvider, its public key signed by the CA, and the PKCS#12 it makes.
     /// </summary>

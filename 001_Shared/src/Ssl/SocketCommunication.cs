@@ -74,8 +74,8 @@ public class SocketCommunication : ICommunication
         }
         // WaitOne returns false when the timeout elapses before the connect completes.
         var success = connectionResult.AsyncWaitHandle.WaitOne(_timeout);
-        // EndConnect errors are only logged; failure is reported only through the timed-out wait
-        // below.
+        // A refused or failed connect throws from EndConnect; a timed-out one is reported by the
+        // wait below.
         try
         {
             _socket.EndConnect(connectionResult);
@@ -83,6 +83,7 @@ public class SocketCommunication : ICommunication
         catch (SocketException e)
         {
             Log.Debug($"Connect [{_debugName}] Exception: " + e.Message);
+            throw new System.IO.IOException("Connection failed.", e);
         }
         if (!success)
         {
@@ -98,12 +99,12 @@ public class SocketCommunication : ICommunication
             try
             {
                 _socket.Shutdown(SocketShutdown.Both);
-                _socket.Close();
             }
             catch
             {
-                // ignored
+                // ignored: a socket that never connected cannot be shut down, but is still closed
             }
+            _socket.Close();
             _socket = null;
         }
     }
