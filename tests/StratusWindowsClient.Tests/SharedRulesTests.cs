@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Logic.Sites;
@@ -5,6 +6,7 @@ using Shared.Client.Resources;
 using Shared.Client.Spa;
 using Shared.Client.Tokens;
 using Shared.Utility;
+using Shared.Utility.Json;
 
 namespace StratusWindowsClient.Tests;
 
@@ -16,6 +18,23 @@ public class SharedRulesTests
         Assert.Equal(["bob", "users"], DistinguishedNameParsing.GetCns(@"CN=bob,CN=users,O=Example\, Inc"));
         Assert.Equal(@"Example\, Inc", DistinguishedNameParsing.ParseDistinguishedName(@"CN=bob,O=Example\, Inc")[1].Value);
         Assert.Empty(DistinguishedNameParsing.GetCns(null));
+    }
+
+    [Fact]
+    public void CommonNameAfterACommaAndSpaceIsFound()
+    {
+        Assert.Equal(["bob"], DistinguishedNameParsing.GetCns("O=Example, CN=bob"));
+    }
+
+    [Fact]
+    public void NoFractionDatesAreWrittenInUtcAndReadBack()
+    {
+        var options = new JsonSerializerOptions { Converters = { new NoFractionDateTimeConverter() } };
+        var utc = new DateTime(2024, 5, 6, 7, 8, 9, 123, DateTimeKind.Utc);
+
+        Assert.Equal(utc, JsonSerializer.Deserialize<DateTime>(JsonSerializer.Serialize(utc, options), options));
+        Assert.Equal("\"2024-05-06T07:08:09.123Z\"", JsonSerializer.Serialize(DateTime.SpecifyKind(utc, DateTimeKind.Unspecified), options));
+        Assert.Equal("\"2024-05-06T07:08:09.123Z\"", JsonSerializer.Serialize(utc.ToLocalTime(), options));
     }
 
     [Fact]

@@ -43,13 +43,13 @@ public static class DistinguishedNameParsing
             else if (current == '=')
             {
                 int length = index - startIndex - 1;
-                key = input[startIndex..(startIndex + length)];
+                key = input[startIndex..(startIndex + length)].Trim();
                 startIndex = index;
             }
             else if (current == ',')
             {
-                // Text between separators is kept as is. For example, "CN=a, O=b" yields
-                // ("CN","a") and (" O","b"), with the leading space kept in the key.
+                // Values are kept as is; keys are trimmed. For example, "CN=a, O=b" yields
+                // ("CN","a") and ("O","b").
                 int length = index - startIndex - 1;
                 string name = input[startIndex..(startIndex + length)];
                 attributes.Add(new KeyValuePair<string, string>(key, name));

@@ -14,9 +14,9 @@ public class NoFractionDateTimeConverter : JsonConverter<DateTime> {
             throw new FormatException();
         }
 
-        // Accepts the round-trip 'O' format only. Anything else throws FormatException.
-        if (Utf8Parser.TryParse(
-		    reader.ValueSpan, out DateTime value, out int bytesConsumed, 'O')) {
+        // Accepts ISO 8601 dates, such as the round-trip 'O' format or the millisecond form that
+        // Write emits. Any other string throws FormatException.
+        if (reader.TryGetDateTime(out DateTime value)) {
             return value;
         }
 
@@ -27,7 +27,8 @@ public class NoFractionDateTimeConverter : JsonConverter<DateTime> {
 	    Utf8JsonWriter writer,
 	    DateTime value,
 	    JsonSerializerOptions options) {
-	    // Assuming value represents UTC time
+	    // A local time is converted to UTC; an unspecified one is taken as UTC time
+	    value = value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : DateTime.SpecifyKind(value, DateTimeKind.Utc);
 	    var span = new byte[28];
 	    if (!Utf8Formatter.TryFormat(value, span, out int bytesWritten, new StandardFormat('O'))) {
 		    throw new FormatException();
