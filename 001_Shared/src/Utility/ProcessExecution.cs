@@ -85,7 +85,7 @@ public static class ProcessExecution
                 }
                 else
                 {
-                    stdout.AppendLine(e.Data);
+                    lock (stdout) stdout.AppendLine(e.Data);
                 }
             };
             process.ErrorDataReceived += (_, e) => {
@@ -95,7 +95,7 @@ public static class ProcessExecution
                 }
                 else
                 {
-                    stderr.AppendLine(e.Data);
+                    lock (stderr) stderr.AppendLine(e.Data);
                 }
             };
 
@@ -105,9 +105,13 @@ public static class ProcessExecution
             if (process.WaitForExit(timeout))
             {
                 // Waits up to half the timeout for both streams to end, so 5000 ms allows 2500 ms.
+                // A stream still open then (held by a child process) may go on appending, so the
+                // text is taken under its lock.
                 countdownEvent.Wait(timeout/2);
                 timer.Stop();
-                var stdoutString = stdout.ToString().Trim();
+                string stdoutString, stderrString;
+                lock (stdout) stdoutString = stdout.ToString().Trim();
+                lock (stderr) stderrString = stderr.ToString().Trim();
                 var stdoutLog = stdoutString.Replace(Environment.NewLine, "\\n").Trim();
                 Log.Debug($"Full stdout: {stdoutLog}");
                 // Only the logged copy is shortened. For example, 250 characters log as the first
@@ -121,13 +125,13 @@ public static class ProcessExecution
                 {
                     Log.Info($"'{path} {args}' finished with return code {process.ExitCode}. " +
                                 $"stdout: \"{stdoutLog}\", " +
-                                $"stderr: \"{stderr.ToString().Trim()}\", " +
+                                $"stderr: \"{stderrString}\", " +
                                 $"elapsed: {timer.Elapsed.TotalMilliseconds}ms");
                 }
                 else
                 {
                     Log.Info($"'{path} {args}' finished with return code {process.ExitCode}. " +
-                                $"stderr: \"{stderr.ToString().Trim()}\", " +
+                                $"stderr: \"{stderrString}\", " +
                                 $"elapsed: {timer.Elapsed.TotalMilliseconds}ms");
                 }
 

@@ -71,8 +71,9 @@ public abstract class SocketListener : ICommunicationServer
                     }
 
                     Log.Warn(LogExtensions.CreateCallerLog(_name, $"Listener stopped working unexpectedly: '{e.Message}'."));
-                    // An unexpected failure replaces the listening socket and the loop keeps
-                    // accepting.
+                    // An unexpected failure replaces the listening socket, closing the old one so
+                    // its port is free again, and the loop keeps accepting.
+                    _listenerSocket.Dispose();
                     StartNewListener();
                 }
             }

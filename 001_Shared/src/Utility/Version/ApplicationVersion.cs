@@ -41,6 +41,6 @@ public class ApplicationVersion
             typeof(AssemblyInformationalVersionAttribute));
         // Version is null if the attribute is missing. In that case, ToString ends with a trailing
         // space.
-        return new ApplicationVersion(assembly.FullName, a?.InformationalVersion);
+        return new ApplicationVersion(assembly.GetName().Name, a?.InformationalVersion);
     }
 }
