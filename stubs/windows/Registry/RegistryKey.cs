@@ -10,7 +10,7 @@ using StandIn.Windows;
 
 namespace Microsoft.Win32;
 
-public sealed class RegistryKey
+public sealed class RegistryKey : IDisposable
 {
     private static readonly object StoreLock = new();
     private readonly RegistryHive _hive;
@@ -126,6 +126,10 @@ public sealed class RegistryKey
     }
 
     public void Close()
+    {
+    }
+
+    public void Dispose()
     {
     }
 

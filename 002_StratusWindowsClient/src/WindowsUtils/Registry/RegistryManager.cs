@@ -27,8 +27,8 @@ namespace Stratus.WindowsClient.WindowsUtils.Registry
         /// </summary>
         private bool KeyExists(string keyName)
         {
-            RegistryKey baseKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
-            var subKey = baseKey.OpenSubKey(_subKey);
+            using RegistryKey baseKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
+            using var subKey = baseKey.OpenSubKey(_subKey);
 
             if (subKey == null)
             {
@@ -60,9 +60,9 @@ namespace Stratus.WindowsClient.WindowsUtils.Registry
         /// <param name="keyName">Key name in registry to read</param>
         public string ReadString(string keyName)
         {
-            RegistryKey baseKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
+            using RegistryKey baseKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
 
-            var subKey = baseKey.OpenSubKey(_subKey);
+            using var subKey = baseKey.OpenSubKey(_subKey);
             try
             {
                 // A missing sub key or value gives null here instead of an exception.
@@ -113,7 +113,6 @@ namespace Stratus.WindowsClient.WindowsUtils.Registry
                     }
                 }
 
-                // Keys opened in the other methods of this class are not closed explicitly.
                 baseKey.Close();
                 return true;
             }
@@ -131,10 +130,9 @@ namespace Stratus.WindowsClient.WindowsUtils.Registry
         {
             try
             {
-                RegistryKey baseKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
-                // CreateSubKey is used here, so deleting a value from a missing sub key creates
-                // that sub key first.
-                RegistryKey subKey = baseKey.CreateSubKey(_subKey);
+                using RegistryKey baseKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
+                // Opened for writing; a missing sub key is left missing, and there is no value to delete.
+                using RegistryKey subKey = baseKey.OpenSubKey(_subKey, true);
                 // DeleteValue throws when the value is missing, so a missing value makes this
                 // return false.
                 subKey?.DeleteValue(keyName);
@@ -150,10 +148,10 @@ namespace Stratus.WindowsClient.WindowsUtils.Registry
         {
             try
             {
-                RegistryKey baseKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
+                using RegistryKey baseKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
                 // The key is opened only to test that it exists, so deleting a missing tree still
                 // returns true.
-                var key = baseKey.OpenSubKey(_subKey);
+                using var key = baseKey.OpenSubKey(_subKey);
                 if (key != null)
                 {
                     baseKey.DeleteSubKeyTree(_subKey);
@@ -247,8 +245,8 @@ namespace Stratus.WindowsClient.WindowsUtils.Registry
         /// <param name="root">a string from input</param>
         private static RegistryHive ParseRegistryHive(string root)
         {
-            // Matching is case sensitive, so "hklm" or an empty root falls to the default.
-            switch (root)
+            // Matching ignores case, as the registry does; an empty root falls to the default.
+            switch (root?.ToUpperInvariant())
             {
                 case "HKEY_CLASSES_ROOT":
                 case "HKCR":

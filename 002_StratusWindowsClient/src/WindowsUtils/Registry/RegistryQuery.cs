@@ -83,7 +83,7 @@ namespace Stratus.WindowsClient.WindowsUtils.Registry
         private static string FindValue(string query)
         {
             // Returns the text after the last separator, or the whole string when there is none.
-            return Path.GetFileName(query);
+            return query?.Substring(query.LastIndexOf(Path.DirectorySeparatorChar) + 1);
         }
     }
 }
