@@ -1,6 +1,9 @@
 using System.Text.Json;
 using Shared.Communication.Rpc.Factory;
+using Shared.Proxy;
 using Stratus.WindowsClient;
+using Stratus.WindowsClient.Migration;
+using Stratus.WindowsClient.Proxy;
 using Stratus.WindowsClient.SettingsManagement;
 using Stratus.WindowsClient.WindowsUtils.Registry;
 using StreamJsonRpc;
@@ -84,5 +87,55 @@ public class ProxyApplicationTests
         Torlavio.Stratus.WindowsClient.Properties.Application.Default.Reload();
         Assert.True(new SettingsManager().AutoStart);
         Assert.NotNull(RegistryManager.ReadRegValue(new RegistryQuery("HKCU", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", "EvsaTix")));
+    }
+
+    private sealed class ApplicationMigration() : MigrationTemplate(1)
+    {
+        public bool Ran { get; private set; }
+
+        public override IEnumerable<Task> MigrationApplication() => [Task.Run(() => Ran = true)];
+    }
+
+    [Fact]
+    public void TheApplicationsMigrationRunsItsApplicationTasks()
+    {
+        var migration = new ApplicationMigration();
+        migration.Migrate(MigrateType.Application);
+        Assert.True(migration.Ran);
+    }
+
+    private static readonly RegistryQuery ProxyServer = new("HKCU", "Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", "ProxyServer");
+    private static readonly RegistryQuery ProxyEnable = new("HKCU", ProxyServer.Key, "ProxyEnable");
+    private static readonly RegistryQuery ConnectionSettings = new("HKCU", ProxyServer.Key + "\\Connections", "DefaultConnectionSettings");
+
+    private static OsProxyConfig Proxy(bool enabled) => new() { HttpProxy = new ProxyProperties("127.0.0.1", "3128", enabled) };
+
+    private static bool ManualProxyBit() => (Convert.FromHexString(RegistryManager.ReadRegValue(ConnectionSettings))[8] & 0x02) != 0;
+
+    [Fact]
+    public void EnablingTheProxySetsTheManualProxyBitAndDisablingClearsIt()
+    {
+        RegistryManager.WriteRegValue(ProxyEnable, 0);
+        RegistryManager.WriteRegValue(ConnectionSettings, new byte[24]);
+
+        new WindowsProxyAutoConfig().SetOsProxyConfig(Proxy(true));
+        Assert.True(ManualProxyBit());
+        new WindowsProxyAutoConfig().SetOsProxyConfig(Proxy(false));
+        Assert.False(ManualProxyBit());
+        RegistryManager.RemoveRegValue(ProxyServer);
+    }
+
+    [Fact]
+    public void TheProxyIsSetWhenTheConnectionsKeyHoldsNoSettings()
+    {
+        RegistryManager.RemoveRegValue(ProxyServer);
+        RegistryManager.WriteRegValue(ProxyEnable, 0);
+        RegistryManager.WriteRegValue(ConnectionSettings, new byte[24]);
+        RegistryManager.RemoveRegValue(ConnectionSettings);
+
+        new WindowsProxyAutoConfig().SetOsProxyConfig(Proxy(true));
+        Assert.Equal("127.0.0.1:3128", RegistryManager.ReadRegValue(ProxyServer));
+        new WindowsProxyAutoConfig().SetOsProxyConfig(Proxy(false));
+        RegistryManager.RemoveRegValue(ProxyServer);
     }
 }

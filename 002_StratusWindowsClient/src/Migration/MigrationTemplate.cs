@@ -20,13 +20,13 @@ public abstract class MigrationTemplate : IMigration
         var runList = new List<Task>();
         switch (migrateType)
         {
-            // Application mode runs MigrationSystem and System mode runs MigrationApplication; any
+            // Application mode runs MigrationApplication and System mode runs MigrationSystem; any
             // other mode runs only the shared tasks.
             case MigrateType.Application:
-                runList.AddRange(MigrationSystem());
+                runList.AddRange(MigrationApplication());
                 break;
             case MigrateType.System:
-                runList.AddRange(MigrationApplication());
+                runList.AddRange(MigrationSystem());
                 break;
         }
         runList.AddRange(MigrationShared());

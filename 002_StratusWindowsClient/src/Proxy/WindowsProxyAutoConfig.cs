@@ -77,10 +77,10 @@ public class WindowsProxyAutoConfig : IProxyAutoConfig
 
 
             // Opened for writing. A null key here means the key is missing or cannot be written.
-            RegistryKey internetSettings = Registry.CurrentUser
+            using RegistryKey internetSettings = Registry.CurrentUser
                     .OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
 
-            RegistryKey connectionSettings = Registry.CurrentUser
+            using RegistryKey connectionSettings = Registry.CurrentUser
                     .OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\Connections", true);
             bool useProxyWasEnabled = false;
 
@@ -113,7 +113,7 @@ public class WindowsProxyAutoConfig : IProxyAutoConfig
             {
                 byte[] binaryConnectionSettings = (byte[])connectionSettings.GetValue("DefaultConnectionSettings");
                 // Bit flags sit in byte 8, so the blob must be longer than 8 bytes before it is
-                // edited. The blob is written back even when it was not edited.
+                // edited. A blob that exists is written back even when it was not edited.
                 if (binaryConnectionSettings != null && binaryConnectionSettings.Length > 8)
                 {
                     // Reads the manual-proxy bit before it is changed, so ProxyEnable is compared
@@ -140,7 +140,10 @@ public class WindowsProxyAutoConfig : IProxyAutoConfig
                     }
                 }
 
-                connectionSettings.SetValue("DefaultConnectionSettings", binaryConnectionSettings, RegistryValueKind.Binary);
+                if (binaryConnectionSettings != null)
+                {
+                    connectionSettings.SetValue("DefaultConnectionSettings", binaryConnectionSettings, RegistryValueKind.Binary);
+                }
             }
 
             bool proxyEnabled = false;
@@ -162,9 +165,8 @@ public class WindowsProxyAutoConfig : IProxyAutoConfig
                     // Byte 12 is also written, so this edit needs a length above 12.
                     if (binaryConnectionSettings != null && binaryConnectionSettings.Length > 12)
                     {
-                        // The bit follows proxyEnabled, the old state, not
-                        // config.HttpProxy.IsEnabled.
-                        if (proxyEnabled)
+                        // The bit follows the requested state, config.HttpProxy.IsEnabled.
+                        if (config.HttpProxy.IsEnabled)
                         {
                             binaryConnectionSettings[8] = (byte)(binaryConnectionSettings[8] | USE_PROXY_ENABLED_MASK);
                         }
@@ -175,7 +177,10 @@ public class WindowsProxyAutoConfig : IProxyAutoConfig
                         }
                     }
 
-                    connectionSettings.SetValue("DefaultConnectionSettings", binaryConnectionSettings, RegistryValueKind.Binary);
+                    if (binaryConnectionSettings != null)
+                    {
+                        connectionSettings.SetValue("DefaultConnectionSettings", binaryConnectionSettings, RegistryValueKind.Binary);
+                    }
                }
 
             }
@@ -236,10 +241,10 @@ public class WindowsProxyAutoConfig : IProxyAutoConfig
         OsProxyConfig proxyConfig;
         try
         {
-            RegistryKey internetSettings = Registry.CurrentUser
+            using RegistryKey internetSettings = Registry.CurrentUser
                     .OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings");
 
-            RegistryKey connectionSettings = Registry.CurrentUser
+            using RegistryKey connectionSettings = Registry.CurrentUser
                     .OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\Connections");
 
             if (internetSettings == null || connectionSettings == null)
@@ -276,7 +281,7 @@ public class WindowsProxyAutoConfig : IProxyAutoConfig
 
                 // Some proxies should have the following configuration
                 // http=proxy.company.com:666;https=proxy.company:444 ECT
-                if (proxies.Length > 1)
+                if (proxies.Length > 1 || proxyServer.Contains('='))
                 {
                     foreach (var fullProxy in proxies)
                     {
