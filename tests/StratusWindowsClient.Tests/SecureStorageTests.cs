@@ -49,4 +49,19 @@ public class SecureStorageTests
         Assert.Null(wiped.GetCustomValue("cookie"));
         Assert.Equal("b", kept.GetCustomValue("cookie"));
     }
+
+    /// <summary>
+    /// With no next CA stored, a migration leaves the host's CA in place.
+    /// </summary>
+    [Fact]
+    public void MigratingWithoutANextCaKeepsTheCurrentOne()
+    {
+        var host = Guid.NewGuid().ToString("N") + ".example";
+        var storage = new SecureStorage(new CertificateManager("Evsatix"), new Keychain("Evsatix:"));
+        storage.StoreCaCertificate(host, "Q0E=");
+
+        storage.MigrateNextCaCertificate(host, "current", "next");
+        Assert.Equal("Q0E=", storage.FetchCaCertificate(host, false));
+        storage.RemoveCaCertificate(host);
+    }
 }

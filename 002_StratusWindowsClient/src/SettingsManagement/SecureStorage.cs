@@ -310,10 +310,15 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
     /// </summary>
     public void MigrateNextCaCertificate(string hostname, string previousOnBoardingPrefix, string nextOnBoardingPrefix)
     {
-        // The current CA is removed before the next one is read. If the next CA is missing,
-        // nextCaCert is null and the hostname ends with no CA.
-        RemoveCaCertificate(hostname);
+        // The next CA is read before the current one is removed. If the next CA is missing,
+        // nothing changes and the hostname keeps its CA.
         var nextCaCert = FetchNextCaCertificate(hostname);
+        if (nextCaCert == null)
+        {
+            return;
+        }
+
+        RemoveCaCertificate(hostname);
         _certificateManager.RemoveCertificate("Next-" + hostname);
         StoreCaCertificate(hostname, nextCaCert);
         _keychain.RenameKeys(previousOnBoardingPrefix, nextOnBoardingPrefix);
