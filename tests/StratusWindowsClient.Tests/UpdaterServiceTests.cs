@@ -63,4 +63,20 @@ public sealed class UpdaterServiceTests
         Assert.Empty(File.ReadAllText(codes));
         Assert.Equal(["show", "retry_with_input: True", "progress", "show", "exit"], File.ReadAllLines(heard));
     }
+
+    [Fact]
+    public void AnAlwaysOnServiceUpdatesAgainAfterAPipeInstallWasRefused()
+    {
+        var logic = new WindowsAlwaysOnVersionUpdateLogic();
+        try
+        {
+            Assert.False(logic.RunFromPath(Path.Combine(Environment.GetEnvironmentVariable("WINDOWS_STANDIN_DIR")!, "missing installer.exe")));
+            Assert.True(logic.TriggerVersionUpdate("http://127.0.0.1:1/installer.exe", false));
+        }
+        finally
+        {
+            // Its pipe server holds the updater pipe's one instance, which the other tests need.
+            ((IDisposable)typeof(WindowsAlwaysOnVersionUpdateLogic).GetField("_updaterPipeServer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(logic)!).Dispose();
+        }
+    }
 }

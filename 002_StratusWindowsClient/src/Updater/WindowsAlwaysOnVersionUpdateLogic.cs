@@ -8,8 +8,8 @@ namespace Stratus.WindowsClient.Updater
 {
     /// <summary>
     /// Update logic for the always-on service mode. It also serves install requests sent by the
-    /// desktop client over a named pipe. One _installReady flag guards both paths, so only one
-    /// install runs at a time.
+    /// desktop client over a named pipe. The _installReady flag keeps an automatic update and the
+    /// check of a pipe install apart; the one installer refuses a pipe install while another runs.
     /// </summary>
     public class WindowsAlwaysOnVersionUpdateLogic : WindowsServiceVersionUpdateLogic, IInstaller
     {
@@ -42,12 +42,13 @@ namespace Stratus.WindowsClient.Updater
                 return false;
             }
 
-            // This flag is never reset on this path. Only OnUpdateError and
-            // OnUpdateSuccessfullyFinished set it back, and those run only for the
-            // download-triggered flow.
+            // The flag is set back once the installer has checked the file; from then on the one
+            // installer refuses a second pipe install while its installation runs.
             _installReady = false;
-            _installer = new Installer(InstallerArgs + InstallerAutoStartArg);
-            return _installer.RunFromPath(filePath);
+            _installer ??= new Installer(InstallerArgs + InstallerAutoStartArg);
+            var started = _installer.RunFromPath(filePath);
+            _installReady = true;
+            return started;
         }
 
         protected override bool CanTriggerUpdate()

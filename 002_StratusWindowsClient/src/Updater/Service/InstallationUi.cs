@@ -78,6 +78,9 @@ public class InstallationUi : IDisposable
             Log.Warn(e.Message);
         }
         _process = null;
+        // Released after the UI has gone, so the exit notification is sent first.
+        _jsonRpc?.Dispose();
+        _jsonRpc = null;
     }
 
     /// <summary>

@@ -81,11 +81,10 @@ public class Installer : IInstaller, IDisposable
     /// </summary>
     private static bool RunAndVerifyInstaller(string path, string tempInstallerPath)
     {
-        // Installers on network shares are refused before any copy.
-        var uri = new Uri(path);
-        if (uri.IsUnc)
+        // Installers on network shares, and paths that are not absolute, are refused before any copy.
+        if (!Uri.TryCreate(path, UriKind.Absolute, out var uri) || uri.IsUnc)
         {
-            Log.Warn($"Installer in path {path} is on a network drive");
+            Log.Warn($"Installer in path {path} is on a network drive or not absolute");
             return false;
         }
 
