@@ -21,12 +21,14 @@ namespace Stratus.WindowsClient.Utility
             // throws FormatException.
             using (var stream = new MemoryStream(Convert.FromBase64String(jpeg)))
             {
-                Image newImage = Image.FromStream(stream);
+                using Image newImage = Image.FromStream(stream);
                 // The image is copied into a new Bitmap so that it stays usable after the source
                 // stream is closed.
                 image = new Bitmap(newImage);
             }
 
+            // Disposes the copy once it is saved.
+            using var _ = image;
             using var ms = new MemoryStream();
             // BMP output is uncompressed, so the result is much larger than the input.
             image.Save(ms, ImageFormat.Bmp);

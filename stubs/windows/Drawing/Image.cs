@@ -4,7 +4,7 @@ using StbImageSharp;
 
 namespace System.Drawing;
 
-public abstract class Image
+public abstract class Image : IDisposable
 {
     private protected Image(int width, int height, byte[] rgba)
     {
@@ -59,5 +59,9 @@ public abstract class Image
                 writer.Write([Rgba[pixel + 2], Rgba[pixel + 1], Rgba[pixel], Rgba[pixel + 3]]);
             }
         }
+    }
+
+    public void Dispose()
+    {
     }
 }
