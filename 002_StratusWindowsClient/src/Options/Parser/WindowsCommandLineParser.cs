@@ -127,7 +127,7 @@ public static class WindowsCommandLineParser
     {
         // The usage heading of WindowsSentenceBuilder is "EXAMPLES:", so ExamplesIndentFix still
         // finds the examples block after these replacements.
-        helpString = helpString.Replace("ERRORS(S):", Environment.NewLine + newBuilder.ErrorsHeadingText());
+        helpString = helpString.Replace("ERROR(S):", Environment.NewLine + newBuilder.ErrorsHeadingText());
         helpString = helpString.Replace("USAGE:", Environment.NewLine + newBuilder.UsageHeadingText());
         // For new we also don't want to introduce localization for "EXAMPLES:"
         helpString = helpString.Replace("EXAMPLES:", Environment.NewLine + newBuilder.UsageHeadingText());
