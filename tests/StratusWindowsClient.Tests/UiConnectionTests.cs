@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO.Pipes;
 using System.Text.Json;
 using Shared.Base.Stream;
 using Shared.Base.Stream.Interfaces;
@@ -11,6 +12,8 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Factory;
 using Shared.Communication.Rpc.Factory;
+using Stratus.WindowsClient.Plap;
+using Stratus.WindowsClient.Plap.Factory;
 using Stratus.WindowsClient.WindowsUtils.Pipe;
 using StreamJsonRpc;
 
@@ -91,6 +94,48 @@ public sealed class UiConnectionTests : IDisposable
         lifeCycle.Process();
 
         ui.WaitFor(state => !Prompts(state).Any(prompt => prompt.StartsWith("message-1")));
+    }
+
+    [Fact]
+    public void APipeThatThePeerClosesReportsOneDisconnect()
+    {
+        using var server = new PipeServerFactory(_pipeName + ".closing", PipeServerFactory.UserAccessRule).Create();
+        server.OnConnectionOpen += communication => ((IDisposable)communication).Dispose();
+        var stream = new NamedPipeClientStream(".", _pipeName + ".closing", PipeDirection.InOut, PipeOptions.Asynchronous);
+        var pipe = new PipeCommunication(new PipeClientCommunication(stream));
+        var disconnects = 0;
+        pipe.OnDisconnected += () => disconnects++;
+        stream.Connect(5000);
+
+        Assert.Throws<IOException>(() => pipe.Read());
+        Assert.Equal(1, disconnects);
+    }
+
+    [Fact]
+    public void AnOlderPipeThatDropsLeavesTheNewerOneToImpersonateOver()
+    {
+        var impersonator = new PlapImpersonator();
+        var factory = new PlapPipeServiceListenerFactory(false, _factory.EmpowerLiveAppFactory, impersonator);
+        using var older = Listen(factory, ".older", out var olderPipe);
+        using var newer = Listen(factory, ".newer", out _);
+
+        olderPipe.Dispose();
+
+        Assert.True(impersonator.Impersonate(() => true));
+    }
+
+    /// <summary>
+    /// A PLAP listener on a pipe of its own with a UI connected; the server's end of its pipe.
+    /// </summary>
+    private IDisposable Listen(PlapPipeServiceListenerFactory factory, string pipeSuffix, out PipeCommunication pipe)
+    {
+        var listener = (PipeServiceListener)factory.CreateServiceListener(null, _pipeName + pipeSuffix);
+        var opened = new BlockingCollection<PipeCommunication>();
+        listener.OnPipeStreamOpen += opened.Add;
+        listener.Start();
+        Connect(pipeSuffix);
+        Assert.True(opened.TryTake(out pipe, 5000));
+        return listener;
     }
 
     private static IEnumerable<string> Prompts(JsonElement state) =>

@@ -37,15 +37,17 @@ public class PlapImpersonator
 
         // The latest pipe replaces any previous one. It is stored and cleared outside the lock.
         _pipeCommunication = pipeCommunication;
-        _pipeCommunication.OnDisconnected += PipeCommunicationOnDisconnected;
+        _pipeCommunication.OnDisconnected += () => PipeCommunicationOnDisconnected(pipeCommunication);
 
         OnNewImpersonatorAvailable?.Invoke();
     }
 
-    private void PipeCommunicationOnDisconnected()
+    private void PipeCommunicationOnDisconnected(PipeCommunication pipeCommunication)
     {
         Log.Debug("Pipe stream disconnected");
-        _pipeCommunication = null;
+        // Only the current pipe is cleared; an older pipe that disconnects later leaves the newer
+        // one in place.
+        Interlocked.CompareExchange(ref _pipeCommunication, null, pipeCommunication);
     }
 
     /// <summary>
@@ -53,10 +55,12 @@ public class PlapImpersonator
     /// </summary>
     public T Impersonate<T>(Func<T> func)
     {
-        if (_pipeCommunication is not null)
+        // Read once, as the pipe may disconnect and clear the field on another thread.
+        var pipeCommunication = _pipeCommunication;
+        if (pipeCommunication is not null)
         {
             T? result = default;
-            _pipeCommunication.Impersonate(new ImpersonateScope(() => result = func.Invoke()));
+            pipeCommunication.Impersonate(new ImpersonateScope(() => result = func.Invoke()));
             return result;
         }
 
@@ -68,10 +72,12 @@ public class PlapImpersonator
     /// </summary>
     public T ImpersonateOrRun<T>(Func<T> func)
     {
-        if (_pipeCommunication is not null)
+        // Read once, as the pipe may disconnect and clear the field on another thread.
+        var pipeCommunication = _pipeCommunication;
+        if (pipeCommunication is not null)
         {
             T? result = default;
-            _pipeCommunication.Impersonate(new ImpersonateScope(() => result = func.Invoke()));
+            pipeCommunication.Impersonate(new ImpersonateScope(() => result = func.Invoke()));
             return result;
         }
 

@@ -34,11 +34,17 @@ namespace Stratus.WindowsClient.WindowsUtils.Pipe
 
         public void Dispose()
         {
+            // A zero-byte read disposes in HandleReadBytes and again in the read's catch; only the
+            // first call releases the stream.
+            if (IsDisposed)
+            {
+                return;
+            }
             // IsDisposed is set first so that write failures caused by this disposal are not
             // logged as errors.
             IsDisposed = true;
             _pipeStream.Dispose();
-            // Every read failure goes through Dispose, so OnDisconnected fires for each lost
+            // Every read failure goes through Dispose, so OnDisconnected fires once for each lost
             // connection.
             OnDisconnected?.Invoke();
         }

@@ -71,12 +71,10 @@ namespace Stratus.WindowsClient.WindowsUtils.Pipe
                         // User checking only happens when an allowed user was configured.
                         if (CheckIfValidUser(_allowedUser, out byte? firstByte) == false)
                         {
-                            if (_pipeServer.IsConnected)
-                            {
-                                // Disconnecting frees the single pipe instance so that the next
-                                // WaitForConnectionAsync can succeed.
-                                _pipeServer?.Disconnect();
-                            }
+                            // Disconnecting frees the single pipe instance so that the next
+                            // WaitForConnectionAsync can succeed, also when the client has
+                            // already dropped and the pipe is broken.
+                            _pipeServer?.Disconnect();
                             // The throw is caught below and logged as a warning, and the loop
                             // keeps accepting.
                             throw new SecurityException("User not allowed to connect to pipe");
@@ -118,10 +116,17 @@ namespace Stratus.WindowsClient.WindowsUtils.Pipe
             }
 
             // read first to make sure we are connected
-            firstReadByte = (byte)_pipeServer.ReadByte();
+            var readByte = _pipeServer.ReadByte();
+            // End of stream: the client closed before sending anything, so there is no user to allow.
+            if (readByte == -1)
+            {
+                firstReadByte = null;
+                return false;
+            }
+            firstReadByte = (byte)readByte;
 
             WindowsIdentity identity = null;
-            var resetEvent = new AutoResetEvent(false);
+            using var resetEvent = new AutoResetEvent(false);
             _pipeServer.RunAsClient(new PipeStreamImpersonationWorker(() =>
             {
                 identity = WindowsIdentity.GetCurrent();

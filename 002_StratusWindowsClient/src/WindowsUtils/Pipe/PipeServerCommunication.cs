@@ -22,15 +22,14 @@ namespace Stratus.WindowsClient.WindowsUtils.Pipe
 
         /// <summary>
         /// Only the client is disconnected; the server stream stays open so it can accept again.
+        /// A pipe whose client closed its end is broken and no longer connected, and it is
+        /// disconnected as well, or the next wait for a connection fails.
         /// </summary>
         public void Dispose()
         {
             try
             {
-                if (_serverStream.IsConnected)
-                {
-                    _serverStream.Disconnect();
-                }
+                _serverStream.Disconnect();
             }
             catch (InvalidOperationException e)
             {
