@@ -95,4 +95,20 @@ public sealed class PlapServiceTests : ServiceTest
         WaitFor(() => File.Exists(heard) && File.ReadAllText(heard).Contains("\"type\":\"unsupportedShortcut\""), "the prompt of the shortcut that did not start");
         kill(Environment.ProcessId, 12);
     }
+
+    [Fact]
+    public void AUserUiThatCannotStartIsReportedAsNotStarted()
+    {
+        // The user's UI executable is not there.
+        RegistryManager.WriteRegValue(RegistryQueries.RegistryApplicationUiExecutable, Path.Combine(Folder, "missing"));
+        Start("plap");
+        Call<ConfigurationResponseContract>("send-config", new ConfigurationContract { ProfileLink = Controller.ProfileLink });
+        SignIn(Environment.UserName, Environment.UserDomainName);
+
+        kill(Environment.ProcessId, 10);
+
+        WaitFor(() => ServiceLog().Contains("User process could not be started."), "the failed start of the user's UI");
+        Assert.DoesNotContain("User process successfully started.", ServiceLog());
+        kill(Environment.ProcessId, 12);
+    }
 }

@@ -81,8 +81,8 @@ public class UserLoginContext : IDisposable
     }
 
     /// <summary>
-    /// Runs the two steps in order and returns false if either throws; a false result from either
-    /// step does not stop the sequence.
+    /// Runs the two steps in order and returns false if either throws or the client does not
+    /// start; a false result from waiting for Windows does not stop the sequence.
     /// </summary>
     public async Task<bool> RunAsync()
     {
@@ -98,15 +98,13 @@ public class UserLoginContext : IDisposable
 
         try
         {
-            await Task.Run(StartClient, _clientCancellationToken.Token);
+            return await Task.Run(StartClient, _clientCancellationToken.Token);
         }
         catch (Exception e)
         {
             Log.Error("Error occurred when starting client process '" + e.Message + "'");
             return false;
         }
-
-        return true;
     }
 
     /// Starts the service utility and waits for it to report that Windows is ready.

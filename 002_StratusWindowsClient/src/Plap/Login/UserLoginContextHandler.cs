@@ -40,6 +40,8 @@ public class UserLoginContextHandler : IPlapSessionConsumer
         // Switches settings out of service mode before the context starts; RemoveLoginContext
         // switches it back.
         _settingsManager.OverrideIsService(false);
+        // A context from an earlier session of the same user is torn down before it is replaced.
+        _userLoginContext?.Dispose();
         _userLoginContext = _userLoginContextFactory.Create(user);
 
         // Blocks on the async start, so the session notification thread waits until the user
