@@ -127,7 +127,11 @@ internal class PlapJsonRpcService : ConfiguratorJsonRpcService
         if (forceKill)
         {
             Log.Info($"Stop any ongoing LDAP check");
-            _checkLdapTask?.Dispose();
+            // A task can only be disposed once it has completed; a running check is dropped.
+            if (_checkLdapTask?.IsCompleted == true)
+            {
+                _checkLdapTask.Dispose();
+            }
             _checkLdapTask = null;
         }
 

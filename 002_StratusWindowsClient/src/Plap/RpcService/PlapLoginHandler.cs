@@ -94,12 +94,14 @@ namespace Stratus.WindowsClient.Plap.RpcService
 
 
         /// <summary>
-        /// Only raises the flag HandleLoginAction checks; the event subscriptions made in the
-        /// constructor are not removed here.
+        /// Raises the flag HandleLoginAction checks and removes the event subscriptions made in the
+        /// constructor.
         /// </summary>
         public void Dispose()
         {
             _stopRunning = true;
+            _statusProvider.OnPendingConsumerActionsUpdated -= ConsumerActionsUpdated;
+            _statusProvider.SetupLogic.OnInitializeSetupResult -= HandleInitializeSetupResult;
         }
         
         /// <summary>
