@@ -31,6 +31,10 @@ namespace Stratus.WindowsClient.WindowsUtils.Pipe
             {
                 _serverStream.Disconnect();
             }
+            catch (ObjectDisposedException)
+            {
+                // The server was stopped and its pipe closed, so there is no client to disconnect.
+            }
             catch (InvalidOperationException e)
             {
                 Log.Warn($"Disconnecting failed '{e.Message}'");
