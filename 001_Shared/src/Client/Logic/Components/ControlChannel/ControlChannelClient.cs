@@ -163,7 +163,7 @@ public class ControlChannelClient : IControlChannelClient, IDisposable
         {
             // The inner exception is preferred, so the gateway's RpcException or
             // RemoteInvocationException gets mapped and not the AggregateException wrapper. Any
-            // other type maps to a null error.
+            // other type maps to a failed operation.
             var exception = task.Exception.InnerException ?? task.Exception;
             callback.Invoke(new AsyncRequestResult<T>(result: default(T), error: ConvertFromErrorCode(exception)), requesterName);
         }
@@ -190,11 +190,13 @@ public class ControlChannelClient : IControlChannelClient, IDisposable
 
         try
         {
-            // The source is disposed when this method returns, while the request may still be
-            // running. The catches below only see exceptions thrown synchronously, and later
-            // failures arrive through the returned task.
-            using var cancellationTokenSource = CommunicationHelper.GetTimeoutTokenSource();
-            return _rpc.InvokeWithParameterObjectAsync<T>(method, data, cancellationTokenSource.Token);
+            // The source is disposed only once the request ends, so its timer can cancel a request
+            // the gateway does not answer. The catches below only see exceptions thrown
+            // synchronously, and later failures arrive through the returned task.
+            var cancellationTokenSource = CommunicationHelper.GetTimeoutTokenSource();
+            var task = _rpc.InvokeWithParameterObjectAsync<T>(method, data, cancellationTokenSource.Token);
+            task.ContinueWith(_ => cancellationTokenSource.Dispose(), TaskScheduler.Default);
+            return task;
         }
         catch (RpcException e)
         {
@@ -240,7 +242,7 @@ public class ControlChannelClient : IControlChannelClient, IDisposable
             case ConnectionLostException:
                 return new IOException();
             default:
-                return null;
+                return new OperationFailedException(_debugName.CreateCallerLog("Request failed. " + e.Message + "."), e);
         }
     }
 
