@@ -3,11 +3,21 @@ using System.Text.Json.Nodes;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Base.Exceptions;
+using Shared.Base.Types;
 using Shared.Client.Logic;
+using Shared.Client.Logic.Components.ControlChannel.Factory.Interfaces;
+using Shared.Client.Logic.Components.ControlChannel.Interfaces;
+using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Logic.Components.Gateway;
+using Shared.Client.Logic.Components.Gateway.Interfaces;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Factory;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Tokens;
 using Shared.Debug;
 using StandIn;
 using Stratus.WindowsClient.Application;
@@ -245,5 +255,102 @@ public sealed class GatewayConnectionTests : GatewayTest
             """).Wait();
         WaitFor(() => _factory.StatusProvider.GetUserActionFromId(id) is MfaAction, "the prompt");
         return (MfaAction)_factory.StatusProvider.GetUserActionFromId(id);
+    }
+}
+
+/// <summary>
+/// One gateway's logins as GatewayLogic sends them over a control channel that answers at once.
+/// </summary>
+public sealed class GatewayLogicTests
+{
+    private readonly TokenProvider _tokens = new();
+    private readonly AnsweringControlChannel _channel = new();
+    private readonly GatewayLogic _gateway;
+    private double _now;
+
+    public GatewayLogicTests()
+    {
+        _gateway = new GatewayLogic("hq", "gw1", "test", _channel, _tokens, new NoDeviceClaims(), new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive));
+    }
+
+    /// <summary>
+    /// Each pass a minute after the last, when any retry delay is over.
+    /// </summary>
+    private void Pass() => _gateway.Process(new Time(_now += 60));
+
+    private static ClaimsToken Claims(string id) => new() { Token = id, Info = new ClaimsTokenInfo { TokenId = id } };
+
+    private static AuthorizationData Entitlement(string id, DateTime expires) => new()
+    {
+        Tokens = [new EntitlementToken { Raw = id, TokenInfo = new EntitlementTokenInfo { TokenId = id, ExpirationTime = expires }, SiteInfo = new SiteInfo { Name = "hq" } }]
+    };
+
+    [Fact]
+    public void ALoginHeldForAnExpiredEntitlementTokenIsSentWithTheRenewedOne()
+    {
+        _tokens.ClaimsToken = Claims("c1");
+        _tokens.AuthorizationData = Entitlement("e1", DateTime.Now.AddMinutes(-1));
+        Pass();
+        Pass();
+
+        Assert.False(_gateway.IsConnected);
+        _tokens.AuthorizationData = Entitlement("e2", DateTime.Now.AddHours(1));
+        Pass();
+
+        Assert.Equal(["login e2"], _channel.Requests);
+        Assert.True(_gateway.IsConnected);
+    }
+
+    [Fact]
+    public void AClaimsTokenRefusedAgainAfterItsRefreshStopsTheLogins()
+    {
+        _tokens.AuthenticationData = new AuthenticationData(Claims("c1"), null, null, null, null, null, false, false, null, 0, false);
+        _channel.LoginError = new ClaimsTokenInvalidException("ClaimsTokenInvalid", null, "c1");
+        Pass();
+        // Waiting for the refreshed token.
+        Pass();
+        _channel.LoginError = new ClaimsTokenInvalidException("ClaimsTokenInvalid", null, "c2");
+        _tokens.ClaimsToken = Claims("c2");
+        Pass();
+
+        _tokens.ClaimsToken = Claims("c3");
+        Pass();
+
+        Assert.Equal(["login ", "login "], _channel.Requests);
+    }
+
+    private sealed class AnsweringControlChannel : IControlChannelFactory, IControlChannelClient
+    {
+        public List<string> Requests { get; } = [];
+        public Exception LoginError { get; set; }
+        public Connection Connection => Connection.Connected;
+
+        public IControlChannelClient CreateControlChannelClient(IGatewayLogic gatewayLogic) => this;
+        public void CleanUp() { }
+        public void Dispose() { }
+
+        public IControlChannelRequestHandler BeginLogin(ClaimsToken claimsToken, DeviceClaimsToken deviceClaimsToken, EntitlementToken entitlementToken) =>
+            Answer("login " + entitlementToken?.TokenInfo.TokenId, LoginError);
+
+        public IControlChannelRequestHandler BeginUpdateTokens(ClaimsToken claimsToken, DeviceClaimsToken deviceClaimsToken, EntitlementToken entitlementToken) =>
+            Answer("update-tokens", null);
+
+        public IControlChannelRequestHandler SendUnreachableSites(IEnumerable<string> siteNames) => Answer("unreachable-sites", null);
+
+        private IControlChannelRequestHandler Answer(string request, Exception error)
+        {
+            Requests.Add(request);
+            var handler = new ControlChannelRequestHandler("test");
+            handler.CreateRequest()(new AsyncRequestResult<bool>(result: error == null, error: error), request);
+            return handler;
+        }
+    }
+
+    private sealed class NoDeviceClaims : IDeviceClaimsTokenConsumer
+    {
+#pragma warning disable CS0067
+        public event Action<DeviceClaimsToken> DeviceClaimsUpdated;
+#pragma warning restore CS0067
+        public DeviceClaimsToken DeviceClaimsToken => null;
     }
 }

@@ -227,9 +227,13 @@ namespace Shared.Client.Logic.Components.Gateway
 
                 var result = ProcessInternal();
 
-                // Cleared after any pass that does not throw, so only two consecutive invalid
-                // claims token failures lead to the permanent stop below.
-                _invalidClaimsTokenDetected = false;
+                // Cleared after a successful pass, so only two consecutive invalid claims token
+                // failures lead to the permanent stop below; passes that wait for the refreshed
+                // claims token or for the login's answer do not count.
+                if (result == ProcessResult.Success && !_waitingClaimsTokenUpdate)
+                {
+                    _invalidClaimsTokenDetected = false;
+                }
 
                 if (result != ProcessResult.Failed)
                 {
@@ -388,22 +392,19 @@ namespace Shared.Client.Logic.Components.Gateway
                 // Step-1: Control Channel session management
                 var loginResult = HandleLoginRequest(controlChannelClient);
 
-                // Aborted means the login was skipped for a token renewal; control still falls
-                // through to the session-established branch.
-                if (loginResult != ProcessResult.Aborted)
+                if (loginResult == ProcessResult.Failed)
                 {
-                    if (loginResult == ProcessResult.Failed)
-                    {
-                        Log.Info(_debugName.CreateCallerLog($"Rejected the login request."));
-                    }
-
-                    if (loginResult != ProcessResult.Success)
-                    {
-                        return loginResult;
-                    }
-
-                    Log.Info(_debugName.CreateCallerLog($"Successfully logged in."));
+                    Log.Info(_debugName.CreateCallerLog($"Rejected the login request."));
                 }
+
+                // Aborted means the login was skipped for a token renewal; it stays pending until the
+                // renewed token arrives.
+                if (loginResult != ProcessResult.Success)
+                {
+                    return loginResult;
+                }
+
+                Log.Info(_debugName.CreateCallerLog($"Successfully logged in."));
 
                 // session is established
                 if (!_hasIncomingTokenDuringRequest)
