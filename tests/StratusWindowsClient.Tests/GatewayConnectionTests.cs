@@ -152,6 +152,18 @@ public sealed class GatewayConnectionTests : GatewayTest
     }
 
     [Fact]
+    public void AShortcutThatCouldNotOpenBeforeTheSignInIsToldOnceSignedIn()
+    {
+        _ui.ContractResponse(new SetMimeUrlContractLogic(new UrlContract { Url = Controller.ProfileLink }));
+        WaitFor(() => _factory.StatusProvider.GetPendingConsumerActions().OfType<CredentialsLoginAction>().Any(), "the sign-in form");
+
+        _factory.StatusProvider.ActionCenter.AppShortcutLaunched("rdp://10.20.0.12/", "Remote desktop", false);
+        _ui.ContractResponse(new LoginCredentialsContractLogic(new LoginCredentialsContract { Username = "alice", Password = "alice-password" }));
+
+        WaitFor(() => _factory.StatusProvider.GetPendingConsumerActions().OfType<UnsupportedShortcutAction>().Any(), "the notice");
+    }
+
+    [Fact]
     public void TheDeviceClaimsWithTheControllersChecksAndScriptsGoWithTheLogin()
     {
         SignIn();

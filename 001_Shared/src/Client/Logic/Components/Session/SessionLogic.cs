@@ -244,10 +244,24 @@ public class SessionLogic : IStateLogic, ISessionLogic
             Log.Debug("Failed to remove network address change listener: " + ex.GetMessage());
         }
 
+        if (_deviceNetworkLogic != null)
+        {
+            _deviceNetworkLogic.OnSuspend -= HandleNetworkSuspend;
+            _deviceNetworkLogic.OnResume -= HandleNetworkResume;
+            _deviceNetworkLogic.OnIpAddressChange -= HandleIpAddressChange;
+        }
+
+        if (_vpnDriverLogic != null)
+        {
+            _vpnDriverLogic.OnNetworkIdleStatus -= HandleNetworkIdleStatus;
+        }
+
         _logoutErrorMessage = null;
         _controllerLogic?.Dispose();
+        _userActionLifeCycleLogic?.Dispose();
         _loginLogic?.Dispose();
         _sitesLogic?.Dispose();
+        _clientAppLogic?.Dispose();
         _siteStatusProvider?.Dispose();
         _vpnDriverLogic?.Dispose();
 
@@ -482,7 +496,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
     {
         if (!succeeded)
         {
-            _userActionLifeCycleLogic.Consume(new UnsupportedShortcutConsumable(source));
+            AddConsumable(new UnsupportedShortcutConsumable(source));
         }
     }
 
