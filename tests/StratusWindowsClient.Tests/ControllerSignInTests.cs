@@ -140,6 +140,19 @@ public sealed class ControllerSignInTests : ControllerClientTest
         WaitForSignIn();
     }
 
+    [Fact]
+    public void AWebStatusListenerAddedOnceTheProfileIsSelectedHearsItsUpdates()
+    {
+        Assert.Null(Ui.ContractResponse(new SetMimeUrlContractLogic(new UrlContract { Url = Controller.ProfileLink })));
+        WaitFor(() => Form);
+        var updates = 0;
+        Factory.StatusProvider.OnWebStatusUpdated += () => updates++;
+
+        Factory.StatusProvider.SessionDetailsHandler.OnPortalBannerShown();
+
+        Assert.Equal(1, updates);
+    }
+
     /// <summary>
     /// Relays to the Controller; while Open is reset, what the client sends waits (Held tells that some did).
     /// </summary>

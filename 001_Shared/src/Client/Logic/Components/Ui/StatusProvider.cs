@@ -180,7 +180,7 @@ namespace Shared.Client.Logic.Components.Ui
             // Unsubscribing from the default handler has no effect.
             if (SessionDetailsHandler != null)
             {
-                SessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+                SessionDetailsHandler.OnWebStatusUpdated -= NotifyOnWebStatusUpdated;
             }
 
             // A null session means nothing is in use. Handlers stay detached until a session is
@@ -190,7 +190,7 @@ namespace Shared.Client.Logic.Components.Ui
                 Log.Info("No session currently in use");
                 return;
             }
-            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += OnWebStatusUpdated;
+            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += NotifyOnWebStatusUpdated;
             // Raised right away so the UI shows the web status of the new session without waiting
             // for its first update.
             OnWebStatusUpdated?.Invoke();
@@ -537,6 +537,12 @@ namespace Shared.Client.Logic.Components.Ui
             Log.Trace("[NotifyOnSendWeblink]");
 
             OnSendWeblink?.Invoke(url);
+        }
+
+        // Called when the session's web status changes; reaches whoever subscribes at that time.
+        private void NotifyOnWebStatusUpdated()
+        {
+            OnWebStatusUpdated?.Invoke();
         }
 
         // Called by LogPackageHandler when new logs are stored.
