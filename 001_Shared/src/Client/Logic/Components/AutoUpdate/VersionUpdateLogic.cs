@@ -69,8 +69,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
             // Verify installer
             if (!VerifyInstaller(downloadedInstallerPath))
             {
-                // An unverified installer is deleted and no state event is raised, so the UI keeps
-                // showing Downloading.
+                // An unverified installer is deleted and the update ends in the Error state.
                 Log.Warn("Installer was downloaded but not verified");
 
                 try
@@ -82,6 +81,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 catch (DirectoryNotFoundException)
                 { /* Ignore since an non existent file is as deleted */ }
 
+                UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
                 return;
             }
 
@@ -90,12 +90,14 @@ namespace Shared.Client.Logic.Components.AutoUpdate
 
             try
             {
-                // If the subclass hook throws, the pending-update flag is not set and no state
-                // event is raised.
+                // If the subclass hook throws, the pending-update flag is not set and the update
+                // ends in the Error state.
                 OnDownloadComplete(downloadedInstallerPath);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Log.Error($"Could not prepare the downloaded installer: {e.Message}");
+                UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
                 return;
             }
 
