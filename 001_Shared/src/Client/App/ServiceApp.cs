@@ -36,13 +36,13 @@ namespace Shared.Client.App
 
         public override void Dispose()
         {
-            // Order: UI handler, then stop and join the logic thread, then the listener, so no
+            // Order: the listener, then the UI handler, then stop and join the logic thread, so no
             // requests arrive for logic that is gone.
+            _serviceListener.Dispose();
             _serviceUiHandler.Dispose();
 
             ShutdownBusinessLogic();
             WaitForBusinessLogicThread();
-            _serviceListener.Dispose();
 
             base.Dispose();
         }

@@ -39,8 +39,15 @@ namespace Shared.Client.Logic
 
         public void AbortProfileSelection()
         {
-            // ReSharper disable once MethodHasAsyncOverload
-            _profileSelectionCts?.Cancel();
+            try
+            {
+                // ReSharper disable once MethodHasAsyncOverload
+                _profileSelectionCts?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The selection ended meanwhile; there is nothing left to abort.
+            }
         }
 
         // Waiting for apply or abort?

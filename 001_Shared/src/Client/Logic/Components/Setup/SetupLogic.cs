@@ -484,8 +484,13 @@ public class SetupLogic
             while (_taskProcessingQueue.TryDequeue(out var task))
             {
                 // An exception thrown by a task ends up in that task and does not stop the loop.
-                // Callers awaiting it through the returned awaiter see the failure.
+                // Callers awaiting it through the returned awaiter see the failure; it is logged
+                // here for the tasks that nobody awaits.
                 task.RunSynchronously();
+                if (task.IsFaulted)
+                {
+                    Log.Error($"Setup task failed: {task.Exception?.InnerException?.Message}");
+                }
                 OnSetupUpdated?.Invoke();
             }
         }

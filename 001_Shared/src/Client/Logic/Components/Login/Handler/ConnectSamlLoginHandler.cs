@@ -110,10 +110,9 @@ public class ConnectSamlLoginHandler : ConnectLoginHandler<ExternalLoginAction>
             Log.Warn($"Failed to connect to Controller to download additional provider details: '{ioEx.Message}'");
             action.ErrorMessage = new ErrorMessage(DisplayMessages.ControllerConnectionError);
 
-            // Unlike the other retryable paths, this branch does not set AutoLoginOngoing on the
-            // action or request input before throwing.
             if (AutoLoginOngoing)
             {
+                HandleExceptionsThatCanBeRetried(action);
                 throw new IOErrorMessageException(action.ErrorMessage.Message);
             }
         }

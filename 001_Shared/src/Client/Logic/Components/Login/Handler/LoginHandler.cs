@@ -89,7 +89,7 @@ public abstract class LoginHandler<T> : ILoginHandler where T : class, ILoginAct
         try
         {
             loginResult = _taskSource.Task.Result;
-            Log.Debug($"Task completed on autologin with next state '{loginResult}'");
+            Log.Debug($"Task completed on autologin with next state '{loginResult.LoginState}'");
 
             return loginResult.LoginState != LoginState.NeedsProcessing;
         }
