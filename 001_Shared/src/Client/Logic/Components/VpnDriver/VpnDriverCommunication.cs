@@ -387,8 +387,8 @@ namespace Shared.Client.Logic.Components.VpnDriver
             {
                 ValueTask<string> readValue = _incomingMessages.Reader.ReadAsync(_cancellationTokenSource.Token);
                 // This blocks the calling thread until a message arrives or the token is
-                // cancelled.
-                return readValue.Result;
+                // cancelled. A pending ValueTask cannot be waited on, so it is waited on as a task.
+                return readValue.AsTask().GetAwaiter().GetResult();
             }
             catch(OperationCanceledException)
             {
@@ -417,8 +417,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
         }
 
         /// <summary>
-        /// Text accumulates until a newline arrives, and then the whole buffer is sent as one JSON
-        /// document. For example, "{\"a\":" followed by "1}\n" is sent once as {"a":1}.
+        /// Text accumulates until a newline arrives, and then the text up to it is sent as one JSON
+        /// document. For example, "{\"a\":" followed by "1}\n{" is sent once as {"a":1}, and "{"
+        /// stays buffered.
         /// </summary>
         public void SendMessage(string message)
         {
@@ -431,11 +432,10 @@ namespace Shared.Client.Logic.Components.VpnDriver
                     return;
                 }
 
-                // Everything buffered is sent, including any text after the first newline. More
-                // than one JSON value in the buffer makes Parse throw, and the buffer has already
-                // been cleared by then.
-                string json = _sendBuffer;
-                _sendBuffer = "";
+                // Only the text up to the first newline is sent. What follows it is the start of the
+                // next message and stays buffered.
+                string json = _sendBuffer.Substring(0, index);
+                _sendBuffer = _sendBuffer.Substring(index + 1);
 
                 var doc = JsonDocument.Parse(json);
                 var contract = new VpnDriverControlChannelMessageContract
@@ -461,6 +461,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
                 // channel is closed.
                 _cancellationTokenSource.Cancel();
                 _incomingMessages.Writer.Complete();
+                _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+                _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
+                _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
             }
             catch(ThreadAbortException)
             {
