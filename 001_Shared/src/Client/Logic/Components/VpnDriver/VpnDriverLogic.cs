@@ -76,6 +76,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             _vpnDriver.OnConnectionChanged -= VpnDriverOnConnectionChanged;
             _vpnDriver.OnNetworkIdleStatus -= HandleNetworkIdleStatus;
             _siteStatusProvider.OnSiteConfigUpdated -= HandleOnSiteConfigUpdated;
+            Log.OnLogLevelChanged -= HandleLogLevelChanged;
 
             Log.Info(_debugName.CreateCallerLog("Closing connection."));
             _vpnDriver.Close();
@@ -177,11 +178,12 @@ namespace Shared.Client.Logic.Components.VpnDriver
                 }
             }
 
-            if (_updatedSites != null)
+            // Site updates arrive on driver callback threads. They are handed over here under
+            // the provider lock so Sites is replaced on the Process thread; the queue is checked
+            // under it too, as a driver disconnect may clear it meanwhile.
+            lock (_siteStatusProvider)
             {
-                // Site updates arrive on driver callback threads. They are handed over here under
-                // the provider lock so Sites is replaced on the Process thread.
-                lock (_siteStatusProvider)
+                if (_updatedSites != null)
                 {
                     Log.Debug(_debugName.CreateCallerLog("Applying site updates from the driver."));
 
@@ -249,6 +251,12 @@ namespace Shared.Client.Logic.Components.VpnDriver
             Log.Debug(_debugName.CreateCallerLog($"Statuses: '{strings}'"));
             lock (_siteStatusProvider)
             {
+                // A disconnect reported meanwhile has dropped the queue: this update is stale.
+                if (!_connected)
+                {
+                    return;
+                }
+
                 // Only the newest update is kept. An earlier update that has not been applied yet
                 // is overwritten.
                 if (_updatedSites != null)
@@ -286,10 +294,11 @@ namespace Shared.Client.Logic.Components.VpnDriver
             if (!connected)
             {
                 // Queued updates are dropped so that stale site data cannot overwrite the
-                // all-disconnected state that is set next.
-                _updatedSites = null;
+                // all-disconnected state that is set next, and none is queued after it.
                 lock (_siteStatusProvider)
                 {
+                    _connected = false;
+                    _updatedSites = null;
                     _siteStatusProvider.SetAllSitesDisconnected();
                 }
             }
