@@ -26,7 +26,7 @@ public class NativeShimTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
 
-    private static X509Certificate2 MakeCa()
+    internal static X509Certificate2 MakeCa()
     {
         using var key = RSA.Create(2048);
         var request = new CertificateRequest("CN=Test CA", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -44,7 +44,7 @@ public class NativeShimTests
         return request.Create(ca, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(1), RandomNumberGenerator.GetBytes(8));
     }
 
-    private static X509Certificate2 ServerCertificate(X509Certificate2 ca)
+    internal static X509Certificate2 ServerCertificate(X509Certificate2 ca)
     {
         var key = RSA.Create(2048);
         return Issue(ca, key, "localhost").CopyWithPrivateKey(key);
@@ -53,7 +53,7 @@ public class NativeShimTests
     /// <summary>
     /// Accepts one TLS connection (asking for a client certificate) and hands it to talk.
     /// </summary>
-    private static async Task ServeAsync(TcpListener listener, X509Certificate2 certificate, Func<SslStream, Task> talk)
+    internal static async Task ServeAsync(TcpListener listener, X509Certificate2 certificate, Func<SslStream, Task> talk)
     {
         using var client = await listener.AcceptTcpClientAsync();
         await using var tls = new SslStream(client.GetStream(), false, (_, _, _, _) => true);
@@ -117,7 +117,7 @@ public class NativeShimTests
         public void SetOsProxyConfig(OsProxyConfig config) => PacUrl.TrySetResult(config.AutoConfigUrl);
     }
 
-    private static byte[] Control(byte subtype, byte[] body) => [250, subtype, (byte)(body.Length >> 8), (byte)body.Length, .. body];
+    internal static byte[] Control(byte subtype, byte[] body) => [250, subtype, (byte)(body.Length >> 8), (byte)body.Length, .. body];
 
     [Fact]
     public async Task ProxyDeviceTalksToAGatewayThroughItsTunnelAndReconnects()

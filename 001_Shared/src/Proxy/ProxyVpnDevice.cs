@@ -36,6 +36,7 @@ public class ProxyVpnDevice : IVpnDevice
     private string _enforcePacScript = string.Empty;
     private const string _debugName = "VPN Proxy Device"; 
     private bool _keepConnecting = true;
+    private int _connectingSites;
 
     /// <summary>
     /// The native proxy keeps these callback pointers. Static readonly fields keep the delegates
@@ -313,7 +314,8 @@ public class ProxyVpnDevice : IVpnDevice
             return;
         }
         // This is a cheap check first: identical raw inputs mean nothing changed. The parsed
-        // comparison below also catches JSON that differs only in form.
+        // comparison below also catches JSON that differs only in form; renewed credentials
+        // are deployed either way.
         if (_vpnDeployment != null && 
             deploymentJson == _jsonDeployment &&
             p12 == _p12 && ca == _ca)
@@ -321,7 +323,7 @@ public class ProxyVpnDevice : IVpnDevice
             return;
         }
         var newDeployment = deploymentJson.ToObject<VpnDeployment>();
-        if (newDeployment.Equals(_vpnDeployment))
+        if (newDeployment.Equals(_vpnDeployment) && p12 == _p12 && ca == _ca)
         {
             return;
         }
@@ -352,14 +354,16 @@ public class ProxyVpnDevice : IVpnDevice
         // logged as "claimsToken":"*". The message itself is sent unmasked.
         var json = Regex.Replace(contract.ToJson(), "\"(claimsToken|entitlementToken|untrustedClaimsToken)\"[^\"]*\"[^\"]*\"", "\"$1\":\"*\"");
         var sent = false;
-        lock (_vpnDeployment.Sites) {
-            var site = _vpnProxySites[contract.SiteId];
-            Log.Debug("SendToServer / " + site.Name + " : " + json);
-            sent = site.SendTo(contract.Message.ToJson());
+        lock ((object)_vpnDeployment?.Sites ?? _vpnProxySites) {
+            if (_vpnProxySites.TryGetValue(contract.SiteId, out var site))
+            {
+                Log.Debug("SendToServer / " + site.Name + " : " + json);
+                sent = site.SendTo(contract.Message.ToJson());
+            }
         }
 
-        // A failed send is reported per site, so listeners can react to that site's control
-        // channel.
+        // A failed send, or one to a site that is not registered (yet, or since a logout), is
+        // reported per site, so listeners can react to that site's control channel.
         if (!sent)
         {
             OnControlChannelErrorReceived?.Invoke(contract.SiteId);
@@ -442,7 +446,10 @@ public class ProxyVpnDevice : IVpnDevice
             lock (_sites)
             {
                 _sites.Statuses.Clear();
-                _vpnProxySites.Clear();
+                lock (_vpnProxySites)
+                {
+                    _vpnProxySites.Clear();
+                }
             }
 
             // If policy asks for its PAC URL to persist, the URL stays set after logout. Otherwise
@@ -518,10 +525,13 @@ public class ProxyVpnDevice : IVpnDevice
         _keepConnecting = true;
         // Gateways left from an earlier deployment are cleared in the native proxy before the new
         // sites register.
-        if (_vpnProxySites.Count > 0)
+        lock (_vpnProxySites)
         {
-            SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-            _vpnProxySites.Clear();
+            if (_vpnProxySites.Count > 0)
+            {
+                SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                _vpnProxySites.Clear();
+            }
         }
         
         foreach (var vpnSite in _vpnDeployment.Sites)
@@ -542,17 +552,24 @@ public class ProxyVpnDevice : IVpnDevice
         Log.Info("Allocated IPv4: " + _ip4 + " IPv6: " + _ip6);
         
         bool connected;
-        // This waits until at least one site has registered. connected is true while none have.
-        // DNS and PAC setup below only run after that, and if no site ever registers, the wait
-        // never ends.
+        // This waits until at least one site has registered. connected is true while none have
+        // and a site is still connecting. DNS and PAC setup below only run after that; when no
+        // site is left to connect (none deployed, or each refused for good), the wait ends too.
         do
         {
             lock (_vpnProxySites)
             {
-                connected = _vpnProxySites.Count == 0;
+                connected = _vpnProxySites.Count == 0 && _connectingSites > 0;
             }
             Thread.Sleep(500);
         } while (connected);
+
+        // A logout during the wait has dropped the deployment.
+        if (_vpnDeployment == null)
+        {
+            Log.Info("Deployment had been aborted.");
+            return;
+        }
 
         var hasStickyRules = false;
         var dnsServers = new List<string>();
@@ -697,7 +714,12 @@ public class ProxyVpnDevice : IVpnDevice
 
         // Each connect runs on its own background thread, because ConnectSite blocks and retries
         // until it succeeds or hits a fatal error.
-        new Thread(() => { ConnectSite(site); }) { IsBackground = true }.Start();
+        Interlocked.Increment(ref _connectingSites);
+        new Thread(() =>
+        {
+            try { ConnectSite(site); }
+            finally { Interlocked.Decrement(ref _connectingSites); }
+        }) { IsBackground = true }.Start();
 
         Thread.Sleep(50);
     }
@@ -714,8 +736,16 @@ public class ProxyVpnDevice : IVpnDevice
         {
 
             // site.Connect blocks. _keepConnecting is checked only between attempts, so Logout
-            // does not interrupt an attempt already running.
+            // does not interrupt an attempt already running; it is checked again after it.
             var result = site.Connect(_p12, _ca);
+
+            // A logout during the attempt leaves the new tunnel unregistered and closes it.
+            if (result == VpnErrorCode.None && !_keepConnecting)
+            {
+                Log.Info("Deployment had been aborted. Closing connection to site " + site.Name);
+                site.CloseTunnel(false);
+                break;
+            }
 
             if (result == VpnErrorCode.None)
             {

@@ -350,8 +350,8 @@ namespace Shared.Proxy
             // Forbid link local and site local
             if (addr[0] == 0xfe && ((addr[1] & 0xc0) == 0x80)) return false;
 
-            // Forbid generic IPv4 proxies
-            if (addr[0] == 0x20 && (addr[1] == 0x01 || addr[1] == 0x02)) return false;
+            // Forbid generic IPv4 proxies: Teredo (2001::/32) and 6to4 (2002::/16)
+            if (addr[0] == 0x20 && ((addr[1] == 0x01 && addr[2] == 0 && addr[3] == 0) || addr[1] == 0x02)) return false;
 
             // Forbid loopback
             int i;
@@ -600,7 +600,7 @@ namespace Shared.Proxy
 
                 case VpnSubTypeFragment:
                     {
-                        if (hdrlen <= 11)
+                        if (hdrlen <= 6)
                         {
                             Log.Debug(_debugName.CreateCallerLog($"Too short fragment"));
                             this.fragmentPacketPos = 0;
@@ -612,7 +612,7 @@ namespace Shared.Proxy
                             // after this fragment. So this fragment's own length plus that count
                             // is the total still owed from here on.
                             var totaldatalen = GetUInt32(packet, 6);
-                            var thisdatalen = (uint)(hdrlen - 4 - 6);
+                            var thisdatalen = (uint)(hdrlen - 6);
                             ulong remainingdatalen = (ulong)totaldatalen + thisdatalen;
                             // A zero position means no message is in progress, so this fragment
                             // starts a new one and fixes the subtype, compression and total length
