@@ -17,6 +17,7 @@ public class ProxyVpnDevice : IVpnDevice
     private VpnDeployment _vpnDeployment;
     private bool _redeploying;
     private readonly nint _proxyPtr;
+    private readonly GCHandle _gcVpnDevice;
     private readonly Thread _sdpProxyThread;
     /// <summary>
     /// This is static so the static PAC callback can reach it. The last constructed instance sets
@@ -56,16 +57,17 @@ public class ProxyVpnDevice : IVpnDevice
 
     public ProxyVpnDevice(IProxyAutoConfig proxyAutoConfig = null, string listenHost = "localhost", ushort listenPort = 3128, ushort listenPacScriptPort = 3198, sbyte maxListenPorts = 10)
     {
-        // This handle is passed as the error callback context. It is never freed, so this object
-        // stays reachable from native code for the rest of the process.
-        var gcVpnDevice = GCHandle.Alloc(this);
+        // This handle is passed as the error callback context, and as the close callback context
+        // of every site. It is never freed, so this object stays reachable from native code for
+        // the rest of the process.
+        _gcVpnDevice = GCHandle.Alloc(this);
         _proxyPtr = SdpProxyWrapper.sdp_proxy_new();
         SdpProxyWrapper.sdp_proxy_set_listen_host(_proxyPtr, listenHost);
         SdpProxyWrapper.sdp_proxy_set_pac_listen_host(_proxyPtr, listenHost);
         SdpProxyWrapper.sdp_proxy_set_listen_port_range(_proxyPtr, listenPort, maxListenPorts);
         SdpProxyWrapper.sdp_proxy_set_pac_listen_port_range(_proxyPtr, listenPacScriptPort, maxListenPorts);
         SdpProxyWrapper.sdp_proxy_set_logcallback(_proxyPtr, proxyLogCallback, (int) Log.Level);
-        SdpProxyWrapper.sdp_proxy_set_errorcallback(_proxyPtr, proxyErrorCallback, GCHandle.ToIntPtr(gcVpnDevice));
+        SdpProxyWrapper.sdp_proxy_set_errorcallback(_proxyPtr, proxyErrorCallback, GCHandle.ToIntPtr(_gcVpnDevice));
         SdpProxyWrapper.sdp_proxy_set_paccallback(_proxyPtr, proxyPacCallback);
         
         _proxyRunning = false;
@@ -751,12 +753,12 @@ public class ProxyVpnDevice : IVpnDevice
             {
                 Log.Info("Site '" + site.Name + "' connected. Registering in SdpProxy");
                 // Both handles become native callback contexts: the site for control packets and
-                // the device for close events. They are never freed here.
+                // the device for close events. The site's is never freed here; the device's is
+                // the one allocated at construction.
                 var gcSite = GCHandle.Alloc(site);
-                var gcVpnDevice = GCHandle.Alloc(this);
                 site.ProxySiteId = SdpProxyWrapper.sdp_proxy_add_gateway(_proxyPtr, site.Name ?? "", site.Ip4 ?? "", site.Ip6 ?? "",
                     site.Tunnel, vpnCtrlCallback, GCHandle.ToIntPtr(gcSite), 
-                    vpnCloseCallback, GCHandle.ToIntPtr(gcVpnDevice));
+                    vpnCloseCallback, GCHandle.ToIntPtr(_gcVpnDevice));
                 Log.Info("Site '" + site.Name + "' registered in SdpProxy");
                 
                 
