@@ -17,6 +17,7 @@ public class ProxyVpnDevice : IVpnDevice
     private VpnDeployment _vpnDeployment;
     private bool _redeploying;
     private readonly nint _proxyPtr;
+    private readonly GCHandle _gcVpnDevice;
     private readonly Thread _sdpProxyThread;
     /// <summary>
     /// This is static so the static PAC callback can reach it. The last constructed instance sets
@@ -36,6 +37,7 @@ public class ProxyVpnDevice : IVpnDevice
     private string _enforcePacScript = string.Empty;
     private const string _debugName = "VPN Proxy Device"; 
     private bool _keepConnecting = true;
+    private int _connectingSites;
 
     /// <summary>
     /// The native proxy keeps these callback pointers. Static readonly fields keep the delegates
@@ -55,16 +57,17 @@ public class ProxyVpnDevice : IVpnDevice
 
     public ProxyVpnDevice(IProxyAutoConfig proxyAutoConfig = null, string listenHost = "localhost", ushort listenPort = 3128, ushort listenPacScriptPort = 3198, sbyte maxListenPorts = 10)
     {
-        // This handle is passed as the error callback context. It is never freed, so this object
-        // stays reachable from native code for the rest of the process.
-        var gcVpnDevice = GCHandle.Alloc(this);
+        // This handle is passed as the error callback context, and as the close callback context
+        // of every site. It is never freed, so this object stays reachable from native code for
+        // the rest of the process.
+        _gcVpnDevice = GCHandle.Alloc(this);
         _proxyPtr = SdpProxyWrapper.sdp_proxy_new();
         SdpProxyWrapper.sdp_proxy_set_listen_host(_proxyPtr, listenHost);
         SdpProxyWrapper.sdp_proxy_set_pac_listen_host(_proxyPtr, listenHost);
         SdpProxyWrapper.sdp_proxy_set_listen_port_range(_proxyPtr, listenPort, maxListenPorts);
         SdpProxyWrapper.sdp_proxy_set_pac_listen_port_range(_proxyPtr, listenPacScriptPort, maxListenPorts);
         SdpProxyWrapper.sdp_proxy_set_logcallback(_proxyPtr, proxyLogCallback, (int) Log.Level);
-        SdpProxyWrapper.sdp_proxy_set_errorcallback(_proxyPtr, proxyErrorCallback, GCHandle.ToIntPtr(gcVpnDevice));
+        SdpProxyWrapper.sdp_proxy_set_errorcallback(_proxyPtr, proxyErrorCallback, GCHandle.ToIntPtr(_gcVpnDevice));
         SdpProxyWrapper.sdp_proxy_set_paccallback(_proxyPtr, proxyPacCallback);
         
         _proxyRunning = false;
@@ -313,7 +316,8 @@ public class ProxyVpnDevice : IVpnDevice
             return;
         }
         // This is a cheap check first: identical raw inputs mean nothing changed. The parsed
-        // comparison below also catches JSON that differs only in form.
+        // comparison below also catches JSON that differs only in form; renewed credentials
+        // are deployed either way.
         if (_vpnDeployment != null && 
             deploymentJson == _jsonDeployment &&
             p12 == _p12 && ca == _ca)
@@ -321,7 +325,7 @@ public class ProxyVpnDevice : IVpnDevice
             return;
         }
         var newDeployment = deploymentJson.ToObject<VpnDeployment>();
-        if (newDeployment.Equals(_vpnDeployment))
+        if (newDeployment.Equals(_vpnDeployment) && p12 == _p12 && ca == _ca)
         {
             return;
         }
@@ -352,14 +356,16 @@ public class ProxyVpnDevice : IVpnDevice
         // logged as "claimsToken":"*". The message itself is sent unmasked.
         var json = Regex.Replace(contract.ToJson(), "\"(claimsToken|entitlementToken|untrustedClaimsToken)\"[^\"]*\"[^\"]*\"", "\"$1\":\"*\"");
         var sent = false;
-        lock (_vpnDeployment.Sites) {
-            var site = _vpnProxySites[contract.SiteId];
-            Log.Debug("SendToServer / " + site.Name + " : " + json);
-            sent = site.SendTo(contract.Message.ToJson());
+        lock ((object)_vpnDeployment?.Sites ?? _vpnProxySites) {
+            if (_vpnProxySites.TryGetValue(contract.SiteId, out var site))
+            {
+                Log.Debug("SendToServer / " + site.Name + " : " + json);
+                sent = site.SendTo(contract.Message.ToJson());
+            }
         }
 
-        // A failed send is reported per site, so listeners can react to that site's control
-        // channel.
+        // A failed send, or one to a site that is not registered (yet, or since a logout), is
+        // reported per site, so listeners can react to that site's control channel.
         if (!sent)
         {
             OnControlChannelErrorReceived?.Invoke(contract.SiteId);
@@ -442,7 +448,10 @@ public class ProxyVpnDevice : IVpnDevice
             lock (_sites)
             {
                 _sites.Statuses.Clear();
-                _vpnProxySites.Clear();
+                lock (_vpnProxySites)
+                {
+                    _vpnProxySites.Clear();
+                }
             }
 
             // If policy asks for its PAC URL to persist, the URL stays set after logout. Otherwise
@@ -518,10 +527,13 @@ public class ProxyVpnDevice : IVpnDevice
         _keepConnecting = true;
         // Gateways left from an earlier deployment are cleared in the native proxy before the new
         // sites register.
-        if (_vpnProxySites.Count > 0)
+        lock (_vpnProxySites)
         {
-            SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-            _vpnProxySites.Clear();
+            if (_vpnProxySites.Count > 0)
+            {
+                SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                _vpnProxySites.Clear();
+            }
         }
         
         foreach (var vpnSite in _vpnDeployment.Sites)
@@ -542,17 +554,24 @@ public class ProxyVpnDevice : IVpnDevice
         Log.Info("Allocated IPv4: " + _ip4 + " IPv6: " + _ip6);
         
         bool connected;
-        // This waits until at least one site has registered. connected is true while none have.
-        // DNS and PAC setup below only run after that, and if no site ever registers, the wait
-        // never ends.
+        // This waits until at least one site has registered. connected is true while none have
+        // and a site is still connecting. DNS and PAC setup below only run after that; when no
+        // site is left to connect (none deployed, or each refused for good), the wait ends too.
         do
         {
             lock (_vpnProxySites)
             {
-                connected = _vpnProxySites.Count == 0;
+                connected = _vpnProxySites.Count == 0 && _connectingSites > 0;
             }
             Thread.Sleep(500);
         } while (connected);
+
+        // A logout during the wait has dropped the deployment.
+        if (_vpnDeployment == null)
+        {
+            Log.Info("Deployment had been aborted.");
+            return;
+        }
 
         var hasStickyRules = false;
         var dnsServers = new List<string>();
@@ -697,7 +716,12 @@ public class ProxyVpnDevice : IVpnDevice
 
         // Each connect runs on its own background thread, because ConnectSite blocks and retries
         // until it succeeds or hits a fatal error.
-        new Thread(() => { ConnectSite(site); }) { IsBackground = true }.Start();
+        Interlocked.Increment(ref _connectingSites);
+        new Thread(() =>
+        {
+            try { ConnectSite(site); }
+            finally { Interlocked.Decrement(ref _connectingSites); }
+        }) { IsBackground = true }.Start();
 
         Thread.Sleep(50);
     }
@@ -714,19 +738,27 @@ public class ProxyVpnDevice : IVpnDevice
         {
 
             // site.Connect blocks. _keepConnecting is checked only between attempts, so Logout
-            // does not interrupt an attempt already running.
+            // does not interrupt an attempt already running; it is checked again after it.
             var result = site.Connect(_p12, _ca);
+
+            // A logout during the attempt leaves the new tunnel unregistered and closes it.
+            if (result == VpnErrorCode.None && !_keepConnecting)
+            {
+                Log.Info("Deployment had been aborted. Closing connection to site " + site.Name);
+                site.CloseTunnel(false);
+                break;
+            }
 
             if (result == VpnErrorCode.None)
             {
                 Log.Info("Site '" + site.Name + "' connected. Registering in SdpProxy");
                 // Both handles become native callback contexts: the site for control packets and
-                // the device for close events. They are never freed here.
+                // the device for close events. The site's is never freed here; the device's is
+                // the one allocated at construction.
                 var gcSite = GCHandle.Alloc(site);
-                var gcVpnDevice = GCHandle.Alloc(this);
                 site.ProxySiteId = SdpProxyWrapper.sdp_proxy_add_gateway(_proxyPtr, site.Name ?? "", site.Ip4 ?? "", site.Ip6 ?? "",
                     site.Tunnel, vpnCtrlCallback, GCHandle.ToIntPtr(gcSite), 
-                    vpnCloseCallback, GCHandle.ToIntPtr(gcVpnDevice));
+                    vpnCloseCallback, GCHandle.ToIntPtr(_gcVpnDevice));
                 Log.Info("Site '" + site.Name + "' registered in SdpProxy");
                 
                 
