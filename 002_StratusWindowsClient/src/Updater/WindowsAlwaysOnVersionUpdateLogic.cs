@@ -8,8 +8,8 @@ namespace Stratus.WindowsClient.Updater
 {
     /// <summary>
     /// Update logic for the always-on service mode. It also serves install requests sent by the
-    /// desktop client over a named pipe. The _installReady flag keeps an automatic update and the
-    /// check of a pipe install apart; the one installer refuses a pipe install while another runs.
+    /// desktop client over a named pipe. One _installReady flag guards both paths, so only one
+    /// install runs at a time.
     /// </summary>
     public class WindowsAlwaysOnVersionUpdateLogic : WindowsServiceVersionUpdateLogic, IInstaller
     {
@@ -42,12 +42,12 @@ namespace Stratus.WindowsClient.Updater
                 return false;
             }
 
-            // The flag is set back once the installer has checked the file; from then on the one
-            // installer refuses a second pipe install while its installation runs.
+            // The flag stays set while a started installation runs; an installer that is refused
+            // sets it back, so later installs are not refused as well.
             _installReady = false;
-            _installer ??= new Installer(InstallerArgs + InstallerAutoStartArg);
+            _installer = new Installer(InstallerArgs + InstallerAutoStartArg);
             var started = _installer.RunFromPath(filePath);
-            _installReady = true;
+            _installReady = !started;
             return started;
         }
 
