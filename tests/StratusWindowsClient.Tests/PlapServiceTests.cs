@@ -80,16 +80,24 @@ public sealed class PlapServiceTests : ServiceTest
         WaitFor(() => Driver.Undeployments == 1, "the sign-out at the logoff");
     }
 
-    [Fact]
-    public void AShortcutThatCannotStartRaisesTheUnsupportedShortcutPrompt()
+    /// <summary>
+    /// Signs in, with the executable that the registry value names missing, and logs the user on.
+    /// </summary>
+    private void LogOnWithout(RegistryQuery executable)
     {
-        // The service's executable, with which the user's shortcuts start, is not there.
-        RegistryManager.WriteRegValue(RegistryQueries.RegistryApplicationServiceExecutable, Path.Combine(Folder, "missing"));
+        RegistryManager.WriteRegValue(executable, Path.Combine(Folder, "missing"));
         Start("plap");
         Call<ConfigurationResponseContract>("send-config", new ConfigurationContract { ProfileLink = Controller.ProfileLink });
         SignIn(Environment.UserName, Environment.UserDomainName);
 
         kill(Environment.ProcessId, 10);
+    }
+
+    [Fact]
+    public void AShortcutThatCannotStartRaisesTheUnsupportedShortcutPrompt()
+    {
+        // The service's executable, with which the user's shortcuts start, is not there.
+        LogOnWithout(RegistryQueries.RegistryApplicationServiceExecutable);
 
         var heard = Path.Combine(Folder, "ui.out");
         WaitFor(() => File.Exists(heard) && File.ReadAllText(heard).Contains("\"type\":\"unsupportedShortcut\""), "the prompt of the shortcut that did not start");
@@ -100,12 +108,7 @@ public sealed class PlapServiceTests : ServiceTest
     public void AUserUiThatCannotStartIsReportedAsNotStarted()
     {
         // The user's UI executable is not there.
-        RegistryManager.WriteRegValue(RegistryQueries.RegistryApplicationUiExecutable, Path.Combine(Folder, "missing"));
-        Start("plap");
-        Call<ConfigurationResponseContract>("send-config", new ConfigurationContract { ProfileLink = Controller.ProfileLink });
-        SignIn(Environment.UserName, Environment.UserDomainName);
-
-        kill(Environment.ProcessId, 10);
+        LogOnWithout(RegistryQueries.RegistryApplicationUiExecutable);
 
         WaitFor(() => ServiceLog().Contains("User process could not be started."), "the failed start of the user's UI");
         Assert.DoesNotContain("User process successfully started.", ServiceLog());
