@@ -144,7 +144,7 @@ namespace Shared.Client.Logic.Components.Controller
         private AuthenticationData RequestAuthenticationResponse<TContract>(TContract authenticationContract, AuthorizationHeader authorizationHeader, string location, int extraTimeout = 0)
         {
             AuthenticationResponseContract authenticationResponse = Request<AuthenticationResponseContract, TContract>("POST:" + location, authenticationContract, authorizationHeader, extraTimeout);
-            var authenticationData = new AuthenticationData(
+            return new AuthenticationData(
                 TokenParser.ParseClaimsToken(authenticationResponse.ClaimsToken),
                 authenticationResponse.OnDemandClaims,
                 authenticationResponse.DeviceScriptChecksums,
@@ -156,7 +156,6 @@ namespace Shared.Client.Logic.Components.Controller
                 authenticationResponse.PasswordWarning,
                 authenticationResponse.InactivityTimeoutMinutes,
                 authenticationResponse.NetworkInactivityTimeoutEnabled);
-            return authenticationData;
         }
 
         /// <summary>
@@ -375,9 +374,7 @@ namespace Shared.Client.Logic.Components.Controller
             DeviceScriptFilesContract response = Request<DeviceScriptFilesContract, object>($"GET:{UriDeviceScriptsDownload}?name=" +
                                                                                             string.Join("&name=", scriptsToDownload.Select(WebUtility.UrlEncode)),
                                                                                             null, authorizationHeader);
-            List<DeviceScriptFileContract> scripts = response.Data;
-
-            return scripts;
+            return response.Data;
         }
 
         public void UploadLogs(ClaimsToken claimsToken, string filePath, string id, string hostname)

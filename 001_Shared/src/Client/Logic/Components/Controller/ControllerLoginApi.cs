@@ -94,8 +94,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
             // Also requires the API itself to be initialized, so a URL set by a SetNewController
             // call that then threw still counts as not initialized.
-            var isControllerInitialized = _controllerUrl != null && _identityProvider != null && controllerApi.IsInitialized;
-            return isControllerInitialized;
+            return _controllerUrl != null && _identityProvider != null && controllerApi.IsInitialized;
         }
 
         /// <summary>
