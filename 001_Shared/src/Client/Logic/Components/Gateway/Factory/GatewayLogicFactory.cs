@@ -54,7 +54,7 @@ namespace Shared.Client.Logic.Components.Gateway.Factory
                 gatewayName, debugName, _vpnCommunicationFactory, _remedyConsumer, _siteStatusProvider,
                 _tokenProvider, clientAppSource, _logPackageHandler);
             // Reconnect delay grows from 1 to 30 in the timer's units; the timer starts Inactive.
-            var increasingRetryTimer = new RetryTimerIncreasing((TimePassed)1d, (TimePassed)30d, RetryTimer.Behavior.Inactive);
+            var increasingRetryTimer = new RetryTimerIncreasing(1d, 30d, RetryTimer.Behavior.Inactive);
 
             Log.Info(debugName.CreateCallerLog($"Connected to '{gatewayName}'"));
             return new GatewayLogic(siteId, gatewayName, debugName, controlChannelFactory, _tokenProvider, _deviceTokenConsumer, increasingRetryTimer);
