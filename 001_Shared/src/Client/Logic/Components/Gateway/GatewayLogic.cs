@@ -251,10 +251,10 @@ namespace Shared.Client.Logic.Components.Gateway
                     return;
                 }
             }
-            catch (ClaimsTokenInvalidException c)
+            catch (ClaimsTokenInvalidException e)
             {
                 Log.Warn(_debugName.CreateCallerLog(
-                    $"Could not process the claims token. Reason: {c.Message}."));
+                    $"Could not process the claims token. Reason: {e.Message}."));
                 if (_invalidClaimsTokenDetected)
                 {
                     // Second invalid claims token in a row: further attempts stop until the
@@ -270,7 +270,7 @@ namespace Shared.Client.Logic.Components.Gateway
                     Log.Warn(_debugName.CreateCallerLog(
                         $"Will try to refresh claims token once."));
 
-                    if (_tokenProvider.RefreshClaimsToken(c.TokenId))
+                    if (_tokenProvider.RefreshClaimsToken(e.TokenId))
                     {
                         // Login is only retried after a refresh was accepted;
                         // _waitingClaimsTokenUpdate holds the login until HandleClaimsTokenUpdated
@@ -280,15 +280,15 @@ namespace Shared.Client.Logic.Components.Gateway
                     }
                 }
             }
-            catch (NewClaimsTokenRequiredException c)
+            catch (NewClaimsTokenRequiredException e)
             {
                 Log.Warn(_debugName.CreateCallerLog(
-                    $"Rejected the claims token. Reason: {c.Message}. Will try to refresh."));
+                    $"Rejected the claims token. Reason: {e.Message}. Will try to refresh."));
 
                 _reconnectRetryTimer.Reset();
                 // The zero passed with the token id is handed to the provider as is; the login is
                 // held only if the provider accepts the request.
-                if (_tokenProvider.UpdateTokenId(c.TokenId, 0))
+                if (_tokenProvider.UpdateTokenId(e.TokenId, 0))
                 {
                     _tokenAction = TokenActions.Login;
                     _waitingClaimsTokenUpdate = true;
@@ -301,10 +301,10 @@ namespace Shared.Client.Logic.Components.Gateway
                 _reconnectRetryTimer.Reset();
                 _tokenProvider.UpdateTokenId(e.TokenId, 0);
             }
-            catch (ApiVersionIncompatibleException f)
+            catch (ApiVersionIncompatibleException e)
             {
                 Log.Error(_debugName.CreateCallerLog(
-                    $"Incompatible API version '{f.Message}'."));
+                    $"Incompatible API version '{e.Message}'."));
                 ChangeTimeoutBehavior(RetryTimer.Behavior.ForceNeverTimeout);
             }
             catch (SessionNotFoundException)
