@@ -5,13 +5,13 @@ namespace Shared.Client.Logic.Components.Controller;
 public static class ControllerOtp
 {
     /// <summary>
-    /// Non-global failures always give InternalError. Push and FIDO2 failures take precedence over
+    /// Failures other than invalid input always give InternalError. Push and FIDO2 failures take precedence over
     /// the generic invalid-OTP message.
     /// </summary>
-    public static string GetOtpErrorMessage(bool isPush, bool isFIDO2, bool isGlobal)
+    public static string GetOtpErrorMessage(bool isPush, bool isFIDO2, bool isInvalidInput)
     {
         var errorMessage = DisplayMessages.InvalidOtp;
-        if (!isGlobal)
+        if (!isInvalidInput)
         {
             errorMessage = DisplayMessages.InternalError;
         }
