@@ -28,7 +28,7 @@ public class SetupLogic
     private readonly Setup _currentSetup;
     private readonly ISettingsManager _settingsManager;
     private readonly Func<IControllerLoginApi> _controllerLoginApiFactory;
-    private readonly RetryTimer _headlessRetryRetryTimer;
+    private readonly RetryTimer _headlessRetryTimer;
     public bool WillMigrate { get; private set; }
 
     public SetupLogic(Setup setup, ISettingsManager settingsManager, Func<IControllerLoginApi> controllerLoginApiFactory)
@@ -36,7 +36,7 @@ public class SetupLogic
         _currentSetup = setup;
         _settingsManager = settingsManager;
         _controllerLoginApiFactory = controllerLoginApiFactory;
-        _headlessRetryRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
+        _headlessRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
         RetrieveSetupAsync();
     }
 
@@ -62,7 +62,7 @@ public class SetupLogic
             {
                 // Arms the retry timer before attempting retrieval, so a headless host that ends
                 // up with no usable profile tries again later from Process.
-                _headlessRetryRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
+                _headlessRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
             }
 
             // Pending admin configurations are applied before Preload, so the profile list read
@@ -240,7 +240,7 @@ public class SetupLogic
                 identityProvider);
 
             _currentSetup.StoreProfile(profile, token);
-            _headlessRetryRetryTimer.Reset();
+            _headlessRetryTimer.Reset();
             return profile;
         }
         catch (UrlException e)
@@ -498,7 +498,7 @@ public class SetupLogic
         {
             // Headless clients without a profile retry retrieval only when the queue is idle and
             // the increasing retry timer has expired; one with a profile keeps its session.
-            if (!_headlessRetryRetryTimer.HasTimedOut(currentTime))
+            if (!_headlessRetryTimer.HasTimedOut(currentTime))
             {
                 return false;
             }
