@@ -232,14 +232,14 @@ public class SetupLogic
             using var controllerApi = _controllerLoginApiFactory();
             controllerApi.InitializeController(controllerUrl, profileContract.CaFingerprint,
                 profileContract.IdentityProviderName, profileContract.NextCaFingerprint,
-                out var identityProvider, out var token, out var refreshToken);
+                out var identityProvider, out var newCertificate, out var newCertificateFingerprint);
             var profile = new Profile(
                 profileContract.ProfileName ?? $"{profileUri.Host}-{identityProvider.Name}",
                 controllerUrl,
-                refreshToken ?? profileContract.CaFingerprint,
+                newCertificateFingerprint ?? profileContract.CaFingerprint,
                 identityProvider);
 
-            _currentSetup.StoreProfile(profile, token);
+            _currentSetup.StoreProfile(profile, newCertificate);
             _headlessRetryTimer.Reset();
             return profile;
         }
@@ -422,8 +422,8 @@ public class SetupLogic
         string fingerprint = null;
         using var controllerApi = _controllerLoginApiFactory();
         controllerApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName,
-            fingerprint, out var identityProvider, out var token, out var refreshToken);
-        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier), token);
+            fingerprint, out var identityProvider, out var newCertificate, out var newCertificateFingerprint);
+        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier), newCertificate);
     }
 
     public void SetProfileAsync(string profileId)
