@@ -416,14 +416,14 @@ public class SetupLogic
         _currentSetup.GetAndDeleteProfileConfigurations();
     }
 
-    private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollectiveIdentifier)
+    private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollective)
     {
         // No next CA fingerprint is supplied for admin-configured profiles.
         string fingerprint = null;
         using var controllerApi = _controllerLoginApiFactory();
         controllerApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName,
             fingerprint, out var identityProvider, out var newCertificate, out var newCertificateFingerprint);
-        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier), newCertificate);
+        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollective), newCertificate);
     }
 
     public void SetProfileAsync(string profileId)
