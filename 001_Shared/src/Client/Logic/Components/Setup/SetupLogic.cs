@@ -266,11 +266,11 @@ public class SetupLogic
     private void ApplyProfileConfigurationsFromDisk()
     {
         var storedProfileConfigurations = _currentSetup.GetAndDeleteProfileConfigurations();
-        foreach (var (configuringCollectiveIdentifier, profileContract) in storedProfileConfigurations)
+        foreach (var (configuringCollectiveIdentifier, profileContracts) in storedProfileConfigurations)
         {
             try
             {
-                ApplyProfileConfiguration(profileContract.ToProfileConfigurations(), 
+                ApplyProfileConfiguration(profileContracts.ToProfileConfigurations(), 
                     configuringCollectiveIdentifier);
             }
             catch (Exception e)
