@@ -480,15 +480,15 @@ public class SessionLogic : IStateLogic, ISessionLogic
     /// Before login the connected user-action logic does not exist yet, so consumables are held in
     /// the login data and handed over in PrepareState once it is created.
     /// </summary>
-    private void AddConsumable(IConsumable updateConsumable)
+    private void AddConsumable(IConsumable consumable)
     {
         if (_userActionLifeCycleLogic == null)
         {
-            _loginData.Consumables.Add(updateConsumable);
+            _loginData.Consumables.Add(consumable);
         }
         else
         {
-            _userActionLifeCycleLogic.Consume(updateConsumable);
+            _userActionLifeCycleLogic.Consume(consumable);
         }
     }
 
