@@ -472,8 +472,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         // Only the newest update result is kept while pending; earlier update consumables are
         // dropped so an outdated prompt is never shown.
         _loginData.Consumables.RemoveAll(consumable => consumable is UpdateClientConsumable);
-        var consumable = new UpdateClientConsumable(updateResult);
-        AddConsumable(consumable);
+        AddConsumable(new UpdateClientConsumable(updateResult));
     }
 
     /// <summary>
