@@ -106,8 +106,8 @@ public abstract class LoginHandler<T> : ILoginHandler where T : class, ILoginAct
     public Task<LoginHandlerResult> StartAsync()
     {
         DefaultActionData(_consumerLoginAction);
-        _consumerLoginAction.OnUserInput += HandleInputLoginLoginAction;
-        _consumerLoginAction.OnCancel += HandleCancelLoginLoginAction;
+        _consumerLoginAction.OnUserInput += HandleInputLoginAction;
+        _consumerLoginAction.OnCancel += HandleCancelLoginAction;
         RequestNewInput(_consumerLoginAction);
         _consumerLoginAction.LogoutErrorMessage = null;
 
@@ -135,7 +135,7 @@ public abstract class LoginHandler<T> : ILoginHandler where T : class, ILoginAct
         return _taskSource.Task;
     }
 
-    private void HandleInputLoginLoginAction()
+    private void HandleInputLoginAction()
     {
         if (_consumerLoginAction.GoToLogin)
         {
@@ -156,7 +156,7 @@ public abstract class LoginHandler<T> : ILoginHandler where T : class, ILoginAct
         _taskSource.TrySetResult(new LoginHandlerResult(LoginState.NeedsProcessing));
     }
 
-    private void HandleCancelLoginLoginAction()
+    private void HandleCancelLoginAction()
     {
         Log.Debug("Process cancel for action");
         RequestNewInput(_consumerLoginAction, true);
@@ -193,8 +193,8 @@ public abstract class LoginHandler<T> : ILoginHandler where T : class, ILoginAct
     {
         Log.Debug($"Finish handler with new state '{result.LoginState}'");
 
-        _consumerLoginAction.OnUserInput -= HandleInputLoginLoginAction;
-        _consumerLoginAction.OnCancel -= HandleCancelLoginLoginAction;
+        _consumerLoginAction.OnUserInput -= HandleInputLoginAction;
+        _consumerLoginAction.OnCancel -= HandleCancelLoginAction;
 
         CleanUp(_consumerLoginAction);
 
