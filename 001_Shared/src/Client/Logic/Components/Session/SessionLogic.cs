@@ -472,23 +472,22 @@ public class SessionLogic : IStateLogic, ISessionLogic
         // Only the newest update result is kept while pending; earlier update consumables are
         // dropped so an outdated prompt is never shown.
         _loginData.Consumables.RemoveAll(consumable => consumable is UpdateClientConsumable);
-        var consumable = new UpdateClientConsumable(updateResult);
-        AddConsumable(consumable);
+        AddConsumable(new UpdateClientConsumable(updateResult));
     }
 
     /// <summary>
     /// Before login the connected user-action logic does not exist yet, so consumables are held in
     /// the login data and handed over in PrepareState once it is created.
     /// </summary>
-    private void AddConsumable(IConsumable updateConsumable)
+    private void AddConsumable(IConsumable consumable)
     {
         if (_userActionLifeCycleLogic == null)
         {
-            _loginData.Consumables.Add(updateConsumable);
+            _loginData.Consumables.Add(consumable);
         }
         else
         {
-            _userActionLifeCycleLogic.Consume(updateConsumable);
+            _userActionLifeCycleLogic.Consume(consumable);
         }
     }
 

@@ -28,7 +28,7 @@ public class SetupLogic
     private readonly Setup _currentSetup;
     private readonly ISettingsManager _settingsManager;
     private readonly Func<IControllerLoginApi> _controllerLoginApiFactory;
-    private readonly RetryTimer _headlessRetryRetryTimer;
+    private readonly RetryTimer _headlessRetryTimer;
     public bool WillMigrate { get; private set; }
 
     public SetupLogic(Setup setup, ISettingsManager settingsManager, Func<IControllerLoginApi> controllerLoginApiFactory)
@@ -36,7 +36,7 @@ public class SetupLogic
         _currentSetup = setup;
         _settingsManager = settingsManager;
         _controllerLoginApiFactory = controllerLoginApiFactory;
-        _headlessRetryRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
+        _headlessRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
         RetrieveSetupAsync();
     }
 
@@ -62,7 +62,7 @@ public class SetupLogic
             {
                 // Arms the retry timer before attempting retrieval, so a headless host that ends
                 // up with no usable profile tries again later from Process.
-                _headlessRetryRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
+                _headlessRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
             }
 
             // Pending admin configurations are applied before Preload, so the profile list read
@@ -232,15 +232,15 @@ public class SetupLogic
             using var controllerApi = _controllerLoginApiFactory();
             controllerApi.InitializeController(controllerUrl, profileContract.CaFingerprint,
                 profileContract.IdentityProviderName, profileContract.NextCaFingerprint,
-                out var identityProvider, out var token, out var refreshToken);
+                out var identityProvider, out var newCertificate, out var newCertificateFingerprint);
             var profile = new Profile(
                 profileContract.ProfileName ?? $"{profileUri.Host}-{identityProvider.Name}",
                 controllerUrl,
-                refreshToken ?? profileContract.CaFingerprint,
+                newCertificateFingerprint ?? profileContract.CaFingerprint,
                 identityProvider);
 
-            _currentSetup.StoreProfile(profile, token);
-            _headlessRetryRetryTimer.Reset();
+            _currentSetup.StoreProfile(profile, newCertificate);
+            _headlessRetryTimer.Reset();
             return profile;
         }
         catch (UrlException e)
@@ -266,11 +266,11 @@ public class SetupLogic
     private void ApplyProfileConfigurationsFromDisk()
     {
         var storedProfileConfigurations = _currentSetup.GetAndDeleteProfileConfigurations();
-        foreach (var (configuringCollectiveIdentifier, profileContract) in storedProfileConfigurations)
+        foreach (var (configuringCollectiveIdentifier, profileContracts) in storedProfileConfigurations)
         {
             try
             {
-                ApplyProfileConfiguration(profileContract.ToProfileConfigurations(), 
+                ApplyProfileConfiguration(profileContracts.ToProfileConfigurations(), 
                     configuringCollectiveIdentifier);
             }
             catch (Exception e)
@@ -416,14 +416,14 @@ public class SetupLogic
         _currentSetup.GetAndDeleteProfileConfigurations();
     }
 
-    private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollectiveIdentifier)
+    private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollective)
     {
         // No next CA fingerprint is supplied for admin-configured profiles.
         string fingerprint = null;
         using var controllerApi = _controllerLoginApiFactory();
         controllerApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint, profile.IdentityProviderName,
-            fingerprint, out var identityProvider, out var token, out var refreshToken);
-        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier), token);
+            fingerprint, out var identityProvider, out var newCertificate, out var newCertificateFingerprint);
+        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollective), newCertificate);
     }
 
     public void SetProfileAsync(string profileId)
@@ -498,7 +498,7 @@ public class SetupLogic
         {
             // Headless clients without a profile retry retrieval only when the queue is idle and
             // the increasing retry timer has expired; one with a profile keeps its session.
-            if (!_headlessRetryRetryTimer.HasTimedOut(currentTime))
+            if (!_headlessRetryTimer.HasTimedOut(currentTime))
             {
                 return false;
             }
