@@ -247,8 +247,8 @@ namespace Shared.Client.Logic.Components.VpnDriver
                 return;
             }
 
-            var strings = string.Join(";", sites.Statuses);
-            Log.Debug(_debugName.CreateCallerLog($"Statuses: '{strings}'"));
+            var statuses = string.Join(";", sites.Statuses);
+            Log.Debug(_debugName.CreateCallerLog($"Statuses: '{statuses}'"));
             lock (_siteStatusProvider)
             {
                 // A disconnect reported meanwhile has dropped the queue: this update is stale.
