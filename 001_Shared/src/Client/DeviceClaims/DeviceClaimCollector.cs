@@ -290,7 +290,7 @@ namespace Shared.Client.DeviceClaims
 
         public static IDictionary<string, string> GetEnvironmentVariableClaims()
         {
-            TextInfo ti = System.Globalization.CultureInfo.CurrentCulture.TextInfo;
+            TextInfo textInfo = System.Globalization.CultureInfo.CurrentCulture.TextInfo;
 
             var customClaims = new Dictionary<string, string>();
 
@@ -304,7 +304,7 @@ namespace Shared.Client.DeviceClaims
                     var claimName = ((string)variable)[ClaimPrefix.Length..].ToLower().Replace("_", " ");
                     // ToTitleCase follows the current culture, so results can differ between
                     // machines with different cultures.
-                    var valueCamelCase = ti.ToTitleCase(claimName).Replace(" ","");
+                    var valueCamelCase = textInfo.ToTitleCase(claimName).Replace(" ","");
                     // An empty suffix (a variable named exactly the prefix) throws here because
                     // valueCamelCase has no first character.
                     var firstLetterToLower = valueCamelCase[0].ToString().ToLower();
