@@ -114,10 +114,9 @@ namespace Shared.Client.DeviceClaims.Implementations
 
             // Hashing reads from the stream's current position, which is the start for a freshly
             // opened stream.
-            var isChecksumValid = sha256
+            return sha256
                 .ComputeHash(fileStream)
                 .SequenceEqual(expectedHash);
-            return isChecksumValid;
         }
 
         /// <summary>
