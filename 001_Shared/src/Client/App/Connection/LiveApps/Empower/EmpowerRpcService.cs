@@ -34,7 +34,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
         public object? setProfile(string profile)
         {
             Log.Debug($"setProfile to '{profile}'");
-            // Both checks run before the contract is built. A rejected call therefore never
+            // The check runs before the contract is built. A rejected call therefore never
             // reaches incomingContractLogic.
             OnlyAllowMainConnection();
             return incomingContractLogic.ContractResponse(new SetProfileContractLogic(new SetProfileContract { Profile = profile }));
