@@ -297,10 +297,10 @@ public class ProxyVpnDevice : IVpnDevice
             Log.Info($"Update Site Status '{site}' - Status: {status}");
             lock (_sites)
             {
-                foreach (var status1 in SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp,
+                foreach (var siteStatus in SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp,
                              status, vpnErrorCode))
                 {
-                    _sites.Statuses[status1.Key] = status1.Value;
+                    _sites.Statuses[siteStatus.Key] = siteStatus.Value;
                 }
 
                 OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
