@@ -159,8 +159,8 @@ public class ProxyVpnDevice : IVpnDevice
     {
         // For control packets, param is the handle of the VpnProxySite allocated in ConnectSite,
         // not the device.
-        var vpnDeviceHandle = GCHandle.FromIntPtr(param);
-        var site = (VpnProxySite)vpnDeviceHandle.Target;
+        var siteHandle = GCHandle.FromIntPtr(param);
+        var site = (VpnProxySite)siteHandle.Target;
         Log.Debug($"Vpn Control Packet Received on site: '{site.Name}' ControlPacketLen: {len}");
         // The native buffer belongs to the caller only for the duration of the callback. It is
         // copied into a managed array before it is handed on.
