@@ -553,18 +553,18 @@ public class ProxyVpnDevice : IVpnDevice
         }
         Log.Info("Allocated IPv4: " + _ip4 + " IPv6: " + _ip6);
         
-        bool connected;
-        // This waits until at least one site has registered. connected is true while none have
+        bool waitingForSites;
+        // This waits until at least one site has registered. waitingForSites is true while none have
         // and a site is still connecting. DNS and PAC setup below only run after that; when no
         // site is left to connect (none deployed, or each refused for good), the wait ends too.
         do
         {
             lock (_vpnProxySites)
             {
-                connected = _vpnProxySites.Count == 0 && _connectingSites > 0;
+                waitingForSites = _vpnProxySites.Count == 0 && _connectingSites > 0;
             }
             Thread.Sleep(500);
-        } while (connected);
+        } while (waitingForSites);
 
         // A logout during the wait has dropped the deployment.
         if (_vpnDeployment == null)
