@@ -781,13 +781,13 @@ public class ProxyVpnDevice : IVpnDevice
 
                     }
                 }
-                foreach (var exrouteip4 in site.ExcludedRoutes)
+                foreach (var excludedRoute in site.ExcludedRoutes)
                 {
-                    var routeSplit = exrouteip4.Split('/');
+                    var routeSplit = excludedRoute.Split('/');
                     if (routeSplit[0].IndexOf(':') == -1 && site.Ip4 != null || routeSplit[0].IndexOf(':') != -1 && site.Ip6 != null)
                     {
-                        AddSiteExcludedRoute(site.ProxySiteId, exrouteip4);
-                        Log.Debug("Site '" + site.Name + "' Excluded route: " + exrouteip4);
+                        AddSiteExcludedRoute(site.ProxySiteId, excludedRoute);
+                        Log.Debug("Site '" + site.Name + "' Excluded route: " + excludedRoute);
                     }
                 }
                 foreach (var dyroute in site.DynamicRoutes)
@@ -818,42 +818,42 @@ public class ProxyVpnDevice : IVpnDevice
         }
     }
 
-    public void AddSiteRoute(long siteId, string routeIp4)
+    public void AddSiteRoute(long siteId, string cidr)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            var route = routeIp4.Split('/');
-            Log.Debug($"Adding route {routeIp4} through site {siteId}");
+            var route = cidr.Split('/');
+            Log.Debug($"Adding route {cidr} through site {siteId}");
             SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, route[0], route[1], siteId);
         }
     }
 
-    public void AddSiteExcludedRoute(long siteId, string routeIp4)
+    public void AddSiteExcludedRoute(long siteId, string cidr)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            var route = routeIp4.Split('/');
-            Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+            var route = cidr.Split('/');
+            Log.Debug($"Adding Excluded route {cidr} through site {siteId}");
             SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, route[0], route[1], siteId);
         }
     }
 
-    public void RemoveSiteRoute(long siteId, string routeIp4)
+    public void RemoveSiteRoute(long siteId, string cidr)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            var route = routeIp4.Split('/');
-            Log.Debug($"Removing route {routeIp4} from site {siteId}");
+            var route = cidr.Split('/');
+            Log.Debug($"Removing route {cidr} from site {siteId}");
             SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, route[0], route[1], siteId);
         }
     }
 
-    public void RemoveSiteExcludedRoute(long siteId, string routeIp4)
+    public void RemoveSiteExcludedRoute(long siteId, string cidr)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            var route = routeIp4.Split('/');
-            Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
+            var route = cidr.Split('/');
+            Log.Debug($"Removing Excluded route {cidr} from site {siteId}");
             SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, route[0], route[1], siteId);
         }
     }
