@@ -501,7 +501,7 @@ namespace Shared.Proxy
                         if (compression2 == ZlibCompression)
                         {
                             Log.Debug(_debugName.CreateCallerLog("Got compressed routes"));
-                            byte[] newdata = new byte[(int)remainingLength * 64 /* maxuncomprlen */];
+                            byte[] newdata = new byte[remainingLength * 64 /* maxuncomprlen */];
                             remainingLength = SslWrapper.shim_unpack(compression2, data2, pos2, remainingLength, newdata, newdata.Length);
 
                             if (remainingLength < 0)
@@ -524,7 +524,7 @@ namespace Shared.Proxy
 
                     List<string> newRoutes = new List<string>();
 
-                    int end = ((int)remainingLength + pos2);
+                    int end = (remainingLength + pos2);
                     // Each entry is an address-family byte, a mask-length byte, then a 4- or
                     // 16-byte address. A truncated entry or unknown family ends parsing, and
                     // routes read so far are still applied.
@@ -879,7 +879,7 @@ namespace Shared.Proxy
                     // The remaining count is the number of bytes after this fragment. For a
                     // 150000-byte body the fragments carry 65529, 65529 and 18942 bytes, with
                     // remaining counts of 84471, 18942 and 0.
-                    int rest = (int)(pktlen - pos - thislen);
+                    int rest = (pktlen - pos - thislen);
                     fragmentPacket[6] = (byte)((rest >> 24) & 255);
                     fragmentPacket[7] = (byte)((rest >> 16) & 255);
                     fragmentPacket[8] = (byte)((rest >> 8) & 255);
