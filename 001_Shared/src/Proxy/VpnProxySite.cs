@@ -490,19 +490,19 @@ namespace Shared.Proxy
                     {
                         break;
                     }
-                    byte compression2 = (hdrlen > 0) ? packet[4] : (byte)0;
-                    Log.Debug(_debugName.CreateCallerLog($"Compression '{compression2}'"));
-                    byte[] data2 = packet;
-                    int pos2 = 5;
+                    byte routesCompression = (hdrlen > 0) ? packet[4] : (byte)0;
+                    Log.Debug(_debugName.CreateCallerLog($"Compression '{routesCompression}'"));
+                    byte[] routesData = packet;
+                    int routesPos = 5;
                     int remainingLength = ((hdrlen > 0) ? (hdrlen - 1) : 0);
 
-                    if (compression2 != Uncompressed)
+                    if (routesCompression != Uncompressed)
                     {
-                        if (compression2 == ZlibCompression)
+                        if (routesCompression == ZlibCompression)
                         {
                             Log.Debug(_debugName.CreateCallerLog("Got compressed routes"));
                             byte[] newdata = new byte[remainingLength * 64 /* maxuncomprlen */];
-                            remainingLength = SslWrapper.shim_unpack(compression2, data2, pos2, remainingLength, newdata, newdata.Length);
+                            remainingLength = SslWrapper.shim_unpack(routesCompression, routesData, routesPos, remainingLength, newdata, newdata.Length);
 
                             if (remainingLength < 0)
                             {
@@ -511,8 +511,8 @@ namespace Shared.Proxy
                             }
                             else
                             {
-                                data2 = newdata;
-                                pos2 = 0;
+                                routesData = newdata;
+                                routesPos = 0;
                             }
                         }
                         else
@@ -524,32 +524,32 @@ namespace Shared.Proxy
 
                     List<string> newRoutes = new List<string>();
 
-                    int end = (remainingLength + pos2);
+                    int end = (remainingLength + routesPos);
                     // Each entry is an address-family byte, a mask-length byte, then a 4- or
                     // 16-byte address. A truncated entry or unknown family ends parsing, and
                     // routes read so far are still applied.
-                    while (pos2 < end)
+                    while (routesPos < end)
                     {
-                        if ((pos2 + 2) > end)
+                        if ((routesPos + 2) > end)
                             {
-                            Log.Debug(_debugName.CreateCallerLog($"Short route data in ROUTES message, {pos2}/{end}"));
+                            Log.Debug(_debugName.CreateCallerLog($"Short route data in ROUTES message, {routesPos}/{end}"));
                             break;
                         }
-                        byte af = data2[pos2];
-                        int masklen = data2[pos2 + 1];
-                        pos2 += 2;
+                        byte af = routesData[routesPos];
+                        int masklen = routesData[routesPos + 1];
+                        routesPos += 2;
 
                         string newroute = null;
                         if (af == IpRouteInet4 && masklen < 33)
                         {
-                            if ((pos2 + 4) > end)
+                            if ((routesPos + 4) > end)
                             {
-                                Log.Debug(_debugName.CreateCallerLog($"Short IPv4 route data in ROUTES message, {pos2}/{end}"));
+                                Log.Debug(_debugName.CreateCallerLog($"Short IPv4 route data in ROUTES message, {routesPos}/{end}"));
                                 break;
                             }
 
                             byte[] addr = new byte[4];
-                            System.Array.Copy(data2, pos2, addr, 0, 4);
+                            System.Array.Copy(routesData, routesPos, addr, 0, 4);
 
                             // Routes are kept only for an address family the site has an address
                             // for, with a non-zero mask and a routable address. The bytes are
@@ -558,24 +558,24 @@ namespace Shared.Proxy
                             {
                                 newroute = new IPAddress(addr)?.ToString() + "/" + masklen.ToString();
                             }
-                            pos2 += 4;
+                            routesPos += 4;
                         }
                         else if (af == IpRouteInet6 && masklen < 129)
                         {
-                            if ((pos2 + 16) > end)
+                            if ((routesPos + 16) > end)
                             {
-                                Log.Debug(_debugName.CreateCallerLog($"Short IPv6 route data in ROUTES message, {pos2}/{end}"));
+                                Log.Debug(_debugName.CreateCallerLog($"Short IPv6 route data in ROUTES message, {routesPos}/{end}"));
                                 break;
                             }
 
                             byte[] addr = new byte[16];
-                            System.Array.Copy(data2, pos2, addr, 0, 16);
+                            System.Array.Copy(routesData, routesPos, addr, 0, 16);
 
                             if (IsIP6Routeable(addr) && Ip6 != null && masklen > 0)
                             {
                                 newroute = new IPAddress(addr)?.ToString() + "/" + masklen.ToString();
                             }
-                            pos2 += 16;
+                            routesPos += 16;
                         }
                         else
                         {
