@@ -369,7 +369,7 @@ namespace Shared.Proxy
         /// </summary>
         public void HandleControlPacket(byte[] packet, int len, bool checkHeader = false)
         {
-            int hdrlen;
+            int bodyLength;
 
             if (len < 4)
             {
@@ -381,8 +381,8 @@ namespace Shared.Proxy
             // fragments are passed back in.
             if (checkHeader == true)
             {
-                hdrlen = (packet[2] * 256 + packet[3]);
-                if (4 + hdrlen != len)
+                bodyLength = (packet[2] * 256 + packet[3]);
+                if (4 + bodyLength != len)
                 {
                     Log.Info(_debugName.CreateCallerLog(("Invalid control packet.")));
                     return;
@@ -390,7 +390,7 @@ namespace Shared.Proxy
             }
             else
             {
-                hdrlen = len - 4;
+                bodyLength = len - 4;
             }
 
             switch (packet[1])
@@ -433,7 +433,7 @@ namespace Shared.Proxy
 
                 case VpnSubTypeJsonRpc:
                     Log.Debug(_debugName.CreateCallerLog("JSONRPC"));
-                    if (hdrlen < 2)
+                    if (bodyLength < 2)
                     {
                         Log.Debug(_debugName.CreateCallerLog("Empty JSONRPC Packet."));
                         break;
@@ -441,12 +441,12 @@ namespace Shared.Proxy
                     else
                     {
                         // Byte 4 is the compression flag and the text follows from byte 5, so
-                        // hdrlen is reduced by one to cover only the text.
+                        // bodyLength is reduced by one to cover only the text.
                         byte compression = packet[4];
                         Log.Debug(_debugName.CreateCallerLog($"Compression '{compression}'"));
                         byte[] data = packet;
                         int pos = 5;
-                        --hdrlen;
+                        --bodyLength;
 
                         if (compression != Uncompressed)
                         {
@@ -456,10 +456,10 @@ namespace Shared.Proxy
                                 // Decompressed data is given up to 64 times the packed size. If
                                 // unpacking fails or reports a negative length, the message is
                                 // dropped.
-                                byte[] newdata = new byte[hdrlen * 64];
-                                hdrlen = SslWrapper.shim_unpack(compression, data, pos, hdrlen, newdata, newdata.Length);
+                                byte[] newdata = new byte[bodyLength * 64];
+                                bodyLength = SslWrapper.shim_unpack(compression, data, pos, bodyLength, newdata, newdata.Length);
 
-                                if (hdrlen < 0)
+                                if (bodyLength < 0)
                                 {
                                     Log.Debug(_debugName.CreateCallerLog("Failed to unpack SendTo"));
                                     return;
@@ -476,7 +476,7 @@ namespace Shared.Proxy
                                 return;
                             }
                         }
-                        _vpn.SendTo(Name, Encoding.UTF8.GetString(data, pos, hdrlen));
+                        _vpn.SendTo(Name, Encoding.UTF8.GetString(data, pos, bodyLength));
                     }
                     break;
 
@@ -490,11 +490,11 @@ namespace Shared.Proxy
                     {
                         break;
                     }
-                    byte routesCompression = (hdrlen > 0) ? packet[4] : (byte)0;
+                    byte routesCompression = (bodyLength > 0) ? packet[4] : (byte)0;
                     Log.Debug(_debugName.CreateCallerLog($"Compression '{routesCompression}'"));
                     byte[] routesData = packet;
                     int routesPos = 5;
-                    int remainingLength = ((hdrlen > 0) ? (hdrlen - 1) : 0);
+                    int remainingLength = ((bodyLength > 0) ? (bodyLength - 1) : 0);
 
                     if (routesCompression != Uncompressed)
                     {
@@ -600,7 +600,7 @@ namespace Shared.Proxy
 
                 case VpnSubTypeFragment:
                     {
-                        if (hdrlen <= 6)
+                        if (bodyLength <= 6)
                         {
                             Log.Debug(_debugName.CreateCallerLog($"Too short fragment"));
                             this.fragmentPacketPos = 0;
@@ -612,7 +612,7 @@ namespace Shared.Proxy
                             // after this fragment. So this fragment's own length plus that count
                             // is the total still owed from here on.
                             var totaldatalen = GetUInt32(packet, 6);
-                            var thisdatalen = (uint)(hdrlen - 6);
+                            var thisdatalen = (uint)(bodyLength - 6);
                             ulong remainingdatalen = (ulong)totaldatalen + thisdatalen;
                             // A zero position means no message is in progress, so this fragment
                             // starts a new one and fixes the subtype, compression and total length
@@ -677,7 +677,7 @@ namespace Shared.Proxy
                     {
                         // The body is a compression byte followed by two big-endian counts, total
                         // apps then unhealthy apps, giving 9 bytes.
-                        if (hdrlen == 9)
+                        if (bodyLength == 9)
                         {
                             _currentVpnGateway.AppsTotal = GetUInt32(packet, 5);
                             _currentVpnGateway.AppsUnhealthy = GetUInt32(packet, 9);
