@@ -704,14 +704,14 @@ namespace Shared.Proxy
         /// </summary>
         public bool CheckAppHealth()
         {
-            DateTime utcNow = DateTime.Now;
+            DateTime now = DateTime.Now;
 
             //Reset out-of-date app counts
             foreach (var gw in Gateways)
             {
                 if (gw.AppsHealthTime > DateTime.MinValue)
                 {
-                    var timeDelta = utcNow.Subtract(gw.AppsHealthTime);
+                    var timeDelta = now.Subtract(gw.AppsHealthTime);
                     // Health readings older than 10 minutes are cleared so they neither favour nor
                     // penalise a gateway.
                     if (timeDelta.TotalSeconds > 600)
@@ -727,7 +727,7 @@ namespace Shared.Proxy
             //Make sure no gateway is considered alive if there is a gateway that's healthier
             foreach (var gw in Gateways)
             {
-                var deadSeconds = utcNow.Subtract(gw.DeadAt).TotalSeconds;
+                var deadSeconds = now.Subtract(gw.DeadAt).TotalSeconds;
 
                 if (deadSeconds > 120 && gw.AppsUnhealthy < _currentVpnGateway.AppsUnhealthy)
                 {
