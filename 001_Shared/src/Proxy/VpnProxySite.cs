@@ -135,8 +135,8 @@ namespace Shared.Proxy
         /// which spreads load across records. A failed lookup gives an empty string.
         /// </summary>
         private string Lookup(string host){
-            IPAddress v;
-            if (IPAddress.TryParse(host, out v)){
+            IPAddress address;
+            if (IPAddress.TryParse(host, out address)){
                 return host;
             }
 
@@ -757,9 +757,9 @@ namespace Shared.Proxy
         /// <summary>
         /// Reads four bytes as a big-endian unsigned value.
         /// </summary>
-        private uint GetUInt32(byte[] x, int pos)
+        private uint GetUInt32(byte[] buffer, int pos)
         {
-            return ((uint)x[pos] << 24) | ((uint)x[pos + 1] << 16) | ((uint)x[pos + 2] << 8) | x[pos + 3];
+            return ((uint)buffer[pos] << 24) | ((uint)buffer[pos + 1] << 16) | ((uint)buffer[pos + 2] << 8) | buffer[pos + 3];
         }
 
         /// <summary>
