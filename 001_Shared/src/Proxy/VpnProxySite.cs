@@ -371,7 +371,7 @@ namespace Shared.Proxy
         {
             int bodyLength;
 
-            if (len < 4)
+            if (len < CTRL_MSG_HDR_SIZE)
             {
                 return;
             }
@@ -382,7 +382,7 @@ namespace Shared.Proxy
             if (checkHeader == true)
             {
                 bodyLength = (packet[2] * 256 + packet[3]);
-                if (4 + bodyLength != len)
+                if (CTRL_MSG_HDR_SIZE + bodyLength != len)
                 {
                     Log.Info(_debugName.CreateCallerLog(("Invalid control packet.")));
                     return;
@@ -390,7 +390,7 @@ namespace Shared.Proxy
             }
             else
             {
-                bodyLength = len - 4;
+                bodyLength = len - CTRL_MSG_HDR_SIZE;
             }
 
             switch (packet[1])
@@ -600,7 +600,7 @@ namespace Shared.Proxy
 
                 case VpnSubTypeFragment:
                     {
-                        if (bodyLength <= 6)
+                        if (bodyLength <= CTRL_FRAGMENT_HDR_SIZE)
                         {
                             Log.Debug(_debugName.CreateCallerLog($"Too short fragment"));
                             this.fragmentPacketPos = 0;
@@ -612,7 +612,7 @@ namespace Shared.Proxy
                             // after this fragment. So this fragment's own length plus that count
                             // is the total still owed from here on.
                             var totaldatalen = GetUInt32(packet, 6);
-                            var thisdatalen = (uint)(bodyLength - 6);
+                            var thisdatalen = (uint)(bodyLength - CTRL_FRAGMENT_HDR_SIZE);
                             ulong remainingdatalen = (ulong)totaldatalen + thisdatalen;
                             // A zero position means no message is in progress, so this fragment
                             // starts a new one and fixes the subtype, compression and total length
@@ -870,8 +870,8 @@ namespace Shared.Proxy
                         thislen = MAX_FRAGMENT_DATA_LEN;
                     }
 
-                    fragmentPacket[2] = (byte)((thislen + 6) / 256);
-                    fragmentPacket[3] = (byte)((thislen + 6) % 256);
+                    fragmentPacket[2] = (byte)((thislen + CTRL_FRAGMENT_HDR_SIZE) / 256);
+                    fragmentPacket[3] = (byte)((thislen + CTRL_FRAGMENT_HDR_SIZE) % 256);
 
                     fragmentPacket[4] = VpnSubTypeJsonRpc;
                     fragmentPacket[5] = packet[4];
