@@ -72,19 +72,19 @@ public static class SslWrapper
         out VpnDriverError vpnDriverError);
 
     [DllImport(DLLNAME)]
-    public static extern void shim_disconnect(uint b);
+    public static extern void shim_disconnect(uint handle);
 
     [DllImport(DLLNAME)]
-    public static extern void shim_get_last_error(uint b, out VpnDriverError error);
+    public static extern void shim_get_last_error(uint handle, out VpnDriverError error);
 
     [DllImport(DLLNAME)]
     public static extern int shim_fd_read(int fd, byte[] buf, int len, int timeout);
 
     [DllImport(DLLNAME)]
-    public static extern int shim_read(uint b, byte[] buf, int len, int timeout);
+    public static extern int shim_read(uint handle, byte[] buf, int len, int timeout);
 
     [DllImport(DLLNAME)]
-    public static extern int shim_write(uint b, byte[] buf, int len, int timeout);
+    public static extern int shim_write(uint handle, byte[] buf, int len, int timeout);
 
     [DllImport(DLLNAME)]
     public static extern string shim_pkcs12_create(string clientCertificate, string clientPrivateKey);
@@ -99,7 +99,7 @@ public static class SslWrapper
     public static extern string shim_get_ssl_version();
 
     [DllImport(DLLNAME)]
-    public static extern int shim_read_packet(uint b, byte[] buf, int len, int timeout);
+    public static extern int shim_read_packet(uint handle, byte[] buf, int len, int timeout);
 
     [DllImport(DLLNAME)]
     public static extern int shim_unpack(byte compressionAlgorithm, byte[] inbuf, int inpos, int inlen, byte[] outbuf, int outlen);
