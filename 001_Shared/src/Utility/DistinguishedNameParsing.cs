@@ -51,16 +51,16 @@ public static class DistinguishedNameParsing
                 // Values are kept as is; keys are trimmed. For example, "CN=a, O=b" yields
                 // ("CN","a") and ("O","b").
                 int length = index - startIndex - 1;
-                string name = input[startIndex..(startIndex + length)];
-                attributes.Add(new KeyValuePair<string, string>(key, name));
+                string value = input[startIndex..(startIndex + length)];
+                attributes.Add(new KeyValuePair<string, string>(key, value));
                 startIndex = index;
             }
         }
 
         // The text after the last separator becomes the final pair. If a segment has no '=', it
         // reuses the previous key.
-        string name2 = input[startIndex..];
-        attributes.Add(new KeyValuePair<string, string>(key, name2));
+        string lastValue = input[startIndex..];
+        attributes.Add(new KeyValuePair<string, string>(key, lastValue));
         return attributes;
     }
 }
