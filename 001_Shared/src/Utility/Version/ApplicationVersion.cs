@@ -37,10 +37,10 @@ public class ApplicationVersion
             return new ApplicationVersion("Evsatix SDP Service", "0.0.0");
         }
 
-        var a = (AssemblyInformationalVersionAttribute?)assembly.GetCustomAttribute(
+        var versionAttribute = (AssemblyInformationalVersionAttribute?)assembly.GetCustomAttribute(
             typeof(AssemblyInformationalVersionAttribute));
         // Version is null if the attribute is missing. In that case, ToString ends with a trailing
         // space.
-        return new ApplicationVersion(assembly.GetName().Name, a?.InformationalVersion);
+        return new ApplicationVersion(assembly.GetName().Name, versionAttribute?.InformationalVersion);
     }
 }
