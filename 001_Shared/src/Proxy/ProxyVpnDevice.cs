@@ -159,8 +159,8 @@ public class ProxyVpnDevice : IVpnDevice
     {
         // For control packets, param is the handle of the VpnProxySite allocated in ConnectSite,
         // not the device.
-        var vpnDeviceHandle = GCHandle.FromIntPtr(param);
-        var site = (VpnProxySite)vpnDeviceHandle.Target;
+        var siteHandle = GCHandle.FromIntPtr(param);
+        var site = (VpnProxySite)siteHandle.Target;
         Log.Debug($"Vpn Control Packet Received on site: '{site.Name}' ControlPacketLen: {len}");
         // The native buffer belongs to the caller only for the duration of the callback. It is
         // copied into a managed array before it is handed on.
@@ -297,10 +297,10 @@ public class ProxyVpnDevice : IVpnDevice
             Log.Info($"Update Site Status '{site}' - Status: {status}");
             lock (_sites)
             {
-                foreach (var status1 in SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp,
+                foreach (var siteStatus in SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp,
                              status, vpnErrorCode))
                 {
-                    _sites.Statuses[status1.Key] = status1.Value;
+                    _sites.Statuses[siteStatus.Key] = siteStatus.Value;
                 }
 
                 OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
@@ -553,18 +553,18 @@ public class ProxyVpnDevice : IVpnDevice
         }
         Log.Info("Allocated IPv4: " + _ip4 + " IPv6: " + _ip6);
         
-        bool connected;
-        // This waits until at least one site has registered. connected is true while none have
+        bool waitingForSites;
+        // This waits until at least one site has registered. waitingForSites is true while none have
         // and a site is still connecting. DNS and PAC setup below only run after that; when no
         // site is left to connect (none deployed, or each refused for good), the wait ends too.
         do
         {
             lock (_vpnProxySites)
             {
-                connected = _vpnProxySites.Count == 0 && _connectingSites > 0;
+                waitingForSites = _vpnProxySites.Count == 0 && _connectingSites > 0;
             }
             Thread.Sleep(500);
-        } while (connected);
+        } while (waitingForSites);
 
         // A logout during the wait has dropped the deployment.
         if (_vpnDeployment == null)
@@ -781,13 +781,13 @@ public class ProxyVpnDevice : IVpnDevice
 
                     }
                 }
-                foreach (var exrouteip4 in site.ExcludedRoutes)
+                foreach (var excludedRoute in site.ExcludedRoutes)
                 {
-                    var routeSplit = exrouteip4.Split('/');
+                    var routeSplit = excludedRoute.Split('/');
                     if (routeSplit[0].IndexOf(':') == -1 && site.Ip4 != null || routeSplit[0].IndexOf(':') != -1 && site.Ip6 != null)
                     {
-                        AddSiteExcludedRoute(site.ProxySiteId, exrouteip4);
-                        Log.Debug("Site '" + site.Name + "' Excluded route: " + exrouteip4);
+                        AddSiteExcludedRoute(site.ProxySiteId, excludedRoute);
+                        Log.Debug("Site '" + site.Name + "' Excluded route: " + excludedRoute);
                     }
                 }
                 foreach (var dyroute in site.DynamicRoutes)
@@ -818,42 +818,42 @@ public class ProxyVpnDevice : IVpnDevice
         }
     }
 
-    public void AddSiteRoute(long siteId, string routeIp4)
+    public void AddSiteRoute(long siteId, string cidr)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            var route = routeIp4.Split('/');
-            Log.Debug($"Adding route {routeIp4} through site {siteId}");
+            var route = cidr.Split('/');
+            Log.Debug($"Adding route {cidr} through site {siteId}");
             SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, route[0], route[1], siteId);
         }
     }
 
-    public void AddSiteExcludedRoute(long siteId, string routeIp4)
+    public void AddSiteExcludedRoute(long siteId, string cidr)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            var route = routeIp4.Split('/');
-            Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+            var route = cidr.Split('/');
+            Log.Debug($"Adding Excluded route {cidr} through site {siteId}");
             SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, route[0], route[1], siteId);
         }
     }
 
-    public void RemoveSiteRoute(long siteId, string routeIp4)
+    public void RemoveSiteRoute(long siteId, string cidr)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            var route = routeIp4.Split('/');
-            Log.Debug($"Removing route {routeIp4} from site {siteId}");
+            var route = cidr.Split('/');
+            Log.Debug($"Removing route {cidr} from site {siteId}");
             SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, route[0], route[1], siteId);
         }
     }
 
-    public void RemoveSiteExcludedRoute(long siteId, string routeIp4)
+    public void RemoveSiteExcludedRoute(long siteId, string cidr)
     {
         if (_proxyPtr != IntPtr.Zero)
         {
-            var route = routeIp4.Split('/');
-            Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
+            var route = cidr.Split('/');
+            Log.Debug($"Removing Excluded route {cidr} from site {siteId}");
             SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, route[0], route[1], siteId);
         }
     }

@@ -135,8 +135,8 @@ namespace Shared.Proxy
         /// which spreads load across records. A failed lookup gives an empty string.
         /// </summary>
         private string Lookup(string host){
-            IPAddress v;
-            if (IPAddress.TryParse(host, out v)){
+            IPAddress address;
+            if (IPAddress.TryParse(host, out address)){
                 return host;
             }
 
@@ -369,9 +369,9 @@ namespace Shared.Proxy
         /// </summary>
         public void HandleControlPacket(byte[] packet, int len, bool checkHeader = false)
         {
-            int hdrlen;
+            int bodyLength;
 
-            if (len < 4)
+            if (len < CTRL_MSG_HDR_SIZE)
             {
                 return;
             }
@@ -381,8 +381,8 @@ namespace Shared.Proxy
             // fragments are passed back in.
             if (checkHeader == true)
             {
-                hdrlen = (packet[2] * 256 + packet[3]);
-                if (4 + hdrlen != len)
+                bodyLength = (packet[2] * 256 + packet[3]);
+                if (CTRL_MSG_HDR_SIZE + bodyLength != len)
                 {
                     Log.Info(_debugName.CreateCallerLog(("Invalid control packet.")));
                     return;
@@ -390,7 +390,7 @@ namespace Shared.Proxy
             }
             else
             {
-                hdrlen = len - 4;
+                bodyLength = len - CTRL_MSG_HDR_SIZE;
             }
 
             switch (packet[1])
@@ -433,7 +433,7 @@ namespace Shared.Proxy
 
                 case VpnSubTypeJsonRpc:
                     Log.Debug(_debugName.CreateCallerLog("JSONRPC"));
-                    if (hdrlen < 2)
+                    if (bodyLength < 2)
                     {
                         Log.Debug(_debugName.CreateCallerLog("Empty JSONRPC Packet."));
                         break;
@@ -441,12 +441,12 @@ namespace Shared.Proxy
                     else
                     {
                         // Byte 4 is the compression flag and the text follows from byte 5, so
-                        // hdrlen is reduced by one to cover only the text.
+                        // bodyLength is reduced by one to cover only the text.
                         byte compression = packet[4];
                         Log.Debug(_debugName.CreateCallerLog($"Compression '{compression}'"));
                         byte[] data = packet;
                         int pos = 5;
-                        --hdrlen;
+                        --bodyLength;
 
                         if (compression != Uncompressed)
                         {
@@ -456,10 +456,10 @@ namespace Shared.Proxy
                                 // Decompressed data is given up to 64 times the packed size. If
                                 // unpacking fails or reports a negative length, the message is
                                 // dropped.
-                                byte[] newdata = new byte[hdrlen * 64];
-                                hdrlen = SslWrapper.shim_unpack(compression, data, pos, hdrlen, newdata, newdata.Length);
+                                byte[] newdata = new byte[bodyLength * 64];
+                                bodyLength = SslWrapper.shim_unpack(compression, data, pos, bodyLength, newdata, newdata.Length);
 
-                                if (hdrlen < 0)
+                                if (bodyLength < 0)
                                 {
                                     Log.Debug(_debugName.CreateCallerLog("Failed to unpack SendTo"));
                                     return;
@@ -476,7 +476,7 @@ namespace Shared.Proxy
                                 return;
                             }
                         }
-                        _vpn.SendTo(Name, Encoding.UTF8.GetString(data, pos, hdrlen));
+                        _vpn.SendTo(Name, Encoding.UTF8.GetString(data, pos, bodyLength));
                     }
                     break;
 
@@ -490,19 +490,19 @@ namespace Shared.Proxy
                     {
                         break;
                     }
-                    byte compression2 = (hdrlen > 0) ? packet[4] : (byte)0;
-                    Log.Debug(_debugName.CreateCallerLog($"Compression '{compression2}'"));
-                    byte[] data2 = packet;
-                    int pos2 = 5;
-                    int remainingLength = ((hdrlen > 0) ? (hdrlen - 1) : 0);
+                    byte routesCompression = (bodyLength > 0) ? packet[4] : (byte)0;
+                    Log.Debug(_debugName.CreateCallerLog($"Compression '{routesCompression}'"));
+                    byte[] routesData = packet;
+                    int routesPos = 5;
+                    int remainingLength = ((bodyLength > 0) ? (bodyLength - 1) : 0);
 
-                    if (compression2 != Uncompressed)
+                    if (routesCompression != Uncompressed)
                     {
-                        if (compression2 == ZlibCompression)
+                        if (routesCompression == ZlibCompression)
                         {
                             Log.Debug(_debugName.CreateCallerLog("Got compressed routes"));
-                            byte[] newdata = new byte[(int)remainingLength * 64 /* maxuncomprlen */];
-                            remainingLength = SslWrapper.shim_unpack(compression2, data2, pos2, remainingLength, newdata, newdata.Length);
+                            byte[] newdata = new byte[remainingLength * 64 /* maxuncomprlen */];
+                            remainingLength = SslWrapper.shim_unpack(routesCompression, routesData, routesPos, remainingLength, newdata, newdata.Length);
 
                             if (remainingLength < 0)
                             {
@@ -511,8 +511,8 @@ namespace Shared.Proxy
                             }
                             else
                             {
-                                data2 = newdata;
-                                pos2 = 0;
+                                routesData = newdata;
+                                routesPos = 0;
                             }
                         }
                         else
@@ -524,32 +524,32 @@ namespace Shared.Proxy
 
                     List<string> newRoutes = new List<string>();
 
-                    int end = ((int)remainingLength + pos2);
+                    int end = (remainingLength + routesPos);
                     // Each entry is an address-family byte, a mask-length byte, then a 4- or
                     // 16-byte address. A truncated entry or unknown family ends parsing, and
                     // routes read so far are still applied.
-                    while (pos2 < end)
+                    while (routesPos < end)
                     {
-                        if ((pos2 + 2) > end)
+                        if ((routesPos + 2) > end)
                             {
-                            Log.Debug(_debugName.CreateCallerLog($"Short route data in ROUTES message, {pos2}/{end}"));
+                            Log.Debug(_debugName.CreateCallerLog($"Short route data in ROUTES message, {routesPos}/{end}"));
                             break;
                         }
-                        byte af = data2[pos2];
-                        int masklen = data2[pos2 + 1];
-                        pos2 += 2;
+                        byte af = routesData[routesPos];
+                        int masklen = routesData[routesPos + 1];
+                        routesPos += 2;
 
                         string newroute = null;
                         if (af == IpRouteInet4 && masklen < 33)
                         {
-                            if ((pos2 + 4) > end)
+                            if ((routesPos + 4) > end)
                             {
-                                Log.Debug(_debugName.CreateCallerLog($"Short IPv4 route data in ROUTES message, {pos2}/{end}"));
+                                Log.Debug(_debugName.CreateCallerLog($"Short IPv4 route data in ROUTES message, {routesPos}/{end}"));
                                 break;
                             }
 
                             byte[] addr = new byte[4];
-                            System.Array.Copy(data2, pos2, addr, 0, 4);
+                            System.Array.Copy(routesData, routesPos, addr, 0, 4);
 
                             // Routes are kept only for an address family the site has an address
                             // for, with a non-zero mask and a routable address. The bytes are
@@ -558,24 +558,24 @@ namespace Shared.Proxy
                             {
                                 newroute = new IPAddress(addr)?.ToString() + "/" + masklen.ToString();
                             }
-                            pos2 += 4;
+                            routesPos += 4;
                         }
                         else if (af == IpRouteInet6 && masklen < 129)
                         {
-                            if ((pos2 + 16) > end)
+                            if ((routesPos + 16) > end)
                             {
-                                Log.Debug(_debugName.CreateCallerLog($"Short IPv6 route data in ROUTES message, {pos2}/{end}"));
+                                Log.Debug(_debugName.CreateCallerLog($"Short IPv6 route data in ROUTES message, {routesPos}/{end}"));
                                 break;
                             }
 
                             byte[] addr = new byte[16];
-                            System.Array.Copy(data2, pos2, addr, 0, 16);
+                            System.Array.Copy(routesData, routesPos, addr, 0, 16);
 
                             if (IsIP6Routeable(addr) && Ip6 != null && masklen > 0)
                             {
                                 newroute = new IPAddress(addr)?.ToString() + "/" + masklen.ToString();
                             }
-                            pos2 += 16;
+                            routesPos += 16;
                         }
                         else
                         {
@@ -600,7 +600,7 @@ namespace Shared.Proxy
 
                 case VpnSubTypeFragment:
                     {
-                        if (hdrlen <= 6)
+                        if (bodyLength <= CTRL_FRAGMENT_HDR_SIZE)
                         {
                             Log.Debug(_debugName.CreateCallerLog($"Too short fragment"));
                             this.fragmentPacketPos = 0;
@@ -612,7 +612,7 @@ namespace Shared.Proxy
                             // after this fragment. So this fragment's own length plus that count
                             // is the total still owed from here on.
                             var totaldatalen = GetUInt32(packet, 6);
-                            var thisdatalen = (uint)(hdrlen - 6);
+                            var thisdatalen = (uint)(bodyLength - CTRL_FRAGMENT_HDR_SIZE);
                             ulong remainingdatalen = (ulong)totaldatalen + thisdatalen;
                             // A zero position means no message is in progress, so this fragment
                             // starts a new one and fixes the subtype, compression and total length
@@ -677,7 +677,7 @@ namespace Shared.Proxy
                     {
                         // The body is a compression byte followed by two big-endian counts, total
                         // apps then unhealthy apps, giving 9 bytes.
-                        if (hdrlen == 9)
+                        if (bodyLength == 9)
                         {
                             _currentVpnGateway.AppsTotal = GetUInt32(packet, 5);
                             _currentVpnGateway.AppsUnhealthy = GetUInt32(packet, 9);
@@ -704,14 +704,14 @@ namespace Shared.Proxy
         /// </summary>
         public bool CheckAppHealth()
         {
-            DateTime utcNow = DateTime.Now;
+            DateTime now = DateTime.Now;
 
             //Reset out-of-date app counts
             foreach (var gw in Gateways)
             {
                 if (gw.AppsHealthTime > DateTime.MinValue)
                 {
-                    var timeDelta = utcNow.Subtract(gw.AppsHealthTime);
+                    var timeDelta = now.Subtract(gw.AppsHealthTime);
                     // Health readings older than 10 minutes are cleared so they neither favour nor
                     // penalise a gateway.
                     if (timeDelta.TotalSeconds > 600)
@@ -727,7 +727,7 @@ namespace Shared.Proxy
             //Make sure no gateway is considered alive if there is a gateway that's healthier
             foreach (var gw in Gateways)
             {
-                var deadSeconds = utcNow.Subtract(gw.DeadAt).TotalSeconds;
+                var deadSeconds = now.Subtract(gw.DeadAt).TotalSeconds;
 
                 if (deadSeconds > 120 && gw.AppsUnhealthy < _currentVpnGateway.AppsUnhealthy)
                 {
@@ -757,9 +757,9 @@ namespace Shared.Proxy
         /// <summary>
         /// Reads four bytes as a big-endian unsigned value.
         /// </summary>
-        private uint GetUInt32(byte[] x, int pos)
+        private uint GetUInt32(byte[] buffer, int pos)
         {
-            return ((uint)x[pos] << 24) | ((uint)x[pos + 1] << 16) | ((uint)x[pos + 2] << 8) | x[pos + 3];
+            return ((uint)buffer[pos] << 24) | ((uint)buffer[pos + 1] << 16) | ((uint)buffer[pos + 2] << 8) | buffer[pos + 3];
         }
 
         /// <summary>
@@ -870,8 +870,8 @@ namespace Shared.Proxy
                         thislen = MAX_FRAGMENT_DATA_LEN;
                     }
 
-                    fragmentPacket[2] = (byte)((thislen + 6) / 256);
-                    fragmentPacket[3] = (byte)((thislen + 6) % 256);
+                    fragmentPacket[2] = (byte)((thislen + CTRL_FRAGMENT_HDR_SIZE) / 256);
+                    fragmentPacket[3] = (byte)((thislen + CTRL_FRAGMENT_HDR_SIZE) % 256);
 
                     fragmentPacket[4] = VpnSubTypeJsonRpc;
                     fragmentPacket[5] = packet[4];
@@ -879,7 +879,7 @@ namespace Shared.Proxy
                     // The remaining count is the number of bytes after this fragment. For a
                     // 150000-byte body the fragments carry 65529, 65529 and 18942 bytes, with
                     // remaining counts of 84471, 18942 and 0.
-                    int rest = (int)(pktlen - pos - thislen);
+                    int rest = (pktlen - pos - thislen);
                     fragmentPacket[6] = (byte)((rest >> 24) & 255);
                     fragmentPacket[7] = (byte)((rest >> 16) & 255);
                     fragmentPacket[8] = (byte)((rest >> 8) & 255);
