@@ -36,7 +36,7 @@ namespace Stratus.WindowsClient.Application
     public class PlapApplication : BaseHeadlessApplication
     {
         private string _uiPath;
-        private readonly string _clientPath;
+        private readonly string _servicePath;
         private readonly PlapImpersonator _plapImpersonator = new PlapImpersonator();
         private ServiceSettingsManager _settingsManager;
 
@@ -44,7 +44,7 @@ namespace Stratus.WindowsClient.Application
         {
             // This is read in the constructor because PlapShortcutLauncher and
             // UserLoginContextFactory both need it; a missing value is passed on as returned.
-            _clientPath = RegistryManager.ReadRegValue(RegistryQueries.RegistryApplicationServiceExecutable, RegistryView.Default);
+            _servicePath = RegistryManager.ReadRegValue(RegistryQueries.RegistryApplicationServiceExecutable, RegistryView.Default);
         }
 
         public override WindowsLogicConfiguration CreateConfiguration()
@@ -76,7 +76,7 @@ namespace Stratus.WindowsClient.Application
 
             var appConfig = new AppConfiguration(_settingsManager, secureStorage)
             {
-                ShortcutHandler = new PlapShortcutLauncher(_clientPath),
+                ShortcutHandler = new PlapShortcutLauncher(_servicePath),
                 SystemInformationProvider = new SystemInformationProvider(new RegistryFirstRetriever(), _plapImpersonator),
                 DemandClaimProvider = new OnDemandClaimProvider(),
                 DeviceScriptHandler = new DeviceScriptHandler(_settingsManager, deviceDriverHandler),
@@ -108,8 +108,8 @@ namespace Stratus.WindowsClient.Application
                 _plapImpersonator,
                 "evsatix.plap.ui.{0}");
 
-            // Depends on _uiPath and _clientPath, so CreateConfiguration must have run first.
-            var plapLoginContextFactory = new UserLoginContextFactory(empowerLiveAppFactory, _uiPath, _clientPath);
+            // Depends on _uiPath and _servicePath, so CreateConfiguration must have run first.
+            var plapLoginContextFactory = new UserLoginContextFactory(empowerLiveAppFactory, _uiPath, _servicePath);
             var userLoginContextHandler = new UserLoginContextHandler(statusProvider, plapLoginContextFactory, _settingsManager);
 
             var accesList = new List<PipeAccessRule>
