@@ -102,14 +102,14 @@ namespace Stratus.WindowsClient.Application
             StatusProvider statusProvider = windowsConfig.LogicFactory.StatusProvider;
             // "{0}" in the pipe name is filled in per user session, giving each login context its
             // own UI pipe.
-            var empowerLiveAppFactory = new PlapPipeServiceListenerFactory(
+            var listenerFactory = new PlapPipeServiceListenerFactory(
                 false,
                 windowsConfig.LogicFactory.EmpowerLiveAppFactory,
                 _plapImpersonator,
                 "evsatix.plap.ui.{0}");
 
             // Depends on _uiPath and _servicePath, so CreateConfiguration must have run first.
-            var plapLoginContextFactory = new UserLoginContextFactory(empowerLiveAppFactory, _uiPath, _servicePath);
+            var plapLoginContextFactory = new UserLoginContextFactory(listenerFactory, _uiPath, _servicePath);
             var userLoginContextHandler = new UserLoginContextHandler(statusProvider, plapLoginContextFactory, _settingsManager);
 
             var accesList = new List<PipeAccessRule>
