@@ -32,7 +32,7 @@ namespace Stratus.WindowsClient.Application
     {
         public override WindowsLogicConfiguration CreateConfiguration()
         {
-            var deviceDriverHandler = new List<ScriptExtensionHandler>
+            var scriptExtensionHandlers = new List<ScriptExtensionHandler>
             {
                 new PowerShellScriptExtension(),
                 new VbScriptExtension()
@@ -53,7 +53,7 @@ namespace Stratus.WindowsClient.Application
                 ShortcutHandler = new DummyShortcutHandler(),
                 SystemInformationProvider = new SystemInformationProvider(new RegistryFirstRetriever()),
                 DemandClaimProvider = new OnDemandClaimProvider(),
-                DeviceScriptHandler = new DeviceScriptHandler(configuratorManager, deviceDriverHandler)
+                DeviceScriptHandler = new DeviceScriptHandler(configuratorManager, scriptExtensionHandlers)
             };
 
             IVersionUpdateLogic updateLogic;

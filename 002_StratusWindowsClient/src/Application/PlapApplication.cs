@@ -60,7 +60,7 @@ namespace Stratus.WindowsClient.Application
                 throw new System.ApplicationException("Could not locate UI install path");
             }
 
-            var deviceDriverHandler = new List<ScriptExtensionHandler>()
+            var scriptExtensionHandlers = new List<ScriptExtensionHandler>()
             {
                 new PowerShellScriptExtension(),
                 new VbScriptExtension(),
@@ -79,7 +79,7 @@ namespace Stratus.WindowsClient.Application
                 ShortcutHandler = new PlapShortcutLauncher(_servicePath),
                 SystemInformationProvider = new SystemInformationProvider(new RegistryFirstRetriever(), _plapImpersonator),
                 DemandClaimProvider = new OnDemandClaimProvider(),
-                DeviceScriptHandler = new DeviceScriptHandler(_settingsManager, deviceDriverHandler),
+                DeviceScriptHandler = new DeviceScriptHandler(_settingsManager, scriptExtensionHandlers),
                 CreateDeviceClaimsHandler = (setup, config, _) => new PlapDeviceClaimsHandler(setup, config, _plapImpersonator),
             };
 

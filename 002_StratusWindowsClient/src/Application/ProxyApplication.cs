@@ -67,7 +67,7 @@ namespace Stratus.WindowsClient.Application
             var deviceIdRetriever = new RegistryFirstRetriever();
             IVersionUpdateLogic versionUpdateLogic = new NullVersionUpdateLogic();
 
-            var deviceDriverHandler = new List<ScriptExtensionHandler>()
+            var scriptExtensionHandlers = new List<ScriptExtensionHandler>()
             {
                 new PowerShellScriptExtension(),
                 new VbScriptExtension(),
@@ -78,7 +78,7 @@ namespace Stratus.WindowsClient.Application
                 ShortcutHandler = new AlwaysAcceptShortcutHandler(),
                 SystemInformationProvider = new SystemInformationProvider(deviceIdRetriever),
                 DemandClaimProvider = new OnDemandClaimProvider(),
-                DeviceScriptHandler = new DeviceScriptHandler(_settingsManager, deviceDriverHandler),
+                DeviceScriptHandler = new DeviceScriptHandler(_settingsManager, scriptExtensionHandlers),
                 PlatformTools = new UserPlatformTools(),
                 Fido2Handler = new Fido2Handler(new Fido2OverUsbCommunication()),
                 ExternalAuthenticationHandler = new WindowsExternalAuthenticationHandler(false)
