@@ -45,7 +45,7 @@ namespace Stratus.WindowsClient.Application
             var configuratorManager = new ServiceSettingsManager(serviceSecureStorage, keychain);
 
             // The connect timeout for the driver pipe comes from stored settings, so
-            // settingsManager has to be built before this line.
+            // configuratorManager has to be built before this line.
             var pipeClientFactory = new PipeClientFactory("evsatixdriver", configuratorManager.TimeoutSettings.ConnectionTimeout);
 
             var appConfig = new AppConfiguration(configuratorManager, serviceSecureStorage)
