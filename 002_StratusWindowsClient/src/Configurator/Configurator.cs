@@ -195,9 +195,9 @@ internal static class Configurator
     /// The response stays typed as object so that --json serializes the raw contract of any type.
     /// Otherwise the prepared console output is printed.
     /// </summary>
-    private static int ProcessCommand(object? command, ConsoleOutput? console, SharedOptions options)
+    private static int ProcessCommand(object? response, ConsoleOutput? console, SharedOptions options)
     {
-        if (command == null)
+        if (response == null)
         {
             throw new Exception("Invalid command received. Run the command with --help for more information");
         }
@@ -210,7 +210,7 @@ internal static class Configurator
         Log.Info($"Printing result..");
         if (options.Json)
         {
-            Console.WriteLine(command.ToJson(Serializer.IndentedJson));
+            Console.WriteLine(response.ToJson(Serializer.IndentedJson));
         }
         else
         {
