@@ -97,7 +97,7 @@ public static class WindowsCommandLineParser
     {
         var defaultBuilder = SentenceBuilder.Create();
         var windowsBuilder = new WindowsSentenceBuilder();
-        var parserError = HelpText.AutoBuild(parsed,
+        var helpText = HelpText.AutoBuild(parsed,
             current => HelpText.DefaultParsingErrorsHandler(
                 parsed,
                 new HelpText(windowsBuilder)
@@ -116,10 +116,10 @@ public static class WindowsCommandLineParser
         switch (res)
         {
             case WindowsParsedResult.VersionRequested:
-                return parserError.Heading;
+                return helpText.Heading;
         }
         // Swaps the library's usage heading for the Windows sentence builder's text.
-        var usageString = parserError.ToString()!.Replace(defaultBuilder.UsageHeadingText(), windowsBuilder.UsageHeadingText());
+        var usageString = helpText.ToString()!.Replace(defaultBuilder.UsageHeadingText(), windowsBuilder.UsageHeadingText());
         return HelpDashesFix(NewLineFix(usageString, windowsBuilder));
     }
     
