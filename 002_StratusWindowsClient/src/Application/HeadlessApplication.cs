@@ -32,7 +32,7 @@ namespace Stratus.WindowsClient.Application
     {
         public override WindowsLogicConfiguration CreateConfiguration()
         {
-            var deviceDriverHandler = new List<ScriptExtensionHandler>
+            var scriptExtensionHandlers = new List<ScriptExtensionHandler>
             {
                 new PowerShellScriptExtension(),
                 new VbScriptExtension()
@@ -45,7 +45,7 @@ namespace Stratus.WindowsClient.Application
             var configuratorManager = new ServiceSettingsManager(serviceSecureStorage, keychain);
 
             // The connect timeout for the driver pipe comes from stored settings, so
-            // settingsManager has to be built before this line.
+            // configuratorManager has to be built before this line.
             var pipeClientFactory = new PipeClientFactory("evsatixdriver", configuratorManager.TimeoutSettings.ConnectionTimeout);
 
             var appConfig = new AppConfiguration(configuratorManager, serviceSecureStorage)
@@ -53,7 +53,7 @@ namespace Stratus.WindowsClient.Application
                 ShortcutHandler = new DummyShortcutHandler(),
                 SystemInformationProvider = new SystemInformationProvider(new RegistryFirstRetriever()),
                 DemandClaimProvider = new OnDemandClaimProvider(),
-                DeviceScriptHandler = new DeviceScriptHandler(configuratorManager, deviceDriverHandler)
+                DeviceScriptHandler = new DeviceScriptHandler(configuratorManager, scriptExtensionHandlers)
             };
 
             IVersionUpdateLogic updateLogic;

@@ -36,7 +36,7 @@ namespace Stratus.WindowsClient.Application
     public class PlapApplication : BaseHeadlessApplication
     {
         private string _uiPath;
-        private readonly string _clientPath;
+        private readonly string _servicePath;
         private readonly PlapImpersonator _plapImpersonator = new PlapImpersonator();
         private ServiceSettingsManager _settingsManager;
 
@@ -44,7 +44,7 @@ namespace Stratus.WindowsClient.Application
         {
             // This is read in the constructor because PlapShortcutLauncher and
             // UserLoginContextFactory both need it; a missing value is passed on as returned.
-            _clientPath = RegistryManager.ReadRegValue(RegistryQueries.RegistryApplicationServiceExecutable, RegistryView.Default);
+            _servicePath = RegistryManager.ReadRegValue(RegistryQueries.RegistryApplicationServiceExecutable, RegistryView.Default);
         }
 
         public override WindowsLogicConfiguration CreateConfiguration()
@@ -60,7 +60,7 @@ namespace Stratus.WindowsClient.Application
                 throw new System.ApplicationException("Could not locate UI install path");
             }
 
-            var deviceDriverHandler = new List<ScriptExtensionHandler>()
+            var scriptExtensionHandlers = new List<ScriptExtensionHandler>()
             {
                 new PowerShellScriptExtension(),
                 new VbScriptExtension(),
@@ -76,10 +76,10 @@ namespace Stratus.WindowsClient.Application
 
             var appConfig = new AppConfiguration(_settingsManager, secureStorage)
             {
-                ShortcutHandler = new PlapShortcutLauncher(_clientPath),
+                ShortcutHandler = new PlapShortcutLauncher(_servicePath),
                 SystemInformationProvider = new SystemInformationProvider(new RegistryFirstRetriever(), _plapImpersonator),
                 DemandClaimProvider = new OnDemandClaimProvider(),
-                DeviceScriptHandler = new DeviceScriptHandler(_settingsManager, deviceDriverHandler),
+                DeviceScriptHandler = new DeviceScriptHandler(_settingsManager, scriptExtensionHandlers),
                 CreateDeviceClaimsHandler = (setup, config, _) => new PlapDeviceClaimsHandler(setup, config, _plapImpersonator),
             };
 
@@ -102,14 +102,14 @@ namespace Stratus.WindowsClient.Application
             StatusProvider statusProvider = windowsConfig.LogicFactory.StatusProvider;
             // "{0}" in the pipe name is filled in per user session, giving each login context its
             // own UI pipe.
-            var empowerLiveAppFactory = new PlapPipeServiceListenerFactory(
+            var listenerFactory = new PlapPipeServiceListenerFactory(
                 false,
                 windowsConfig.LogicFactory.EmpowerLiveAppFactory,
                 _plapImpersonator,
                 "evsatix.plap.ui.{0}");
 
-            // Depends on _uiPath and _clientPath, so CreateConfiguration must have run first.
-            var plapLoginContextFactory = new UserLoginContextFactory(empowerLiveAppFactory, _uiPath, _clientPath);
+            // Depends on _uiPath and _servicePath, so CreateConfiguration must have run first.
+            var plapLoginContextFactory = new UserLoginContextFactory(listenerFactory, _uiPath, _servicePath);
             var userLoginContextHandler = new UserLoginContextHandler(statusProvider, plapLoginContextFactory, _settingsManager);
 
             var accesList = new List<PipeAccessRule>
