@@ -9,9 +9,9 @@ namespace Stratus.WindowsClient.SystemInformation.DeviceId;
 /// </summary>
 public class RegistryFirstRetriever : IDeviceIdRetriever
 {
-    private readonly IDeviceIdRetriever _retriever = new RegistryDeviceIdRetriever();
-    private readonly IDeviceIdRetriever _retriever2 = new WmicDeviceIdRetriever();
-    private readonly IDeviceIdRetriever _retriever3 = new MachineGuidRetriever();
+    private readonly IDeviceIdRetriever _registryRetriever = new RegistryDeviceIdRetriever();
+    private readonly IDeviceIdRetriever _wmiRetriever = new WmicDeviceIdRetriever();
+    private readonly IDeviceIdRetriever _machineGuidRetriever = new MachineGuidRetriever();
 
     public RegistryFirstRetriever()
     {            
@@ -22,8 +22,8 @@ public class RegistryFirstRetriever : IDeviceIdRetriever
     {                      
         // Else with a method group is lazy, so a later source is queried only when every earlier
         // one returned None.
-        return _retriever.RetrieveDeviceId()
-            .Else(_retriever2.RetrieveDeviceId)
-            .Else(_retriever3.RetrieveDeviceId);
+        return _registryRetriever.RetrieveDeviceId()
+            .Else(_wmiRetriever.RetrieveDeviceId)
+            .Else(_machineGuidRetriever.RetrieveDeviceId);
     }
 }
