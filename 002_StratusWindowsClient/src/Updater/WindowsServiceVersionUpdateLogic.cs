@@ -31,7 +31,7 @@ namespace Stratus.WindowsClient.Updater
         /// Installation begins as soon as the download completes, without waiting for a separate
         /// StartUpdating call.
         /// </summary>
-        private void OnDownloadComplete(string filePath, bool forceUpdate, bool e)
+        private void OnDownloadComplete(string filePath, bool forceUpdate, bool cachedFile)
         {
             _filePath = filePath;
             StartUpdating(filePath);
