@@ -513,14 +513,14 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
     public virtual Credentials? FetchCredentials(string profileId)
     {
         var credentials = Keychain.GetCredentials(profileId);
-        (string user, string encyptedPassword) = credentials;
+        (string user, string encryptedPassword) = credentials;
         
         // An empty stored password is returned as it is, with no decrypt attempt.
-        if (string.IsNullOrEmpty(encyptedPassword))
+        if (string.IsNullOrEmpty(encryptedPassword))
             return credentials; // pass data through
 
         // if the password is not null, we can handle
-        var decryptedPassword = Decrypt(encyptedPassword, CredentialsEntropy);
+        var decryptedPassword = Decrypt(encryptedPassword, CredentialsEntropy);
         // The password is null if decryption failed, for example under another Windows user.
         var decryptedCredentials = new Credentials(user, decryptedPassword);
         return decryptedCredentials;
