@@ -561,9 +561,9 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
         try
         {
             var encryptedData = Convert.FromBase64String(decryptString);
-            var encryptedBytes = ProtectedData.Unprotect(encryptedData, entropy, DataProtectionScope.CurrentUser);
+            var decryptedBytes = ProtectedData.Unprotect(encryptedData, entropy, DataProtectionScope.CurrentUser);
             
-            return Encoding.UTF8.GetString(encryptedBytes);
+            return Encoding.UTF8.GetString(decryptedBytes);
         }
         catch (Exception e)
         {
