@@ -169,12 +169,12 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
         
         // Returns null when the thumbprint has no match or the private key is not CNG-backed RSA.
         // Callers must handle null.
-        if (certificate2?.GetRSAPrivateKey() is not RSACng cspProvider)
+        if (certificate2?.GetRSAPrivateKey() is not RSACng rsaCng)
         {
             return null;
         }
 
-        return cspProvider;
+        return rsaCng;
     }
 
     /// <summary>
@@ -202,15 +202,15 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
 
         // Keys that are not CNG go to the legacy CSP path, which alone can set requiresPin. The
         // CNG path always leaves it false.
-        if (x509Cert.GetRSAPrivateKey() is not RSACng cspProvider)
+        if (x509Cert.GetRSAPrivateKey() is not RSACng rsaCng)
         {
             return SignDataSHA512RSA(x509Cert, dataToSign, out requiresPin);
         }
 
         // Disposes the key handle once signing returns.
-        using var _ = cspProvider;
+        using var _ = rsaCng;
             
-        return cspProvider.SignData(dataToSign, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
+        return rsaCng.SignData(dataToSign, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
     }
         
     private static readonly string SHA512OID = CryptoConfig.MapNameToOID("SHA512");
