@@ -132,13 +132,13 @@ public class  Keychain
 
         cred.Load();
 
-        string certificate = "";
+        string pin = "";
         if (cred.Password != null)
         {
-            certificate = cred.Password;
+            pin = cred.Password;
         }
 
-        return certificate;
+        return pin;
     }
         
     /// <summary>
