@@ -41,13 +41,13 @@ namespace Stratus.WindowsClient.WindowsUtils.Registry
                 return ""; // default root
             }
 
-            int separtorIndex = query.IndexOf(Path.DirectorySeparatorChar);
-            if (separtorIndex == -1)
+            int separatorIndex = query.IndexOf(Path.DirectorySeparatorChar);
+            if (separatorIndex == -1)
             {
                 return ""; // default root
             }
 
-            return query.Substring(0, separtorIndex);
+            return query.Substring(0, separatorIndex);
         }
 
         private static string FindKey(string query)
@@ -61,15 +61,15 @@ namespace Stratus.WindowsClient.WindowsUtils.Registry
             // first separator, which is the root.
             string key = query.Substring(0, query.LastIndexOf("\\"));
             // remove root and separators from start
-            int separtorIndex = key.IndexOf(Path.DirectorySeparatorChar);
-            if (separtorIndex == -1)
+            int separatorIndex = key.IndexOf(Path.DirectorySeparatorChar);
+            if (separatorIndex == -1)
             {
                 // A path with only root and value, such as "HKLM\Name", has no sub key.
                 return "";
             }
             else
             {
-                key = key.Substring(separtorIndex);
+                key = key.Substring(separatorIndex);
                 // Strips every leading separator, so "HKLM\\\A\B" still yields "A\B".
                 while (key.StartsWith($"{Path.DirectorySeparatorChar}", System.StringComparison.Ordinal))
                 {
