@@ -66,8 +66,8 @@ public class InstallationUi : IDisposable
         {
             // With no process started this throws and lands in the catch, leaving nothing to
             // terminate.
-            var p = _process.GetProcess();
-            if (!p.WaitForExit(ExitTimeout * 1000))
+            var process = _process.GetProcess();
+            if (!process.WaitForExit(ExitTimeout * 1000))
             {
                 Log.Debug("Terminate installer UI");
                 _process.TerminateProcess();
