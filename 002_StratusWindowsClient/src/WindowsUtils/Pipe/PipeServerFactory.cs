@@ -36,11 +36,11 @@ namespace Stratus.WindowsClient.WindowsUtils.Pipe
             {
                 // InteractiveSid covers users logged on interactively, which excludes service and
                 // network logons.
-                var authenticatedUserSecurityIdentifier = new SecurityIdentifier(WellKnownSidType.InteractiveSid, null);
+                var interactiveSecurityIdentifier = new SecurityIdentifier(WellKnownSidType.InteractiveSid, null);
 
                 // Create full ReadWrite control pipe access rule to allow active users
                 return new PipeAccessRule(
-                    authenticatedUserSecurityIdentifier,
+                    interactiveSecurityIdentifier,
                     PipeAccessRights.ReadWrite,
                     AccessControlType.Allow);
             }
