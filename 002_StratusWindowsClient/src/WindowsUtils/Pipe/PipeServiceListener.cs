@@ -46,10 +46,10 @@ namespace Stratus.WindowsClient.WindowsUtils.Pipe
         private void Listener_OnConnectionOpen(ICommunication octetCommunication)
         {
             var pipeCommunication = new TextLineStreamToMessageCommunication(octetCommunication);
-            var createLiveApp = _liveAppHandler.CreateLiveApp(pipeCommunication);
+            var liveApp = _liveAppHandler.CreateLiveApp(pipeCommunication);
             // When no live app is created, the connection is disposed, and OnPipeStreamOpen still
             // fires for it.
-            if (createLiveApp == null)
+            if (liveApp == null)
             {
                 ((IDisposable)octetCommunication).Dispose();
             }
