@@ -34,7 +34,7 @@ namespace Stratus.WindowsClient.WindowsUtils.Pipe
 
         public void Dispose(bool killConnections)
         {
-            ((IDisposable)_pipeServer).Dispose();
+            _pipeServer.Dispose();
             _liveAppHandler.Dispose(killConnections);
         }
 
@@ -51,7 +51,7 @@ namespace Stratus.WindowsClient.WindowsUtils.Pipe
             // fires for it.
             if (liveApp == null)
             {
-                ((IDisposable)octetCommunication).Dispose();
+                octetCommunication.Dispose();
             }
 
             if (octetCommunication is PipeCommunication pipe)
