@@ -522,8 +522,7 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
         // if the password is not null, we can handle
         var decryptedPassword = Decrypt(encryptedPassword, CredentialsEntropy);
         // The password is null if decryption failed, for example under another Windows user.
-        var decryptedCredentials = new Credentials(user, decryptedPassword);
-        return decryptedCredentials;
+        return new Credentials(user, decryptedPassword);
     }
 
     /// <summary>

@@ -134,8 +134,7 @@ public class UserLoginContext : IDisposable
         // Any earlier listener is disposed so a repeated start does not leave two listeners open.
         _serviceListener?.Dispose();
 
-        var serviceListener = _serviceListenerFactory.CreateServiceListener(CreateUserId(_user), pipeName);
-        _serviceListener = serviceListener;
+        _serviceListener = _serviceListenerFactory.CreateServiceListener(CreateUserId(_user), pipeName);
         // The listener starts before the UI so the pipe exists when the UI connects.
         _serviceListener.Start();
         Log.Info($"Start new Ui process using path '{_uiPath}' for '{_user.Name}'");

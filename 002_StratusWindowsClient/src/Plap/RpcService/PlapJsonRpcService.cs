@@ -114,9 +114,7 @@ internal class PlapJsonRpcService : ConfiguratorJsonRpcService
     {
         Log.Info("Received request to get login status");
 
-        var loginContract = _plapLoginHandler.GetPlapLoginContract();
-
-        return loginContract;
+        return _plapLoginHandler.GetPlapLoginContract();
     }
 
     [JsonRpcMethod("check-ldap-connection")]
