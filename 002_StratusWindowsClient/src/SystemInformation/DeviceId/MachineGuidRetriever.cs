@@ -2,7 +2,7 @@ using Microsoft.Win32;
 using Optional;
 using Stratus.WindowsClient.SystemInformation.DeviceId.Interfaces;
 using Stratus.WindowsClient.WindowsUtils.Registry;
-using Path = Stratus.WindowsClient.Resources.RegistryQueries;
+using Stratus.WindowsClient.Resources;
 
 namespace Stratus.WindowsClient.SystemInformation.DeviceId;
 
@@ -24,7 +24,7 @@ public class MachineGuidRetriever: IDeviceIdRetriever
         {
             // The 64-bit view is forced so a 32-bit process reads the same value as a 64-bit one
             // instead of the redirected node.
-            _deviceId = RegistryManager.ReadRegValue(Path.RegistryMachineGuid, RegistryView.Registry64);
+            _deviceId = RegistryManager.ReadRegValue(RegistryQueries.RegistryMachineGuid, RegistryView.Registry64);
         }
 
         return string.IsNullOrEmpty(_deviceId) ? Option.None<string>() : Option.Some(_deviceId);
