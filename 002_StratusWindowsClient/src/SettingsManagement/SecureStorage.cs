@@ -169,12 +169,12 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
         
         // Returns null when the thumbprint has no match or the private key is not CNG-backed RSA.
         // Callers must handle null.
-        if (certificate2?.GetRSAPrivateKey() is not RSACng cspProvider)
+        if (certificate2?.GetRSAPrivateKey() is not RSACng rsaCng)
         {
             return null;
         }
 
-        return cspProvider;
+        return rsaCng;
     }
 
     /// <summary>
@@ -202,15 +202,15 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
 
         // Keys that are not CNG go to the legacy CSP path, which alone can set requiresPin. The
         // CNG path always leaves it false.
-        if (x509Cert.GetRSAPrivateKey() is not RSACng cspProvider)
+        if (x509Cert.GetRSAPrivateKey() is not RSACng rsaCng)
         {
             return SignDataSHA512RSA(x509Cert, dataToSign, out requiresPin);
         }
 
         // Disposes the key handle once signing returns.
-        using var _ = cspProvider;
+        using var _ = rsaCng;
             
-        return cspProvider.SignData(dataToSign, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
+        return rsaCng.SignData(dataToSign, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
     }
         
     private static readonly string SHA512OID = CryptoConfig.MapNameToOID("SHA512");
@@ -513,17 +513,16 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
     public virtual Credentials? FetchCredentials(string profileId)
     {
         var credentials = Keychain.GetCredentials(profileId);
-        (string user, string encyptedPassword) = credentials;
+        (string user, string encryptedPassword) = credentials;
         
         // An empty stored password is returned as it is, with no decrypt attempt.
-        if (string.IsNullOrEmpty(encyptedPassword))
+        if (string.IsNullOrEmpty(encryptedPassword))
             return credentials; // pass data through
 
         // if the password is not null, we can handle
-        var decryptedPassword = Decrypt(encyptedPassword, CredentialsEntropy);
+        var decryptedPassword = Decrypt(encryptedPassword, CredentialsEntropy);
         // The password is null if decryption failed, for example under another Windows user.
-        var decryptedCredentials = new Credentials(user, decryptedPassword);
-        return decryptedCredentials;
+        return new Credentials(user, decryptedPassword);
     }
 
     /// <summary>
@@ -561,9 +560,9 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
         try
         {
             var encryptedData = Convert.FromBase64String(decryptString);
-            var encryptedBytes = ProtectedData.Unprotect(encryptedData, entropy, DataProtectionScope.CurrentUser);
+            var decryptedBytes = ProtectedData.Unprotect(encryptedData, entropy, DataProtectionScope.CurrentUser);
             
-            return Encoding.UTF8.GetString(encryptedBytes);
+            return Encoding.UTF8.GetString(decryptedBytes);
         }
         catch (Exception e)
         {
