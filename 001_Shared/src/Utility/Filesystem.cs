@@ -149,13 +149,13 @@ public static class Filesystem
         try
         {
             var fileInfo = new System.IO.FileInfo(newPath);
-            var copySuccessfull = fileInfo.Length == expectedSize;
+            var copySuccessful = fileInfo.Length == expectedSize;
             if (fileInfo.Length != expectedSize)
             {
                 Log.Warn($"Invalid file size of copied installer. Was '{expectedSize}' but got '{fileInfo.Length}'");
             }
 
-            return copySuccessfull;
+            return copySuccessful;
         }
         catch (Exception exception)
         {
