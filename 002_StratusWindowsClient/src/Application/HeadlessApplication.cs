@@ -95,12 +95,12 @@ namespace Stratus.WindowsClient.Application
         [SupportedOSPlatform("windows")]
         public override int Start(WindowsLogicConfiguration windowsConfig)
         {
-            var accesList = new List<System.IO.Pipes.PipeAccessRule>
+            var accessList = new List<System.IO.Pipes.PipeAccessRule>
                 { PipeServerFactory.AdminAccessRule };
 
             var headlessService = new Shared.Client.App.ServiceApp(
                 windowsConfig.LogicFactory.StatusProvider,
-                new PipeServerFactory("evsatix.headless.service", accesList, "evsatix.headless.service"),
+                new PipeServerFactory("evsatix.headless.service", accessList, "evsatix.headless.service"),
                 windowsConfig.ConfiguratorManager,
                 windowsConfig.AppConfiguration.PlatformTools,
                 windowsConfig.LogicFactory);

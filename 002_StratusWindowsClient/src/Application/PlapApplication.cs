@@ -112,11 +112,11 @@ namespace Stratus.WindowsClient.Application
             var plapLoginContextFactory = new UserLoginContextFactory(listenerFactory, _uiPath, _servicePath);
             var userLoginContextHandler = new UserLoginContextHandler(statusProvider, plapLoginContextFactory, _settingsManager);
 
-            var accesList = new List<PipeAccessRule>
+            var accessList = new List<PipeAccessRule>
                 { PipeServerFactory.AdminAccessRule };
 
             var plapService = new PlapService(statusProvider, windowsConfig.ConfiguratorManager,
-                new PipeServerFactory("evsatix.plap.service", accesList, "evsatix.plap.service"),
+                new PipeServerFactory("evsatix.plap.service", accessList, "evsatix.plap.service"),
                 windowsConfig.LogicFactory, userLoginContextHandler);
 
             WindowsService.Start(new PlapWindowsService(plapService, userLoginContextHandler));

@@ -15,11 +15,11 @@ using Shared.Communication.Rest.Server.Factory;
 namespace Stratus.WindowsClient.External;
 public class WindowsExternalAuthenticationHandler : ExternalAuthenticationHandler
 {
-    private readonly bool _isMultUser;
+    private readonly bool _isMultiUser;
 
-    public WindowsExternalAuthenticationHandler(bool isMultUser)
+    public WindowsExternalAuthenticationHandler(bool isMultiUser)
     {
-        _isMultUser = isMultUser;
+        _isMultiUser = isMultiUser;
     }
 
     /// <summary>
@@ -27,7 +27,7 @@ public class WindowsExternalAuthenticationHandler : ExternalAuthenticationHandle
     /// server gets its own port and instances don't collide.
     /// </summary>
     protected override HttpServer CreateHttpServer(ExternalProviderService service) =>
-        RestServerFactory.CreateWwwFormRestServer(_isMultUser ? 0 : 29001, service);
+        RestServerFactory.CreateWwwFormRestServer(_isMultiUser ? 0 : 29001, service);
 
     public override void OpenBrowserAndNavigate(string url, bool saml = false, bool remedy = false, Guid? _ = null)
     {
